@@ -60,7 +60,7 @@ public static class AspectIcons
         return ex * ex + ey * ey <= r * r;
     }
 
-    internal static bool Poly(float x, float y, float[] p)
+    internal static bool Poly(float x, float y, params float[] p)
     {
         bool inside = false;
         for (int i = 0, j = p.Length - 2; i < p.Length; j = i, i += 2)

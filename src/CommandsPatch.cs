@@ -180,7 +180,7 @@ namespace Selnovia
                 string prefab = args.Length > 1 && args[1] != "shiny" ? args[1] : "Boar";
                 bool shiny = Array.IndexOf(args, "shiny") > 0;
                 int n = 0;
-                for (Aspect a = Aspect.Fire; a <= Aspect.Render; a++)
+                for (Aspect a = Aspect.Fire; a <= Aspect.Arcane; a++)
                 {
                     float ang = n * Mathf.PI * 2f / 10f;
                     Vector3 off = new Vector3(Mathf.Sin(ang), 0f, Mathf.Cos(ang));
@@ -277,7 +277,7 @@ namespace Selnovia
                 var want = new List<Trait>();
                 while (want.Count < 2)
                 {
-                    Trait x = Genes.RandomTrait(allowAlpha: true);
+                    Trait x = Genes.RandomTrait(allowRare: true);
                     if (!want.Contains(x)) want.Add(x);
                 }
                 Genes.SetPending(new Genes.Data { Alpha = true, Traits = Genes.Join(want) });

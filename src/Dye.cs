@@ -71,7 +71,7 @@ public static class Dye
     internal static readonly HashSet<Texture> Ours = new HashSet<Texture>();
 
     // area: the UV rect the emblem stamp covers - default = the centre of the texture.
-    public static Texture Dyed(Texture src, int main, int trim, string emblem, Rect area = default)
+    public static Texture Dyed(Texture src, int main, int trim, string emblem = null, Rect area = default)
     {
         if (src == null || (main == 0 && trim == 0 && emblem == null)) return src; // undyed: the source as is
         if (area.width <= 0f) area = new Rect(0.30f, 0.30f, 0.40f, 0.40f);

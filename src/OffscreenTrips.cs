@@ -97,7 +97,7 @@ namespace Selnovia
                 },
 
                 // Buried remains and what their pockets held.
-                [WorkerGather.Job.Relics] = new Dictionary<Heightmap.Biome, (string, int, int)[]>
+                [WorkerGather.Job.Graves] = new Dictionary<Heightmap.Biome, (string, int, int)[]>
                 {
                     [Heightmap.Biome.Meadows] = new[] { ("BoneFragments", 3, 8), ("Coins", 0, 12) },
                     [Heightmap.Biome.BlackForest] = new[] { ("BoneFragments", 4, 10), ("Coins", 2, 20), ("SurtlingCore", 0, 1) },

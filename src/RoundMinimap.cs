@@ -50,7 +50,7 @@ namespace Selnovia
             if (mm.m_pinRootSmall != null) Wrap(mm.m_pinRootSmall, map);
             if (mm.m_pinNameRootSmall != null) Wrap(mm.m_pinNameRootSmall, map);
 
-            RectTransform parent = map.parent.parent;
+            RectTransform parent = (RectTransform)map.parent.parent;
 
             // Ring over the rim, so the disc has a bezel.
             RectTransform ringRt = NewRect("CB_MinimapRing", parent);

@@ -103,7 +103,7 @@ namespace Selnovia
                 m_lastBoard[key] = board;
                 float pulse = m_pulse.TryGetValue(key, out float at) ? Mathf.Clamp01(1f - (Time.time - at) / 1.2f) : 0f;
 
-                bool strained = Morale.Of(zdo) != Morale.Tier.Loyal || c.GetHealthPercentage() < .5f;
+                bool strained = Morale.Of(zdo) != Morale.State.Fed || c.GetHealthPercentage() < .5f;
                 float w = inGui ? 1f : (hover == c ? 1f : (hover != null ? .35f : .6f));
                 float alpha = Mathf.Clamp01(.55f * w * (strained ? .35f + .25f * Mathf.PerlinNoise(Time.time * 6f, i) : 1f) + pulse * .6f);
 

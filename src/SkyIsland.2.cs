@@ -9,11 +9,11 @@ namespace Selnovia
     {
         public enum Shape { Blob, Long, Twin, Mesa, Shard }
 
-        struct Scatter { public System.Random rnd; public List<GameObject> prefabs; public Island isl; public int placed; }
+        struct Scattering { public System.Random rnd; public List<GameObject> prefabs; public Island isl; public int placed; }
         struct EdgeRay { public float edge; public float ang; }
 
-        static float Range(float a, float b, ref Scatter c) { return a + (float)c.rnd.NextDouble() * (b - a); }
-        static GameObject PlaceDebris(Vector3 at, float size, ref Scatter a)
+        static float Range(float a, float b, ref Scattering c) { return a + (float)c.rnd.NextDouble() * (b - a); }
+        static GameObject PlaceDebris(Vector3 at, float size, ref Scattering a)
         {
             GameObject gameObject = SkyIsland.ShapeCopy(a.prefabs[a.rnd.Next(a.prefabs.Count)], false);
             if (gameObject == null) { return null; }
@@ -36,7 +36,7 @@ namespace Selnovia
 
         // A point on the island's underside along a ray from its centre, the surface normal there (zero when it
         // can't be snapped to the underside) and the ray's outward direction.
-        static (Vector3 pos, Vector3 normal, Vector3 outward) UndersideAt(float ang, float t, ref Scatter a)
+        static (Vector3 pos, Vector3 normal, Vector3 outward) UndersideAt(float ang, float t, ref Scattering a)
         {
             EdgeRay ray = default;
             ray.ang = ang;
@@ -49,12 +49,29 @@ namespace Selnovia
             if (!SnapToUnderside(a.isl, ref pos, ref normal)) { return (pos, Vector3.zero, outward); }
             return (pos, normal, outward);
         }
-        static Vector3 RayPoint(float tt, ref Scatter a, ref EdgeRay ray)
+        static Vector3 RayPoint(float tt, ref Scattering a, ref EdgeRay ray)
         {
             float dist = ray.edge * tt;
             float x = Mathf.Cos(ray.ang) * dist;
             float z = Mathf.Sin(ray.ang) * dist;
             return new Vector3(x, TopAt(a.isl, x, z, tt) - DepthAt(a.isl, x, z, tt), z);
+        }
+
+        // A point on the island's top along a ray from its centre, in world space, snapped onto the "Top" collider,
+        // the top's normal there (zero when the snap misses) and the ray's outward direction.
+        static (Vector3 pos, Vector3 normal, Vector3 outward) SurfacePoint(Island isl, float ang, float t)
+        {
+            float dist = EdgeAt(isl, ang) * t;
+            float x = Mathf.Cos(ang) * dist;
+            float z = Mathf.Sin(ang) * dist;
+            Vector3 pos = isl.Center + new Vector3(x, TopAt(isl, x, z, t), z);
+            Vector3 outward = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
+            Transform top = isl.Root != null ? isl.Root.transform.Find("Top") : null;
+            MeshCollider mc = top != null ? top.GetComponent<MeshCollider>() : null;
+            if (mc == null) { return (pos, Vector3.zero, outward); }
+            Physics.SyncTransforms();
+            if (!mc.Raycast(new Ray(pos + Vector3.up * 60f, Vector3.down), out RaycastHit hit, 160f)) { return (pos, Vector3.zero, outward); }
+            return (hit.point, hit.normal, outward);
         }
 
         class Island

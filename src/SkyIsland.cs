@@ -181,8 +181,6 @@ namespace Selnovia
             return prefab != null ? prefab.m_material : null;
         }
 
-        static Texture2D s_rockTex;
-
         static Material TopMaterial(Heightmap.Biome biome)
         {
             if (s_topMats.TryGetValue(biome, out var ready) && ready != null) return ready;

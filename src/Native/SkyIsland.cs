@@ -769,6 +769,8 @@ namespace Selnovia
             return Mathf.PerlinNoise(x * f + 1000f + isl.Seed * 17.3f, z * f + 1000f - isl.Seed * 9.1f);
         }
 
+        private static float N(SkyIsland.Island isl, float x, float z) => N(isl, x, z, 1f);
+
         private static float Smooth(float a, float b, float v)
         {
             float num = Mathf.Clamp01((v - a) / (b - a));

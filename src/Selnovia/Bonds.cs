@@ -212,7 +212,7 @@ namespace Selnovia
                 if (c.m_nview.GetZDO().GetLong(ZOwner, 0L) != id) continue;
                 if (!(c.GetBaseAI() is MonsterAI ai)) continue;
                 if (!c.IsTamed()) ai.MakeTame();
-                if (CompanionCommands.ModeOf(c) == CompanionMode.Follow)
+                if (CompanionCommands.ModeOf(c) == CompanionCommands.Follow)
                 {
                     if (ai.GetFollowTarget() == null && Vector3.Distance(c.transform.position, me.transform.position) < 64f)
                         ai.SetFollowTarget(me.gameObject);

@@ -147,7 +147,7 @@ namespace Selnovia
         // best title: highest level, the aspect's main duty breaking ties, then most XP
         public static string Title(Dictionary<int, float> skills, Aspect aspect = Aspect.None)
         {
-            var work = skills.Where(kv => kv.Key != (int)Duties.Duty.Raedus && kv.Value > 0).ToList();
+            var work = skills.Where(kv => kv.Key != (int)Duties.Duty.Expedition && kv.Value > 0).ToList();
             var aspects = Duties.For(aspect);
             var main = aspects.Count > 0 ? aspects[0] : Duties.Duty.None;
             Duties.Duty d; float xp;

@@ -310,6 +310,7 @@ namespace Selnovia
             PrefabManager.OnVanillaPrefabsAvailable += MarketStoneSetup.Register;
             PrefabManager.OnVanillaPrefabsAvailable += DyeVatSetup.Register;
             PrefabManager.OnVanillaPrefabsAvailable += RegisterEffectsOnce;
+            PrefabManager.OnVanillaPrefabsAvailable += StackSizes.Apply;
             CoreCommands.Register();
             GuildChatCommand.Register();
             var harmony = new Harmony(Guid);
@@ -382,6 +383,7 @@ namespace Selnovia
             OffscreenTrips.Tick();
             Destinations.Track();
             Guilds.Tick();
+            MarketPanel.Update();
             Selnovia.WorldScale.Tick();
             Selnovia.WorldScale.Stats();
             WorldScaleWater.Tick();

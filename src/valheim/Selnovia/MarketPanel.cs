@@ -264,7 +264,7 @@ namespace Selnovia
             Button("✕ Close", 990f, 16f, 106f, 30f, Close, true);
 
             var tabs = new[] { (Page.Browse, "Browse"), (Page.Sell, "Sell"),
-                (Page.Stall, "My Listings") };
+                (Page.Wanted, "Wanted"), (Page.Stall, "My Listings") };
             float tw = 1072f / tabs.Length;
             for (int i = 0; i < tabs.Length; i++)
             {

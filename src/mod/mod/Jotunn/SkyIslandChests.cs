@@ -105,6 +105,81 @@ namespace Selnovia
         private static GameObject s_shrineLook;
         private static GameObject s_homeShrine;
 
+        // The data above, from the game's own prefab names, and the islands over the spawn: seven home islands, then the Admin Island.
+        static SkyIsland()
+        {
+            ZIsland = "cb_skyisland".GetStableHashCode();
+            s_badParts = new[] { "stub", "log", "sapling", "frac", "broken", "destruction", "dead", "ragdoll", "ghost", "spawner", "vfx", "sfx", "dummy" };
+            s_adj = new[] { "Drifting", "Silent", "Golden", "Misty", "Hollow", "Windswept", "Verdant", "Whispering", "Amber", "Silver", "Lonely", "Sunlit", "Mossy", "Dreaming", "Forgotten", "Wandering" };
+            s_noun = new[] { "Isle", "Reach", "Perch", "Crag", "Haven", "Bluff", "Rest", "Spire", "Garden", "Shelf", "Cradle", "Knoll", "Grove", "Refuge" };
+            s_grassBiomes = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.DeepNorth };
+            s_fxKinds = new[] { "", "motes", "embers", "fireflies", "snow", "pollen" };
+            s_homeKinds = new[] { "greyling", "greydwarf", "neck", "boar", "skeleton", "deer" };
+            s_cliffFlora = new Dictionary<Heightmap.Biome, string[]>
+            {
+                [Heightmap.Biome.Meadows] = new[] { "Bush01", "Bush02_en", "RaspberryBush" },
+                [Heightmap.Biome.BlackForest] = new[] { "Bush01", "BlueberryBush", "shrub_2" },
+                [Heightmap.Biome.Plains] = new[] { "Bush02_en", "shrub_2_heath", "CloudberryBush" },
+                [Heightmap.Biome.Swamp] = new[] { "shrub_2", "Bush02_en" },
+                [Heightmap.Biome.Mistlands] = new[] { "shrub_2" },
+            };
+            // trees, bushes, rocks, small pieces
+            s_flora = new Dictionary<Heightmap.Biome, (string[], string[], string[], string[])>
+            {
+                [Heightmap.Biome.Meadows] = (new[] { "Beech1", "Beech_small1", "Oak1", "Birch1" }, new[] { "Bush01", "Bush02_en", "RaspberryBush" },
+                    new[] { "rock4_forest", "Rock_3" }, new[] { "Pickable_Mushroom", "Pickable_Dandelion", "Pickable_Flint" }),
+                [Heightmap.Biome.BlackForest] = (new[] { "FirTree", "Pinetree_01", "FirTree_small" }, new[] { "Bush01", "BlueberryBush", "shrub_2" },
+                    new[] { "rock4_forest", "Rock_7" }, new[] { "Pickable_Mushroom", "Pickable_Mushroom_yellow", "Pickable_Thistle" }),
+                [Heightmap.Biome.Plains] = (new[] { "Birch1", "Birch2", "Oak1" }, new[] { "Bush02_en", "shrub_2_heath", "CloudberryBush" },
+                    new[] { "rock4_coast", "rock4_heath" }, new[] { "Pickable_Barley_Wild", "Pickable_Flax_Wild", "Pickable_Dandelion" }),
+                [Heightmap.Biome.Mountain] = (new[] { "FirTree", "FirTree_small" }, new[] { "Bush01_heath" },
+                    new[] { "rock1_mountain", "rock3_mountain", "Rock_7" }, new[] { "Pickable_Stone" }),
+                [Heightmap.Biome.Swamp] = (new[] { "SwampTree1", "SwampTree2" }, new[] { "shrub_2" },
+                    new[] { "rock4_forest" }, new[] { "Pickable_Mushroom", "Pickable_Thistle" }),
+                [Heightmap.Biome.Mistlands] = (new[] { "YggaShoot1", "YggaShoot2", "YggaShoot_small1" }, new[] { "shrub_2" },
+                    new[] { "rock_mistlands1", "Rock_7" }, new[] { "Pickable_Mushroom_Magecap", "Pickable_Mushroom_JotunPuffs" }),
+            };
+            s_themes = new List<SkyBiome>
+            {
+                new SkyBiome { Name = "Beechwood Rise", Trees = new[] { "beech", "oak" }, Bushes = new[] { "raspberry", "bush01" },
+                    Rocks = new[] { "rock4+forest", "rock_3" }, Small = new[] { "pickable+dandelion", "pickable+mushroom" },
+                    Cliff = new[] { "bush01", "bush02" }, Rim = new[] { "raspberry", "bush02" }, Monsters = new[] { "boar", "neck", "greyling" },
+                    Fx = "pollen", FxColor = new Color(1f, 0.9f, 0.5f) },
+                new SkyBiome { Name = "Firwood Hollow", Ground = Heightmap.Biome.BlackForest, Grass = Heightmap.Biome.BlackForest, GrassAmount = 0.8f,
+                    Tint = new Color(0.85f, 0.95f, 0.85f), Trees = new[] { "firtree", "pinetree" }, Bushes = new[] { "blueberry", "shrub_2" },
+                    Rocks = new[] { "rock4+forest", "rock_7" }, Small = new[] { "pickable+thistle", "pickable+mushroom" },
+                    Cliff = new[] { "shrub_2" }, Rim = new[] { "blueberry" }, Monsters = new[] { "greydwarf", "skeleton" },
+                    Fx = "fireflies", FxColor = new Color(0.7f, 1f, 0.5f), TreeArea = 140f },
+                new SkyBiome { Name = "Golden Steppe", Ground = Heightmap.Biome.Plains, Grass = Heightmap.Biome.Plains,
+                    Tint = new Color(1f, 0.95f, 0.8f), Trees = new[] { "birch" }, Bushes = new[] { "cloudberry", "heath" },
+                    Rocks = new[] { "rock4+coast", "rock4+heath" }, Small = new[] { "barley+wild", "flax+wild" },
+                    Cliff = new[] { "heath" }, Rim = new[] { "cloudberry" }, Monsters = new[] { "lox", "goblin" },
+                    Fx = "motes", FxColor = new Color(1f, 0.85f, 0.6f), TreeArea = 700f },
+                new SkyBiome { Name = "Frostcrown", Ground = Heightmap.Biome.Mountain, Grass = Heightmap.Biome.Mountain, GrassAmount = 0.5f,
+                    Tint = new Color(0.9f, 0.95f, 1f), RockTop = true, AlwaysSnow = true, Trees = new[] { "firtree" },
+                    Rocks = new[] { "rock1+mountain", "rock3+mountain" }, Small = new[] { "pickable+stone" }, Monsters = new[] { "wolf", "drake", "fenring" },
+                    Fx = "snow", TreeArea = 500f, RockArea = 200f },
+                new SkyBiome { Name = "Mirewood", Ground = Heightmap.Biome.Swamp, Grass = Heightmap.Biome.Swamp, GrassAmount = 0.7f,
+                    Tint = new Color(0.8f, 0.85f, 0.7f), GiantMushrooms = 5f, Trees = new[] { "swamptree" }, Bushes = new[] { "shrub_2" },
+                    Rocks = new[] { "rock4+forest" }, Small = new[] { "pickable+mushroom" }, Cliff = new[] { "shrub_2" },
+                    Monsters = new[] { "draugr", "blob", "surtling" }, Fx = "fireflies", FxColor = new Color(0.6f, 1f, 0.7f), Ygg = 0.8f },
+                new SkyBiome { Name = "Mistveil Shelf", Ground = Heightmap.Biome.Mistlands, Grass = Heightmap.Biome.Mistlands,
+                    Tint = new Color(0.9f, 0.85f, 1f), GiantMushrooms = 3f, Trees = new[] { "yggashoot" }, Bushes = new[] { "shrub_2" },
+                    Rocks = new[] { "rock+mistlands" }, Small = new[] { "magecap", "jotunpuffs" },
+                    Monsters = new[] { "seeker", "tick", "gjall" }, Fx = "motes", FxColor = new Color(0.75f, 0.6f, 1f) },
+            };
+            // the home islands: the first right over the spawn, the others around it
+            s_islands.Add(new Island { Name = "Home", Shape = Shape.Blob, Biome = Heightmap.Biome.Meadows, Size = 120f, Offset = Vector2.zero, Height = 120f, Seed = 11 });
+            s_islands.Add(new Island { Name = "Home 2", Shape = Shape.Long, Biome = Heightmap.Biome.Meadows, Size = 95f, Offset = new Vector2(230f, 90f), Height = 95f, Seed = 23 });
+            s_islands.Add(new Island { Name = "Home 3", Shape = Shape.Twin, Biome = Heightmap.Biome.Meadows, Size = 90f, Offset = new Vector2(-150f, 220f), Height = 140f, Seed = 37 });
+            s_islands.Add(new Island { Name = "Home 4", Shape = Shape.Mesa, Biome = Heightmap.Biome.Meadows, Size = 100f, Offset = new Vector2(-260f, -110f), Height = 80f, Seed = 41 });
+            s_islands.Add(new Island { Name = "Home 5", Shape = Shape.Blob, Biome = Heightmap.Biome.Meadows, Size = 80f, Offset = new Vector2(60f, -280f), Height = 160f, Seed = 59 });
+            s_islands.Add(new Island { Name = "Home 6", Shape = Shape.Shard, Biome = Heightmap.Biome.Meadows, Size = 55f, Offset = new Vector2(330f, -170f), Height = 185f, Seed = 67 });
+            s_islands.Add(new Island { Name = "Home 7", Shape = Shape.Mesa, Biome = Heightmap.Biome.Meadows, Size = 70f, Offset = new Vector2(-40f, 390f), Height = 110f, Seed = 83 });
+            // the Admin Island: built where an admin puts it (AdminIsland), #8 in the list
+            s_islands.Add(new Island { Name = "Admin Island", Admin = true, Shape = Shape.Blob, Biome = Heightmap.Biome.Meadows, Size = 100f, Seed = 101 });
+        }
+
         private static List<GameObject> Find(string[] patterns, bool allowPieces)
         {
             var found = new List<GameObject>();
