@@ -4,8 +4,8 @@ using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using UnityEngine;
 
-GameHost.Boot();
 Chainloader.LoadPlugin(typeof(Selnovia.Plugin));
+GameHost.Boot();
 PrefabManager.RaiseVanillaPrefabsAvailable();
 GameHost.StartWorld();
 Frames.Run(10);

@@ -41,7 +41,6 @@ namespace Selnovia
         private static readonly HashSet<ZDOID> s_skip = new HashSet<ZDOID>();
         private static readonly HashSet<(int, int)> s_plants = new HashSet<(int, int)>();
         private static HashSet<(int, int)> s_built;
-        private static float s_builtAt;
         private static ZDOMan s_world;
         private static float s_nextScan;
 
@@ -75,6 +74,7 @@ namespace Selnovia
             double now = ZNet.instance.GetTimeSeconds();
             if (job == "now")
             {
+                s_built = null;
                 int back = 0, kept = 0;
                 foreach (Spot s in s_waiting)
                     if (BringBack(s)) back++;
@@ -153,6 +153,7 @@ namespace Selnovia
         /// <summary>Notes what is newly seen, gone or spent around the players; true when the waiting list changed.</summary>
         private static bool Scan()
         {
+            s_built = null; // what players built is looked up afresh each time
             foreach (Plant plant in SceneCache.All<Plant>(1f)) s_plants.Add(Cell(plant.transform.position, 4f));
             bool changed = false;
             foreach (KeyValuePair<ZDOID, Spot> seen in s_seen.ToList())
@@ -253,10 +254,9 @@ namespace Selnovia
         private static bool InBase(Vector3 pos)
         {
             if (Protection.WardsAt(pos).Any()) return true;
-            if (s_built == null || Time.time - s_builtAt > 10f)
+            if (s_built == null)
             {
                 s_built = new HashSet<(int, int)>();
-                s_builtAt = Time.time;
                 foreach (ZDO z in ZDOMan.instance.m_objectsByID.Values)
                     if (z != null && z.GetLong(ZDOVars.s_creator, 0L) != 0L) s_built.Add(Cell(z.GetPosition(), 1f / BaseRadius));
             }

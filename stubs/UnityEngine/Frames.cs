@@ -285,7 +285,7 @@ namespace UnityEngine
             while (Time.s_time < end) Step(dt);
         }
 
-        /// <summary>Destroys every live GameObject and clears the loop's state and Time.</summary>
+        /// <summary>Destroys every live GameObject and clears the loop's state (Time runs on, as Unity's).</summary>
         public static void Reset()
         {
             foreach (var go in GameObject.s_all.ToArray())
@@ -310,9 +310,8 @@ namespace UnityEngine
             s_destroys.Clear();
             Errors.Clear();
             s_fixedAccumulator = 0;
-            Time.s_time = Time.s_unscaledTime = Time.s_fixedTime = 0;
+            // Time and frameCount run on, as Unity's do over scene loads: statics keep valid timers.
             Time.s_deltaTime = Time.s_unscaledDeltaTime = 0.02f;
-            Time.frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
             Input.ResetAll();

@@ -224,7 +224,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
+            // Only the queried tree counts: prefab templates sit under an inactive root, like assets outside the scene.
             return FindInChildren<T>(this, includeInactive);
         }
 
@@ -259,7 +259,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
-            if (!includeInactive && !activeInHierarchy) return;
             CollectInChildren(this, includeInactive, results);
         }
 

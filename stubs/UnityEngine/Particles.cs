@@ -25,6 +25,7 @@ namespace UnityEngine
     public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
 
     /// <summary>Plain particle data: modules store what is set; Emit/GetParticles/SetParticles keep a particle list.</summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         [Serializable]

@@ -831,7 +831,7 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable, TextRece
         {
             return "";
         }
-        string s = GetHoverName();
+        string s = m_character.GetHoverName();
         if (IsTamed())
         {
             s += " ( $hud_tame )";

@@ -91,28 +91,44 @@ public partial class Ship : MonoBehaviour
 
     public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
 
-    /// <summary>Moves the ship by its speed setting and rudder and keeps it on the water.</summary>
+    /// <summary>Drives the ship by its speed setting and rudder and keeps it on the water. The engine
+    /// stand-in does not integrate bodies, so the ship moves its own body: velocity and turn rate are
+    /// eased toward the setting, then applied to the transform. Kinematic hulls are left alone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         UpdateOnboard();
         if (!m_nview.IsOwner()) return;
-        float target = GetTargetSpeed();
-        m_currentSpeed = Mathf.MoveTowards(m_currentSpeed, target, Mathf.Max(0.5f, Mathf.Abs(target)) * 0.5f * fixedDeltaTime);
-        m_rudder = Mathf.MoveTowards(m_rudder, m_rudderValue, m_rudderSpeed * fixedDeltaTime * 4f);
+        if (m_body != null && m_body.isKinematic) return;
         Transform t = transform;
-        if (Mathf.Abs(m_currentSpeed) > 0.01f)
-            t.rotation = Quaternion.Euler(0f, m_rudder * m_turnRate * fixedDeltaTime * Mathf.Sign(m_currentSpeed), 0f) * t.rotation;
         Vector3 fwd = t.forward;
         fwd.y = 0f;
         fwd = fwd.sqrMagnitude > 0.0001f ? fwd.normalized : Vector3.forward;
-        Vector3 pos = t.position + fwd * m_currentSpeed * fixedDeltaTime;
+        Vector3 right = Vector3.Cross(Vector3.up, fwd);
+        Vector3 v = m_body != null ? m_body.linearVelocity : fwd * m_currentSpeed;
+        float along = Vector3.Dot(v, fwd);
+        float target = GetTargetSpeed();
+        along = Mathf.MoveTowards(along, target, Mathf.Max(0.5f, Mathf.Abs(target)) * 0.5f * fixedDeltaTime);
+        float side = Vector3.Dot(v, right) * (1f - Mathf.Clamp01(m_dampingSideway * 20f * fixedDeltaTime));
         WaterVolume none = null;
-        float water = Floating.GetWaterLevel(pos, ref none);
-        if (water > -1000f) pos.y = water + m_waterLevelOffset;
-        t.position = pos;
-        if (m_body != null) m_body.linearVelocity = fwd * m_currentSpeed;
+        float water = Floating.GetWaterLevel(t.position, ref none);
+        float up = water > -1000f ? (water + m_waterLevelOffset - t.position.y) * 2f : v.y - 9.81f * fixedDeltaTime;
+        v = fwd * along + right * side + Vector3.up * up;
+        m_rudder = Mathf.MoveTowards(m_rudder, m_rudderValue, m_rudderSpeed * fixedDeltaTime * 4f);
+        Vector3 w = m_body != null ? m_body.angularVelocity : Vector3.zero;
+        float yawTarget = m_rudder * m_turnRate * Mathf.Deg2Rad * Mathf.Clamp(along / Mathf.Max(1f, m_halfSpeed), -1f, 1f);
+        w.y = Mathf.MoveTowards(w.y, yawTarget, fixedDeltaTime);
+        w.x = w.z = 0f;
+        if (m_body != null)
+        {
+            m_body.linearVelocity = v;
+            m_body.angularVelocity = w;
+        }
+        m_currentSpeed = along;
+        t.position += v * fixedDeltaTime;
+        t.rotation = Quaternion.Euler(0f, w.y * Mathf.Rad2Deg * fixedDeltaTime, 0f) * t.rotation;
+        ApplyEdgeForce(fixedDeltaTime);
     }
 
     private float GetTargetSpeed()
@@ -140,6 +156,18 @@ public partial class Ship : MonoBehaviour
             if (Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.z) <= half.z && local.y >= -half.y - 1f && local.y <= half.y + 4f)
                 m_players.Add(p);
         }
+    }
+
+    /// <summary>Past the world's edge the sea pushes the ship back toward the centre.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyEdgeForce(float dt)
+    {
+        Vector3 p = transform.position;
+        float d = new Vector2(p.x, p.z).magnitude;
+        if (d <= WorldGenerator.worldSize + 420f) return;
+        Vector3 back = new Vector3(-p.x, 0f, -p.z).normalized;
+        transform.position = p + back * Mathf.Min(d - WorldGenerator.worldSize - 420f, 8f * dt);
+        if (m_currentSpeed > 0f) m_currentSpeed = Mathf.Max(0f, m_currentSpeed - 4f * dt);
     }
 
     public bool HasPlayerOnboard() => m_players.Count > 0;

@@ -52,6 +52,7 @@ public static partial class GameHost
         Gui.AddComponent<InventoryGui>();
         new GameObject("_Console").AddComponent<Console>();
         new GameObject("_Chat").AddComponent<Chat>();
+        new GameObject("_TextInput").AddComponent<TextInput>();
     }
 
     /// <summary>Starts the world: one frame runs the pending Start calls (Game.Start and
@@ -90,6 +91,7 @@ public static partial class GameHost
         Ship.s_currentShips.Clear();
         Demister.m_instances.Clear();
         Game.m_worldLevel = 0;
+        ResetCharacters();
         Main = null;
         Gui = null;
     }

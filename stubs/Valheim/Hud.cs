@@ -601,6 +601,12 @@ public partial class Minimap : MonoBehaviour
         m_largeRoot.SetActive(mode == MapMode.Large);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        SetMapMode(MapMode.Small);
+    }
+
     public void Update()
     {
         if (Input.GetKeyDown(KeyCode.M) && Player.m_localPlayer != null && Player.m_localPlayer.TakeInput())

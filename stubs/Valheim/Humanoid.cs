@@ -54,6 +54,7 @@ public partial class Humanoid : Character
         m_inventory = new Inventory(m_inventory != null ? m_inventory.m_name : "Inventory", m_inventory?.m_bkg,
             m_inventory != null ? m_inventory.m_width : 8, m_inventory != null ? m_inventory.m_height : 4);
         m_inventory.m_onChanged = OnInventoryChanged;
+        m_eqipmentStatusEffects = new HashSet<StatusEffect>();
         m_visEquipment = GetComponent<VisEquipment>();
         m_rightItem = m_leftItem = m_chestItem = m_legItem = m_ammoItem = m_helmetItem = null;
         m_shoulderItem = m_utilityItem = m_trinketItem = m_hiddenLeftItem = m_hiddenRightItem = null;

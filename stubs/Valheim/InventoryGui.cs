@@ -149,16 +149,20 @@ public partial class InventoryGui : MonoBehaviour
         if (m_crafting == null)
         {
             m_crafting = HudBuild.Rect("Crafting", m_inventoryRoot);
+            m_crafting.sizeDelta = new Vector2(560f, 690f);   // the recipe panel's size in the game
         }
         RectTransform tabs = HudBuild.Rect("Tabs", m_crafting);
         if (m_tabCraft == null)
         {
             m_tabCraft = HudBuild.Button("TabCraft", tabs);
+            HudBuild.Text("Text", m_tabCraft.transform).text = "Craft";
+            ((RectTransform)m_tabCraft.transform).sizeDelta = new Vector2(120f, 40f);
             m_tabCraft.onClick.AddListener(OnTabCraftPressed);
         }
         if (m_tabUpgrade == null)
         {
             m_tabUpgrade = HudBuild.Button("TabUpgrade", tabs);
+            HudBuild.Text("Text", m_tabUpgrade.transform).text = "Upgrade";
             m_tabUpgrade.onClick.AddListener(OnTabUpgradePressed);
         }
         m_playerGrid.m_onRightClick = OnRightClickItem;

@@ -471,6 +471,7 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
         }
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        m_localPermitted = new List<KeyValuePair<long, string>>();
         if (!m_allAreas.Contains(this))
         {
             m_allAreas.Add(this);

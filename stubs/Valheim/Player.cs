@@ -189,6 +189,7 @@ public partial class Player : Humanoid
         }
         UpdateFood(dt, false);
         UpdateStats(dt);
+        EdgeOfWorldKill(dt);
         if (this != m_localPlayer)
         {
             return;
@@ -433,6 +434,24 @@ public partial class Player : Humanoid
             {
                 Pickup(drop.gameObject, true, true);
             }
+        }
+    }
+
+    /// <summary>Beyond the world's edge the sea kills.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EdgeOfWorldKill(float dt)
+    {
+        if (IsDead())
+        {
+            return;
+        }
+        Vector3 p = transform.position;
+        if (Mathf.Sqrt(p.x * p.x + p.z * p.z) > 10420f && p.y < 30f)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_damage = 99999f;
+            hit.m_hitType = HitData.HitType.EdgeOfWorld;
+            Damage(hit);
         }
     }
 
@@ -865,10 +884,10 @@ public partial class Player : Humanoid
         {
             return true;
         }
-        return HaveRequirementItems(piece.m_resources, 1);
+        return HaveRequirementResources(piece.m_resources, 1);
     }
 
-    public bool HaveRequirementItems(Piece.Requirement[] resources, int qualityLevel)
+    public bool HaveRequirementResources(Piece.Requirement[] resources, int qualityLevel)
     {
         if (resources == null)
         {

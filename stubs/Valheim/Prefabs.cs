@@ -62,9 +62,9 @@ public static partial class VanillaPrefabs
         "ShieldWood|S|1|4", "ShieldBronzeBuckler|S|1|3",
         "HelmetLeather|H|1|1", "HelmetBronze|H|1|2", "HelmetDverger|H|1|1", "ArmorLeatherChest|Ch|1|5",
         "ArmorBronzeChest|Ch|1|10", "ArmorLeatherLegs|L|1|5", "ArmorBronzeLegs|L|1|10", "CapeDeerHide|Sh|1|1",
-        "CapeTrollHide|Sh|1|1", "BeltStrength|U|1|1", "Wishbone|U|1|1", "Demister|U|1|1", "Tankard|Misc|1|1",
+        "CapeTrollHide|Sh|1|1", "Bilebag|M|50|0.5", "AskHide|M|50|1", "Ice|M|50|1", "SealHide|M|50|1", "MooseSinew|M|50|0.5", "BeltStrength|U|1|1", "Wishbone|U|1|1", "Demister|U|1|1", "Tankard|Misc|1|1",
         "PlayerUnarmed|W1|1|0|blunt=6", "Chain|M|50|1", "Root|M|50|0.5", "DragonTear|M|50|0.3",
-        "YagluthDrop|M|50|1", "QueenDrop|M|50|1", "FaderDrop|M|50|1", "Bell|M|1|1",
+        "YagluthDrop|M|50|1", "Wisp|M|50|0.1", "QueenDrop|M|50|1", "FaderDrop|M|50|1", "Bell|M|1|1",
     };
 
     /// <summary>Creatures: "Name|faction|health|kind|drops|flags". Kind: H humanoid monster, C creature
@@ -125,6 +125,8 @@ public static partial class VanillaPrefabs
         "BonemawSerpent|SeaMonsters|3000|C|SerpentScale:3:5:1|sea",
         "Abomination|ForestMonsters|800|C|Guck:1:3:1,Root:1:2:1",
         "FallenValkyrie|Undead|3000|H|CharredBone:2:3:1|fly",
+        "Skeleton_Hildir|Undead|1200|H|BoneFragments:2:3:1", "Fenring_Cultist_Hildir|MountainMonsters|1500|H|WolfFang:2:3:1",
+        "GoblinBruteBros|PlainsMonsters|2000|H|BlackMetalScrap:3:4:1",
         "Eikthyr|Boss|500|C|TrophyEikthyr:1:1:1,HardAntler:3:3:1|boss=defeated_eikthyr",
         "gd_king|Boss|2500|C|TrophyTheElder:1:1:1,CryptKey:1:1:1|boss=defeated_gdking",
         "Bonemass|Boss|5000|C|TrophyBonemass:1:1:1,Wishbone:1:1:1|boss=defeated_bonemass",
@@ -159,8 +161,9 @@ public static partial class VanillaPrefabs
         "wood_floor|BuildingWorkbench|400|Wood:2|",
         "wood_wall|BuildingWorkbench|400|Wood:2|",
         "portal_wood|Misc|400|FineWood:20,GreydwarfEye:10,SurtlingCore:2|",
-        "portal_stone|Misc|1000|BlackMarble:20|",
-        "bed|Furniture|200|Wood:8|",
+        "portal_stone|Misc|1000|BlackMarble:20|", "sapling_carrot|Misc|5|CarrotSeeds:1|plant",
+        "bed|Furniture|200|Wood:8|", "Candle_resin|Furniture|50|Resin:2|torch",
+        "blackforge|Crafting|1500|Copper:10,BlackMetal:10,Chain:2|forge", "blackforge_ext1|Crafting|500|BlackMarble:10|forge_ext",
     };
 
     /// <summary>Harvestables and scenery: "Name|kind|drops|health". Kinds: pick (item:amount), tree,
@@ -170,7 +173,7 @@ public static partial class VanillaPrefabs
         "Pickable_Mushroom|pick|Mushroom:1", "Pickable_Mushroom_yellow|pick|MushroomYellow:1",
         "Pickable_Mushroom_Magecap|pick|MushroomMagecap:1", "Pickable_Mushroom_JotunPuffs|pick|MushroomJotunPuffs:1",
         "Pickable_Dandelion|pick|Dandelion:1", "Pickable_Thistle|pick|Thistle:1", "Pickable_Flint|pick|Flint:1",
-        "Pickable_Stone|pick|Stone:1", "Pickable_Barley_Wild|pick|Barley:2", "Pickable_Flax_Wild|pick|Flax:2",
+        "Pickable_Stone|pick|Stone:1", "Pickable_Carrot|pick|Carrot:1", "Pickable_Barley_Wild|pick|Barley:2", "Pickable_Flax_Wild|pick|Flax:2",
         "RaspberryBush|pick|Raspberry:1", "BlueberryBush|pick|Blueberries:1", "CloudberryBush|pick|Cloudberry:1",
         "Beech1|tree|Wood:10,BeechSeeds:1|40", "Beech_small1|tree|Wood:2|10", "Birch1|tree|FineWood:10,BirchSeeds:1|80",
         "Birch2|tree|FineWood:10|80", "Oak1|tree|FineWood:12,Wood:5|200", "FirTree|tree|Wood:10,FirCone:1|80",
@@ -206,8 +209,11 @@ public static partial class VanillaPrefabs
         "Karve|ship", "VikingShip|ship", "Raft|ship", "VikingShip_Ashlands|ship",
         "Cart|cart", "CargoCrate|crate", "TreasureChest_meadows|crate", "TreasureChest_blackforest|crate",
         "Player_ragdoll|ragdoll", "Ghost_ragdoll|ragdoll", "demister_ball|demister", "Catapult_projectile|projectile",
+        "oozebomb_projectile|projectile", "turretbolt_projectile|projectile", "oozebomb_explosion|scenery",
         "bone_pile|scenery", "branch_dead|scenery", "_TerrainCompiler|terrain", "_ZoneCtrl|zonectrl",
-        "Crow|bird", "Seagal_bird|bird", "BossStone_Eikthyr|bossstone",
+        "Crow|bird", "Seagal_bird|bird", "BossStone_Eikthyr|bossstone", "Vegvisir|vegvisir=", "Vegvisir_Eikthyr|vegvisir=Eikthyrnir",
+        "Vegvisir_GDKing|vegvisir=GDKing", "Vegvisir_Bonemass|vegvisir=Bonemass", "Vegvisir_DragonQueen|vegvisir=Dragonqueen",
+        "Vegvisir_GoblinKing|vegvisir=GoblinKing", "RuneStone_Meadows|runestone", "Haldor|trader",
     };
 
     /// <summary>Locations: "Name|biome|count|min distance|max distance|flags". Flags: interior, build
@@ -364,6 +370,8 @@ public static partial class VanillaPrefabs
     private static GameObject s_zonePrefab;
     private static PieceTable s_hammerTable;
     private static Texture2D s_blank;
+    private static Mesh s_cube;
+    private static readonly Dictionary<string, Texture2D> s_textures = new Dictionary<string, Texture2D>();
 
     /// <summary>The root all templates hang under (inactive).</summary>
     public static GameObject Root
@@ -399,6 +407,8 @@ public static partial class VanillaPrefabs
         s_zonePrefab = null;
         s_hammerTable = null;
         s_blank = null;
+        s_cube = null;
+        s_textures.Clear();
     }
 
     // ---- registries -------------------------------------------------------------------------
@@ -513,8 +523,10 @@ public static partial class VanillaPrefabs
         Clear();
         s_root = new GameObject("_VanillaPrefabs");
         s_root.SetActive(false);
-        var blank = new Texture2D(4, 4);
-        s_blank = blank;
+        s_blank = new Texture2D(4, 4) { name = "icon_blank" };
+        GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        s_cube = cube.GetComponent<MeshFilter>().sharedMesh;
+        UnityEngine.Object.DestroyImmediate(cube);
         foreach (string row in Items) BuildItem(row);
         BuildStatusEffects();
         foreach (string row in Effects) BuildEffect(row);
@@ -560,6 +572,79 @@ public static partial class VanillaPrefabs
         Sprite s = Sprite.Create(s_blank, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
         s.name = name;
         return s;
+    }
+
+    /// <summary>A plain 8x8 texture per colour kind, shared by the materials of that kind.</summary>
+    private static Texture2D Tex(string kind)
+    {
+        if (s_textures.TryGetValue(kind, out Texture2D t)) return t;
+        Color c;
+        switch (kind)
+        {
+            case "leaf": c = new Color(0.25f, 0.55f, 0.2f, 1f); break;
+            case "bark": c = new Color(0.4f, 0.28f, 0.18f, 1f); break;
+            case "rock": c = new Color(0.5f, 0.5f, 0.52f, 1f); break;
+            case "hide": c = new Color(0.45f, 0.33f, 0.22f, 1f); break;
+            case "wood": c = new Color(0.55f, 0.4f, 0.25f, 1f); break;
+            case "sail": c = new Color(0.85f, 0.8f, 0.7f, 1f); break;
+            case "skin": c = new Color(0.85f, 0.7f, 0.6f, 1f); break;
+            default: c = new Color(0.6f, 0.6f, 0.6f, 1f); break;
+        }
+        t = new Texture2D(8, 8) { name = kind + "_d" };
+        var px = new Color[64];
+        for (int i = 0; i < px.Length; i++) px[i] = c;
+        t.SetPixels(px);
+        t.Apply();
+        s_textures[kind] = t;
+        return t;
+    }
+
+    /// <summary>The game's own shaders, declared once with the usual properties.</summary>
+    private static Shader GameShader(string name)
+    {
+        Shader sh = Shader.Find(name);
+        if (sh != null) return sh;
+        var props = new List<(string, UnityEngine.Rendering.ShaderPropertyType)>
+        {
+            ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture), ("_Color", UnityEngine.Rendering.ShaderPropertyType.Color),
+            ("_BumpMap", UnityEngine.Rendering.ShaderPropertyType.Texture), ("_EmissionColor", UnityEngine.Rendering.ShaderPropertyType.Color),
+            ("_EmissionMap", UnityEngine.Rendering.ShaderPropertyType.Texture), ("_Glossiness", UnityEngine.Rendering.ShaderPropertyType.Range),
+            ("_Metallic", UnityEngine.Rendering.ShaderPropertyType.Range), ("_Cutoff", UnityEngine.Rendering.ShaderPropertyType.Range)
+        };
+        if (name == "Custom/Vegetation" || name == "Custom/Grass" || name == "Custom/Piece")
+        {
+            props.Add(("_AddSnow", UnityEngine.Rendering.ShaderPropertyType.Float));
+            props.Add(("_AddRain", UnityEngine.Rendering.ShaderPropertyType.Float));
+        }
+        if (name == "Custom/Heightmap") props.Add(("_DiffuseArrayTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
+        return Shader.Define(name, props.ToArray());
+    }
+
+    private static string ShaderFor(string texKind)
+    {
+        switch (texKind)
+        {
+            case "leaf":
+            case "bark": return "Custom/Vegetation";
+            case "wood":
+            case "rock":
+            case "sail": return "Custom/Piece";
+            case "hide": return "Custom/Creature";
+            case "skin": return "Custom/Player";
+            default: return "Standard";
+        }
+    }
+
+    /// <summary>A box-shaped model child with its own material (named after the part).</summary>
+    private static GameObject Model(GameObject parent, string child, string material, string texKind, Vector3 localPos, Vector3 scale)
+    {
+        GameObject m = Child(parent, child, localPos);
+        m.transform.localScale = scale;
+        m.AddComponent<MeshFilter>().sharedMesh = s_cube;
+        var mat = new Material(GameShader(ShaderFor(texKind))) { name = material };
+        mat.mainTexture = Tex(texKind);
+        m.AddComponent<MeshRenderer>().sharedMaterial = mat;
+        return m;
     }
 
     /// <summary>"CopperOre" → "Copper ore".</summary>
@@ -630,6 +715,14 @@ public static partial class VanillaPrefabs
         else if (name.StartsWith("Crossbow")) sh.m_skillType = Skills.SkillType.Crossbows;
         else if (name == "PlayerUnarmed") sh.m_skillType = Skills.SkillType.Unarmed;
         drop.m_itemData.m_dropPrefab = go;
+        GameObject look = Model(go, "model", name + "_mat", sh.m_itemType == ItemDrop.ItemData.ItemType.Consumable ? "leaf" : "metal", Vector3.zero, Vector3.one * 0.3f);
+        GameObject attach = Child(go, "attach", Vector3.zero);
+        GameObject held = Child(attach, "model", Vector3.zero);
+        held.transform.localScale = Vector3.one * 0.3f;
+        held.AddComponent<MeshFilter>().sharedMesh = s_cube;
+        held.AddComponent<MeshRenderer>().sharedMaterial = look.GetComponent<MeshRenderer>().sharedMaterial;
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
         s_items.Add(go);
     }
 
@@ -730,6 +823,7 @@ public static partial class VanillaPrefabs
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         GameObject visual = Child(go, "Visual", Vector3.zero);
+        Model(visual, "body", name.ToLowerInvariant() + "_mat", "hide", new Vector3(0f, 0.8f, 0f), new Vector3(0.8f, 1.6f, 0.8f));
         GameObject eye = Child(go, "EyePos", new Vector3(0f, 1.6f, 0.2f));
         Character c = f[3] == "H" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         c.m_name = Word("enemy_", name);
@@ -770,6 +864,7 @@ public static partial class VanillaPrefabs
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         GameObject visual = Child(go, "Visual", Vector3.zero);
+        Model(visual, "body", "PlayerMat", "skin", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.4f));
         GameObject eye = Child(go, "EyePos", new Vector3(0f, 1.7f, 0.1f));
         go.AddComponent<Skills>();
         Player p = go.AddComponent<Player>();
@@ -822,6 +917,8 @@ public static partial class VanillaPrefabs
         piece.m_placeEffect = Fx("sfx_build_hammer_wood");
         WearNTear wnt = go.AddComponent<WearNTear>();
         wnt.m_health = F(f[2]);
+        wnt.m_new = Model(go, "new", name + "_mat", name.StartsWith("stone") || name.StartsWith("portal_stone") || kind == "smelter" || kind == "kiln" ? "rock" : "wood", new Vector3(0f, 0.5f, 0f), Vector3.one);
+        go.AddComponent<BoxCollider>();
         switch (kind)
         {
             case "workbench":
@@ -880,6 +977,12 @@ public static partial class VanillaPrefabs
                 baseArea.m_type = EffectArea.Type.PlayerBase;
                 baseArea.m_radius = 20f;
                 break;
+            case "plant":
+                Plant plant = go.AddComponent<Plant>();
+                plant.m_name = piece.m_name;
+                plant.m_growTime = 4000f;
+                plant.m_growTimeMax = 5000f;
+                break;
             case "turret":
                 Turret t = go.AddComponent<Turret>();
                 t.m_eye = Child(go, "Eye", new Vector3(0f, 1.5f, 0.5f)).transform;
@@ -916,6 +1019,24 @@ public static partial class VanillaPrefabs
         string name = f[0];
         float health = f.Length > 3 ? F(f[3]) : 20f;
         GameObject go = New(name, true);
+        switch (f[1])
+        {
+            case "tree":
+                Model(go, "trunk", name.ToLowerInvariant() + "_bark", "bark", new Vector3(0f, 3f, 0f), new Vector3(0.6f, 6f, 0.6f));
+                Model(go, "leaves", name.ToLowerInvariant() + "_leaf", "leaf", new Vector3(0f, 7f, 0f), new Vector3(4f, 4f, 4f));
+                go.AddComponent<CapsuleCollider>();
+                break;
+            case "rock":
+                Model(go, "model", name.ToLowerInvariant() + "_rock", "rock", new Vector3(0f, 1f, 0f), new Vector3(3f, 2f, 3f));
+                go.AddComponent<BoxCollider>();
+                break;
+            case "nest":
+                Model(go, "model", name.ToLowerInvariant() + "_mat", "bark", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 2f));
+                break;
+            default:
+                Model(go, "model", name.ToLowerInvariant() + "_leaf", "leaf", new Vector3(0f, 0.3f, 0f), new Vector3(0.6f, 0.6f, 0.6f));
+                break;
+        }
         switch (f[1])
         {
             case "pick":
@@ -959,11 +1080,45 @@ public static partial class VanillaPrefabs
     {
         string[] f = row.Split('|');
         string name = f[0];
+        if (f[1].StartsWith("vegvisir="))
+        {
+            GameObject go = New(name, true);
+            Model(go, "model", "vegvisir_stone", "rock", new Vector3(0f, 2f, 0f), new Vector3(1.5f, 4f, 0.6f));
+            Vegvisir v = go.AddComponent<Vegvisir>();
+            v.m_locationName = f[1].Substring("vegvisir=".Length);
+            v.m_pinName = DisplayName(v.m_locationName);
+            return;
+        }
         switch (f[1])
         {
             case "ship":
                 BuildShip(name);
                 break;
+            case "runestone":
+            {
+                GameObject go = New(name, true);
+                Model(go, "model", "runestone_mat", "rock", new Vector3(0f, 1.5f, 0f), new Vector3(1.2f, 3f, 0.5f));
+                RuneStone rs = go.AddComponent<RuneStone>();
+                rs.m_name = "$piece_rune_stone";
+                rs.m_text = "The old ones were here before you.";
+                break;
+            }
+            case "trader":
+            {
+                GameObject go = New(name, true, false);
+                Model(go, "body", "haldor_mat", "hide", new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.8f));
+                Trader t = go.AddComponent<Trader>();
+                t.m_name = "$npc_haldor";
+                s_words["npc_haldor"] = "Haldor";
+                foreach (string w in TraderItems)
+                {
+                    string[] p = w.Split('|');
+                    ItemDrop it = Item(p[0]);
+                    if (it == null) continue;
+                    t.m_items.Add(new Trader.TradeItem { m_prefab = it, m_stack = int.Parse(p[1], CultureInfo.InvariantCulture), m_price = int.Parse(p[2], CultureInfo.InvariantCulture), m_requiredGlobalKey = p[3] });
+                }
+                break;
+            }
             case "cart":
             {
                 GameObject go = New(name, true);
@@ -1000,6 +1155,7 @@ public static partial class VanillaPrefabs
             case "projectile":
             {
                 GameObject go = New(name, true, false);
+                Model(go, "model", name + "_mat", "rock", Vector3.zero, Vector3.one * 0.4f);
                 Projectile pr = go.AddComponent<Projectile>();
                 pr.m_hitEffects = Fx("fx_catapult_hit", "vfx_rock_destroyed", "sfx_rock_destroyed");
                 pr.m_hitWaterEffects = Fx("fx_float_hitwater");
@@ -1077,6 +1233,7 @@ public static partial class VanillaPrefabs
         piece.m_resources = Requirements(name == "Raft" ? "Wood:20,Resin:6" : name == "Karve" ? "FineWood:30,Bronze:10,Resin:20,DeerHide:10" : "FineWood:40,ElderBark:40,Iron:40,DeerHide:10");
         WearNTear wnt = go.AddComponent<WearNTear>();
         wnt.m_health = name == "Raft" ? 300f : name == "Karve" ? 500f : 1000f;
+        Model(go, "hull", name.ToLowerInvariant() + "_hull", "wood", new Vector3(0f, 0.5f, 0f), new Vector3(width, 1f, length));
         GameObject floatGo = Child(go, "FloatCollider", Vector3.zero);
         BoxCollider box = floatGo.AddComponent<BoxCollider>();
         box.size = new Vector3(width, 1f, length);
@@ -1084,6 +1241,7 @@ public static partial class VanillaPrefabs
         Ship ship = go.AddComponent<Ship>();
         ship.m_floatCollider = box;
         ship.m_sailObject = Child(go, "Sail", new Vector3(0f, 4f, 0f));
+        Model(ship.m_sailObject, "sail_full", name.ToLowerInvariant() + "_sail", "sail", Vector3.zero, new Vector3(width * 0.9f, 4f, 0.1f));
         ship.m_mastObject = Child(go, "Mast", new Vector3(0f, 3f, 0f));
         ship.m_rudderObject = Child(go, "Rudder", new Vector3(0f, 0f, -length * 0.5f));
         ship.m_controlGuiPos = Child(go, "ControlGui", new Vector3(0f, 2f, -length * 0.4f)).transform;
@@ -1119,10 +1277,24 @@ public static partial class VanillaPrefabs
             demist.m_ballPrefab = s_byName["demister_ball"];
             s_byName["Demister"].GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = demist;
         }
+        ItemDrop.ItemData.SharedData bomb = s_byName["BombOoze"].GetComponent<ItemDrop>().m_itemData.m_shared;
+        bomb.m_attack.m_attackType = Attack.AttackType.Projectile;
+        bomb.m_attack.m_attackProjectile = s_byName["oozebomb_projectile"];
+        Projectile ooze = s_byName["oozebomb_projectile"].GetComponent<Projectile>();
+        ooze.m_aoe = 3f;
+        ooze.m_spawnOnHit = s_byName["oozebomb_explosion"];
+        ooze.m_hitEffects = Fx("vfx_bomb_explode", "sfx_bomb_explode");
         Catapult cat = s_byName["piece_catapult"].AddComponent<Catapult>();
         cat.m_projectile = s_byName["Catapult_projectile"].GetComponent<Projectile>();
         cat.m_shootEffect = Fx("sfx_catapult_fire");
         s_byName["Hoe"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = s_hammerTable;
+        s_byName["sapling_carrot"].GetComponent<Plant>().m_grownPrefabs = new[] { s_byName["Pickable_Carrot"] };
+        foreach (string bolt in new[] { "TurretBolt", "TurretBoltWood" })
+        {
+            Attack shot = s_byName[bolt].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+            shot.m_attackProjectile = s_byName["turretbolt_projectile"];
+            shot.m_projectileVel = 60f;
+        }
     }
 
     private static void BuildRecipe(string row)
@@ -1142,8 +1314,8 @@ public static partial class VanillaPrefabs
         string[] f = row.Split('|');
         string name = f[0];
         string flags = f[5];
-        GameObject go = New(name, false);
-        s_nonNetPrefabs.Remove(go);
+        var go = new GameObject(name);
+        go.transform.SetParent(s_root.transform, false);
         Location loc = go.AddComponent<Location>();
         loc.m_hasInterior = Has(flags, "interior");
         loc.m_noBuild = !Has(flags, "build");
@@ -1167,33 +1339,9 @@ public static partial class VanillaPrefabs
             bowl.m_fuelAddedEffects = Fx("vfx_offering", "sfx_offering");
         }
         string target = Opt(flags, "vegvisir");
-        if (target != null)
-        {
-            Vegvisir v = Child(go, "Vegvisir", Vector3.zero).AddComponent<Vegvisir>();
-            v.m_locationName = target;
-            v.m_pinName = DisplayName(target);
-            v.gameObject.AddComponent<RuneStone>().m_name = "$piece_vegvisir";
-        }
-        if (Has(flags, "runestone"))
-        {
-            RuneStone rs = Child(go, "RuneStone", Vector3.zero).AddComponent<RuneStone>();
-            rs.m_name = "$piece_rune_stone";
-            rs.m_text = "The old ones were here before you.";
-        }
-        if (Has(flags, "vendor"))
-        {
-            GameObject haldor = Child(go, "Haldor", Vector3.zero);
-            Trader t = haldor.AddComponent<Trader>();
-            t.m_name = "$npc_haldor";
-            s_words["npc_haldor"] = "Haldor";
-            foreach (string w in TraderItems)
-            {
-                string[] p = w.Split('|');
-                ItemDrop it = Item(p[0]);
-                if (it == null) continue;
-                t.m_items.Add(new Trader.TradeItem { m_prefab = it, m_stack = int.Parse(p[1], CultureInfo.InvariantCulture), m_price = int.Parse(p[2], CultureInfo.InvariantCulture), m_requiredGlobalKey = p[3] });
-            }
-        }
+        if (target != null && s_byName.TryGetValue(name, out GameObject vegvisir)) Place(go, vegvisir, Vector3.zero);
+        if (Has(flags, "runestone")) Place(go, s_byName["RuneStone_Meadows"], Vector3.zero);
+        if (Has(flags, "vendor")) Place(go, s_byName["Haldor"], Vector3.zero);
         if (Has(flags, "temple"))
         {
             string[] keys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking" };
@@ -1233,6 +1381,14 @@ public static partial class VanillaPrefabs
         });
     }
 
+    /// <summary>Puts a copy of a prefab inside a location template (it becomes live with the location).</summary>
+    private static void Place(GameObject location, GameObject prefab, Vector3 localPos)
+    {
+        GameObject copy = UnityEngine.Object.Instantiate(prefab, location.transform);
+        copy.name = prefab.name;
+        copy.transform.localPosition = localPos;
+    }
+
     private static void BuildVegetationRule(string row)
     {
         string[] f = row.Split('|');
@@ -1263,7 +1419,7 @@ public static partial class VanillaPrefabs
         for (int i = 0; i < fill.Length; i++) fill[i] = new Color(0.3f, 0.6f, 0.2f, 1f);
         tex.SetPixels(fill);
         tex.Apply();
-        var mat = new Material(Shader.Find("Custom/Grass")) { name = f[2] };
+        var mat = new Material(GameShader("Custom/Grass")) { name = f[2] };
         mat.SetTexture("_MainTex", tex);
         r.m_material = mat;
         r.m_lodMinDistance = 10f;
@@ -1293,7 +1449,7 @@ public static partial class VanillaPrefabs
         for (int i = 0; i < fill.Length; i++) fill[i] = new Color(0.35f, 0.5f, 0.25f, 1f);
         tex.SetPixels(fill);
         tex.Apply();
-        hm.m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "Terrain" };
+        hm.m_material = new Material(GameShader("Custom/Heightmap")) { name = "Terrain" };
         hm.m_material.SetTexture("_MainTex", tex);
         go.AddComponent<WaterVolume>();
         s_zonePrefab = go;

@@ -215,7 +215,7 @@ public partial class Terminal : MonoBehaviour
         InitTerminal();
         if (m_input == null)
         {
-            m_input = gameObject.AddComponent<GuiInputField>();
+            m_input = HudBuild.Rect("Input", transform).gameObject.AddComponent<GuiInputField>();
         }
     }
 
@@ -562,7 +562,8 @@ public partial class TextInput : MonoBehaviour
 {
     public static TextInput s_instance;
 
-    public static TextInput instance => s_instance;
+    /// <summary>The text box (made on first use when the host didn't create one).</summary>
+    public static TextInput instance => s_instance != null ? s_instance : new GameObject("_TextInput").AddComponent<TextInput>();
 
     public GameObject m_panel;
     public GuiInputField m_inputField;
@@ -574,9 +575,14 @@ public partial class TextInput : MonoBehaviour
     public void Awake()
     {
         s_instance = this;
+        if (m_panel == null)
+        {
+            m_panel = HudBuild.Node("panel", transform);
+            m_panel.SetActive(false);
+        }
         if (m_inputField == null)
         {
-            m_inputField = gameObject.AddComponent<GuiInputField>();
+            m_inputField = HudBuild.Rect("Input", transform).gameObject.AddComponent<GuiInputField>();
         }
     }
 

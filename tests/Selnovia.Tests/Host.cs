@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -18,13 +19,15 @@ namespace Selnovia.Tests
 
         public Host() : this(true) { }
 
-        protected Host(bool licensed)
+        /// <summary>beforeWorld runs once the plug-in is loaded, before the world starts (a setting a new world reads).</summary>
+        protected Host(bool licensed, Action beforeWorld = null)
         {
             Environment.SetEnvironmentVariable("SELNOVIA_BEPINEX_ROOT", Root);
             License.s_assumeLicensedForTests = licensed;
-            GameHost.Boot();
             Chainloader.LoadPlugin(typeof(Plugin));
+            GameHost.Boot();
             PrefabManager.RaiseVanillaPrefabsAvailable();
+            beforeWorld?.Invoke();
             Player = GameHost.StartWorld();
             Frames.Run(10);
         }
@@ -45,6 +48,64 @@ namespace Selnovia.Tests
                 System.Console.SetOut(old);
             }
             return output.ToString();
+        }
+
+        /// <summary>Clicks the shown button whose label has the text (a button of one of the mod's panels), then runs a few frames.</summary>
+        public void Click(string label, int frames = 2)
+        {
+            var shown = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+                .Where(b => b.gameObject.activeInHierarchy).ToList();
+            string Label(UnityEngine.UI.Button b) => string.Concat(b.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text))
+                + string.Concat(b.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
+            var button = shown.FirstOrDefault(b => Label(b).Contains(label))
+                ?? throw new InvalidOperationException($"No button \"{label}\" among: " + string.Join(" | ", shown.Select(Label)));
+            button.onClick.Invoke();
+            Frames.Run(frames);
+        }
+
+        /// <summary>Types an answer into the game's open text box and presses Enter.</summary>
+        public void Answer(string text)
+        {
+            TextInput.instance.m_inputField.text = text;
+            Input.SetKey(KeyCode.Return, true);
+            Frames.Step();
+            Input.SetKey(KeyCode.Return, false);
+            Frames.Run(2);
+        }
+
+        /// <summary>Presses a key for one frame.</summary>
+        public void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            Frames.Step();
+            Input.SetKey(key, false);
+            Frames.Run(2);
+        }
+
+        /// <summary>Another player joins over the network: a peer with a character. Returns the peer.</summary>
+        public ZNetPeer Join(string name, long playerId)
+        {
+            ZDO character = ZDOMan.instance.CreateNewZDO(Player.transform.position, "Player".GetStableHashCode());
+            character.Set(ZDOVars.s_playerID, playerId);
+            var peer = new ZNetPeer(new Socket { Host = name }, false)
+                { m_uid = 1000 + playerId, m_playerName = name, m_characterID = character.m_uid };
+            ZNet.instance.m_peers.Add(peer);
+            return peer;
+        }
+
+        /// <summary>A routed call that arrives from a peer (what that player's client sends).</summary>
+        public void Send(ZNetPeer from, string method, params object[] args)
+        {
+            ZRoutedRpc.instance.HandleRoutedRPC(from.m_uid, ZDOID.None, method, args);
+            Frames.Run(2);
+        }
+
+        private class Socket : ISocket
+        {
+            public string Host;
+            public string GetHostName() => Host;
+            public bool IsConnected() => true;
+            public string GetEndPointString() => Host;
         }
 
         public void Dispose()

@@ -1,0 +1,252 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Selnovia.Tests
+{
+    public class WorldRespawnTests : IClassFixture<Host>
+    {
+        private readonly Host m_host;
+
+        public WorldRespawnTests(Host host) { m_host = host; }
+
+        private static float Day => EnvMan.instance.m_dayLengthSec;
+
+        /// <summary>Something of the world standing at a spot, as the world generator puts it there.</summary>
+        private static GameObject Wild(string prefab, Vector3 at)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            Frames.Run(120);
+            return go;
+        }
+
+        private static void Mine(GameObject rock)
+        {
+            var hit = new HitData { m_toolTier = 4, m_point = rock.transform.position };
+            hit.m_damage.m_pickaxe = 1000f;
+            rock.GetComponent<MineRock>().Damage(hit);
+            Frames.Run(120);
+        }
+
+        private static bool StandsAt(string prefab, Vector3 at)
+            => Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                .Any(v => v.name.StartsWith(prefab) && Vector3.Distance(v.transform.position, at) < 0.5f);
+
+        private static void Pass(float days)
+        {
+            Frames.Step(days * Day);
+            Frames.Run(120);
+        }
+
+        [Fact]
+        public void AMinedRockComesBackAfterRespawnDaysAndNotBefore()
+        {
+            Vector3 at = m_host.Player.transform.position + new Vector3(60f, 0f, 0f);
+            Mine(Wild("rock4_forest", at));
+            Assert.False(StandsAt("rock4_forest", at));
+            Assert.Contains("rock4_forest at (" + at.x.ToString("0") + ", " + at.z.ToString("0") + "): gone, back in 3.0 days", m_host.Type("selnovia respawn"));
+
+            Pass(2.9f);
+            Assert.False(StandsAt("rock4_forest", at));
+            Assert.Contains("back in 0.1 days", m_host.Type("selnovia respawn"));
+            Pass(0.2f);
+            Assert.True(StandsAt("rock4_forest", at));
+            Assert.Contains("Nothing is waiting to come back.", m_host.Type("selnovia respawn"));
+        }
+
+        [Fact]
+        public void APickedWildPickableComesBackAtOnceWithRespawnNowAndTheDaysSettingTimesIt()
+        {
+            Plugin.RespawnDays.Value = 0.5f;
+            Vector3 at = m_host.Player.transform.position + new Vector3(-60f, 0f, 10f);
+            m_host.Player.Interact(Wild("Pickable_Flint", at), false, false);
+            Frames.Run(120);
+            Assert.Contains("Pickable_Flint at (", m_host.Type("selnovia respawn"));
+            Assert.Contains("back in 0.5 days", m_host.Type("selnovia respawn"));
+
+            Assert.Contains("1 brought back.", m_host.Type("selnovia respawn now"));
+            Assert.True(StandsAt("Pickable_Flint", at));
+            Plugin.RespawnDays.Value = 3f;
+        }
+
+        [Fact]
+        public void NothingInsideABaseNorAPlantedCropEverComesBack()
+        {
+            Player p = m_host.Player;
+            Vector3 home = p.transform.position + new Vector3(0f, 0f, 80f);
+            p.PlacePiece(ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>(), home, Quaternion.identity);
+            Vector3 rock = home + new Vector3(8f, 0f, 0f);
+            Mine(Wild("rock4_forest", rock));
+
+            Vector3 bed = home + new Vector3(200f, 0f, 0f);
+            p.PlacePiece(ZNetScene.instance.GetPrefab("sapling_carrot").GetComponent<Piece>(), bed, Quaternion.identity);
+            Frames.Run(120);
+            Frames.Step(5000f);
+            Frames.Run(120);
+            Pickable crop = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, bed) < 0.5f);
+            Assert.True(crop.m_nview.GetZDO().GetBool(WorldRespawn.ZPlanted));
+            p.Interact(crop.gameObject, false, false);
+            Frames.Run(120);
+
+            Assert.Contains("Nothing is waiting to come back.", m_host.Type("selnovia respawn"));
+            Pass(4f);
+            Assert.False(StandsAt("rock4_forest", rock));
+            Assert.False(StandsAt("Pickable_Carrot", bed));
+        }
+    }
+
+    /// <summary>A new world made while World Size/WorldScale is 1.5.</summary>
+    public class WideWorldHost : Host
+    {
+        public WideWorldHost() : base(true, () => Plugin.WorldScale.Value = 1.5f) { }
+    }
+
+    /// <summary>A world whose locations were placed before (an older world), loaded while WorldScale is 1.5.</summary>
+    public class OlderWorldHost : Host
+    {
+        public OlderWorldHost() : base(true, () =>
+        {
+            Plugin.WorldScale.Value = 1.5f;
+            ZoneSystem.instance.GenerateLocationsIfNeeded();
+        }) { }
+    }
+
+    internal static class WorldSizeSteps
+    {
+        /// <summary>The harder biomes (Mountain, Plains, Mistlands) found 3100-4400 m out: the game's layout has none within 3000 m.</summary>
+        public static int HardBiomesNearby()
+        {
+            int n = 0;
+            for (float r = 3100f; r <= 4400f; r += 100f)
+                for (int a = 0; a < 360; a += 5)
+                {
+                    Vector3 p = Quaternion.Euler(0f, a, 0f) * Vector3.forward * r;
+                    Heightmap.Biome b = WorldGenerator.instance.GetBiome(p);
+                    if (b == Heightmap.Biome.Mountain || b == Heightmap.Biome.Plains || b == Heightmap.Biome.Mistlands) n++;
+                }
+            return n;
+        }
+
+        public static int RingOfAGreydwarfAt(float distance)
+        {
+            var c = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(distance, 40f, 0f), Quaternion.identity).GetComponent<Character>();
+            Frames.Run(2);
+            return c.m_nview.GetZDO().GetInt(Rings.ZRing);
+        }
+    }
+
+    public class WorldSizeTests : IClassFixture<WideWorldHost>
+    {
+        private readonly WideWorldHost m_host;
+
+        public WorldSizeTests(WideWorldHost host) { m_host = host; }
+
+        [Fact]
+        public void ANewWorldAtScaleOneAndAHalfKeepsItWithItsBiomesAndDangerRingsFurtherOut()
+        {
+            Assert.Contains("cb_worldscale 1.5", ZoneSystem.instance.GetGlobalKeys());
+            Assert.Equal(1.5f, WorldScale.S);
+            Assert.Equal(15000f, WorldSize.Radius);
+            Assert.Equal(0, WorldSizeSteps.HardBiomesNearby());
+            Assert.Equal(0, WorldSizeSteps.RingOfAGreydwarfAt(1600f));
+            Assert.Equal(1, WorldSizeSteps.RingOfAGreydwarfAt(2000f));
+        }
+
+        [Fact]
+        public void TheWorldRadiusSettingSetsTheRingsWidth()
+        {
+            Plugin.WorldRadius.Value = 20000f;
+            Assert.Equal(0, WorldSizeSteps.RingOfAGreydwarfAt(2400f));
+            Assert.Equal(1, WorldSizeSteps.RingOfAGreydwarfAt(2600f));
+            Plugin.WorldRadius.Value = 0f;
+        }
+    }
+
+    public class OlderWorldSizeTests : IClassFixture<OlderWorldHost>
+    {
+        private readonly OlderWorldHost m_host;
+
+        public OlderWorldSizeTests(OlderWorldHost host) { m_host = host; }
+
+        [Fact]
+        public void AWorldMadeBeforeKeepsTheGamesSize()
+        {
+            Assert.Contains("cb_worldscale 1", ZoneSystem.instance.GetGlobalKeys());
+            Assert.Equal(1f, WorldScale.S);
+            Assert.True(WorldSizeSteps.HardBiomesNearby() > 0);
+            Assert.Equal(1, WorldSizeSteps.RingOfAGreydwarfAt(1600f));
+        }
+    }
+    public class SkyIslandTests : IClassFixture<Host>
+    {
+        private readonly Host m_host;
+
+        public SkyIslandTests(Host host) { m_host = host; }
+
+        [Fact]
+        public void TheSkyShrineLiftsThePlayerToAHomeIslandWithATreasureChestAndItsMonsters()
+        {
+            Frames.Run(150);
+            Player p = m_host.Player;
+            SkyShrine shrine = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Single(s => s.Label == "rise");
+            p.Interact(shrine.gameObject, false, false);
+            Assert.StartsWith("The wisps lift you to ", MessageHud.instance.m_lastMessage);
+            float ground = WorldGenerator.instance.GetHeight(p.transform.position.x, p.transform.position.z);
+            Assert.True(p.transform.position.y > ground + 60f);
+
+            Frames.Run(300);
+            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                .First(c => c.name.StartsWith(SkyIsland.ChestPrefab) && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+            p.Interact(chest.gameObject, false, false);
+            Assert.NotEmpty(chest.GetInventory().GetAllItems());
+            Assert.Contains(Character.GetAllCharacters(), c => !c.IsPlayer() && c.m_nview.GetZDO().GetInt("cb_skyisland") > 0
+                && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+        }
+
+        [Fact]
+        public void AnAdminIslandKeyTakesThePlayerThereAndBackAndAnExpiredOneCrumbles()
+        {
+            Player p = m_host.Player;
+            m_host.Type("selnovia skyisland admin");
+            Frames.Run(150);
+            m_host.Type("selnovia skyisland key 0");
+            p.GetInventory().MoveItemToThis(p.GetInventory(), p.GetInventory().GetAllItems().Single(SkyIsland.IsKey), 1, 7, 0);
+
+            m_host.Press(KeyCode.Alpha8);
+            Assert.Equal("Welcome to the Admin Island", MessageHud.instance.m_lastMessage);
+            m_host.Press(KeyCode.Alpha8);
+            Assert.Equal("The key takes you back to the land below", MessageHud.instance.m_lastMessage);
+
+            p.GetInventory().RemoveItem(p.GetInventory().GetAllItems().Single(SkyIsland.IsKey));
+            m_host.Type("selnovia skyisland key 0.0001");
+            System.Threading.Thread.Sleep(20);
+            Frames.Run(60);
+            Assert.DoesNotContain(p.GetInventory().GetAllItems(), SkyIsland.IsKey);
+            Assert.EndsWith("crumbles to dust", MessageHud.instance.m_lastMessage);
+        }
+    }
+
+    public class MythicLookTests : IClassFixture<Host>
+    {
+        private readonly Host m_host;
+
+        public MythicLookTests(Host host) { m_host = host; }
+
+        [Fact]
+        public void TheMythicLookTintsTheSkyGrowsYellowMushroomsAndFillsTheAirWithLightsAndMist()
+        {
+            Frames.Run(10);
+            Color tinted = RenderSettings.fogColor;
+            Plugin.MythicLook.Value = false;
+            Frames.Run(2);
+            Color plain = RenderSettings.fogColor;
+            Plugin.MythicLook.Value = true;
+            Assert.True(tinted.b - tinted.g > plain.b - plain.g);
+            Assert.Contains(ZoneSystem.instance.m_vegetation, v => v.m_prefab.name == "Pickable_Mushroom_yellow" && v.m_biome == Heightmap.Biome.Meadows);
+            string[] lit = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Where(ps => ps.isPlaying).Select(ps => ps.name).ToArray();
+            Assert.Contains("CB_MythicMotes", lit);
+            Assert.Contains("CB_MythicWisps", lit);
+            Assert.Contains("CB_MythicMist", lit);
+        }
+    }
+}
