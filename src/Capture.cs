@@ -75,6 +75,7 @@ namespace Selnovia
         private static void Postfix()
         {
             BossProgress.Register();
+            EpicLootCompat.HookBossGate();
         }
     }
 

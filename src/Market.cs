@@ -545,3 +545,12 @@ public static class Market
         }
     }
 }
+
+/// <summary>The server takes market calls from the start, not only once its own player opens a Market Stone
+/// (a dedicated server has none).</summary>
+[HarmonyPatch(typeof(Game), "Start")]
+public static class MarketRegister
+{
+    [HarmonyPostfix]
+    static void Postfix() { Market.Init(); }
+}

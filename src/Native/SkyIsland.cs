@@ -561,7 +561,7 @@ namespace Selnovia
             {
                 return;
             }
-            bool flag = s_sceneFor == null;
+            bool flag = ReferenceEquals(s_sceneFor, null); // a destroyed scene compares equal to null
             s_sceneFor = ZNetScene.instance;
             if (flag)
             {

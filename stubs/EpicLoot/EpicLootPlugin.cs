@@ -1,15 +1,17 @@
 // Small working replacement of Epic Loot (an optional mod), written from Selnovia's reflective calls.
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
 using UnityEngine;
 
 namespace EpicLoot
 {
-    /// <summary>The plug-in: rolls its loot tables for dying creatures and for containers filled the first time.</summary>
+    /// <summary>The plug-in: adds its enchanting materials, and rolls its loot tables for dying creatures and for containers filled the first time.</summary>
     [BepInPlugin(Guid, "Epic Loot", "0.10.0")]
+    [BepInDependency(Jotunn.Main.ModGuid)]
     public partial class EpicLootPlugin : BaseUnityPlugin
     {
         public const string Guid = "randyknapp.mods.epicloot";
@@ -21,12 +23,24 @@ namespace EpicLoot
             Log = Logger;
             m_harmony = new Harmony(Guid);
             m_harmony.PatchAll(typeof(EpicLootPlugin).Assembly);
+            PrefabManager.OnVanillaPrefabsAvailable += AddMaterials;
             Log.LogInfo("Epic Loot: " + LootTables.Count + " loot tables");
         }
 
         public void OnDestroy()
         {
-            m_harmony?.UnpatchSelf();
+            PrefabManager.OnVanillaPrefabsAvailable -= AddMaterials;
+            m_harmony?.UnpatchAll(Guid);
+        }
+
+        /// <summary>The enchanting materials loot tables drop (item sets EnchantingMats, ShardUnique, Tier0Mats).</summary>
+        private void AddMaterials()
+        {
+            PrefabManager.OnVanillaPrefabsAvailable -= AddMaterials;
+            foreach ((string prefab, string name) in new[] { ("DustMagic", "Magic Dust"), ("RunestoneMagic", "Magic Runestone"), ("ShardMagic", "Magic Shard") })
+            {
+                ItemManager.Instance.AddItem(new CustomItem(prefab, "Amber", new ItemConfig { Name = name, Description = "Used to enchant." }));
+            }
         }
     }
 

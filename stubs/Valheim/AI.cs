@@ -997,6 +997,7 @@ public partial class CharacterDrop : MonoBehaviour
     }
 
     /// <summary>Called when the character dies: drops its loot.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath()
     {
         if (!m_dropsEnabled)

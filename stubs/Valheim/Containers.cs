@@ -62,6 +62,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     /// <summary>Fills the chest from its loot table once.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDefaultItems()
     {
         if (m_defaultItems == null || m_defaultItems.IsEmpty())

@@ -170,7 +170,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public Vector2i m_gridPos = new Vector2i(0, 0);
         public bool m_equipped;
-        public GameObject m_dropPrefab;
+        [System.NonSerialized] public GameObject m_dropPrefab; // like the game: an instance takes it from ObjectDB, not from its prefab
         public float m_lastAttackTime;
         public GameObject m_lastProjectile;
         public SharedData m_shared = new SharedData();

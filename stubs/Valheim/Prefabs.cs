@@ -867,6 +867,7 @@ public static partial class VanillaPrefabs
         Model(visual, "body", "PlayerMat", "skin", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.4f));
         GameObject eye = Child(go, "EyePos", new Vector3(0f, 1.7f, 0.1f));
         go.AddComponent<Skills>();
+        go.AddComponent<VisEquipment>();
         Player p = go.AddComponent<Player>();
         p.m_name = "Human";
         p.m_visual = visual;

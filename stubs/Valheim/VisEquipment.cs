@@ -1,4 +1,5 @@
 // Plain stand-in of Valheim's own classes: the worn gear shown on a character (item hashes, attached item objects).
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -55,6 +56,10 @@ public partial class VisEquipment : MonoBehaviour
     public GameObject m_shoulderItemInstance;
     public GameObject m_utilityItemInstance;
     public GameObject m_trinketItemInstance;
+    /// <summary>What the game keeps as lists: the body gear can be several attached objects.</summary>
+    public List<GameObject> m_chestItemInstances = new List<GameObject>();
+    public List<GameObject> m_legItemInstances = new List<GameObject>();
+    public List<GameObject> m_shoulderItemInstances = new List<GameObject>();
 
     public void Awake()
     {
@@ -218,11 +223,13 @@ public partial class VisEquipment : MonoBehaviour
         if (chest != m_currentChestItemHash)
         {
             Replace(ref m_chestItemInstance, chest, 0, null);
+            m_chestItemInstances = m_chestItemInstance != null ? new List<GameObject> { m_chestItemInstance } : new List<GameObject>();
             m_currentChestItemHash = chest;
         }
         if (legs != m_currentLegItemHash)
         {
             Replace(ref m_legItemInstance, legs, 0, null);
+            m_legItemInstances = m_legItemInstance != null ? new List<GameObject> { m_legItemInstance } : new List<GameObject>();
             m_currentLegItemHash = legs;
         }
         if (helmet != m_currentHelmetItemHash)
@@ -233,6 +240,7 @@ public partial class VisEquipment : MonoBehaviour
         if (shoulder != m_currentShoulderItemHash || shoulderVariant != m_currentShoulderItemVariant)
         {
             Replace(ref m_shoulderItemInstance, shoulder, shoulderVariant, null);
+            m_shoulderItemInstances = m_shoulderItemInstance != null ? new List<GameObject> { m_shoulderItemInstance } : new List<GameObject>();
             m_currentShoulderItemHash = shoulder;
             m_currentShoulderItemVariant = shoulderVariant;
         }

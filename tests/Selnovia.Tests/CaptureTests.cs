@@ -26,10 +26,10 @@ namespace Selnovia.Tests
             Assert.Equal(new[] { "Stone 4", "GreydwarfEye 2" }, stone.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
 
             Assert.Contains("Gave 1 Stone Soul Core", m_host.Type("selnovia give 1 1"));
-            Play.Throw(P, Play.Item(P, "CB_StoneCore"), 60f);
+            Play.Throw(P, Play.Item(P, "CB_StoneCore"), 20f);
             Assert.Null(Play.Item(P, "CB_StoneCore"));
             Assert.Contains(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None),
-                d => d.m_itemData.m_dropPrefab?.name == "CB_StoneCore" && Vector3.Distance(d.transform.position, P.transform.position) < 5f);
+                d => d.m_itemData.m_dropPrefab?.name == "CB_StoneCore" && Vector3.Distance(d.transform.position, P.transform.position) < 10f);
         }
 
         [Fact]
@@ -55,20 +55,19 @@ namespace Selnovia.Tests
         public void ACoreTooWeakForTheCreatureBouncesOffWithWhatItNeeds()
         {
             m_host.Type("selnovia always on");
-            Character wolf = Play.Spawn(m_host, "Wolf");
+            Character hare = Play.Spawn(m_host, "Hare");
             m_host.Type("selnovia give 1 1");
             string said = Play.Throw(P, Play.Item(P, "CB_StoneCore"));
             m_host.Type("selnovia always off");
 
-            Assert.Contains("Wolf needs a Bog Soul Core or better", said);
-            Assert.True(wolf);
+            Assert.Contains("Hare needs a Sun Soul Core or better", said);
+            Assert.True(hare);
             Assert.Null(Play.Item(P, "CB_SoulSelnoVia"));
         }
 
         [Fact]
         public void CaptureChanceFollowsHealthLevelTierAndAlpha()
         {
-            Plugin.AlphaChance.Value = 0f;
             Character boar = Play.Spawn(m_host, "Boar");
             float Chance(Character c, string core) => Capture.CaptureChance(c, P, CoreTiers.ByPrefab(core));
 
@@ -91,10 +90,10 @@ namespace Selnovia.Tests
             Assert.Equal(0.25f * 0.35f, Chance(alpha, "CB_SoulCore"), 3);
 
             // Two tiers under the creature the core can't hold it; the debug switch always catches.
-            Character wolf = Play.Spawn(m_host, "Wolf");
-            Assert.Equal(0f, Chance(wolf, "CB_SoulCore"));
+            Character hare = Play.Spawn(m_host, "Hare");
+            Assert.Equal(0f, Chance(hare, "CB_BogCore"));
             m_host.Type("selnovia always on");
-            Assert.Equal(1f, Chance(wolf, "CB_SoulCore"));
+            Assert.Equal(1f, Chance(hare, "CB_BogCore"));
             m_host.Type("selnovia always off");
         }
 

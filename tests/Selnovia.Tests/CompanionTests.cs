@@ -32,12 +32,14 @@ namespace Selnovia.Tests
         [Fact]
         public void CoresInTheBagHealAndOnlyMaxActiveCompanionsStayOut()
         {
+            Character boar = Out();
+            boar.Damage(Blow(boar.GetMaxHealth() * 0.6f));
+            Play.Press(KeyCode.R);
+            ItemDrop.ItemData core = Play.Item(P, "CB_SoulSelnoVia");
+            Assert.True(Capture.CurrentHealth(core) < 0.9f);
             Plugin.SecondsToFullHeal.Value = 10f;
             try
             {
-                Play.Catch(m_host, "Boar");
-                ItemDrop.ItemData core = Play.Item(P, "CB_SoulSelnoVia");
-                Capture.SetHealth(core, 0.2f);
                 Assert.Contains("Your Boar is fully rested", Play.Run(null, 24, 0.5f));
                 Assert.Equal(1f, Capture.CurrentHealth(core));
             }
@@ -46,11 +48,12 @@ namespace Selnovia.Tests
                 Plugin.SecondsToFullHeal.Value = 60f;
             }
 
-            Character first = Play.Release(m_host, Play.Item(P, "CB_SoulSelnoVia"));
-            Character second = Out("Boar");
-            Assert.Contains("returned to its core. Only one companion can be out at a time.", Play.Run(null, 3, 1f));
+            ItemDrop.ItemData other = Play.Catch(m_host, "Boar");
+            Character first = Play.Release(m_host, core);
+            string said = Play.Throw(P, other, 60f) + Play.Run(null, 3, 1f);
+            Assert.Contains("Your Boar returned to its core. Only one companion can be out at a time.", said);
             Assert.False(first);
-            Assert.True(second);
+            Assert.Single(Character.GetAllCharacters(), Progression.IsMine);
             Assert.Single(Play.Cores(P), c => c.m_customData.ContainsKey(Capture.KOut));
         }
 
@@ -124,7 +127,7 @@ namespace Selnovia.Tests
         public void FMountsAndDismountsALargeCompanion()
         {
             Character boar = Out();
-            Play.Run(null, 2);
+            Play.Look(P, 20f);
             Assert.Contains("Riding Your Boar.", Play.Press(KeyCode.F));
             Assert.IsType<CoreMount>(P.GetDoodadController());
             Assert.True(P.IsAttached());
@@ -145,7 +148,7 @@ namespace Selnovia.Tests
         {
             Character boar = Out();
             boar.SetHealth(boar.GetMaxHealth() * 0.5f);
-            Play.Run(null, 2);
+            Play.Look(P, 20f);
             string said = Play.Press(KeyCode.E);
             Assert.Contains("<color=#ff8fb1>♥", said);
             Assert.True(Progression.Friend(boar) > 5f);
@@ -240,18 +243,21 @@ namespace Selnovia.Tests
                 + Run(() => { Input.SetAxis("Mouse X", 0f); Input.SetAxis("Mouse Y", 0f); Input.SetKey(KeyCode.V, false); }, 2);
         }
 
+        /// <summary>Turns the view to look down by pitch degrees (up when negative).</summary>
+        public static void Look(Player p, float pitch) => p.SetMouseLook(new Vector2(0f, p.m_lookPitch - pitch));
+
         /// <summary>Equips a core and throws it with a left click, looking down by pitch degrees.</summary>
         public static string Throw(Player p, ItemDrop.ItemData core, float pitch = 0f)
         {
             p.EquipItem(core);
-            p.SetMouseLook(new Vector2(0f, -pitch));
+            Look(p, pitch);
             try
             {
                 return Run(() => Input.SetMouseButton(0, true), 1) + Run(() => Input.SetMouseButton(0, false), 300);
             }
             finally
             {
-                p.SetMouseLook(new Vector2(0f, pitch));
+                Look(p, 0f);
             }
         }
 
@@ -290,14 +296,21 @@ namespace Selnovia.Tests
             return Character.GetAllCharacters().FirstOrDefault(c => !before.Contains(c) && Progression.IsCompanion(c));
         }
 
-        /// <summary>No creatures, an empty bag.</summary>
+        /// <summary>No creatures or items about, an empty bag, no chance alphas.</summary>
         public static void Fresh(Host h)
         {
+            Plugin.AlphaChance.Value = 0f;
+            h.Player.SetHealth(h.Player.GetMaxHealth());
+            Look(h.Player, 0f);
             h.Player.UnequipAllItems();
             h.Player.GetInventory().RemoveAll();
             foreach (Character c in Character.GetAllCharacters().ToList())
             {
                 if (!c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
+            }
+            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            {
+                ZNetScene.instance.Destroy(d.gameObject);
             }
             Frames.Run(2);
         }

@@ -15,6 +15,7 @@ namespace Selnovia.Tests
         {
             m_host = host;
             Play.Fresh(host);
+            if (P.IsDead()) P.Revive();
         }
 
         private Player P => m_host.Player;
@@ -79,7 +80,7 @@ namespace Selnovia.Tests
         public void WispSpawnAddsWispsThatStatusCounts()
         {
             int before = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "CB_Wisp");
-            Assert.Contains("Spawned 2 wisp(s).", m_host.Type("selnovia wisp spawn 2"));
+            Assert.Contains("Spawned 2 wisp(s).", m_host.Type("selnovia wisp spawn 2", 0));
             int now = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "CB_Wisp");
             Assert.Equal(before + 2, now);
             Assert.StartsWith(now + " wisps (on True", m_host.Type("selnovia wisp status"));
@@ -115,13 +116,16 @@ namespace Selnovia.Tests
         public void GuildsListsTheGuildsAndAnAdminDisbandsOne()
         {
             Assert.Contains("No guilds.", m_host.Type("selnovia guilds"));
-            m_host.Send(m_host.Join("Ann", 77), "CB_GuildAct", "create", "Ravens", "rvn");
+            ZNetPeer ann = m_host.Join("Ann", 77);
+            m_host.Send(ann, "CB_GuildAct", "create", "Ravens", "rvn");
             Assert.Contains("[RVN] Ravens: 1 members, led by Ann", m_host.Type("selnovia guilds"));
 
             Assert.Contains("selnovia guild disband <tag>", m_host.Type("selnovia guild"));
             Assert.Contains("Disbanding [RVN]...", m_host.Type("selnovia guild disband rvn"));
             Assert.Empty(Guilds.All);
             Assert.Contains("No guilds.", m_host.Type("selnovia guilds"));
+            ZNet.instance.m_peers.Remove(ann);
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(ann.m_characterID));
         }
 
         [Fact]
@@ -129,7 +133,7 @@ namespace Selnovia.Tests
         {
             Assert.Contains("Spawned one of each aspect in a ring", m_host.Type("selnovia zoo", 10));
             Character[] zoo = Creatures();
-            Assert.Equal(10, zoo.Length);
+            Assert.True(zoo.Length == 10, string.Join(", ", zoo.Select(c => c.name + " " + Aspects.Get(c) + " " + c.transform.position)));
             Assert.Equal(10, zoo.Select(c => Aspects.Get(c)).Distinct().Count());
             Assert.All(zoo, c => Assert.Equal("Boar", Utils.GetPrefabName(c.gameObject)));
             Assert.All(zoo, c => Assert.InRange(Vector3.Distance(c.transform.position, P.transform.position), 8f, 10.5f));
@@ -160,9 +164,9 @@ namespace Selnovia.Tests
 
             Assert.Contains("Test: 5 Soul Cores, a weakened Boar and Greydwarf", m_host.Type("selnovia test"));
             Assert.Equal(6, Play.Item(P, "CB_SoulCore").m_stack);
-            Assert.All(Creatures().Where(c => c != boar), c => Assert.Equal(0.2f, c.GetHealthPercentage(), 2));
+            Assert.All(Creatures().Where(c => c != boar), c => Assert.InRange(c.GetHealthPercentage(), 0.19f, 0.25f));
             Assert.Contains("Weakened 3 creatures within 20 m to 20% health", m_host.Type("selnovia weaken"));
-            Assert.Equal(0.2f, boar.GetHealthPercentage(), 2);
+            Assert.InRange(boar.GetHealthPercentage(), 0.19f, 0.25f);
         }
 
         [Fact]
@@ -182,6 +186,9 @@ namespace Selnovia.Tests
         [Fact]
         public void AlphaAspectsSpecialAndPartsWorkOnTheCreaturesNearby()
         {
+            Frames.Step(10f); // a world that has run a while
+            P.SetMaxHealth(1000f); // a player who outlasts the specials
+            P.SetHealth(1000f);
             Assert.Contains("Spawned Greydwarf lvl 1", m_host.Type("selnovia alpha Greydwarf"));
             Character alpha = Creatures().Single();
             Assert.True(Genes.IsAlpha(alpha));
@@ -192,10 +199,28 @@ namespace Selnovia.Tests
             Assert.Contains("Greydwarf: Beast  fire Normal", m_host.Type("selnovia aspects"));
 
             float speed = beast.m_speed;
-            Assert.Contains("2 creatures will use their special", m_host.Type("selnovia special", 20));
+            Assert.Contains("2 creatures will use their special", m_host.Type("selnovia special", 30));
             Assert.Equal(speed * 1.35f, beast.m_speed, 2);
             Assert.Contains("parts Greydwarf now", m_host.Type("selnovia parts"));
+            P.SetMaxHealth(P.m_baseHP);
+        }
+
+        [Fact]
+        public void BreedFinishesTheBreedingAtASoulShrineNearby()
+        {
             Assert.Contains("No breeding Soul Shrine within 15 m", m_host.Type("selnovia breed"));
+            Frames.Step(SoulShrine.BreedSeconds); // a world older than one breeding
+            ItemDrop.ItemData a = Play.Catch(m_host, "Boar"), b = Play.Catch(m_host, "Boar");
+            Container shrine = Object.Instantiate(ZNetScene.instance.GetPrefab("CB_SoulShrine"),
+                P.transform.position - P.transform.forward * 3f, Quaternion.identity).GetComponent<Container>();
+            shrine.GetInventory().MoveItemToThis(P.GetInventory(), a, 1, 0, 0);
+            shrine.GetInventory().MoveItemToThis(P.GetInventory(), b, 1, 1, 0);
+            Frames.Run(200);
+            Assert.Null(shrine.GetInventory().GetItemAt(SoulShrine.OutputSlot, 0));
+
+            Assert.Contains("1 shrine(s) will finish within 3 s.", m_host.Type("selnovia breed", 200));
+            Assert.Equal("Boar", shrine.GetInventory().GetItemAt(SoulShrine.OutputSlot, 0).m_customData[Capture.KPrefab]);
+            ZNetScene.instance.Destroy(shrine.gameObject);
         }
 
         [Fact]

@@ -15,6 +15,12 @@ namespace Selnovia.Tests
         {
             m_host = host;
             m_home = host.Player.transform.position;
+            foreach (string food in host.Player.GetMaxHealth() < 100f ? new[] { "CookedMeat", "CookedDeerMeat", "CookedWolfMeat" } : new string[0])
+            {
+                Inventory bag = host.Player.GetInventory();
+                host.Player.ConsumeItem(bag, bag.AddItem(ObjectDB.instance.GetItemPrefab(food), 1)); // a fed player
+            }
+            host.Player.SetHealth(host.Player.GetMaxHealth());
         }
 
         /// <summary>Removes what a test left behind: creatures, cores, the player's walk.</summary>
@@ -22,20 +28,31 @@ namespace Selnovia.Tests
         {
             foreach (Character c in Character.GetAllCharacters().ToList())
             {
-                if (!c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
+                if (c != m_host.Player) ZNetScene.instance.Destroy(c.gameObject);
+            }
+            ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+            ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
+            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            {
+                ZNetScene.instance.Destroy(d.gameObject);
             }
             m_host.Player.GetInventory().RemoveAll();
             m_host.Player.transform.position = m_home;
+            m_host.Player.SetHealth(m_host.Player.GetMaxHealth());
             Frames.Step();
         }
 
-        /// <summary>Runs frames and returns what was printed meanwhile.</summary>
-        internal static string Run(int frames)
+        /// <summary>Does the deed, runs frames and returns what was printed meanwhile.</summary>
+        internal static string Run(int frames, Action deed = null)
         {
             var old = System.Console.Out;
             var output = new StringWriter();
             System.Console.SetOut(output);
-            try { Frames.Run(frames); }
+            try
+            {
+                deed?.Invoke();
+                Frames.Run(frames);
+            }
             finally { System.Console.SetOut(old); }
             return output.ToString();
         }
@@ -63,6 +80,7 @@ namespace Selnovia.Tests
             core.m_customData["cb.clvl"] = level.ToString();
             core.m_customData["cb.hp"] = "1";
             p.EquipItem(core);
+            p.AddStamina(p.GetMaxStamina());
             Input.SetAxis("Mouse Y", -60f);
             Input.SetMouseButton(0, true);
             Frames.Step();
@@ -70,7 +88,7 @@ namespace Selnovia.Tests
             Input.SetAxis("Mouse Y", 60f);
             Frames.Step();
             Input.SetAxis("Mouse Y", 0f);
-            Frames.Run(20);
+            Frames.Run(50);
             return Character.GetAllCharacters().Last(Progression.IsCompanion);
         }
 
@@ -128,12 +146,21 @@ namespace Selnovia.Tests
             Assert.True(target.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));
         }
 
+        /// <summary>A game's clock has run a while before any fight (a special counts its fight time from it).</summary>
+        private static void LateInTheDay()
+        {
+            if (Time.time < 11f) Frames.Step(11f - Time.time);
+        }
+
         [Fact]
         public void ACreatureUsesItsSpecialOnATargetInRange()
         {
+            LateInTheDay();
             m_host.Type("selnovia spawn Greydwarf 1 Fire", 10);
             float before = m_host.Player.GetHealth();
             m_host.Type("selnovia special", 3);
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None),
+                fx => fx.name.StartsWith("fx_lavasplash_small") && Vector3.Distance(fx.transform.position, m_host.Player.GetCenterPoint()) < 0.1f);
             Assert.True(m_host.Player.GetHealth() < before);
             Assert.True(m_host.Player.m_lastHit.m_damage.m_fire > 0f);
             Assert.Equal(Newest("Greydwarf"), m_host.Player.m_lastHit.GetAttacker());
@@ -142,6 +169,7 @@ namespace Selnovia.Tests
         [Fact]
         public void ANatureSpecialHealsItsCreature()
         {
+            LateInTheDay();
             m_host.Type("selnovia spawn Greydwarf 1 Nature", 10);
             m_host.Type("selnovia weaken");
             Character dwarf = Newest("Greydwarf");
@@ -242,19 +270,14 @@ namespace Selnovia.Tests
         {
             Character elite = Release(m_host.Player, "Greydwarf_Elite", 19);
             m_host.Type("selnovia level 20", 10);
-            Assert.True(elite != null);
+            Assert.True(elite);
             ZoneSystem.instance.SetGlobalKey("defeated_gdking");
-            try
-            {
-                m_host.Type("selnovia level 20", 10);
-                Character elder = Newest("CB_GroveElder");
-                Assert.True(Progression.IsCompanion(elder));
-                Assert.Equal("Grove Elder", elder.m_name);
-            }
-            finally
-            {
-                ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
-            }
+            m_host.Type("selnovia level 20", 60);
+            Assert.False(elite);
+            Character elder = Newest("CB_GroveElder");
+            Assert.True(Progression.IsCompanion(elder));
+            Assert.Equal("Grove Elder", elder.m_name);
+            Assert.Equal(0.5f * 1.16f, elder.transform.localScale.x, 2);
         }
 
         [Fact]
@@ -271,13 +294,12 @@ namespace Selnovia.Tests
             var kill = new HitData();
             kill.m_damage.m_blunt = 1e6f;
             kill.SetAttacker(m_host.Player);
-            king.Damage(kill);
-            string said = Run(5);
-            Assert.Contains("The Elder defeated", said);
+            string said = Run(5, () => king.Damage(kill));
+            Assert.Contains("defeated\n<size=20>Your world now follows your progress", said);
             var wares = haldor.GetAvailableItems().Select(i => i.m_prefab.name).ToList();
+            UnityEngine.Object.Destroy(haldor.gameObject);
             Assert.Contains("YmirRemains", wares);
             Assert.DoesNotContain("BarrelRings", wares);
-            UnityEngine.Object.Destroy(haldor.gameObject);
         }
 
         [Fact]
@@ -288,6 +310,12 @@ namespace Selnovia.Tests
             Assert.Contains("Ghost mode: you are invisible to other players.", said);
             Assert.True(m_host.Player.m_nview.GetZDO().GetBool("cb_ghost"));
             Assert.False(ZNet.instance.IsReferencePositionPublic());
+            Player other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Ahead(5f), Quaternion.identity).GetComponent<Player>();
+            other.m_nview.GetZDO().Set("cb_ghost", true); // what the other player's own client publishes
+            Frames.Run(3);
+            Assert.NotEmpty(other.GetComponentsInChildren<Renderer>(true));
+            Assert.All(other.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            Assert.False(EnemyHud.instance.TestShow(other, true));
             m_host.Player.SetGhostMode(false);
             Assert.Contains("Ghost mode off", Run(3));
         }

@@ -83,4 +83,39 @@ namespace Selnovia.Tests
             Assert.Empty(Guilds.All);
         }
     }
+
+    public class GuildBannerTests : IClassFixture<Host>
+    {
+        private readonly Host m_host;
+
+        public GuildBannerTests(Host host) { m_host = host; }
+
+        [Fact]
+        public void TheSavedBannerFliesOnTheGuildBannerAndOnTheSailsAndHullOfAMembersShip()
+        {
+            GuildSteps.Found(m_host, "Sea Wolves", "SEA");
+            m_host.Click("Banner");
+            m_host.Click("▶");
+            m_host.Click("Ship");
+            m_host.Click("▶");
+            m_host.Click("▶", nth: 3);
+            m_host.Click("Save banner");
+            int[] spec = GuildBanner.Parse(Guilds.Of(m_host.Player.GetPlayerID()).Banner);
+            Assert.Equal((1, 1, 1), (spec[0], spec[8], spec[11]));
+
+            Vector3 here = m_host.Player.transform.position;
+            GameObject flag = m_host.Build(GuildBanner.Prefab, here + new Vector3(3f, 0f, 0f));
+            GameObject ship = m_host.Build("Karve", here + new Vector3(0f, 0f, 12f));
+            Frames.Run(5, 1f);
+
+            Renderer face = flag.GetComponentsInChildren<Renderer>(true).First(r => r.name == "cb_banner_face");
+            Assert.Equal("cb_guild_banner_cloth", face.sharedMaterial.name);
+            Renderer sail = ship.GetComponentsInChildren<Renderer>(true).First(r => r.name == "sail_full");
+            Assert.EndsWith("_guild", sail.sharedMaterial.mainTexture.name);
+            Color cloth = ((Texture2D)sail.sharedMaterial.mainTexture).GetPixel(2, 2);
+            Assert.True(((Vector4)cloth - (Vector4)GuildBanner.Colour(0)).magnitude < 0.1f);
+            Renderer hull = ship.GetComponentsInChildren<Renderer>(true).First(r => r.name == "hull");
+            Assert.Contains(hull.sharedMaterials, m => m.name == "karve_hull_guild");
+        }
+    }
 }

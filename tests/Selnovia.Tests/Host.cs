@@ -19,12 +19,14 @@ namespace Selnovia.Tests
 
         public Host() : this(true) { }
 
-        /// <summary>beforeWorld runs once the plug-in is loaded, before the world starts (a setting a new world reads).</summary>
-        protected Host(bool licensed, Action beforeWorld = null)
+        /// <summary>beforeWorld runs once the plug-in is loaded, before the world starts (a setting a new world reads);
+        /// mods are other plug-ins the player has installed, loaded after this one.</summary>
+        protected Host(bool licensed, Action beforeWorld = null, params Type[] mods)
         {
             Environment.SetEnvironmentVariable("SELNOVIA_BEPINEX_ROOT", Root);
             License.s_assumeLicensedForTests = licensed;
             Chainloader.LoadPlugin(typeof(Plugin));
+            foreach (Type mod in mods) Chainloader.LoadPlugin(mod);
             GameHost.Boot();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             beforeWorld?.Invoke();
@@ -50,14 +52,14 @@ namespace Selnovia.Tests
             return output.ToString();
         }
 
-        /// <summary>Clicks the shown button whose label has the text (a button of one of the mod's panels), then runs a few frames.</summary>
-        public void Click(string label, int frames = 2)
+        /// <summary>Clicks the (nth) shown button whose label has the text (a button of one of the mod's panels), then runs a few frames.</summary>
+        public void Click(string label, int frames = 2, int nth = 0)
         {
             var shown = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
                 .Where(b => b.gameObject.activeInHierarchy).ToList();
             string Label(UnityEngine.UI.Button b) => string.Concat(b.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text))
                 + string.Concat(b.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
-            var button = shown.FirstOrDefault(b => Label(b).Contains(label))
+            var button = shown.Where(b => Label(b).Contains(label)).Skip(nth).FirstOrDefault()
                 ?? throw new InvalidOperationException($"No button \"{label}\" among: " + string.Join(" | ", shown.Select(Label)));
             button.onClick.Invoke();
             Frames.Run(frames);
@@ -73,6 +75,17 @@ namespace Selnovia.Tests
             Frames.Run(2);
         }
 
+        /// <summary>Runs a step of a test and returns what it printed (messages to the player, log lines).</summary>
+        public static string Printed(Action step)
+        {
+            var old = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { step(); }
+            finally { System.Console.SetOut(old); }
+            return output.ToString();
+        }
+
         /// <summary>Presses a key for one frame.</summary>
         public void Press(KeyCode key)
         {
@@ -80,6 +93,30 @@ namespace Selnovia.Tests
             Frames.Step();
             Input.SetKey(key, false);
             Frames.Run(2);
+        }
+
+        /// <summary>The player uses (E) an object, then a few frames run.</summary>
+        public void Use(GameObject go)
+        {
+            Player.Interact(go, false, false);
+            Frames.Run(2);
+        }
+
+        /// <summary>The player builds a piece at a spot (the game's TryPlacePiece at the placement ghost); returns what was built.</summary>
+        public GameObject Build(string prefab, Vector3 at)
+        {
+            var ghost = new GameObject("ghost");
+            ghost.transform.position = at;
+            Player.m_placementGhost = ghost;
+            Player.m_noPlacementCost = true;
+            var before = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).ToHashSet();
+            Player.TryPlacePiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
+            Player.m_placementGhost = null;
+            UnityEngine.Object.Destroy(ghost);
+            Piece built = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
+                .FirstOrDefault(p => !before.Contains(p) && Utils.GetPrefabName(p.gameObject) == prefab);
+            Frames.Run(2);
+            return built != null ? built.gameObject : null;
         }
 
         /// <summary>Another player joins over the network: a peer with a character. Returns the peer.</summary>

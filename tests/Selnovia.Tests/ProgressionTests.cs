@@ -49,6 +49,17 @@ namespace Selnovia.Tests
             Character boar = Out();
             float health = boar.GetMaxHealth();
             float size = boar.transform.localScale.x;
+            float Bite()
+            {
+                float hp = P.GetHealth();
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 2f;
+                hit.SetAttacker(boar);
+                P.Damage(hit);
+                return hp - P.GetHealth();
+            }
+            float bite = Bite();
+            Assert.True(bite > 0f);
             Assert.StartsWith("<color=#cfcfcf>Lv 1</color> ", boar.GetHoverName());
             Assert.Contains("Level 1  ·  XP 0/20", boar.GetHoverText());
             Assert.Contains("[<color=yellow><b>E</b></color>] Pet  [<color=yellow><b>G</b></color>] Feed  [<color=yellow><b>N</b></color>] Name", boar.GetHoverText());
@@ -62,6 +73,7 @@ namespace Selnovia.Tests
             Assert.Contains($"Lv {level}</color> <color=#ffe08a>Seasoned</color>", boar.GetHoverName());
             Assert.Equal(health * (1f + 0.08f * (level - 1)) * 1.15f, boar.GetMaxHealth(), 2);
             Assert.Equal(size * 1.08f, boar.transform.localScale.x, 3);
+            Assert.Equal(bite * (1f + 0.06f * (level - 1)) * 1.15f, Bite(), 3);
         }
 
         [Fact]
@@ -94,7 +106,7 @@ namespace Selnovia.Tests
         {
             Character boar = Out("Boar 1 Fire");
             P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CookedMeat"), 2);
-            Play.Run(null, 2);
+            Play.Look(P, 20f);
             Assert.Contains("Your Boar loves Cooked meat! Friendship", Play.Press(KeyCode.G));
             Assert.True(Progression.Friend(boar) >= 17f);
             Assert.Equal(1, P.GetInventory().CountItems("$item_cookedmeat"));

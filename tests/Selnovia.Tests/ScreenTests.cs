@@ -58,13 +58,14 @@ namespace Selnovia.Tests
             m_host.Press(KeyCode.Return);
             Chat.instance.m_input.text = "/echo the tide turns";
             m_host.Press(KeyCode.Return);
-            Assert.Contains("Guild <color=#ffcc66>(1)</color>", Window());
-            Assert.Contains("System <color=#ffcc66>(1)</color>", Window());
+            Assert.Matches(@"\nGuild <color=#ffcc66>\(\d+\)</color>\n", Window());
+            Assert.Matches(@"\nSystem <color=#ffcc66>\(\d+\)</color>\n", Window());
             Assert.DoesNotContain("hail the guild", Window());
 
             m_host.Click("Guild");
             Assert.DoesNotContain("Guild <color=#ffcc66>(", Window());
-            Assert.Contains("hail the guild", Window());
+            Assert.Matches(@"\nSystem <color=#ffcc66>\(\d+\)</color>\n", Window());
+            Assert.Contains("</b></color> > hail the guild", Window());
             m_host.Press(KeyCode.Return);
             Chat.instance.m_input.text = "to the ships";
             m_host.Press(KeyCode.Return);

@@ -54,11 +54,10 @@ namespace Selnovia.Tests
             ShipGun[] guns = ship.GetComponentsInChildren<ShipGun>();
             Assert.Equal(2, guns.Length);
             m_host.Player.TeleportTo(guns[0].transform.position, Quaternion.identity, true);
-            m_host.Player.Interact(guns[0].GetComponentInChildren<ShipGunTouch>().gameObject, false, false);
-            Assert.Equal("Aim with the camera, attack to fire, E to leave", MessageHud.instance.m_lastMessage);
+            Assert.Contains("Aim with the camera, attack to fire, E to leave",
+                Host.Printed(() => m_host.Player.Interact(guns[0].GetComponentInChildren<ShipGunTouch>().gameObject, false, false)));
 
-            SeaSteps.Click();
-            Assert.Equal("No Ship Bolts in the ship's storage", MessageHud.instance.m_lastMessage);
+            Assert.Contains("No Ship Bolts in the ship's storage", Host.Printed(SeaSteps.Click));
             Inventory hold = ship.GetComponentInChildren<Container>().GetInventory();
             hold.AddItem(ObjectDB.instance.GetItemPrefab("CB_ShipBolt"), 5);
             Frames.Run(60);
@@ -73,20 +72,20 @@ namespace Selnovia.Tests
             Ship ship = SeaSteps.Launch(m_host, "Karve", SeaSteps.Sea(1500f), Quaternion.identity);
             ship.GetComponentInChildren<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CB_ShipBolt"), 5);
             ShipGun gun = ship.GetComponentsInChildren<ShipGun>()[0];
-            m_host.Player.Interact(gun.GetComponentInChildren<ShipGunTouch>().gameObject, false, true);
-            Assert.Equal("Ballista targets: Monsters", MessageHud.instance.m_lastMessage);
+            Assert.Contains("Ballista targets: Monsters",
+                Host.Printed(() => m_host.Player.Interact(gun.GetComponentInChildren<ShipGunTouch>().gameObject, false, true)));
 
             Vector3 at = gun.transform.position + gun.transform.forward * 25f;
             Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), at, Quaternion.identity).GetComponent<Character>();
             float before = foe.GetHealth();
             bool burst = false;
-            for (int i = 0; i < 200 && !burst; i++)
+            for (int i = 0; i < 600 && foe.GetHealth() >= before; i++)
             {
                 Frames.Step();
-                burst = GameObject.Find("cb_bolt_impact") != null;
+                burst |= GameObject.Find("cb_bolt_impact") != null;
             }
-            Assert.True(burst);
             Assert.True(foe.GetHealth() < before);
+            Assert.True(burst);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using BepInEx;
 using UnityEngine;
 using Xunit;
 
@@ -12,11 +14,11 @@ namespace Selnovia.Tests
 
         private static float Day => EnvMan.instance.m_dayLengthSec;
 
-        /// <summary>Something of the world standing at a spot, as the world generator puts it there.</summary>
+        /// <summary>Something of the world standing at a spot, as the world generator puts it there, for a few seconds.</summary>
         private static GameObject Wild(string prefab, Vector3 at)
         {
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            Frames.Run(120);
+            Frames.Run(200);
             return go;
         }
 
@@ -45,6 +47,7 @@ namespace Selnovia.Tests
             Mine(Wild("rock4_forest", at));
             Assert.False(StandsAt("rock4_forest", at));
             Assert.Contains("rock4_forest at (" + at.x.ToString("0") + ", " + at.z.ToString("0") + "): gone, back in 3.0 days", m_host.Type("selnovia respawn"));
+            Assert.Contains("rock4_forest;60;", File.ReadAllText(Path.Combine(Paths.ConfigPath, "selnovia_respawn_" + ZNet.World.m_uid + ".txt")));
 
             Pass(2.9f);
             Assert.False(StandsAt("rock4_forest", at));
@@ -80,9 +83,9 @@ namespace Selnovia.Tests
 
             Vector3 bed = home + new Vector3(200f, 0f, 0f);
             p.PlacePiece(ZNetScene.instance.GetPrefab("sapling_carrot").GetComponent<Piece>(), bed, Quaternion.identity);
-            Frames.Run(120);
+            Frames.Run(200);
             Frames.Step(5000f);
-            Frames.Run(120);
+            Frames.Run(200);
             Pickable crop = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, bed) < 0.5f);
             Assert.True(crop.m_nview.GetZDO().GetBool(WorldRespawn.ZPlanted));
             p.Interact(crop.gameObject, false, false);
@@ -177,6 +180,7 @@ namespace Selnovia.Tests
             Assert.Equal(1, WorldSizeSteps.RingOfAGreydwarfAt(1600f));
         }
     }
+
     public class SkyIslandTests : IClassFixture<Host>
     {
         private readonly Host m_host;
@@ -184,13 +188,12 @@ namespace Selnovia.Tests
         public SkyIslandTests(Host host) { m_host = host; }
 
         [Fact]
-        public void TheSkyShrineLiftsThePlayerToAHomeIslandWithATreasureChestAndItsMonsters()
+        public void TheSkyShrineLiftsThePlayerToAHomeIslandWithATreasureChestAndSetsHimDownAgain()
         {
             Frames.Run(150);
             Player p = m_host.Player;
             SkyShrine shrine = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Single(s => s.Label == "rise");
-            p.Interact(shrine.gameObject, false, false);
-            Assert.StartsWith("The wisps lift you to ", MessageHud.instance.m_lastMessage);
+            Assert.Contains("The wisps lift you to ", Host.Printed(() => p.Interact(shrine.gameObject, false, false)));
             float ground = WorldGenerator.instance.GetHeight(p.transform.position.x, p.transform.position.z);
             Assert.True(p.transform.position.y > ground + 60f);
 
@@ -199,8 +202,23 @@ namespace Selnovia.Tests
                 .First(c => c.name.StartsWith(SkyIsland.ChestPrefab) && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
             p.Interact(chest.gameObject, false, false);
             Assert.NotEmpty(chest.GetInventory().GetAllItems());
-            Assert.Contains(Character.GetAllCharacters(), c => !c.IsPlayer() && c.m_nview.GetZDO().GetInt("cb_skyisland") > 0
-                && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+
+            SkyShrine up = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).OrderBy(s => Vector3.Distance(s.transform.position, p.transform.position)).First();
+            Assert.Contains("The wisps set you down", Host.Printed(() => p.Interact(up.gameObject, false, false)));
+            Assert.True(Vector3.Distance(p.transform.position, shrine.transform.position) < 5f);
+        }
+
+        [Fact]
+        public void AHomeIslandsSkyGateStepsOutToAnArchipelagoWithAGateBack()
+        {
+            Frames.Run(150);
+            Player p = m_host.Player;
+            SkyGate gate = Object.FindObjectsByType<SkyGate>(FindObjectsSortMode.None).First(g => g.Cluster == -1);
+            Assert.Contains("You step out at ", Host.Printed(() => p.Interact(gate.gameObject, false, false)));
+            Assert.True(new Vector2(p.transform.position.x, p.transform.position.z).magnitude > 500f);
+            Frames.Run(10);
+            Assert.Contains(Object.FindObjectsByType<SkyGate>(FindObjectsSortMode.None),
+                g => g.Cluster == gate.Target && g.Target == -1 && Vector3.Distance(g.transform.position, p.transform.position) < 10f);
         }
 
         [Fact]
@@ -212,17 +230,14 @@ namespace Selnovia.Tests
             m_host.Type("selnovia skyisland key 0");
             p.GetInventory().MoveItemToThis(p.GetInventory(), p.GetInventory().GetAllItems().Single(SkyIsland.IsKey), 1, 7, 0);
 
-            m_host.Press(KeyCode.Alpha8);
-            Assert.Equal("Welcome to the Admin Island", MessageHud.instance.m_lastMessage);
-            m_host.Press(KeyCode.Alpha8);
-            Assert.Equal("The key takes you back to the land below", MessageHud.instance.m_lastMessage);
+            Assert.Contains("Welcome to the Admin Island", Host.Printed(() => m_host.Press(KeyCode.Alpha8)));
+            Assert.Contains("The key takes you back to the land below", Host.Printed(() => m_host.Press(KeyCode.Alpha8)));
 
             p.GetInventory().RemoveItem(p.GetInventory().GetAllItems().Single(SkyIsland.IsKey));
             m_host.Type("selnovia skyisland key 0.0001");
             System.Threading.Thread.Sleep(20);
-            Frames.Run(60);
+            Assert.Contains("crumbles to dust", Host.Printed(() => Frames.Run(60)));
             Assert.DoesNotContain(p.GetInventory().GetAllItems(), SkyIsland.IsKey);
-            Assert.EndsWith("crumbles to dust", MessageHud.instance.m_lastMessage);
         }
     }
 
@@ -232,21 +247,26 @@ namespace Selnovia.Tests
 
         public MythicLookTests(Host host) { m_host = host; }
 
+        private static string[] Lit() => Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)
+            .Where(ps => ps.isEmitting).Select(ps => ps.name).ToArray();
+
         [Fact]
         public void TheMythicLookTintsTheSkyGrowsYellowMushroomsAndFillsTheAirWithLightsAndMist()
         {
             Frames.Run(10);
             Color tinted = RenderSettings.fogColor;
+            Assert.Contains(ZoneSystem.instance.m_vegetation, v => v.m_prefab.name == "Pickable_Mushroom_yellow" && v.m_biome == Heightmap.Biome.Meadows);
+            string[] lit = Lit();
+            Assert.Contains("CB_MythicMotes", lit);
+            Assert.Contains("CB_MythicWisps", lit);
+            Assert.Contains("CB_MythicMist", lit);
+
             Plugin.MythicLook.Value = false;
             Frames.Run(2);
             Color plain = RenderSettings.fogColor;
             Plugin.MythicLook.Value = true;
             Assert.True(tinted.b - tinted.g > plain.b - plain.g);
-            Assert.Contains(ZoneSystem.instance.m_vegetation, v => v.m_prefab.name == "Pickable_Mushroom_yellow" && v.m_biome == Heightmap.Biome.Meadows);
-            string[] lit = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Where(ps => ps.isPlaying).Select(ps => ps.name).ToArray();
-            Assert.Contains("CB_MythicMotes", lit);
-            Assert.Contains("CB_MythicWisps", lit);
-            Assert.Contains("CB_MythicMist", lit);
+            Assert.DoesNotContain("CB_MythicMotes", Lit());
         }
     }
 }

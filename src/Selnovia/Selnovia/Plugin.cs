@@ -311,6 +311,8 @@ namespace Selnovia
             PrefabManager.OnVanillaPrefabsAvailable += DyeVatSetup.Register;
             PrefabManager.OnVanillaPrefabsAvailable += RegisterEffectsOnce;
             PrefabManager.OnVanillaPrefabsAvailable += StackSizes.Apply;
+            PrefabManager.OnVanillaPrefabsAvailable += LootLog.Hook;
+            PrefabManager.OnVanillaPrefabsAvailable += EpicLootCompat.AddMissingCreatureTables;
             CoreCommands.Register();
             GuildChatCommand.Register();
             var harmony = new Harmony(Guid);

@@ -689,6 +689,7 @@ namespace Selnovia
                     bigger.GetComponent<Container>().m_defaultItems = biggerTable;
                     PrefabManager.Instance.AddPrefab(bigger);
                 }
+                EpicLootCompat.AddSkyChestTable();
             }
             catch (Exception ex)
             {
