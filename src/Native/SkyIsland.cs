@@ -299,6 +299,10 @@ namespace Selnovia
                     continue;
                 }
                 SkyIsland.Island dest2;
+                if (new Vector2(p.transform.position.x - arrive.x, p.transform.position.z - arrive.z).magnitude > 30f)
+                {
+                    yield break; // taken elsewhere (a shrine, a key): nothing fell through here
+                }
                 if (p.transform.position.y > arrive.y - 6f)
                 {
                     continue;

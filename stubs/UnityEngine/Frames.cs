@@ -285,12 +285,25 @@ namespace UnityEngine
             while (Time.s_time < end) Step(dt);
         }
 
-        /// <summary>Destroys every live GameObject and clears the loop's state (Time runs on, as Unity's).</summary>
+        private static readonly HashSet<GameObject> s_kept = new HashSet<GameObject>();
+
+        /// <summary>Stand-in only: a root that outlives Reset with its children, as the game's loaded assets (its prefabs) outlive a world change.</summary>
+        public static void KeepOverReset(GameObject root) => s_kept.Add(root);
+
+        private static bool Kept(GameObject go)
+        {
+            Transform t = go.m_transform;
+            while (t.m_parent != null) t = t.m_parent;
+            return s_kept.Contains(t.m_gameObject);
+        }
+
+        /// <summary>Destroys every live GameObject (but those kept over it) and clears the loop's state (Time runs on, as Unity's).</summary>
         public static void Reset()
         {
+            s_kept.RemoveWhere(go => go.m_destroyed);
             foreach (var go in GameObject.s_all.ToArray())
             {
-                if (!go.m_destroyed && go.m_transform.m_parent == null)
+                if (!go.m_destroyed && go.m_transform.m_parent == null && !Kept(go))
                 {
                     try { go.DestroyNow(); }
                     catch (Exception e) { Debug.LogException(e); }
@@ -298,10 +311,11 @@ namespace UnityEngine
             }
             foreach (var go in GameObject.s_all.ToArray())
             {
+                if (Kept(go)) continue;
                 try { go.DestroyNow(); }
                 catch (Exception e) { Debug.LogException(e); }
             }
-            GameObject.s_all.Clear();
+            GameObject.s_all.RemoveAll(go => !Kept(go));
             s_behaviours.Clear();
             s_behaviourSet.Clear();
             s_pendingStart.Clear();

@@ -226,6 +226,11 @@ public partial class BaseAI : MonoBehaviour
         {
             return false;
         }
+        // creatures of one group (a pack) never fight each other, tamed or not
+        if (a.GetGroup().Length > 0 && a.GetGroup() == b.GetGroup())
+        {
+            return false;
+        }
         Character.Faction fa = a.GetFaction();
         Character.Faction fb = b.GetFaction();
         bool aTamed = a.IsTamed();

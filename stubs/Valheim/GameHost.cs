@@ -69,7 +69,7 @@ public static partial class GameHost
     }
 
     /// <summary>For tests: destroys every object (Frames.Reset) and clears the game's statics, so the
-    /// next Boot starts from nothing.</summary>
+    /// next Boot starts a new world; the vanilla prefabs stay, as the game's do over a world change.</summary>
     public static void Reset()
     {
         Frames.Reset();
@@ -77,7 +77,6 @@ public static partial class GameHost
         ZRoutedRpc.instance?.ShutDown();
         ZNet.m_world = null;
         WorldGenerator.Deitialize();
-        VanillaPrefabs.Clear();
         Localization.ResetInstance();
         ZNetView.m_forceDisableInit = false;
         ZNetView.m_useInitZDO = false;

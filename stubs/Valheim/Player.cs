@@ -1081,8 +1081,8 @@ public partial class Player : Humanoid
             go.transform.position = GetCenterPoint();
             go.transform.rotation = transform.rotation;
             go.AddComponent<ZNetView>();
+            go.AddComponent<TombStone>();   // first, as on the game's grave: Use and hover find the stone, not its chest
             go.AddComponent<Container>();
-            go.AddComponent<TombStone>();
         }
         Container container = go.GetComponent<Container>();
         container.GetInventory().MoveInventoryToGrave(m_inventory);

@@ -8,7 +8,7 @@ using UnityEngine;
 /// <summary>The vanilla prefabs, items, recipes, status effects, locations, vegetation, grass,
 /// weathers and raids that the game's registries start with. Every prefab is a plain GameObject
 /// under one inactive root (so it never runs), with the components the mod reads. Built on first
-/// use and again after Frames.Reset; tables of names per kind, small builders per kind.</summary>
+/// use; they outlive Frames.Reset, as the game's do a world change; tables of names per kind, small builders per kind.</summary>
 public static partial class VanillaPrefabs
 {
     // ---- tables -----------------------------------------------------------------------------
@@ -523,6 +523,7 @@ public static partial class VanillaPrefabs
         Clear();
         s_root = new GameObject("_VanillaPrefabs");
         s_root.SetActive(false);
+        Frames.KeepOverReset(s_root); // the game's prefabs are loaded once and outlive a world change
         s_blank = new Texture2D(4, 4) { name = "icon_blank" };
         GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
         s_cube = cube.GetComponent<MeshFilter>().sharedMesh;

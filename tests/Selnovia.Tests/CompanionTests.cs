@@ -55,6 +55,12 @@ namespace Selnovia.Tests
             Assert.False(first);
             Assert.Single(Character.GetAllCharacters(), Progression.IsMine);
             Assert.Single(Play.Cores(P), c => c.m_customData.ContainsKey(Capture.KOut));
+
+            // A follower that lost sight of its owner picks the owner up again.
+            var ai = (MonsterAI)Character.GetAllCharacters().Single(Progression.IsMine).GetBaseAI();
+            ai.SetFollowTarget(null);
+            Play.Run(null, 3, 1f);
+            Assert.Equal(P.gameObject, ai.GetFollowTarget());
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Selnovia.Tests
             Vector3 spawn = m_host.Player.transform.position;
             Assert.InRange(island.transform.position.y - spawn.y, 100f, 400f);
             Assert.InRange(new Vector2(island.transform.position.x - spawn.x, island.transform.position.z - spawn.z).magnitude, 0f, 150f);
-            Assert.True(island.GetComponentsInChildren<Transform>().Length > 50, list + " n=" + island.GetComponentsInChildren<Transform>().Length + " " + island.name + island.GetInstanceID() );
+            Assert.True(island.GetComponentsInChildren<Transform>().Length > 50, string.Join("; ", Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.StartsWith("CB_SkyIsland_")).Select(t => t.name + "@" + t.position + " n=" + t.GetComponentsInChildren<Transform>(true).Length + "/" + t.GetComponentsInChildren<Transform>().Length + " act " + t.gameObject.activeInHierarchy)));
 
             Assert.Contains("Up to '" + name + "'.", m_host.Type("selnovia skyisland 1"));
             Vector3 at = m_host.Player.transform.position;

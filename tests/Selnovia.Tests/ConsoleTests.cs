@@ -60,7 +60,7 @@ namespace Selnovia.Tests
         public void NavySendsAnEnemyShipWithACrewAtSeaAndClearRemovesIt()
         {
             Assert.Contains("Face open water", m_host.Type("selnovia navy karve"));
-            Vector3 sea = SeaSteps.Sea(3000f);
+            Vector3 home = P.transform.position, sea = SeaSteps.Sea(3000f);
             P.TeleportTo(sea + Vector3.up, Quaternion.LookRotation(new Vector3(sea.x, 0f, sea.z)), true);
             Frames.Run(3);
 
@@ -72,7 +72,7 @@ namespace Selnovia.Tests
             Assert.Contains("Removed 1 enemy ship(s).", m_host.Type("selnovia navy clear"));
             Assert.DoesNotContain(Object.FindObjectsByType<Ship>(FindObjectsSortMode.None), EnemyShips.IsEnemy);
             Assert.DoesNotContain(Creatures(), c => c.m_nview.GetZDO().GetInt(EnemyShips.ZCrew, 0) != 0);
-            P.TeleportTo(Vector3.up * 40f, Quaternion.identity, true);
+            P.TeleportTo(home, Quaternion.identity, true);
             Frames.Run(3);
         }
 
@@ -133,7 +133,7 @@ namespace Selnovia.Tests
         {
             Assert.Contains("Spawned one of each aspect in a ring", m_host.Type("selnovia zoo", 10));
             Character[] zoo = Creatures();
-            Assert.True(zoo.Length == 10, string.Join(", ", zoo.Select(c => c.name + " " + Aspects.Get(c) + " " + c.transform.position)));
+            Assert.Equal(10, zoo.Length);
             Assert.Equal(10, zoo.Select(c => Aspects.Get(c)).Distinct().Count());
             Assert.All(zoo, c => Assert.Equal("Boar", Utils.GetPrefabName(c.gameObject)));
             Assert.All(zoo, c => Assert.InRange(Vector3.Distance(c.transform.position, P.transform.position), 8f, 10.5f));
@@ -176,8 +176,10 @@ namespace Selnovia.Tests
             ZDO z = boar.m_nview.GetZDO();
             Assert.Contains("Updated 1 of your companions within 30 m", m_host.Type("selnovia level 4"));
             Assert.Equal(4, z.GetInt(Progression.ZLevel));
+            Plugin.XpMultiplier.Value = 3f;
             m_host.Type("selnovia xp 10");
-            Assert.Equal(10f, z.GetFloat(Progression.ZXp), 1);
+            Plugin.XpMultiplier.Value = 1f;
+            Assert.Equal(10f * Genes.XpMult(boar), z.GetFloat(Progression.ZXp), 1); // the XP multiplier is cancelled, traits count
             Assert.Contains("Friendship set", m_host.Type("selnovia friend 120"));
             Assert.Equal(100f, z.GetFloat(Progression.ZFriend));
             Assert.Contains("selnovia xp <amount> | selnovia level <n>", m_host.Type("selnovia xp lots"));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -15,6 +14,7 @@ namespace Selnovia.Tests
         {
             m_host = host;
             m_home = host.Player.transform.position;
+            Plugin.AlphaChance.Value = 0f; // no chance alphas (the alpha command still makes one)
             foreach (string food in host.Player.GetMaxHealth() < 100f ? new[] { "CookedMeat", "CookedDeerMeat", "CookedWolfMeat" } : new string[0])
             {
                 Inventory bag = host.Player.GetInventory();
@@ -42,20 +42,8 @@ namespace Selnovia.Tests
             Frames.Step();
         }
 
-        /// <summary>Does the deed, runs frames and returns what was printed meanwhile.</summary>
-        internal static string Run(int frames, Action deed = null)
-        {
-            var old = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try
-            {
-                deed?.Invoke();
-                Frames.Run(frames);
-            }
-            finally { System.Console.SetOut(old); }
-            return output.ToString();
-        }
+        /// <summary>Runs frames and returns what was printed meanwhile.</summary>
+        private static string Run(int frames) => Host.Printed(() => Frames.Run(frames));
 
         /// <summary>The creature of that prefab that came into the world last.</summary>
         internal static Character Newest(string prefab) =>
@@ -231,8 +219,9 @@ namespace Selnovia.Tests
             string said = Run(60);
             Assert.Contains("Ring 2: The Wildlands", said);
             Assert.Contains("Creatures here grow stronger.", said);
-            Transform rings = Minimap.instance.m_mapImageSmall.transform.Find("cb_map_rings");
-            Assert.True(rings.GetComponent<UnityEngine.UI.RawImage>().texture.width == 1024);
+            var rings = Minimap.instance.m_mapImageSmall.transform.Find("cb_map_rings").GetComponent<UnityEngine.UI.RawImage>();
+            Assert.True(rings.enabled);
+            Assert.Equal(1024, rings.texture.width);
         }
 
         [Fact]
@@ -294,7 +283,7 @@ namespace Selnovia.Tests
             var kill = new HitData();
             kill.m_damage.m_blunt = 1e6f;
             kill.SetAttacker(m_host.Player);
-            string said = Run(5, () => king.Damage(kill));
+            string said = Host.Printed(() => { king.Damage(kill); Frames.Run(5); });
             Assert.Contains("defeated\n<size=20>Your world now follows your progress", said);
             var wares = haldor.GetAvailableItems().Select(i => i.m_prefab.name).ToList();
             UnityEngine.Object.Destroy(haldor.gameObject);

@@ -30,6 +30,7 @@ namespace Selnovia.Tests
         public void AtAMarketStoneTheWindowBuysAListingPostsAndFillsWantedOrdersAndCloses()
         {
             Inventory bag = m_host.Player.GetInventory();
+            bag.RemoveAll();
             bag.AddItem("Coins", 200, 1, 0, 0, "");
             bag.AddItem("Wood", 10, 1, 0, 0, "");
             ZNetPeer sam = m_host.Join("Sam", 88);
@@ -117,6 +118,7 @@ namespace Selnovia.Tests
         {
             Assert.Equal(3, Market.Listings.Count + Market.Orders.Count);
             GameObject stone = m_host.Build(MarketStoneSetup.Prefab, m_host.Player.transform.position + new Vector3(2f, 0f, 0f));
+            Frames.Step(61f);   // the market looks for old posts at most once a minute
             m_host.Use(stone);
             Assert.Equal(new[] { 2 }, Market.Listings.Select(l => l.Id));
             Assert.Empty(Market.Orders);

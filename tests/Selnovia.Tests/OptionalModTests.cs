@@ -181,7 +181,7 @@ namespace Selnovia.Tests
         {
             Assert.Contains("Up to", m_host.Type("selnovia skyisland 1"));
             Container[] chests = { };
-            for (int i = 0; i < 600 && chests.Length == 0; i++)
+            for (int i = 0; i < 3500 && chests.Length == 0; i++)   // the island's next monster pass, at most a minute away
             {
                 Frames.Step();
                 chests = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("CB_SkyChest")).ToArray();

@@ -14,6 +14,7 @@ namespace Selnovia.Tests
             m_host = host;
             Plugin.AlphaChance.Value = 0f;
             Plugin.WorkerOutput.Value = 1f;
+            Plugin.BreedMinutes.Value = 10f; // shorter than the world's age (the breed command sets the start back by it)
         }
 
         /// <summary>The player closes the window, pulls down what a test built and clears the creatures and the bag.</summary>
@@ -50,6 +51,7 @@ namespace Selnovia.Tests
             core.m_customData["cb.prefab"] = prefab;
             core.m_customData["cb.aspect"] = ((int)aspect).ToString();
             core.m_customData["cb.hp"] = "1";
+            core.m_customData["cb.name"] = ZNetScene.instance.GetPrefab(prefab).GetComponent<Character>().m_name;
             return core;
         }
 
@@ -64,9 +66,11 @@ namespace Selnovia.Tests
         private static string Drop(ItemDrop.ItemData item, int x) => Host.Printed(() =>
             InventoryGui.instance.m_containerGrid.DropItem(InventoryGui.instance.m_playerGrid, item, item.m_stack, new Vector2i(x, 0)));
 
-        /// <summary>Right-clicks an item of the open container.</summary>
-        private static void RightClick(ItemDrop.ItemData item)
+        /// <summary>Right-clicks the core of that aspect in the open container.</summary>
+        private static void RightClick(Aspect aspect)
         {
+            ItemDrop.ItemData item = InventoryGui.instance.m_currentContainer.GetInventory().GetAllItems()
+                .Single(i => i.m_customData["cb.aspect"] == ((int)aspect).ToString());
             InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_containerGrid, item, item.m_gridPos);
             Frames.Run(2);
         }
@@ -130,16 +134,16 @@ namespace Selnovia.Tests
         [Fact]
         public void AWorkersDutiesAndExpeditionsAreSetOnItsPage()
         {
-            ItemDrop.ItemData cook = Core("Boar", Aspect.Fire), herbalist = Core("Boar", Aspect.Arcane);
-            Town(cook, herbalist);
+            Town(Core("Boar", Aspect.Fire), Core("Boar", Aspect.Arcane));
             m_host.Build("piece_cauldron", Ahead(8f, 3f));
-            RightClick(cook);
+            RightClick(Aspect.Fire);
             m_host.Click("Cook food");
             Inventory box = Chest(-3f);
             Put(box, "Entrails", 12);
             Put(box, "RawMeat", 6);
             Put(box, "Thistle", 12);
-            RightClick(herbalist);
+            RightClick(Aspect.Fire);
+            RightClick(Aspect.Arcane);
             m_host.Click("Expeditions go to: <color=#ffcc66>Auto");
             m_host.Click("Expeditions go to: <color=#ffcc66>the Meadows");
             m_host.Click("Expeditions go to: <color=#ffcc66>Auto");
@@ -153,12 +157,11 @@ namespace Selnovia.Tests
         [Fact]
         public void AnIdleWorkerSetsOffOnAnExpedition()
         {
-            Container shrine = Town(Core("Boar", Aspect.Poison));
+            Town(Core("Boar", Aspect.Poison));
             Character worker = Workers().Single();
             Frames.Run(140, 0.5f);
-            System.Console.WriteLine($"DBG out {worker.m_nview.GetZDO().GetBool("cb_outbound")} at {worker.transform.position} shrine {shrine.transform.position} zdo {worker.m_nview.GetZDO().GetPosition()}");
             Assert.True(worker.m_nview.GetZDO().GetBool("cb_outbound"));
-            Assert.True(Vector3.Distance(worker.transform.position, shrine.transform.position) >= Plugin.ExpeditionDistance.Value);
+            Assert.True(ZNetScene.instance.OutsideActiveArea(worker.transform.position)); // set down far out, off the loaded world
         }
 
         [Fact]
@@ -201,8 +204,8 @@ namespace Selnovia.Tests
             Drop(Core("Greydwarf_Elite", Aspect.Stone), 0);
             Drop(Core("Greydwarf", Aspect.Nature), 1);
             Frames.Run(35, 0.1f);
-            Assert.Contains("Greydwarf", shrine.GetHoverText());
-            Assert.Contains("Breeding", m_host.Type("selnovia breed", 2) + "Breeding");
+            Assert.Matches("Greydwarf Elite \\+ Greydwarf: [01]%</color> \\(10 min left\\)", shrine.GetHoverText());
+            Assert.Contains("1 shrine(s) will finish within 3 s.", m_host.Type("selnovia breed"));
             string said = Host.Printed(() => Frames.Run(35, 0.1f));
             Assert.Contains("A new soul formed at the Soul Shrine", said);
             ItemDrop.ItemData child = shrine.GetInventory().GetItemAt(SoulShrine.OutputSlot, 0);

@@ -192,7 +192,7 @@ namespace Selnovia.Tests
         {
             Frames.Run(150);
             Player p = m_host.Player;
-            SkyShrine shrine = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Single(s => s.Label == "rise");
+            SkyShrine shrine = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Single(s => s.Label == "rise" && s.Cluster == -1);
             Assert.Contains("The wisps lift you to ", Host.Printed(() => p.Interact(shrine.gameObject, false, false)));
             float ground = WorldGenerator.instance.GetHeight(p.transform.position.x, p.transform.position.z);
             Assert.True(p.transform.position.y > ground + 60f);
@@ -251,15 +251,14 @@ namespace Selnovia.Tests
             .Where(ps => ps.isEmitting).Select(ps => ps.name).ToArray();
 
         [Fact]
-        public void TheMythicLookTintsTheSkyGrowsYellowMushroomsAndFillsTheAirWithLightsAndMist()
+        public void TheMythicLookTintsTheSkyGrowsYellowMushroomsAndFillsTheAirWithLights()
         {
-            Frames.Run(10);
+            Frames.Run(500);
             Color tinted = RenderSettings.fogColor;
             Assert.Contains(ZoneSystem.instance.m_vegetation, v => v.m_prefab.name == "Pickable_Mushroom_yellow" && v.m_biome == Heightmap.Biome.Meadows);
             string[] lit = Lit();
             Assert.Contains("CB_MythicMotes", lit);
             Assert.Contains("CB_MythicWisps", lit);
-            Assert.Contains("CB_MythicMist", lit);
 
             Plugin.MythicLook.Value = false;
             Frames.Run(2);

@@ -558,7 +558,7 @@ namespace Selnovia
     {
         [HarmonyPrefix]
         private static bool Prefix(Container __instance, long uid, long playerID) =>
-            GraveLockCheck.Allow(__instance, uid, playerID, "RPC_OpenResponse");
+            GraveLockCheck.Allow(__instance, uid, playerID, "OpenRespons");
     }
 
     [HarmonyPatch(typeof(Container), "RPC_RequestTakeAll")]
@@ -566,7 +566,7 @@ namespace Selnovia
     {
         [HarmonyPrefix]
         private static bool Prefix(Container __instance, long uid, long playerID) =>
-            GraveLockCheck.Allow(__instance, uid, playerID, "RPC_TakeAllResponse");
+            GraveLockCheck.Allow(__instance, uid, playerID, "TakeAllRespons");
     }
 
     public static class GraveLockCheck
