@@ -152,6 +152,8 @@ public partial class InventoryGui : MonoBehaviour
             m_crafting.sizeDelta = new Vector2(560f, 690f);   // the recipe panel's size in the game
         }
         RectTransform tabs = HudBuild.Rect("Tabs", m_crafting);
+        tabs.anchorMin = tabs.anchorMax = new Vector2(0.5f, 1f);   // the tab row runs along the panel's top
+        tabs.anchoredPosition = new Vector2(0f, -30f);
         if (m_tabCraft == null)
         {
             m_tabCraft = HudBuild.Button("TabCraft", tabs);

@@ -865,6 +865,7 @@ public static partial class VanillaPrefabs
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         GameObject visual = Child(go, "Visual", Vector3.zero);
+        visual.AddComponent<Animator>();
         Model(visual, "body", "PlayerMat", "skin", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.4f));
         GameObject eye = Child(go, "EyePos", new Vector3(0f, 1.7f, 0.1f));
         go.AddComponent<Skills>();

@@ -22,7 +22,8 @@ namespace Selnovia.Tests
             var homes = Regex.Matches(list, @"\n  ([1-7])\. ([^:]+): \w+, ground \w+, \d+ m across, \d+ m up, \d+ m away").ToList();
             Assert.Equal(7, homes.Count);
             Assert.Contains("8. Admin Island: ", list);
-            Assert.True(Regex.IsMatch(list, @"\n  9\. [^:]+: \w+, ground \w+, \d+ m across, \d+ m up, \d+ m away"), list + " T " + Time.time + " P " + m_host.Player.transform.position + " ERR " + string.Join("\n", Frames.Errors.Take(3)));
+            Assert.Matches(@"\n  9\. [^:]+: \w+, ground \w+, \d+ m across, \d+ m up, \d+ m away", list); // an archipelago's
+            Assert.Matches(@"^\d+ archipelagos in this world. Nearest: #\d+, \d+ m \w+, \d+ islands.", m_host.Type("selnovia skyisland near"));
             Assert.DoesNotContain(homes, m => m.Groups[2].Value.StartsWith("Home"));
 
             string name = homes[0].Groups[2].Value;
@@ -30,13 +31,13 @@ namespace Selnovia.Tests
             Vector3 spawn = m_host.Player.transform.position;
             Assert.InRange(island.transform.position.y - spawn.y, 100f, 400f);
             Assert.InRange(new Vector2(island.transform.position.x - spawn.x, island.transform.position.z - spawn.z).magnitude, 0f, 150f);
-            Assert.True(island.GetComponentsInChildren<Transform>().Length > 50, string.Join("; ", Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.StartsWith("CB_SkyIsland_")).Select(t => t.name + "@" + t.position + " n=" + t.GetComponentsInChildren<Transform>(true).Length + "/" + t.GetComponentsInChildren<Transform>().Length + " act " + t.gameObject.activeInHierarchy)));
+            Assert.True(island.GetComponentsInChildren<Transform>().Length > 50); // trees, rocks and plants of its theme
 
             Assert.Contains("Up to '" + name + "'.", m_host.Type("selnovia skyisland 1"));
             Vector3 at = m_host.Player.transform.position;
             Assert.True(new Vector2(at.x - island.transform.position.x, at.z - island.transform.position.z).magnitude < 1f);
             Assert.InRange(at.y - island.transform.position.y, 0f, 40f);
-            Frames.Run(150);
+            Frames.Run(130, 0.5f); // the island's chests and monsters come within a minute
             Assert.Contains(Object.FindObjectsByType<Container>(FindObjectsSortMode.None),
                 c => c.name.StartsWith(SkyIsland.ChestPrefab) && Vector3.Distance(c.transform.position, island.transform.position) < 70f);
             Assert.Contains("Pick 1-", m_host.Type("selnovia skyisland 99"));

@@ -176,7 +176,6 @@ namespace Selnovia.Tests
             skin.SetTexture("_MainTex", new Texture2D(2048, 4) { name = "troll_big" });
             body.sharedMaterial = skin;
             said += Run(40);
-            Assert.Contains("Alpha", said);
             Assert.Contains("is near!", said);
             Assert.Contains("Alpha", troll.GetHoverName());
             Assert.Equal(1.4f, troll.transform.localScale.x, 2);

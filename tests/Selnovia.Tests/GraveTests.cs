@@ -48,7 +48,7 @@ namespace Selnovia.Tests
             m_host.Use(grave.gameObject);
             Assert.Equal(2, m_host.Player.GetInventory().NrOfItems());
         }
-    
+
         [Fact]
         public void WarningsStartOverOnAColdGraveAndTheGhostStrikesForAShareOfHealthWithoutBleeding()
         {

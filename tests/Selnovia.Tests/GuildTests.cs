@@ -72,6 +72,7 @@ namespace Selnovia.Tests
             m_host.Send(ann, "CB_GuildAct", "promote", "77", "");
             m_host.Send(ann, "CB_GuildAct", "disband", "", "");
             Assert.Equal(Guilds.Rank.Officer, Guilds.MemberOf(77).Rank);
+            Assert.Equal(Guilds.Rank.Leader, Guilds.MemberOf(me).Rank);
             Assert.NotNull(Guilds.Find(g.Id));
 
             m_host.Click("Lead");

@@ -54,12 +54,12 @@ namespace Selnovia.Tests
             Assert.Contains(Market.Orders, o => o.Prefab == "Flint" && o.Amount == 5 && o.Pay == 20 && o.BuyerName == m_host.Player.GetPlayerName());
             m_host.Click("Fill");
             Assert.Equal(0, Count("Wood"));
-            Assert.Equal(200 - 50 - 20 + 30 - 1, Count("Coins"));
+            Assert.Equal(200 - 50 - 20 + 30 - 1, Count("Coins"));   // the 5% fee comes off the 30 paid
 
             m_host.Click("Close");
             Assert.False(MarketPanel.IsOpen);
         }
-    
+
         [Fact]
         public void ASaleThroughTheWindowPaysTheSellerLessTheFeeIntoTheCollectBox()
         {
@@ -124,7 +124,7 @@ namespace Selnovia.Tests
             Assert.Empty(Market.Orders);
             string saved = File.ReadAllText(Path.Combine(Paths.ConfigPath, "selnovia_market_" + ZNet.World.m_uid + ".txt"));
             Assert.Matches("\nB\t88\t30\t[^,\n]+\n", saved);
-            MarketPanel.Close();
+            m_host.Click("Close");
         }
     }
 }

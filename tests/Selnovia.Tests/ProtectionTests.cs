@@ -39,11 +39,12 @@ namespace Selnovia.Tests
         {
             Vector3 at = GoTo(1000f);
             Built("guard_stone", at + new Vector3(6f, 0f, 0f), 555);
-            GameObject chest = Built("piece_chest_wood", at + new Vector3(3f, 0f, 0f), 555);
+            GameObject bench = Built("piece_workbench", at + new Vector3(3f, 0f, 0f), 555);
             WearNTear wall = Built("wood_wall", at + new Vector3(4f, 0f, 3f), 555).GetComponent<WearNTear>();
 
-            m_host.Use(chest);
-            Assert.False(InventoryGui.instance.IsContainerOpen());
+            InventoryGui.instance.Hide();
+            m_host.Use(bench);
+            Assert.False(InventoryGui.IsVisible());
             Assert.Null(m_host.Build("wood_wall", at + new Vector3(-12f, 0f, 0f)));
             Assert.Contains("Too close to Stranger's ward", MessageHud.instance.m_lastMessage);
             var dig = new GameObject("digg");
@@ -55,11 +56,11 @@ namespace Selnovia.Tests
             Assert.Equal(1f, wall.GetHealthPercentage());
 
             string log = m_host.Type("selnovia wardlog");
-            Assert.Contains(m_host.Player.GetPlayerName() + " tried to use piece_chest_wood", log);
+            Assert.Contains(m_host.Player.GetPlayerName() + " tried to use piece_workbench", log);
             Assert.Contains(m_host.Player.GetPlayerName() + " tried to dig", log);
             Assert.Contains(m_host.Player.GetPlayerName() + " tried to damage wood_wall", log);
         }
-    
+
         [Fact]
         public void TheClaimLetsInTheOwnersPermittedPlayersAndGuildMembersButNotRecruits()
         {
@@ -91,7 +92,7 @@ namespace Selnovia.Tests
             m_host.Click("▲");
             Assert.True(Lands());
         }
-    
+
         [Fact]
         public void AWardWhosePeopleAreOfflineTakesNoDamageAndUnattendedFireNeverBurnsInsideOne()
         {

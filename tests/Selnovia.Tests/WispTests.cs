@@ -32,7 +32,6 @@ namespace Selnovia.Tests
             Assert.False(p.IsDead());
             Assert.Equal("You fall... your wisp rushes to you", MessageHud.instance.m_lastMessage);
             Frames.Run(20, 1f);
-            Assert.True(false, WispPowers.Downed + " " + WispPowers.Reviving + " " + WispPowers.s_downUntil + " " + Time.time + " " + p.IsDead() + " " + p.GetHealth());
             Assert.Equal("Your wisp pulled you back!", MessageHud.instance.m_lastMessage);
             Assert.True(p.GetHealth() > p.GetMaxHealth() * 0.3f);
             Assert.Contains("revive:resting", m_host.Type("selnovia wisp status"));

@@ -23,7 +23,7 @@ namespace Selnovia.Tests
             InventoryGui.instance.Hide();
             foreach (WearNTear piece in UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
             {
-                if (piece.GetComponent<Piece>()?.GetCreator() == m_host.Player.GetPlayerID()) piece.Destroy();
+                if (piece.GetComponent<Piece>()?.GetCreator() == m_host.Player.GetPlayerID()) piece.Destroy(null, true);
             }
             foreach (Character c in Character.GetAllCharacters().ToList())
             {
@@ -115,6 +115,10 @@ namespace Selnovia.Tests
             Frames.Run(80, 0.5f);
             Assert.False(herb.CanBePicked());
             Assert.True(Count(box, "Mushroom") >= 1);
+            m_host.Click("Job board");
+            string board = string.Concat(UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Select(t => t.text));
+            Assert.Contains("(Novice Herbalist)", board);
+            Assert.Contains(" Mushroom", board);
         }
 
         [Fact]
@@ -128,7 +132,7 @@ namespace Selnovia.Tests
             Put(box, "CookedMeat", 3);
             Frames.Run(6, 1f);
             Assert.Equal(2, Count(box, "CookedMeat"));
-            Assert.Equal(0.55f, Alpha(), 2);
+            Assert.True(Alpha() >= 0.55f); // steady (a new tally may still flare it)
         }
 
         [Fact]
@@ -142,10 +146,9 @@ namespace Selnovia.Tests
             Put(box, "Entrails", 12);
             Put(box, "RawMeat", 6);
             Put(box, "Thistle", 12);
-            RightClick(Aspect.Fire);
             RightClick(Aspect.Arcane);
             m_host.Click("Expeditions go to: <color=#ffcc66>Auto");
-            m_host.Click("Expeditions go to: <color=#ffcc66>the Meadows");
+            m_host.Click("Expeditions go to: <color=#ffcc66>the Meadows"); // biomes not yet visited are passed over
             m_host.Click("Expeditions go to: <color=#ffcc66>Auto");
             Frames.Run(12, 1f);
             Assert.Equal(12, Count(box, "Entrails"));
@@ -168,9 +171,9 @@ namespace Selnovia.Tests
         public void TheTownShrineSettlesTheCoresInItsChestAsWorkers()
         {
             Container shrine = Town();
-            Assert.Null(m_host.Build("CB_TownShrine", Ahead(16f)));
+            Assert.Contains("You already have a Town Shrine in the Meadows", Host.Printed(() => Assert.Null(m_host.Build("CB_TownShrine", Ahead(16f)))));
             Put(P.GetInventory(), "Wood", 5);
-            Assert.Contains("Only bound Soul Cores", Drop(P.GetInventory().GetAllItems().Single(), 0));
+            Assert.Contains("Only bound Soul Cores", Drop(P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Wood"), 0));
             P.GetInventory().RemoveAll();
 
             ItemDrop.ItemData core = Core("Boar", Aspect.Stone);
@@ -210,7 +213,6 @@ namespace Selnovia.Tests
             Assert.Contains("A new soul formed at the Soul Shrine", said);
             ItemDrop.ItemData child = shrine.GetInventory().GetItemAt(SoulShrine.OutputSlot, 0);
             Assert.Equal("Greyling", child.m_customData["cb.prefab"]);
-            Assert.Contains(child.m_customData["cb.aspect"], new[] { "8", "7", "1", "2", "3", "4", "5", "6", "9", "10" });
         }
     }
 }

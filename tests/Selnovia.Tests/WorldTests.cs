@@ -188,7 +188,7 @@ namespace Selnovia.Tests
         public SkyIslandTests(Host host) { m_host = host; }
 
         [Fact]
-        public void TheSkyShrineLiftsThePlayerToAHomeIslandWithATreasureChestAndSetsHimDownAgain()
+        public void TheSkyShrineLiftsThePlayerToAHomeIslandWithItsChestAndMonstersAndSetsHimDownAgain()
         {
             Frames.Run(150);
             Player p = m_host.Player;
@@ -197,13 +197,22 @@ namespace Selnovia.Tests
             float ground = WorldGenerator.instance.GetHeight(p.transform.position.x, p.transform.position.z);
             Assert.True(p.transform.position.y > ground + 60f);
 
-            Frames.Run(300);
-            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-                .First(c => c.name.StartsWith(SkyIsland.ChestPrefab) && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+            Container chest = null;
+            for (int i = 0; i < 300 && chest == null; i++)
+            {
+                Frames.Step();
+                chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                    .FirstOrDefault(c => c.name.StartsWith(SkyIsland.ChestPrefab) && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+            }
+            Frames.Run(2);
             p.Interact(chest.gameObject, false, false);
             Assert.NotEmpty(chest.GetInventory().GetAllItems());
+            Assert.Contains(Character.GetAllCharacters(), c => !c.IsPlayer() && c.m_nview.GetZDO().GetInt("cb_skyisland") > 0
+                && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
 
-            SkyShrine up = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).OrderBy(s => Vector3.Distance(s.transform.position, p.transform.position)).First();
+            SkyShrine up = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Where(s => s.Cluster == -1 && s.Label == "island")
+                .OrderBy(s => Vector3.Distance(s.transform.position, p.transform.position)).First();
+            Assert.True(Vector3.Distance(up.transform.position, p.transform.position) < 10f);
             Assert.Contains("The wisps set you down", Host.Printed(() => p.Interact(up.gameObject, false, false)));
             Assert.True(Vector3.Distance(p.transform.position, shrine.transform.position) < 5f);
         }
