@@ -6,9 +6,10 @@ using UnityEngine;
 /// <summary>Shared harvest helpers: health on the ZDO, drops around a point, removal.</summary>
 public static partial class HarvestUtil
 {
-    public static float GetHealth(ZNetView nview, float fallback)
+    /// <summary>Health on the ZDO when networked, else the health kept on the object (below 0: still full).</summary>
+    public static float GetHealth(ZNetView nview, float max, float local)
     {
-        return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, fallback) : fallback;
+        return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, max) : (local < 0f ? max : local);
     }
 
     public static void SetHealth(ZNetView nview, float health)
@@ -28,6 +29,21 @@ public static partial class HarvestUtil
         }
         hit.ApplyResistance(mods, out HitData.DamageModifier _);
         return hit.GetTotalDamage();
+    }
+
+    /// <summary>Lands a hit: the damage (at least minDamage), the hit effect and the health left, written back.
+    /// Returns false when the hit did nothing.</summary>
+    public static bool Hit(HitData hit, HitData.DamageModifiers mods, int minToolTier, float minDamage, EffectList hitEffect, ZNetView nview, ref float health)
+    {
+        float damage = Resolve(hit, mods, minToolTier);
+        if (damage <= 0f || damage < minDamage)
+        {
+            return false;
+        }
+        hitEffect?.Create(hit.m_point, Quaternion.identity);
+        health -= damage;
+        SetHealth(nview, health);
+        return true;
     }
 
     public static void Drop(DropTable table, Vector3 at, float radius)
@@ -109,11 +125,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
 
     public float GetHealth()
     {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            return HarvestUtil.GetHealth(m_nview, m_health);
-        }
-        return m_localHealth < 0f ? m_health : m_localHealth;
+        return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
     }
 
     public DestructibleType GetDestructibleType()
@@ -139,15 +151,12 @@ public partial class Destructible : MonoBehaviour, IDestructible
         {
             return;
         }
-        float damage = HarvestUtil.Resolve(hit, m_damages, m_minToolTier);
-        if (damage <= 0f || damage < m_minDamageTreshold)
+        float health = GetHealth();
+        if (!HarvestUtil.Hit(hit, m_damages, m_minToolTier, m_minDamageTreshold, m_hitEffect, m_nview, ref health))
         {
             return;
         }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-        float health = GetHealth() - damage;
         m_localHealth = health;
-        HarvestUtil.SetHealth(m_nview, health);
         m_onDamaged?.Invoke();
         if (health <= 0f)
         {
@@ -224,7 +233,7 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? HarvestUtil.GetHealth(m_nview, m_health) : (m_localHealth < 0f ? m_health : m_localHealth);
+        return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
     }
 
     public void Damage(HitData hit)
@@ -233,15 +242,12 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        float damage = HarvestUtil.Resolve(hit, m_damageModifiers, m_minToolTier);
-        if (damage <= 0f)
+        float health = GetHealth();
+        if (!HarvestUtil.Hit(hit, m_damageModifiers, m_minToolTier, 0f, m_hitEffect, m_nview, ref health))
         {
             return;
         }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-        float health = GetHealth() - damage;
         m_localHealth = health;
-        HarvestUtil.SetHealth(m_nview, health);
         if (health <= 0f)
         {
             m_destroyed = true;
@@ -288,7 +294,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? HarvestUtil.GetHealth(m_nview, m_health) : (m_localHealth < 0f ? m_health : m_localHealth);
+        return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
     }
 
     public void Damage(HitData hit)
@@ -297,15 +303,12 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        float damage = HarvestUtil.Resolve(hit, m_damageModifiers, m_minToolTier);
-        if (damage <= 0f)
+        float health = GetHealth();
+        if (!HarvestUtil.Hit(hit, m_damageModifiers, m_minToolTier, 0f, m_hitEffect, m_nview, ref health))
         {
             return;
         }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-        float health = GetHealth() - damage;
         m_localHealth = health;
-        HarvestUtil.SetHealth(m_nview, health);
         if (health <= 0f)
         {
             m_destroyed = true;
@@ -354,7 +357,7 @@ public partial class TreeBase : MonoBehaviour, IDestructible, Hoverable
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? HarvestUtil.GetHealth(m_nview, m_health) : (m_localHealth < 0f ? m_health : m_localHealth);
+        return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
     }
 
     public void Damage(HitData hit)
@@ -363,15 +366,12 @@ public partial class TreeBase : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        float damage = HarvestUtil.Resolve(hit, m_damageModifiers, m_minToolTier);
-        if (damage <= 0f)
+        float health = GetHealth();
+        if (!HarvestUtil.Hit(hit, m_damageModifiers, m_minToolTier, 0f, m_hitEffect, m_nview, ref health))
         {
             return;
         }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-        float health = GetHealth() - damage;
         m_localHealth = health;
-        HarvestUtil.SetHealth(m_nview, health);
         if (health <= 0f)
         {
             Shake();
@@ -432,7 +432,7 @@ public partial class TreeLog : MonoBehaviour, IDestructible, Hoverable
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? HarvestUtil.GetHealth(m_nview, m_health) : (m_localHealth < 0f ? m_health : m_localHealth);
+        return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
     }
 
     public void Damage(HitData hit)
@@ -441,15 +441,12 @@ public partial class TreeLog : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        float damage = HarvestUtil.Resolve(hit, m_damages, m_minToolTier);
-        if (damage <= 0f)
+        float health = GetHealth();
+        if (!HarvestUtil.Hit(hit, m_damages, m_minToolTier, 0f, m_hitEffect, m_nview, ref health))
         {
             return;
         }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-        float health = GetHealth() - damage;
         m_localHealth = health;
-        HarvestUtil.SetHealth(m_nview, health);
         if (health <= 0f)
         {
             m_destroyed = true;
