@@ -197,8 +197,11 @@ namespace Selnovia.Tests
             float ground = WorldGenerator.instance.GetHeight(p.transform.position.x, p.transform.position.z);
             Assert.True(p.transform.position.y > ground + 60f);
 
+            // The island's chest and monster timers carry over from earlier worlds: give them up to 70 s.
             Container chest = null;
-            for (int i = 0; i < 300 && chest == null; i++)
+            bool IslandMonster(Character c) => !c.IsPlayer() && c.m_nview.GetZDO().GetInt("cb_skyisland") > 0
+                && Vector3.Distance(c.transform.position, p.transform.position) < 150f;
+            for (int i = 0; i < 3500 && (chest == null || !Character.GetAllCharacters().Any(IslandMonster)); i++)
             {
                 Frames.Step();
                 chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
@@ -207,8 +210,7 @@ namespace Selnovia.Tests
             Frames.Run(2);
             p.Interact(chest.gameObject, false, false);
             Assert.NotEmpty(chest.GetInventory().GetAllItems());
-            Assert.Contains(Character.GetAllCharacters(), c => !c.IsPlayer() && c.m_nview.GetZDO().GetInt("cb_skyisland") > 0
-                && Vector3.Distance(c.transform.position, p.transform.position) < 150f);
+            Assert.Contains(Character.GetAllCharacters(), IslandMonster);
 
             SkyShrine up = Object.FindObjectsByType<SkyShrine>(FindObjectsSortMode.None).Where(s => s.Cluster == -1 && s.Label == "island")
                 .OrderBy(s => Vector3.Distance(s.transform.position, p.transform.position)).First();
