@@ -399,6 +399,7 @@ namespace Selnovia
             {
                 Console.instance.Print("No prefab " + prefabName);
                 Aspects.PendingAspect = Aspect.None;
+                Genes.ClearPending();
                 return null;
             }
             Vector3 face = p.transform.position - pos;

@@ -12,7 +12,7 @@ namespace Selnovia
         /// <summary>Sets every stacking item's stack size from the setting (at load and when it changes).</summary>
         public static void Apply()
         {
-            if (ObjectDB.instance == null) return;
+            if (ObjectDB.instance == null || !License.Active) return;
             int want = Plugin.StackSize.Value;
             int changed = 0;
             foreach (GameObject prefab in ObjectDB.instance.m_items)

@@ -353,6 +353,7 @@ namespace Selnovia
                     }
                     s_tinted[(baseMat, a, shiny)] = tinted;
                     s_tinted[(tinted, a, shiny)] = tinted;
+                    s_original[tinted] = baseMat;
                 }
                 if (mats[j] != tinted)
                 {

@@ -196,8 +196,10 @@ namespace Selnovia.Tests
             Assert.True(Genes.IsAlpha(alpha));
             Assert.Equal(2, Genes.Traits(alpha).Count);
 
+            Assert.Contains("No prefab Nope", m_host.Type("selnovia alpha Nope"));
             Play.Spawn(m_host, "Greydwarf 1 Beast");
             Character beast = Creatures().Single(c => c != alpha);
+            Assert.False(Genes.IsAlpha(beast));
             Assert.Contains("Greydwarf: Beast  fire Normal", m_host.Type("selnovia aspects"));
 
             float speed = beast.m_speed;

@@ -206,6 +206,8 @@ namespace Selnovia.Tests
             Assert.Contains("Seasoned", boar.GetHoverName());
             Assert.Equal(size * 1.08f, boar.transform.localScale.x, 2);
             Assert.DoesNotContain(boar.GetComponentsInChildren<Transform>(), t => t.name == "cb_eye");
+            Material coat = boar.m_visual.transform.Find("body").GetComponent<Renderer>().sharedMaterial;
+            Assert.Equal("boar_mat_cb_" + Aspects.Get(boar) + "_s2", coat.name); // tinted once, from the game's own coat
             Assert.Contains("grew into the rank of Elder!", m_host.Type("selnovia level 16", 80));
             Assert.Equal(2, boar.GetComponentsInChildren<Transform>().Count(t => t.name == "cb_eye"));
         }

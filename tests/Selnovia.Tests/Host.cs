@@ -147,6 +147,7 @@ namespace Selnovia.Tests
 
         public void Dispose()
         {
+            Plugin.StackSize.Value = 0; // the game's own stack sizes again: the vanilla prefabs outlive the host
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             PrefabManager.ResetAll();
             Chainloader.Reset();

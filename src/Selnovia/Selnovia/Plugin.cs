@@ -311,13 +311,16 @@ namespace Selnovia
             PrefabManager.OnVanillaPrefabsAvailable += DyeVatSetup.Register;
             PrefabManager.OnVanillaPrefabsAvailable += RegisterEffectsOnce;
             PrefabManager.OnVanillaPrefabsAvailable += StackSizes.Apply;
-            PrefabManager.OnVanillaPrefabsAvailable += LootLog.Hook;
-            PrefabManager.OnVanillaPrefabsAvailable += EpicLootCompat.AddMissingCreatureTables;
             CoreCommands.Register();
             GuildChatCommand.Register();
             var harmony = new Harmony(Guid);
             harmony.PatchAll();
             License.Install(gameObject, harmony);
+            if (License.Active)
+            {
+                PrefabManager.OnVanillaPrefabsAvailable += LootLog.Hook;
+                PrefabManager.OnVanillaPrefabsAvailable += EpicLootCompat.AddMissingCreatureTables;
+            }
             Log.LogInfo(Name + " " + Version + " loaded");
         }
 
