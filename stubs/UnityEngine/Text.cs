@@ -40,6 +40,7 @@ namespace UnityEngine
         }
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public partial class TextMesh : Component
     {
         public string text { get; set; } = "";

@@ -1,4 +1,4 @@
-// Plain stand-in of Valheim's own classes: what GameHost needs from the character/item/UI side (valheim-chars).
+// Plain stand-in of Valheim's own classes: what GameHost needs from the character/item/UI side.
 using System.Collections.Generic;
 
 public static partial class GameHost

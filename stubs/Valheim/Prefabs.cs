@@ -67,73 +67,74 @@ public static partial class VanillaPrefabs
         "YagluthDrop|M|50|1", "Wisp|M|50|0.1", "QueenDrop|M|50|1", "FaderDrop|M|50|1", "Bell|M|1|1",
     };
 
-    /// <summary>Creatures: "Name|faction|health|kind|drops|flags". Kind: H humanoid monster, C creature
-    /// monster, A animal. Drops "Item:min:max:chance,...". Flags: boss=key, tame, fly, sea.</summary>
+    /// <summary>Creatures: "Name|faction|health|kind|drops|flags|attack". Kind: H humanoid monster, C creature
+    /// monster, A animal. Drops "Item:min:max:chance,...". Flags: boss=key, tame, fly, sea. Attack: the damage
+    /// of the attack item a fighting creature carries (it is then a Humanoid).</summary>
     public static readonly string[] Creatures =
     {
-        "Boar|AnimalsVeg|10|C|RawMeat:1:2:1,LeatherScraps:1:2:1,TrophyBoar:1:1:0.15|tame",
+        "Boar|AnimalsVeg|10|C|RawMeat:1:2:1,LeatherScraps:1:2:1,TrophyBoar:1:1:0.15|tame|slash=10",
         "Deer|AnimalsVeg|10|A|DeerMeat:1:2:1,DeerHide:1:2:1,TrophyDeer:1:1:0.5",
-        "Neck|ForestMonsters|5|C|NeckTail:1:1:1,TrophyNeck:1:1:0.1",
+        "Neck|ForestMonsters|5|C|NeckTail:1:1:1,TrophyNeck:1:1:0.1||pierce=6",
         "Hare|AnimalsVeg|20|A|HareMeat:1:2:1,ScaleHide:0:1:0.5",
         "Chicken|AnimalsVeg|5|A|Feathers:1:2:1",
         "Hen|AnimalsVeg|10|A|Feathers:1:2:1|tame",
         "Seagal|AnimalsVeg|1|A|Feathers:1:1:1|fly",
-        "Greyling|ForestMonsters|20|H|Resin:1:1:0.5",
-        "Greydwarf|ForestMonsters|40|H|Stone:1:1:0.5,Wood:1:1:0.5,Resin:1:1:0.5,GreydwarfEye:1:1:0.5,TrophyGreydwarf:1:1:0.05",
-        "Greydwarf_Elite|ForestMonsters|60|H|Stone:1:1:0.5,GreydwarfEye:1:2:1",
-        "Greydwarf_Shaman|ForestMonsters|60|H|Resin:1:1:1,GreydwarfEye:1:1:1",
-        "Troll|ForestMonsters|600|H|TrollHide:5:5:1,Coins:20:50:1,TrophyTroll:1:1:0.1",
-        "Skeleton|Undead|40|H|BoneFragments:1:1:1,TrophySkeleton:1:1:0.1",
-        "Skeleton_NoArcher|Undead|40|H|BoneFragments:1:1:1",
-        "Skeleton_Poison|Undead|100|H|BoneFragments:1:2:1",
-        "Ghost|Undead|60|C||fly",
-        "Wraith|Undead|100|C|Chain:1:1:1|fly",
-        "Draugr|Undead|100|H|Entrails:1:2:1,TrophyDraugr:1:1:0.1",
-        "Draugr_Elite|Undead|200|H|Entrails:1:2:1",
-        "Draugr_Ranged|Undead|100|H|Entrails:1:2:1",
-        "Blob|Undead|50|C|Ooze:1:2:1",
-        "BlobElite|Undead|150|C|Ooze:2:3:1",
-        "Leech|Undead|60|C|Bloodbag:1:1:1|sea",
-        "Surtling|Demon|20|C|Coal:1:3:1,SurtlingCore:1:1:0.3|fly",
-        "Wolf|MountainMonsters|80|C|WolfPelt:1:1:1,WolfMeat:1:1:1,WolfFang:0:1:0.5,TrophyWolf:1:1:0.1|tame",
-        "Fenring|MountainMonsters|300|H|WolfFang:1:2:1",
-        "Fenring_Cultist|MountainMonsters|400|H|WolfFang:1:2:1",
-        "Ulv|MountainMonsters|200|C|WolfPelt:1:2:1",
-        "Bat|MountainMonsters|5|C|LeatherScraps:0:1:0.3|fly",
-        "StoneGolem|MountainMonsters|1000|C|Stone:5:8:1,Crystal:3:5:1",
-        "Hatchling|MountainMonsters|100|C|FreezeGland:1:2:1|fly",
-        "Lox|PlainsMonsters|1000|C|LoxMeat:4:6:1,LoxPelt:2:3:1,TrophyLox:1:1:0.1|tame",
-        "Goblin|PlainsMonsters|175|H|BlackMetalScrap:1:1:0.5,Coins:5:15:0.5",
-        "GoblinArcher|PlainsMonsters|175|H|BlackMetalScrap:1:1:0.5",
-        "GoblinBrute|PlainsMonsters|800|H|BlackMetalScrap:2:3:1",
-        "GoblinShaman|PlainsMonsters|100|H|BlackMetalScrap:1:1:0.5",
-        "Deathsquito|PlainsMonsters|10|C|Needle:1:2:1|fly",
-        "Seeker|MistlandsMonsters|200|C|Carapace:1:2:1,Mandible:0:1:0.3",
-        "SeekerBrute|MistlandsMonsters|1500|C|Carapace:3:5:1",
-        "SeekerBrood|MistlandsMonsters|40|C|BugMeat:1:1:1",
-        "Tick|MistlandsMonsters|30|C|BugMeat:0:1:0.5",
-        "Gjall|MistlandsMonsters|3000|C|Softtissue:3:5:1|fly",
-        "Dverger|Dverger|400|H|Softtissue:1:2:1",
-        "DvergerMage|Dverger|400|H|Softtissue:1:2:1",
-        "Asksvin|AnimalsVeg|300|C|AsksvinMeat:1:2:1,AsksvinHide:1:2:1|tame",
-        "Morgen|Demon|2500|C|MorgenSinew:1:2:1",
-        "Charred_Melee|Undead|600|H|CharredBone:1:2:1",
-        "Charred_Archer|Undead|500|H|CharredBone:1:2:1",
-        "Charred_Mage|Undead|500|H|CharredBone:1:2:1",
-        "Volture|Demon|300|C|Feathers:1:3:1|fly",
-        "Serpent|SeaMonsters|1200|C|SerpentMeat:2:3:1,SerpentScale:3:4:1|sea",
-        "BonemawSerpent|SeaMonsters|3000|C|SerpentScale:3:5:1|sea",
-        "Abomination|ForestMonsters|800|C|Guck:1:3:1,Root:1:2:1",
-        "FallenValkyrie|Undead|3000|H|CharredBone:2:3:1|fly",
-        "Skeleton_Hildir|Undead|1200|H|BoneFragments:2:3:1", "Fenring_Cultist_Hildir|MountainMonsters|1500|H|WolfFang:2:3:1",
-        "GoblinBruteBros|PlainsMonsters|2000|H|BlackMetalScrap:3:4:1",
-        "Eikthyr|Boss|500|C|TrophyEikthyr:1:1:1,HardAntler:3:3:1|boss=defeated_eikthyr",
-        "gd_king|Boss|2500|C|TrophyTheElder:1:1:1,CryptKey:1:1:1|boss=defeated_gdking",
-        "Bonemass|Boss|5000|C|TrophyBonemass:1:1:1,Wishbone:1:1:1|boss=defeated_bonemass",
-        "Dragon|Boss|7500|C|TrophyDragonQueen:1:1:1,DragonTear:10:10:1|boss=defeated_dragon,fly",
-        "GoblinKing|Boss|10000|H|TrophyGoblinKing:1:1:1,YagluthDrop:3:3:1|boss=defeated_goblinking",
-        "SeekerQueen|Boss|12500|C|QueenDrop:1:1:1|boss=defeated_queen",
-        "Fader|Boss|30000|H|FaderDrop:1:1:1|boss=defeated_fader",
+        "Greyling|ForestMonsters|20|H|Resin:1:1:0.5||slash=5",
+        "Greydwarf|ForestMonsters|40|H|Stone:1:1:0.5,Wood:1:1:0.5,Resin:1:1:0.5,GreydwarfEye:1:1:0.5,TrophyGreydwarf:1:1:0.05||blunt=20",
+        "Greydwarf_Elite|ForestMonsters|60|H|Stone:1:1:0.5,GreydwarfEye:1:2:1||blunt=40",
+        "Greydwarf_Shaman|ForestMonsters|60|H|Resin:1:1:1,GreydwarfEye:1:1:1||poison=10",
+        "Troll|ForestMonsters|600|H|TrollHide:5:5:1,Coins:20:50:1,TrophyTroll:1:1:0.1||blunt=70",
+        "Skeleton|Undead|40|H|BoneFragments:1:1:1,TrophySkeleton:1:1:0.1||slash=35",
+        "Skeleton_NoArcher|Undead|40|H|BoneFragments:1:1:1||slash=35",
+        "Skeleton_Poison|Undead|100|H|BoneFragments:1:2:1||poison=45",
+        "Ghost|Undead|60|C||fly|frost=25",
+        "Wraith|Undead|100|C|Chain:1:1:1|fly|slash=60",
+        "Draugr|Undead|100|H|Entrails:1:2:1,TrophyDraugr:1:1:0.1||slash=50",
+        "Draugr_Elite|Undead|200|H|Entrails:1:2:1||slash=70",
+        "Draugr_Ranged|Undead|100|H|Entrails:1:2:1||pierce=40",
+        "Blob|Undead|50|C|Ooze:1:2:1||poison=30",
+        "BlobElite|Undead|150|C|Ooze:2:3:1||poison=40",
+        "Leech|Undead|60|C|Bloodbag:1:1:1|sea|slash=25",
+        "Surtling|Demon|20|C|Coal:1:3:1,SurtlingCore:1:1:0.3|fly|fire=20",
+        "Wolf|MountainMonsters|80|C|WolfPelt:1:1:1,WolfMeat:1:1:1,WolfFang:0:1:0.5,TrophyWolf:1:1:0.1|tame|slash=35",
+        "Fenring|MountainMonsters|300|H|WolfFang:1:2:1||slash=55",
+        "Fenring_Cultist|MountainMonsters|400|H|WolfFang:1:2:1||fire=60",
+        "Ulv|MountainMonsters|200|C|WolfPelt:1:2:1||slash=50",
+        "Bat|MountainMonsters|5|C|LeatherScraps:0:1:0.3|fly|slash=10",
+        "StoneGolem|MountainMonsters|1000|C|Stone:5:8:1,Crystal:3:5:1||blunt=100",
+        "Hatchling|MountainMonsters|100|C|FreezeGland:1:2:1|fly|frost=40",
+        "Lox|PlainsMonsters|1000|C|LoxMeat:4:6:1,LoxPelt:2:3:1,TrophyLox:1:1:0.1|tame|blunt=80",
+        "Goblin|PlainsMonsters|175|H|BlackMetalScrap:1:1:0.5,Coins:5:15:0.5||slash=70",
+        "GoblinArcher|PlainsMonsters|175|H|BlackMetalScrap:1:1:0.5||pierce=55",
+        "GoblinBrute|PlainsMonsters|800|H|BlackMetalScrap:2:3:1||blunt=100",
+        "GoblinShaman|PlainsMonsters|100|H|BlackMetalScrap:1:1:0.5||fire=40",
+        "Deathsquito|PlainsMonsters|10|C|Needle:1:2:1|fly|pierce=90",
+        "Seeker|MistlandsMonsters|200|C|Carapace:1:2:1,Mandible:0:1:0.3||slash=80",
+        "SeekerBrute|MistlandsMonsters|1500|C|Carapace:3:5:1||slash=110",
+        "SeekerBrood|MistlandsMonsters|40|C|BugMeat:1:1:1||slash=30",
+        "Tick|MistlandsMonsters|30|C|BugMeat:0:1:0.5||pierce=20",
+        "Gjall|MistlandsMonsters|3000|C|Softtissue:3:5:1|fly|fire=100",
+        "Dverger|Dverger|400|H|Softtissue:1:2:1||slash=60",
+        "DvergerMage|Dverger|400|H|Softtissue:1:2:1||frost=70",
+        "Asksvin|AnimalsVeg|300|C|AsksvinMeat:1:2:1,AsksvinHide:1:2:1|tame|slash=90",
+        "Morgen|Demon|2500|C|MorgenSinew:1:2:1||blunt=140",
+        "Charred_Melee|Undead|600|H|CharredBone:1:2:1||slash=110",
+        "Charred_Archer|Undead|500|H|CharredBone:1:2:1||pierce=90",
+        "Charred_Mage|Undead|500|H|CharredBone:1:2:1||fire=100",
+        "Volture|Demon|300|C|Feathers:1:3:1|fly|slash=90",
+        "Serpent|SeaMonsters|1200|C|SerpentMeat:2:3:1,SerpentScale:3:4:1|sea|slash=80",
+        "BonemawSerpent|SeaMonsters|3000|C|SerpentScale:3:5:1|sea|slash=130",
+        "Abomination|ForestMonsters|800|C|Guck:1:3:1,Root:1:2:1||blunt=70",
+        "FallenValkyrie|Undead|3000|H|CharredBone:2:3:1|fly|slash=120",
+        "Skeleton_Hildir|Undead|1200|H|BoneFragments:2:3:1||fire=80", "Fenring_Cultist_Hildir|MountainMonsters|1500|H|WolfFang:2:3:1||frost=80",
+        "GoblinBruteBros|PlainsMonsters|2000|H|BlackMetalScrap:3:4:1||blunt=110",
+        "Eikthyr|Boss|500|C|TrophyEikthyr:1:1:1,HardAntler:3:3:1|boss=defeated_eikthyr|lightning=20",
+        "gd_king|Boss|2500|C|TrophyTheElder:1:1:1,CryptKey:1:1:1|boss=defeated_gdking|blunt=45",
+        "Bonemass|Boss|5000|C|TrophyBonemass:1:1:1,Wishbone:1:1:1|boss=defeated_bonemass|poison=90",
+        "Dragon|Boss|7500|C|TrophyDragonQueen:1:1:1,DragonTear:10:10:1|boss=defeated_dragon,fly|frost=70",
+        "GoblinKing|Boss|10000|H|TrophyGoblinKing:1:1:1,YagluthDrop:3:3:1|boss=defeated_goblinking|fire=100",
+        "SeekerQueen|Boss|12500|C|QueenDrop:1:1:1|boss=defeated_queen|slash=120",
+        "Fader|Boss|30000|H|FaderDrop:1:1:1|boss=defeated_fader|fire=150",
     };
 
     /// <summary>Pieces: "Name|category|health|resources|kind". Kind picks the extra component.</summary>
@@ -826,7 +827,12 @@ public static partial class VanillaPrefabs
         GameObject visual = Child(go, "Visual", Vector3.zero);
         Model(visual, "body", name.ToLowerInvariant() + "_mat", "hide", new Vector3(0f, 0.8f, 0f), new Vector3(0.8f, 1.6f, 0.8f));
         GameObject eye = Child(go, "EyePos", new Vector3(0f, 1.6f, 0.2f));
-        Character c = f[3] == "H" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        Character c = f[3] == "H" || f.Length > 6 ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        if (f.Length > 6)
+        {
+            BuildItem(name + "_attack|W1|1|0|" + f[6]);
+            ((Humanoid)c).m_defaultItems = new[] { s_items[s_items.Count - 1] };
+        }
         c.m_name = Word("enemy_", name);
         c.m_faction = (Character.Faction)Enum.Parse(typeof(Character.Faction), f[1]);
         c.m_health = F(f[2]);
@@ -837,8 +843,8 @@ public static partial class VanillaPrefabs
         if (c.m_boss) c.m_defeatSetGlobalKey = Opt(flags, "boss");
         c.m_deathEffects = Fx("vfx_ghost_death", "sfx_ghost_death");
         c.m_hitEffects = Fx("vfx_HitSparks");
-        if (f[3] == "A") go.AddComponent<AnimalAI>();
-        else go.AddComponent<MonsterAI>();
+        BaseAI ai = f[3] == "A" ? go.AddComponent<AnimalAI>() : go.AddComponent<MonsterAI>();
+        ai.m_randomFly = c.m_flying;
         CharacterDrop drops = go.AddComponent<CharacterDrop>();
         foreach (string d in Split(f[4]))
         {

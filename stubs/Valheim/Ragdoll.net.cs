@@ -1,4 +1,4 @@
-// Plain stand-in of Valheim's own classes: the Ragdoll members the mod calls beyond Combat.cs (valheim-net).
+// Plain stand-in of Valheim's own classes: the Ragdoll members the mod calls beyond Combat.cs.
 using UnityEngine;
 
 public partial class Ragdoll

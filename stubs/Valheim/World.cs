@@ -1,6 +1,7 @@
 // Plain stand-in of Valheim's own classes (the world, its generator, biomes and heightmaps), written from the mod's callers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>A world: name, seed and id.</summary>
@@ -104,9 +105,12 @@ public partial class WorldGenerator
         return m;
     }
 
-    /// <summary>Ground height in metres (sea level 30). Flat at 32 m round the centre, gentle hills
+    public float GetHeight(float wx, float wy) => GetBiomeHeight(GetBiome(wx, wy), wx, wy);
+
+    /// <summary>Ground height in metres (sea level 30) for a point of that biome. Flat at 32 m round the centre, gentle hills
     /// further out, mountains high, swamps low, sea floor falling to 60 m deep.</summary>
-    public float GetHeight(float wx, float wy)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy)
     {
         float d = Mathf.Sqrt(wx * wx + wy * wy);
         if (d > waterEdge) return m_waterLevel - 60f;
@@ -115,7 +119,7 @@ public partial class WorldGenerator
         float shore = Mathf.Clamp01((land - 0.5f) * 40f);          // 0 at the waterline, 1 a little inland
         float hills = Utils.Fbm(new Vector2((wx + m_offX2) * 0.01f, (wy + m_offY2) * 0.01f), 2, 2f, 0.5f);
         float rise;
-        switch (GetBiome(wx, wy))
+        switch (biome)
         {
             case Heightmap.Biome.Mountain: rise = 40f + hills * 60f; break;
             case Heightmap.Biome.Swamp: rise = 0.5f + hills * 1.5f; break;
@@ -135,8 +139,6 @@ public partial class WorldGenerator
         mask = Color.black;
         return GetHeight(wx, wy);
     }
-
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy) => GetHeight(wx, wy);
 
     /// <summary>0..1.15-ish forest density, lower = denser (as the game's "forest factor").</summary>
     public static float GetForestFactor(Vector3 pos) => Utils.Fbm(new Vector2(pos.x * 0.01f, pos.z * 0.01f), 3, 1.6f, 0.7f) * 1.2f;

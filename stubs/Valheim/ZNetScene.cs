@@ -6,7 +6,7 @@ using UnityEngine;
 
 /// <summary>Prefabs by name and hash, and the live object of each loaded ZDO. Each frame it keeps
 /// the objects' ZDOs in step with their transforms and builds the objects of ZDOs that come into
-/// the active area. Loaded objects stay loaded.</summary>
+/// the active area, and unloads the objects whose ZDO left it (the ZDO stays).</summary>
 public partial class ZNetScene : MonoBehaviour
 {
     private static ZNetScene s_instance;
@@ -157,6 +157,26 @@ public partial class ZNetScene : MonoBehaviour
     {
         SyncTransforms();
         CreateObjects();
+        RemoveObjects();
+    }
+
+    /// <summary>Unloads the objects whose ZDO is out of the active area: the object goes, its ZDO stays.</summary>
+    public void RemoveObjects()
+    {
+        if (ZNet.instance == null) return;
+        Vector2i center = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
+        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+        int distant = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeDistantArea : 1;
+        var gone = new List<ZDO>();
+        foreach (var kv in m_instances)
+            if (kv.Value != null && !InActiveArea(kv.Key.GetSector(), center, kv.Key.Distant ? area + distant : area)) gone.Add(kv.Key);
+        foreach (ZDO zdo in gone)
+        {
+            ZNetView v = m_instances[zdo];
+            m_instances.Remove(zdo);
+            v.ResetZDO();
+            UnityEngine.Object.Destroy(v.gameObject);
+        }
     }
 
     /// <summary>Owned objects write their transform into their ZDO (the game's ZSyncTransform).</summary>

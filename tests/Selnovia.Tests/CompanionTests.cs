@@ -144,6 +144,12 @@ namespace Selnovia.Tests
             Input.SetKey(KeyCode.W, false);
             Assert.True(Vector3.Distance(from, boar.transform.position) > 1f);
 
+            Character foe = Play.Spawn(m_host, "Greydwarf");
+            foe.transform.position = boar.transform.position + boar.transform.forward * 2f;
+            Play.Run(() => Input.SetMouseButton(0, true), 1);
+            Play.Run(() => Input.SetMouseButton(0, false), 10);
+            Assert.True(foe.GetHealth() < foe.GetMaxHealth()); // the ridden boar's attack
+
             Play.Press(KeyCode.F);
             Assert.Null(P.GetDoodadController());
             Assert.False(P.IsAttached());

@@ -84,6 +84,9 @@ namespace Selnovia.Tests
             int now = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "CB_Wisp");
             Assert.Equal(before + 2, now);
             Assert.StartsWith(now + " wisps (on True", m_host.Type("selnovia wisp status"));
+            Assert.Contains("Wisp labels on", m_host.Type("selnovia wisp labels", 5));
+            Assert.Contains(Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None), l => l.text.StartsWith("#") && l.GetComponent<MeshRenderer>().sharedMaterial == l.font.material);
+            m_host.Type("selnovia wisp labels");
 
             bool log = Plugin.LogWisps.Value;
             m_host.Type("selnovia wisp log");

@@ -161,10 +161,13 @@ namespace Selnovia.Tests
         public void AnIdleWorkerSetsOffOnAnExpedition()
         {
             Town(Core("Boar", Aspect.Poison));
-            Character worker = Workers().Single();
+            ZDO worker = Workers().Single().m_nview.GetZDO();
             Frames.Run(140, 0.5f);
-            Assert.True(worker.m_nview.GetZDO().GetBool("cb_outbound"));
-            Assert.True(ZNetScene.instance.OutsideActiveArea(worker.transform.position)); // set down far out, off the loaded world
+            Assert.True(worker.GetBool("cb_outbound"));
+            Assert.Empty(Workers()); // set down far out, off the loaded world
+            Inventory box = Chest(-3f);
+            Frames.Run(680, 1f);
+            Assert.NotEmpty(box.GetAllItems()); // back with its haul
         }
 
         [Fact]

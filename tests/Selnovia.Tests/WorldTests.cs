@@ -81,7 +81,7 @@ namespace Selnovia.Tests
             Vector3 rock = home + new Vector3(8f, 0f, 0f);
             Mine(Wild("rock4_forest", rock));
 
-            Vector3 bed = home + new Vector3(200f, 0f, 0f);
+            Vector3 bed = p.transform.position + new Vector3(-80f, 0f, 0f); // away from the base, in the loaded area
             p.PlacePiece(ZNetScene.instance.GetPrefab("sapling_carrot").GetComponent<Piece>(), bed, Quaternion.identity);
             Frames.Run(200);
             Frames.Step(5000f);
@@ -133,8 +133,9 @@ namespace Selnovia.Tests
         public static int RingOfAGreydwarfAt(float distance)
         {
             var c = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(distance, 40f, 0f), Quaternion.identity).GetComponent<Character>();
-            Frames.Run(2);
-            return c.m_nview.GetZDO().GetInt(Rings.ZRing);
+            ZDO z = c.m_nview.GetZDO();
+            Frames.Run(2); // out of the player's area: it is unloaded, its ZDO stays
+            return z.GetInt(Rings.ZRing);
         }
     }
 
@@ -151,6 +152,7 @@ namespace Selnovia.Tests
             Assert.Equal(1.5f, WorldScale.S);
             Assert.Equal(15000f, WorldSize.Radius);
             Assert.Equal(0, WorldSizeSteps.HardBiomesNearby());
+            Assert.Contains(ZoneSystem.instance.m_locationInstances.Values, l => l.m_location.m_biome == Heightmap.Biome.AshLands); // the land widens with its biomes
             Assert.Equal(0, WorldSizeSteps.RingOfAGreydwarfAt(1600f));
             Assert.Equal(1, WorldSizeSteps.RingOfAGreydwarfAt(2000f));
         }
