@@ -35,7 +35,6 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
         public string DependencyGUID { get; protected set; }
@@ -45,18 +44,6 @@ namespace BepInEx
         {
             this.DependencyGUID = DependencyGUID;
             this.Flags = Flags;
-        }
-    }
-
-    /// <summary>Limits a plugin to one game executable.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public partial class BepInProcess : Attribute
-    {
-        public string ProcessName { get; protected set; }
-
-        public BepInProcess(string ProcessName)
-        {
-            this.ProcessName = ProcessName;
         }
     }
 }

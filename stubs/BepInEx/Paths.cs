@@ -10,12 +10,6 @@ namespace BepInEx
         /// <summary>Stand-in only: a root set in code wins over the environment variable; null goes back to the default.</summary>
         public static string RootOverride;
 
-        /// <summary>Stand-in only: moves every path below to a new root folder.</summary>
-        public static void SetRoot(string root)
-        {
-            RootOverride = root;
-        }
-
         public static string GameRootPath => Directory.GetCurrentDirectory();
 
         public static string BepInExRootPath
@@ -30,14 +24,6 @@ namespace BepInEx
         }
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
-        public static string BepInExAssemblyPath => Path.Combine(BepInExAssemblyDirectory, "BepInEx.dll");
-        public static string ManagedPath => AppContext.BaseDirectory;
-        public static string ExecutablePath => Environment.ProcessPath ?? "";
-        public static string ProcessName => Path.GetFileNameWithoutExtension(ExecutablePath);
     }
 }

@@ -6,7 +6,5 @@ namespace Jotunn
     public partial class Main
     {
         public const string ModGuid = "com.jotunn.jotunn";
-        public const string ModName = "Jotunn";
-        public const string Version = "2.20.0";
     }
 }

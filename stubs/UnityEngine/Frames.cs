@@ -15,25 +15,12 @@ namespace UnityEngine
         internal static bool s_inFixed;
 
         public static float time => s_inFixed ? (float)s_fixedTime : (float)s_time;
-        public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_deltaTime;
-        public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
-        public static float unscaledDeltaTime => s_unscaledDeltaTime;
-        public static float smoothDeltaTime => s_deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_inFixed;
         /// <summary>Simulated: advances with the frames (unscaled), so runs are repeatable.</summary>
         public static float realtimeSinceStartup => (float)s_unscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static int captureFramerate { get; set; }
     }
 
     public partial class YieldInstruction { }
@@ -45,7 +32,6 @@ namespace UnityEngine
     }
 
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
@@ -55,44 +41,8 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime { get; set; }
-        double m_until = -1;
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_until < 0) m_until = Time.s_unscaledTime + waitTime;
-                if (Time.s_unscaledTime < m_until) return true;
-                m_until = -1;
-                return false;
-            }
-        }
-    }
-
     public partial class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
 
     /// <summary>A running coroutine: a stack of enumerators and what it waits for.</summary>
@@ -100,7 +50,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_owner;
         internal IEnumerator m_routine;
-        internal string m_methodName;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal int m_resumeFrame;
@@ -278,13 +227,6 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(dt);
         }
 
-        /// <summary>Runs frames until the given simulated seconds have passed.</summary>
-        public static void RunSeconds(float seconds, float dt = 0.02f)
-        {
-            double end = Time.s_time + seconds - 1e-6;
-            while (Time.s_time < end) Step(dt);
-        }
-
         private static readonly HashSet<GameObject> s_kept = new HashSet<GameObject>();
 
         /// <summary>Stand-in only: a root that outlives Reset with its children, as the game's loaded assets (its prefabs) outlive a world change.</summary>
@@ -419,17 +361,6 @@ namespace UnityEngine
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine c, IEnumerator routine, string method)
-        {
-            foreach (var x in s_coroutines)
-            {
-                if (x.m_owner != owner) continue;
-                if ((c != null && x == c) || (routine != null && x.m_routine == routine) || (method != null && x.m_methodName == method)) x.m_done = true;
-            }
-            if (c != null) c.m_done = true;
-            if (!InStep) s_coroutines.RemoveAll(x => x.m_done);
-        }
-
         internal static void StopCoroutinesOf(MonoBehaviour owner)
         {
             foreach (var x in s_coroutines)
@@ -454,9 +385,6 @@ namespace UnityEngine
             }
             s_invokes.RemoveAll(i => i.cancelled);
         }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_invokes.Exists(i => !i.cancelled && ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 
         static void RunInvokes()
         {

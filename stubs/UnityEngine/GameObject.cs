@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
     public sealed partial class GameObject : Object
     {
@@ -47,14 +46,10 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get { return m_layer; } set { m_layer = value; } }
         public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
         public bool CompareTag(string t) => m_tag == t;
-        public bool isStatic { get; set; }
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool activeSelf => m_activeSelf;
-        public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
 
         public bool activeInHierarchy
         {
@@ -182,27 +177,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_components)
-            {
-                if (c.GetType().Name == type && !c.m_destroyed) return c;
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var r = new List<T>();
@@ -218,8 +192,6 @@ namespace UnityEngine
                 if (c is T t && !c.m_destroyed) results.Add(t);
             }
         }
-
-        public Component[] GetComponents(Type type) => m_components.FindAll(c => type.IsInstanceOfType(c) && !c.m_destroyed).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -241,13 +213,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            var all = GetComponentsInChildren(type, includeInactive);
-            return all.Length > 0 ? all[0] : null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -255,7 +220,6 @@ namespace UnityEngine
             GetComponentsInChildren(includeInactive, r);
             return r.ToArray();
         }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -275,13 +239,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var all = GetComponentsInChildren<Component>(includeInactive);
-            return Array.FindAll(all, type.IsInstanceOfType);
-        }
-
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -293,65 +250,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                var go = t.m_gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                var c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var r = new List<T>();
-            GetComponentsInParent(includeInactive, r);
-            return r.ToArray();
-        }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                var go = t.m_gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.m_components)
-                {
-                    if (c is T x && !c.m_destroyed) results.Add(x);
-                }
-            }
-        }
-
-        // ---- messages ----
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in m_components.ToArray())
-            {
-                if (c is MonoBehaviour mb && !c.m_destroyed) mb.CallMessage(methodName, value);
-            }
-        }
-        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object value) => BroadcastMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object value, SendMessageOptions options)
-        {
-            if (!activeInHierarchy) return;
-            SendMessage(methodName, value, options);
-            foreach (var ch in m_transform.m_children.ToArray()) ch.m_gameObject.BroadcastMessage(methodName, value, options);
-        }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (Transform t = m_transform; t != null; t = t.m_parent) t.m_gameObject.SendMessage(methodName, value, options);
         }
 
         // ---- destruction ----
@@ -411,17 +309,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in s_all.ToArray())
-            {
-                if (go.m_tag == tag && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag) => s_all.FindAll(go => go.m_tag == tag && go.activeInHierarchy).ToArray();
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -474,36 +361,13 @@ namespace UnityEngine
         public bool CompareTag(string t) => m_gameObject.CompareTag(t);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_gameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_gameObject.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type) => m_gameObject.GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) => m_gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInParent(includeInactive, results);
-
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName) => m_gameObject.BroadcastMessage(methodName);
-        public void BroadcastMessage(string methodName, object value) => m_gameObject.BroadcastMessage(methodName, value);
 
         internal override void DestroyNow()
         {
@@ -542,10 +406,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_awoken;
         [NonSerialized] internal bool m_started;
         [NonSerialized] internal bool m_onEnabled;
-
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
 
         /// <summary>Called when the behaviour's object becomes active in the hierarchy (or it is added to an active object).</summary>
         internal void Activate()
@@ -608,59 +468,13 @@ namespace UnityEngine
             Frames.UnregisterBehaviour(this);
         }
 
-        internal void CallMessage(string methodName, object value)
-        {
-            for (Type x = GetType(); x != null && x != typeof(MonoBehaviour); x = x.BaseType)
-            {
-                foreach (var m in x.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (m.Name != methodName) continue;
-                    var ps = m.GetParameters();
-                    if (ps.Length > 1) continue;
-                    try
-                    {
-                        m.Invoke(this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, ps.Length == 0 ? null : new[] { value }, null);
-                    }
-                    catch (Exception e)
-                    {
-                        Debug.LogException(e);
-                    }
-                    return;
-                }
-            }
-        }
-
         // ---- coroutines and invokes (run by Frames) ----
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Frames.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            for (Type x = GetType(); x != null && x != typeof(MonoBehaviour); x = x.BaseType)
-            {
-                foreach (var m in x.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (m.Name != methodName || m.GetParameters().Length > 1) continue;
-                    var r = m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }) as System.Collections.IEnumerator;
-                    var c = Frames.StartCoroutine(this, r);
-                    if (c != null) c.m_methodName = methodName;
-                    return c;
-                }
-            }
-            Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-            return null;
-        }
-        public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(this, routine, null, null);
-        public void StopCoroutine(System.Collections.IEnumerator routine) => Frames.StopCoroutine(this, null, routine, null);
-        public void StopCoroutine(string methodName) => Frames.StopCoroutine(this, null, null, methodName);
-        public void StopAllCoroutines() => Frames.StopCoroutinesOf(this);
 
         public void Invoke(string methodName, float time) => Frames.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Frames.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => Frames.CancelInvokesOf(this, null);
         public void CancelInvoke(string methodName) => Frames.CancelInvokesOf(this, methodName);
-        public bool IsInvoking() => Frames.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Frames.IsInvoking(this, methodName);
     }
 
     public partial class ScriptableObject : Object
@@ -672,17 +486,6 @@ namespace UnityEngine
             Callbacks.Call(so, "Awake");
             Callbacks.Call(so, "OnEnable");
             return so;
-        }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                foreach (var t in asm.GetTypes())
-                {
-                    if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-                }
-            }
-            return null;
         }
 
         internal override void DestroyNow()

@@ -41,17 +41,8 @@ namespace UnityEngine
 
         public Vector3[] vertices { get { return Read(m_vertices); } set { m_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get { return Read(m_normals); } set { m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); } }
-        public Vector4[] tangents { get { return Read(m_tangents); } set { m_tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); } }
         public Color[] colors { get { return Read(m_colors); } set { m_colors = (Color[])(value ?? new Color[0]).Clone(); } }
-        public Color32[] colors32
-        {
-            get { return Array.ConvertAll(Read(m_colors), c => (Color32)c); }
-            set { m_colors = Array.ConvertAll(value ?? new Color32[0], c => (Color)c); }
-        }
         public Vector2[] uv { get { return GetUV(0); } set { m_uvs[0] = (Vector2[])value?.Clone(); } }
-        public Vector2[] uv2 { get { return GetUV(1); } set { m_uvs[1] = (Vector2[])value?.Clone(); } }
-        public Vector2[] uv3 { get { return GetUV(2); } set { m_uvs[2] = (Vector2[])value?.Clone(); } }
-        public Vector2[] uv4 { get { return GetUV(3); } set { m_uvs[3] = (Vector2[])value?.Clone(); } }
         Vector2[] GetUV(int ch) => Read(m_uvs[ch] ?? new Vector2[0]);
 
         public int[] triangles
@@ -75,8 +66,6 @@ namespace UnityEngine
             if (!m_readable) throw new UnityException("Not allowed to access triangles on mesh '" + name + "'");
             return (int[])m_subMeshes[submesh].Clone();
         }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -85,25 +74,11 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh, true);
 
         public void SetVertices(List<Vector3> inVertices) { m_vertices = inVertices.ToArray(); RecalculateBounds(); }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(Read(m_vertices)); }
         public void SetNormals(List<Vector3> inNormals) { m_normals = inNormals.ToArray(); }
-        public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(Read(m_normals)); }
-        public void SetTangents(List<Vector4> inTangents) { m_tangents = inTangents.ToArray(); }
         public void SetColors(List<Color> inColors) { m_colors = inColors.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
-        public void SetColors(List<Color32> inColors) { m_colors = inColors.ConvertAll(c => (Color)c).ToArray(); }
-        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(Read(m_colors)); }
         public void SetUVs(int channel, List<Vector2> uvs) { m_uvs[channel] = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { m_uvs[channel] = (Vector2[])uvs.Clone(); }
-        public void SetUVs(int channel, List<Vector3> uvs) { m_uvs[channel] = uvs.ConvertAll(v => new Vector2(v.x, v.y)).ToArray(); }
-        public void SetUVs(int channel, List<Vector4> uvs) { m_uvs[channel] = uvs.ConvertAll(v => new Vector2(v.x, v.y)).ToArray(); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV(channel)); }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -116,11 +91,6 @@ namespace UnityEngine
             m_subMeshes = new List<int[]> { new int[0] };
             m_bounds = default;
         }
-
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_readable = false; }
 
         public void RecalculateBounds()
         {
@@ -171,8 +141,6 @@ namespace UnityEngine
             m_bounds = o.m_bounds;
         }
 
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) => CombineMeshes(combine, mergeSubMeshes, useMatrices, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
         {

@@ -3,15 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     /// <summary>UI layout rectangle: anchors, pivot, sizeDelta and anchoredPosition, linked to localPosition.</summary>
     public partial class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
         public Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         public Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         public Vector2 m_AnchoredPosition;
@@ -45,7 +41,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get { return m_AnchorMin; } set { m_AnchorMin = value; } }
         public Vector2 anchorMax { get { return m_AnchorMax; } set { m_AnchorMax = value; } }
         public Vector2 anchoredPosition { get { return m_AnchoredPosition; } set { m_AnchoredPosition = value; } }
-        public Vector3 anchoredPosition3D { get { return new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_localPosition.z); } set { m_AnchoredPosition = value; m_localPosition.z = value.z; } }
         public Vector2 sizeDelta { get { return m_SizeDelta; } set { m_SizeDelta = value; } }
         public Vector2 pivot { get { return m_Pivot; } set { m_Pivot = value; } }
 
@@ -96,63 +91,18 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - ParentSize[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax;
-            min[axis] = a; max[axis] = a;
-            m_AnchorMin = min; m_AnchorMax = max;
-            Vector2 sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            Vector2 ap = m_AnchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchoredPosition = ap;
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static partial class RectTransformUtility
     {
-        /// <summary>Screen space is taken as the canvas' world space (overlay canvases at scale 1).</summary>
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null) return false;
             Vector3 l = rect.InverseTransformPoint(ToWorld(screenPoint, cam));
             return rect.rect.Contains(new Vector2(l.x, l.y));
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset) => RectangleContainsScreenPoint(rect, screenPoint, cam);
-
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            Vector3 l = rect.InverseTransformPoint(ToWorld(screenPoint, cam));
-            localPoint = new Vector2(l.x, l.y);
-            return true;
-        }
-
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = ToWorld(screenPoint, cam);
-            return true;
-        }
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
 
         static Vector3 ToWorld(Vector2 p, Camera cam) => new Vector3(p.x, p.y, 0f);
-
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
     }
 
     /// <summary>A root screen-space canvas lays its rect over the screen (world units = screen pixels), as the engine does.</summary>
@@ -181,31 +131,7 @@ namespace UnityEngine
             rt.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         }
 
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool isRootCanvas => rootCanvas == this;
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas top = this;
-                for (Transform t = transform.m_parent; t != null; t = t.m_parent)
-                {
-                    var c = t.m_gameObject.GetComponent<Canvas>();
-                    if (c != null) top = c;
-                }
-                return top;
-            }
-        }
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed partial class CanvasGroup : Behaviour
@@ -218,13 +144,6 @@ namespace UnityEngine
 
     public sealed partial class CanvasRenderer : Component
     {
-        public bool cull { get; set; }
-        public Color m_color = Color.white;
-        public float m_alpha = 1f;
-        public void SetColor(Color color) { m_color = color; }
-        public Color GetColor() => m_color;
-        public void SetAlpha(float alpha) { m_alpha = alpha; }
-        public float GetAlpha() => m_alpha;
         public void Clear() { }
     }
 }

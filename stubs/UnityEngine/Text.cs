@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum FontStyle { Bold = 1, }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+    public enum TextAlignment { Center = 1, }
     public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
     public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
@@ -18,15 +18,6 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
 
         public Material material { get; set; }
-        public int fontSize { get; set; } = 14;
-        public int lineHeight => (int)(fontSize * 1.15f);
-        public bool dynamic => true;
-        public string[] fontNames { get; set; } = new string[0];
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-        public bool HasCharacter(char c) => true;
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
 
         internal static Font Builtin(string path)
         {
@@ -46,12 +37,7 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
-        public float tabSize { get; set; } = 4f;
-        public bool richText { get; set; } = true;
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;

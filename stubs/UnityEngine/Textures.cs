@@ -6,16 +6,14 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14,
-        RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, BC4 = 26, BC5 = 27, BC6H = 24, BC7 = 25,
-        DXT1Crunched = 28, DXT5Crunched = 29, R8 = 63, RG16 = 62
+        RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12,
+        RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, BC6H = 24,
     }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, BGRA32 = 20, RG16 = 25 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpritePackingMode { Tight = 0, Rectangle = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, }
+    public enum SpriteMeshType { Tight = 1 }
 
     /// <summary>Base of textures: size, sampling settings, and texel access for Blit/CopyTexture.</summary>
     public partial class Texture : Object
@@ -34,14 +32,9 @@ namespace UnityEngine
         public float mipMapBias { get; set; }
         public virtual int mipmapCount { get; internal set; } = 1;
         public virtual bool isReadable { get; set; } = true;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
         public Rendering.TextureDimension dimension { get; internal set; } = Rendering.TextureDimension.Tex2D;
-        public Hash128 imageContentsHash { get; set; }
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public void IncrementUpdateCount() { updateCount++; }
 
-        internal virtual int LayerCount => 1;
         /// <summary>Texel storage of a layer (row-major, y = 0 at the bottom), or null.</summary>
         internal virtual Color[] Layer(int layer) => null;
 
@@ -90,13 +83,6 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Hash128
-    {
-        public ulong u64_0;
-        public ulong u64_1;
-        public override string ToString() => u64_0.ToString("x16") + u64_1.ToString("x16");
-    }
-
     public partial class Texture2D : Texture
     {
         internal Color[] m_pixels;
@@ -107,11 +93,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             Init(width, height, textureFormat, mipChain);
-            this.linear = linear;
-        }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-        {
-            Init(width, height, textureFormat, mipCount != 1);
             this.linear = linear;
         }
 
@@ -126,13 +107,10 @@ namespace UnityEngine
 
         public bool linear { get; internal set; }
         public TextureFormat format => m_format;
-        public bool alphaIsTransparency { get; set; }
-        public int requestedMipmapLevel { get; set; }
-        public bool streamingMipmaps { get; set; }
 
         internal override Color[] Layer(int layer) => m_pixels;
 
-        static Texture2D s_white, s_black, s_gray, s_red, s_normal;
+        static Texture2D s_white;
         static Texture2D Solid(ref Texture2D t, string n, Color c)
         {
             if (t == null || t.m_destroyed)
@@ -143,15 +121,8 @@ namespace UnityEngine
             return t;
         }
         public static Texture2D whiteTexture => Solid(ref s_white, "UnityWhite", Color.white);
-        public static Texture2D blackTexture => Solid(ref s_black, "UnityBlack", Color.black);
-        public static Texture2D grayTexture => Solid(ref s_gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D redTexture => Solid(ref s_red, "UnityRed", Color.red);
-        public static Texture2D normalTexture => Solid(ref s_normal, "UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
 
         Color Store(Color c) => Is8Bit(m_format) ? Quantize(c) : c;
-
-        int MipWidth(int mip) => Math.Max(1, m_width >> mip);
-        int MipHeight(int mip) => Math.Max(1, m_height >> mip);
 
         /// <summary>Mip level data, box-filtered from level 0 on demand.</summary>
         Color[] Mip(int mip)
@@ -183,9 +154,7 @@ namespace UnityEngine
             y = wrapModeV == TextureWrapMode.Repeat ? ((y % m_height) + m_height) % m_height : Mathf.Clamp(y, 0, m_height - 1);
             return m_pixels[y * m_width + x];
         }
-        public Color GetPixel(int x, int y, int mipLevel) => mipLevel == 0 ? GetPixel(x, y) : Mip(mipLevel)[Mathf.Clamp(y, 0, MipHeight(mipLevel) - 1) * MipWidth(mipLevel) + Mathf.Clamp(x, 0, MipWidth(mipLevel) - 1)];
         public Color GetPixelBilinear(float u, float v) { CheckReadable(); return Sample(u, v, 0, true); }
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -193,24 +162,12 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
             m_pixels[y * m_width + x] = Store(color);
         }
-        public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
 
         public Color[] GetPixels() => GetPixels(0);
         public Color[] GetPixels(int miplevel)
         {
             CheckReadable();
             return (Color[])Mip(miplevel).Clone();
-        }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) => GetPixels(x, y, blockWidth, blockHeight, 0);
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel)
-        {
-            CheckReadable();
-            Color[] src = Mip(miplevel);
-            int w = MipWidth(miplevel), h = MipHeight(miplevel);
-            if (x < 0 || y < 0 || x + blockWidth > w || y + blockHeight > h) throw new ArgumentException("Texture rectangle is out of bounds");
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) Array.Copy(src, (y + j) * w + x, r, j * blockWidth, blockWidth);
-            return r;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
@@ -219,7 +176,6 @@ namespace UnityEngine
             if (miplevel != 0) return;
             SetPixels(0, 0, m_width, m_height, colors, 0);
         }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors, 0);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
         {
             CheckReadable();
@@ -255,12 +211,6 @@ namespace UnityEngine
             if (colors == null || colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = colors[i];
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel = 0)
-        {
-            var c = new Color[colors.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = colors[i];
-            SetPixels(x, y, blockWidth, blockHeight, c, miplevel);
-        }
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -270,14 +220,11 @@ namespace UnityEngine
             if (makeNoLongerReadable) isReadable = false;
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_format, mipmapCount > 1);
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             Init(width, height, format, hasMipMap);
             return true;
         }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         public void Compress(bool highQuality)
         {
@@ -304,22 +251,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public byte[] GetRawTextureData()
-        {
-            var r = new byte[m_pixels.Length * 4];
-            for (int i = 0; i < m_pixels.Length; i++)
-            {
-                Color32 c = m_pixels[i];
-                r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a;
-            }
-            return r;
-        }
-        public void LoadRawTextureData(byte[] data)
-        {
-            for (int i = 0; i < m_pixels.Length && i * 4 + 3 < data.Length; i++)
-                m_pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-        }
     }
 
     public partial class Texture2DArray : Texture
@@ -341,29 +272,8 @@ namespace UnityEngine
 
         public int depth => m_layers.Length;
         public TextureFormat format => m_format;
-        internal override int LayerCount => m_layers.Length;
         internal override Color[] Layer(int layer) => layer >= 0 && layer < m_layers.Length ? m_layers[layer] : null;
 
-        public Color[] GetPixels(int arrayElement) => GetPixels(arrayElement, 0);
-        public Color[] GetPixels(int arrayElement, int miplevel) { CheckReadable(); return (Color[])m_layers[arrayElement].Clone(); }
-        public Color32[] GetPixels32(int arrayElement) => GetPixels32(arrayElement, 0);
-        public Color32[] GetPixels32(int arrayElement, int miplevel)
-        {
-            CheckReadable();
-            var src = m_layers[arrayElement];
-            var r = new Color32[src.Length];
-            for (int i = 0; i < src.Length; i++) r[i] = src[i];
-            return r;
-        }
-        public void SetPixels(Color[] colors, int arrayElement) => SetPixels(colors, arrayElement, 0);
-        public void SetPixels(Color[] colors, int arrayElement, int miplevel)
-        {
-            CheckReadable();
-            if (miplevel != 0) return;
-            var dst = m_layers[arrayElement];
-            for (int i = 0; i < dst.Length && i < colors.Length; i++) dst[i] = Is8Bit(m_format) ? Quantize(colors[i]) : colors[i];
-        }
-        public void SetPixels32(Color32[] colors, int arrayElement) => SetPixels32(colors, arrayElement, 0);
         public void SetPixels32(Color32[] colors, int arrayElement, int miplevel)
         {
             CheckReadable();
@@ -371,8 +281,6 @@ namespace UnityEngine
             var dst = m_layers[arrayElement];
             for (int i = 0; i < dst.Length && i < colors.Length; i++) dst[i] = colors[i];
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             updateCount++;
@@ -388,8 +296,6 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             m_width = Math.Max(1, width);
@@ -399,16 +305,11 @@ namespace UnityEngine
             sRGB = readWrite == RenderTextureReadWrite.sRGB;
             isReadable = false;
         }
-        public RenderTexture(RenderTexture other) : this(other.width, other.height, other.depth, other.format) { }
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool sRGB { get; internal set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public int volumeDepth { get; set; } = 1;
         public override int width { get { return m_width; } set { m_width = value; m_pixels = null; } }
         public override int height { get { return m_height; } set { m_height = value; m_pixels = null; } }
 
@@ -418,14 +319,6 @@ namespace UnityEngine
         }
         internal override Color[] Layer(int layer) { EnsureStorage(); return m_pixels; }
 
-        public bool Create() { EnsureStorage(); return true; }
-        public bool IsCreated() => m_pixels != null;
-        public void Release() { m_pixels = null; }
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
@@ -448,11 +341,7 @@ namespace UnityEngine
     {
         /// <summary>Draws src over the whole of dest, scaled (bilinear unless src filters by point).</summary>
         public static void Blit(Texture source, RenderTexture dest) => BlitLayer(source, dest, 0, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => BlitLayer(source, dest, 0, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => BlitLayer(source, dest, 0, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => BlitLayer(source, dest, 0, scale, offset);
         public static void Blit(Texture source, RenderTexture dest, int sourceDepthSlice, int destDepthSlice) => BlitLayer(source, dest, sourceDepthSlice, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, Material mat) { }
 
         static void BlitLayer(Texture source, RenderTexture dest, int layer, Vector2 scale, Vector2 offset)
         {
@@ -483,9 +372,6 @@ namespace UnityEngine
             if (src.width != dst.width || src.height != dst.height) throw new ArgumentException("Graphics.CopyTexture called with mismatching texture sizes");
             Array.Copy(a, b, Math.Min(a.Length, b.Length));
         }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
     }
 
     public sealed partial class Sprite : Object
@@ -499,20 +385,13 @@ namespace UnityEngine
         public Texture2D texture => m_texture;
         public Rect rect => m_rect;
         public Rect textureRect => m_rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => m_pivot;
         public float pixelsPerUnit => m_pixelsPerUnit;
-        public Vector4 border => m_border;
         public Bounds bounds => new Bounds(new Vector3((m_rect.width / 2f - m_pivot.x) / m_pixelsPerUnit, (m_rect.height / 2f - m_pivot.y) / m_pixelsPerUnit, 0f), new Vector3(m_rect.width / m_pixelsPerUnit, m_rect.height / m_pixelsPerUnit, 0.2f));
-        public bool packed => false;
-        public Texture2D associatedAlphaSplitTexture => null;
 
         /// <summary>pivot is given relative to the rect (0..1), as in the engine; stored in pixels.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, Vector4.zero, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
         {
             if (Object.IsNull(texture)) return null;

@@ -11,16 +11,8 @@ public partial class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
-    public bool m_mistVision;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
-    public float m_idleSoundChance = 0.5f;
-    public float m_moveMinAngle = 10f;
-    public bool m_smoothMovement = true;
-    public bool m_serpentMovement;
-    public float m_jumpInterval;
-    public bool m_randomCircleInterval;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
     public bool m_randomFly;
@@ -28,16 +20,7 @@ public partial class BaseAI : MonoBehaviour
     public float m_chanceToLand = 1f;
     public float m_groundDuration = 10f;
     public float m_airDuration = 10f;
-    public float m_maxLandAltitude = 5f;
-    public float m_takeoffTime = 5f;
-    public float m_flyAltitudeMin = 3f;
-    public float m_flyAltitudeMax = 10f;
-    public bool m_avoidFire;
-    public bool m_afraidOfFire;
     public bool m_avoidWater = true;
-    public bool m_avoidLava = true;
-    public bool m_aggravatable;
-    public bool m_passiveAggresive;
     public string m_spawnMessage = "";
     public string m_deathMessage = "";
     public string m_alertedMessage = "";
@@ -96,12 +79,6 @@ public partial class BaseAI : MonoBehaviour
             m_nview = GetComponent<ZNetView>();
         }
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-    }
-
-    public static List<BaseAI> GetAllInstances()
-    {
-        m_instances.RemoveAll(a => a == null);
-        return m_instances;
     }
 
     public void FixedUpdate()
@@ -187,28 +164,12 @@ public partial class BaseAI : MonoBehaviour
         return m_aggravated;
     }
 
-    public void SetAggravated(bool aggro, int reason = 0)
-    {
-        m_aggravated = aggro;
-        Zdo()?.Set(ZDOVars.s_aggravated, aggro);
-    }
-
-    public bool IsAggravatable()
-    {
-        return m_aggravatable;
-    }
-
     /// <summary>The creature was hit.</summary>
     public virtual void OnDamaged(float damage, Character attacker)
     {
         m_timeSinceHurt = 0f;
         m_lastAttacker = attacker;
         SetAlerted(true);
-    }
-
-    public float TimeSinceHurt()
-    {
-        return m_timeSinceHurt;
     }
 
     // ---- friend or foe -----------------------------------------------------------
@@ -353,18 +314,6 @@ public partial class BaseAI : MonoBehaviour
         return best;
     }
 
-    public static bool HaveEnemyInRange(Character me, Vector3 point, float range)
-    {
-        foreach (Character c in Character.GetAllCharacters())
-        {
-            if (IsEnemy(me, c) && Vector3.Distance(c.transform.position, point) < range)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     // ---- movement ----------------------------------------------------------
 
     /// <summary>Walks towards a point; true once within dist of it.</summary>
@@ -447,66 +396,16 @@ public partial class BaseAI : MonoBehaviour
         m_patrol = false;
         Zdo()?.Set(ZDOVars.s_patrol, false);
     }
-
-    public bool GetPatrolPoint(out Vector3 point)
-    {
-        point = m_patrolPoint;
-        return m_patrol;
-    }
-
-    public Vector3 GetSpawnPoint()
-    {
-        return m_spawnPoint;
-    }
-
-    public virtual bool IsSleeping()
-    {
-        return false;
-    }
-
-    public bool HuntPlayer()
-    {
-        ZDO zdo = Zdo();
-        return zdo != null && zdo.GetBool(ZDOVars.s_huntPlayer, false);
-    }
-
-    public void SetHuntPlayer(bool hunt)
-    {
-        Zdo()?.Set(ZDOVars.s_huntPlayer, hunt);
-    }
 }
 
 /// <summary>A monster's brain: finds enemies, chases and attacks them; followers follow.</summary>
 public partial class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public float m_fleeUnreachableSinceAttacking = 30f;
-    public float m_fleeUnreachableSinceHurt = 20f;
-    public bool m_fleeIfNotAlerted;
-    public float m_fleeIfLowHealth;
-    public bool m_circulateWhileCharging;
-    public bool m_circulateWhileChargingFlying;
-    public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
-    public int m_privateAreaTriggerTreshold = 4;
-    public float m_interceptTimeMax;
-    public float m_interceptTimeMin;
-    public float m_maxChaseDistance;
     public float m_minAttackInterval;
-    public float m_circleTargetInterval;
-    public float m_circleTargetDuration = 5f;
-    public float m_circleTargetDistance = 10f;
     public bool m_sleeping;
     public float m_wakeupRange = 5f;
-    public bool m_noiseWakeup;
-    public float m_maxNoiseWakeupRange = 50f;
     public EffectList m_wakeupEffects = new EffectList();
-    public bool m_avoidLand;
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
-    public float m_consumeSearchInterval = 10f;
 
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
@@ -672,11 +571,6 @@ public partial class MonsterAI : BaseAI
         m_wakeupEffects?.Create(transform.position, Quaternion.identity);
     }
 
-    public override bool IsSleeping()
-    {
-        return m_sleeping;
-    }
-
     public void IdleMovement(float dt)
     {
         Vector3 center = m_patrol ? m_patrolPoint : m_spawnPoint;
@@ -724,19 +618,12 @@ public partial class MonsterAI : BaseAI
     {
         return m_targetCreature;
     }
-
-    public StaticTarget GetStaticTarget()
-    {
-        return m_targetStatic;
-    }
 }
 
 /// <summary>An animal's brain: flees from what hurts it, otherwise wanders.</summary>
 public partial class AnimalAI : BaseAI
 {
     public float m_timeToSafe = 4f;
-    public Character m_target;
-    public float m_inDangerTimer;
 
     public override bool UpdateAI(float dt)
     {
@@ -760,22 +647,11 @@ public partial class AnimalAI : BaseAI
 /// <summary>Taming, petting, following and naming of a creature.</summary>
 public partial class Tameable : MonoBehaviour, Interactable, Hoverable, TextReceiver
 {
-    public float m_fedDuration = 30f;
-    public float m_tamingTime = 1800f;
     public bool m_startsTamed;
-    public EffectList m_tamedEffect = new EffectList();
-    public EffectList m_sootheEffect = new EffectList();
     public EffectList m_petEffect = new EffectList();
     public bool m_commandable;
     public float m_unsummonDistance;
     public float m_unsummonOnOwnerLogoutSeconds;
-    public EffectList m_unSummonEffect = new EffectList();
-    public Skills.SkillType m_levelUpOwnerSkill;
-    public float m_levelUpFactor = 1f;
-    public ItemDrop m_saddleItem;
-    public GameObject m_saddle;
-    public bool m_dropSaddleOnDeath = true;
-    public List<string> m_randomStartingName = new List<string>();
 
     public Character m_character;
     public MonsterAI m_monsterAI;
@@ -796,26 +672,6 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable, TextRece
     public bool IsTamed()
     {
         return m_character != null && m_character.IsTamed();
-    }
-
-    /// <summary>Makes the creature tame now.</summary>
-    public void Tame()
-    {
-        if (m_character == null || m_character.IsTamed())
-        {
-            return;
-        }
-        if (m_monsterAI != null)
-        {
-            m_monsterAI.MakeTame();
-        }
-        else
-        {
-            m_character.SetTamed(true);
-        }
-        m_tamedEffect?.Create(transform.position, Quaternion.identity);
-        Player closest = Player.GetClosestPlayer(transform.position, 30f);
-        closest?.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone");
     }
 
     public string GetHoverName()
@@ -945,7 +801,6 @@ public partial class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -956,11 +811,6 @@ public partial class CharacterDrop : MonoBehaviour
     public void Awake()
     {
         m_character = GetComponent<Character>();
-    }
-
-    public void SetDropsEnabled(bool enabled)
-    {
-        m_dropsEnabled = enabled;
     }
 
     /// <summary>Rolls the drops: (prefab, amount) pairs.</summary>
@@ -1142,12 +992,6 @@ public partial class DropTable
             }
         }
         return list;
-    }
-
-    public List<GameObject> GetDropList(int amount)
-    {
-        List<GameObject> all = GetDropList();
-        return all.Count > amount ? all.GetRange(0, amount) : all;
     }
 
     public List<ItemDrop.ItemData> GetDropListItems()

@@ -30,21 +30,15 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
     public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_flying;
-    public bool m_tolerateWater = true;
-    public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
-    public bool m_staggerWhenBlocked = true;
     public float m_staggerDamageFactor;
 
     /// <summary>Base health at level 1.</summary>
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
 
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
     public float m_turnSpeed = 300f;
@@ -52,18 +46,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_runTurnSpeed = 300f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_flyTurnSpeed = 12f;
-    public float m_acceleration = 1f;
-    public float m_jumpForce = 10f;
     public float m_swimSpeed = 2f;
-    public float m_swimTurnSpeed = 100f;
 
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_tarEffects = new EffectList();
-    public EffectList m_jumpEffects = new EffectList();
 
     public Transform m_eye;
     public GameObject m_visual;
@@ -595,11 +581,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    public Vector3 GetMoveDir()
-    {
-        return m_moveDir;
-    }
-
     public Vector3 GetVelocity()
     {
         if (m_body != null && m_body.linearVelocity.sqrMagnitude > 0f)
@@ -619,19 +600,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_run = run;
     }
 
-    public void SetWalk(bool walk)
-    {
-        m_walk = walk;
-    }
-
     public bool IsRunning()
     {
         return m_run && m_moveDir.sqrMagnitude > 0.01f;
-    }
-
-    public bool IsWalking()
-    {
-        return m_walk;
     }
 
     public bool IsSwimming()
@@ -652,11 +623,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public void Land()
     {
         m_isFlyingNow = false;
-    }
-
-    public bool IsOnGround()
-    {
-        return !IsFlying() && !IsSwimming();
     }
 
     public bool IsStaggering()
@@ -701,28 +667,5 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         s_characters.RemoveAll(c => c == null);
         return s_characters;
-    }
-
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character c in GetAllCharacters())
-        {
-            if (Vector3.Distance(c.transform.position, point) < radius)
-            {
-                characters.Add(c);
-            }
-        }
-    }
-
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (Character c in GetAllCharacters())
-        {
-            if (Vector3.Distance(c.transform.position, point) < range)
-            {
-                return true;
-            }
-        }
-        return false;
     }
 }

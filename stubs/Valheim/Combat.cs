@@ -7,15 +7,11 @@ using UnityEngine;
 public partial interface IProjectile
 {
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
-    string GetTooltipString(int itemQuality);
 }
 
 /// <summary>A non-character target creatures may attack (pieces).</summary>
 public partial class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget = true;
-    public bool m_randomTarget = true;
-
     public Vector3 GetCenter()
     {
         return transform.position;
@@ -33,51 +29,28 @@ public partial class Attack
         Projectile,
         None,
         Area,
-        TriggerProjectile,
     }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public int m_attackRandomAnimations;
     public int m_attackChainLevels;
-    public bool m_loopingAttack;
     public bool m_consumeItem;
     public bool m_hitTerrain = true;
     public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
-    public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
     public float m_attackRange = 1.5f;
-    public float m_attackHeight = 0.6f;
-    public float m_attackOffset;
     public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
-    public float m_maxYAngle;
     public bool m_lowerDamagePerHit = true;
     public float m_attackDuration = 0.5f;
     public GameObject m_spawnOnTrigger;
     public GameObject m_spawnOnHit;
-    public float m_spawnOnHitChance = 1f;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
-    public float m_projectileVelMin = 2f;
-    public float m_projectileAccuracy = 10f;
-    public float m_projectileAccuracyMin = 20f;
     public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
-    public bool m_useCharacterFacing;
-    public bool m_useCharacterFacingYAim;
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_hitTerrainEffect = new EffectList();
-    public EffectList m_startEffect = new EffectList();
-    public EffectList m_triggerEffect = new EffectList();
-    public EffectList m_trailStartEffect = new EffectList();
 
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
@@ -241,16 +214,6 @@ public partial class Attack
             }
         }
     }
-
-    public float GetAttackStamina()
-    {
-        return m_attackStamina;
-    }
-
-    public bool IsDone()
-    {
-        return true;
-    }
 }
 
 /// <summary>Area damage around where it is spawned (explosions, fire, frost clouds).</summary>
@@ -267,19 +230,13 @@ public partial class Aoe : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public bool m_hitOwner;
-    public bool m_hitSame;
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
     public bool m_hitProps = true;
-    public bool m_hitTerrain;
-    public bool m_useTriggers;
     public float m_radius = 4f;
     public float m_ttl = 4f;
-    public float m_hitInterval = 1f;
-    public EffectList m_hitEffects = new EffectList();
     public GameObject m_spawnOnHitTerrain;
-    public bool m_hitTerrainOnlyOnce;
     public Character m_owner;
     public ItemDrop.ItemData m_itemData;
     public ItemDrop.ItemData m_ammo;
@@ -303,11 +260,6 @@ public partial class Aoe : MonoBehaviour, IProjectile
         {
             m_damage = hitData.m_damage;
         }
-    }
-
-    public string GetTooltipString(int itemQuality)
-    {
-        return "AOE " + m_damage.GetTotalDamage();
     }
 
     public void Start()
@@ -408,20 +360,11 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public float m_attackForce;
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
-    public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_drag;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_doOwnerRaytest;
-    public bool m_stayAfterHitStatic;
-    public bool m_stayAfterHitDynamic;
-    public float m_stayTTL = 1f;
-    public bool m_attachToClosestBone;
-    public float m_attachPenetration;
-    public GameObject m_hideOnHit;
-    public bool m_stopEmittersOnHit = true;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_hitWaterEffects = new EffectList();
     public bool m_respawnItemOnHit;
@@ -433,18 +376,12 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public int m_spawnCount = 1;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public int m_randomSpawnOnHitCount = 1;
-    public bool m_showBreakMessage;
     public bool m_staticHitOnly;
     public bool m_groundHitOnly;
     public Vector3 m_spawnOffset = Vector3.zero;
     public bool m_copyProjectileRotation = true;
-    public bool m_spawnRandomRotation;
-    public GameObject m_visual;
     public float m_rotateVisual;
-    public float m_rotateVisualY;
-    public float m_rotateVisualZ;
     public Skills.SkillType m_skill;
-    public float m_raiseSkillAmount = 1f;
 
     public Vector3 m_vel = Vector3.zero;
     public bool m_didHit;
@@ -454,11 +391,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-    }
-
-    public string GetTooltipString(int itemQuality)
-    {
-        return "";
     }
 
     /// <summary>Launches the projectile with its owner, velocity and hit.</summary>
@@ -495,11 +427,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
         {
             transform.rotation = Quaternion.LookRotation(velocity.normalized);
         }
-    }
-
-    public Vector3 GetVelocity()
-    {
-        return m_vel;
     }
 
     public void FixedUpdate()
@@ -751,17 +678,9 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];
     public bool m_alertSpawnedCreature = true;
-    public bool m_passiveAggressive;
-    public bool m_spawnAtTarget = true;
     public int m_minToSpawn = 1;
     public int m_maxToSpawn = 1;
-    public int m_maxSpawned = 3;
     public float m_spawnRadius = 3f;
-    public bool m_setMaxInstancesFromWeaponLevel;
-    public float m_levelUpChance = 10f;
-    public int m_maxLevel = 3;
-    public float m_initialSpawnDelay = 0.5f;
-    public EffectList m_spawnEffects = new EffectList();
     public Character m_owner;
     public ItemDrop.ItemData m_weapon;
 
@@ -770,11 +689,6 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
         m_owner = owner;
         m_weapon = item;
         Spawn();
-    }
-
-    public string GetTooltipString(int itemQuality)
-    {
-        return "";
     }
 
     /// <summary>Spawns its prefabs around itself.</summary>
@@ -816,7 +730,6 @@ public partial class Ragdoll : MonoBehaviour
 {
     public float m_ttl = 8f;
     public EffectList m_removeEffect = new EffectList();
-    public bool m_dropItems = true;
     public float m_lifeTime;
     public ZNetView m_nview;
 

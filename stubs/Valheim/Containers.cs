@@ -19,7 +19,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
     public DropTable m_defaultItems = new DropTable();
     public GameObject m_open;
     public GameObject m_closed;
@@ -168,11 +167,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return m_piece.GetCreator() == playerID || m_piece.GetCreator() == 0L;
     }
 
-    public bool IsOwner()
-    {
-        return m_piece != null && m_piece.IsCreator();
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
@@ -187,11 +181,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         }
         s += "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
         return s;
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
     }
 
     /// <summary>Asks the owner to open the chest.</summary>
@@ -360,9 +349,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 public partial class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "$piece_tombstone";
-    public GameObject m_floater;
-    public float m_spawnUpVel = 5f;
-    public StatusEffect m_lootStatusEffect;
     public EffectList m_removeEffect = new EffectList();
 
     public ZNetView m_nview;
@@ -408,11 +394,6 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
     }
 
-    public bool IsOwner()
-    {
-        return Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
@@ -422,11 +403,6 @@ public partial class TombStone : MonoBehaviour, Hoverable, Interactable
             return s;
         }
         return s + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
-    }
-
-    public string GetHoverName()
-    {
-        return m_text;
     }
 
     /// <summary>The owner takes everything back; anyone else opens it as a chest.</summary>

@@ -13,16 +13,11 @@ public partial class CreatureSpawner : MonoBehaviour
     /// <summary>Minutes (the game's own spelling).</summary>
     public float m_respawnTimeMinuts = 20f;
     public float m_triggerDistance = 60f;
-    public float m_triggerNoise;
     public bool m_spawnAtNight = true;
     public bool m_spawnAtDay = true;
-    public bool m_requireSpawnArea;
-    public bool m_spawnInPlayerBase;
-    public bool m_wakeUpAnimation;
     public int m_spawnInterval = 5;
     public string m_requiredGlobalKey = "";
     public string m_blockingGlobalKey = "";
-    public bool m_setPatrolSpawnPoint;
     public EffectList m_spawnEffects = new EffectList();
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public float m_timer;

@@ -10,8 +10,6 @@ public partial interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -34,36 +32,17 @@ public partial class Ship : MonoBehaviour
     public Transform m_controlGuiPos;
     public BoxCollider m_floatCollider;
     public float m_waterLevelOffset;
-    public float m_forceDistance = 1f;
-    public float m_force = 0.5f;
-    public float m_damping = 0.05f;
     public float m_dampingSideway = 0.05f;
-    public float m_dampingForward = 0.01f;
-    public float m_angularDamping = 0.01f;
-    public float m_disableLevel = -0.5f;
-    public float m_sailForceOffset;
-    public float m_sailForceFactor = 0.1f;
     public float m_rudderSpeed = 0.5f;
-    public float m_stearForceOffset = -10f;
-    public float m_stearForce = 0.5f;
-    public float m_stearVelForceFactor = 0.1f;
-    public float m_backwardForce = 50f;
-    public float m_rudderRotationMax = 30f;
-    public float m_minWaterImpactForce = 2.5f;
-    public float m_minWaterImpactInterval = 2f;
-    public float m_upsideDownDmgInterval = 1f;
-    public float m_upsideDownDmg = 20f;
     /// <summary>Top speeds (m/s) by setting, and the turn rate (deg/s) at full rudder.</summary>
     public float m_halfSpeed = 5f;
     public float m_fullSpeed = 8f;
     public float m_slowSpeed = 2.5f;
     public float m_backSpeed = 2f;
     public float m_turnRate = 25f;
-    public EffectList m_waterImpactEffect = new EffectList();
     public Speed m_speed;
     public float m_rudder;
     public float m_rudderValue;
-    public float m_sendRudderTime;
     [NonSerialized] public Rigidbody m_body;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public WearNTear m_wearNTear;
@@ -171,20 +150,6 @@ public partial class Ship : MonoBehaviour
     }
 
     public bool HasPlayerOnboard() => m_players.Count > 0;
-    public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
-
-    public bool IsPlayerInBoat(long playerID)
-    {
-        foreach (Player p in m_players) if (p != null && p.GetPlayerID() == playerID) return true;
-        return false;
-    }
-
-    public List<Player> GetPlayers() => m_players;
-    public Speed GetSpeedSetting() => m_speed;
-    public float GetSpeed() => m_currentSpeed;
-    public float GetRudder() => m_rudder;
-    public float GetRudderValue() => m_rudderValue;
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
 
     /// <summary>A driver's input: forward/back steps the speed, sideways turns the rudder.</summary>
     public void ApplyControlls(Vector3 dir)
@@ -256,12 +221,9 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDo
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
-    public string GetHoverName() => Localization.instance.Localize(m_hoverText);
 
     public void OnUseStop(Player player) => m_user = 0L;
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) => m_ship?.ApplyControlls(moveDir);
-    public Component GetControlledComponent() => m_ship;
-    public Vector3 GetPosition() => transform.position;
     public bool IsValid() => this != null && m_ship != null;
 }
 
@@ -285,7 +247,6 @@ public partial class Chair : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 /// <summary>A ladder: using it moves the user to its top.</summary>
@@ -293,7 +254,6 @@ public partial class Ladder : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_targetPos;
     public string m_name = "Ladder";
-    public float m_useDistance = 2f;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -305,7 +265,6 @@ public partial class Ladder : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 /// <summary>A dungeon door: takes the player to its target point.</summary>
@@ -325,7 +284,6 @@ public partial class Teleport : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
-    public string GetHoverName() => "";
 }
 
 /// <summary>A stone that shows where a boss altar is.</summary>
@@ -334,9 +292,7 @@ public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_vegvisir";
     public string m_locationName = "";
     public string m_pinName = "Pin";
-    public Minimap.PinType m_pinType;
     public string m_setsGlobalKey = "";
-    public string m_setsPlayerKey = "";
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -349,20 +305,14 @@ public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + " " + m_pinName + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_register_location");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 /// <summary>A stone with lore to read.</summary>
 public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Rune stone";
-    public string m_topic = "";
     public string m_label = "";
     public string m_text = "";
-    public string m_locationName = "";
-    public string m_pinName = "";
-    public Minimap.PinType m_pinType;
-    public bool m_showMap;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -373,7 +323,6 @@ public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 /// <summary>One of the boss stones at the start temple; lit once its boss is down.</summary>
@@ -382,7 +331,6 @@ public partial class BossStone : MonoBehaviour
     public string m_globalKey = "";
     public GameObject m_activeEffect;
     public EffectList m_activateStep1 = new EffectList();
-    public string m_completedMessage = "";
     [NonSerialized] public bool m_active;
 
     public void Update()
@@ -393,8 +341,6 @@ public partial class BossStone : MonoBehaviour
         if (m_activeEffect != null) m_activeEffect.SetActive(on);
         if (on) m_activateStep1.Create(transform.position, transform.rotation);
     }
-
-    public bool IsActivated() => m_active;
 }
 
 /// <summary>A boss altar: offering enough of its item summons the boss nearby.</summary>
@@ -402,29 +348,18 @@ public partial class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Ancient bowl";
     public string m_useItemText = "Burn item";
-    public string m_usedAltarText = "";
-    public string m_cantOfferText = "";
     public string m_wrongOfferText = "$msg_offerwrong";
     public string m_incompleteOfferText = "$msg_incompleteoffering";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
-    public ItemDrop m_itemPrefab;
-    public Transform m_itemSpawnPoint;
     public string m_setGlobalKey = "";
-    public bool m_renderSpawnAreaGizmos;
-    public bool m_alertOnSpawn;
     public float m_spawnBossDelay = 5f;
     public float m_spawnBossMaxDistance = 40f;
     public float m_spawnBossMinDistance;
     public float m_spawnBossMaxYDistance = 9999f;
     public int m_getSolidHeightMargin = 1000;
-    public bool m_enableSolidHeightCheck = true;
-    public float m_spawnPointClearingRadius;
     public float m_spawnYOffset = 1f;
-    public bool m_useItemStands;
-    public string m_itemStandPrefix = "";
-    public float m_itemstandMaxRange = 20f;
     public EffectList m_fuelAddedEffects = new EffectList();
     public EffectList m_spawnBossStartEffects = new EffectList();
     public EffectList m_spawnBossDoneffects = new EffectList();
@@ -507,7 +442,6 @@ public partial class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>1-8</b></color>] " + m_useItemText);
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 /// <summary>A trader and what it sells; some wares need a global key.</summary>
@@ -523,18 +457,7 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     }
 
     public string m_name = "Haldor";
-    public float m_standRange = 15f;
-    public float m_greetRange = 5f;
-    public float m_byeRange = 5f;
     public List<TradeItem> m_items = new List<TradeItem>();
-    public float m_hideDialogDelay = 5f;
-    public float m_randomTalkInterval = 30f;
-    public List<string> m_randomTalk = new List<string>();
-    public List<string> m_randomGreets = new List<string>();
-    public List<string> m_randomGoodbye = new List<string>();
-    public List<string> m_randomStartTrade = new List<string>();
-    public List<string> m_randomBuy = new List<string>();
-    public List<string> m_randomSell = new List<string>();
 
     /// <summary>The wares on offer now: those without a key, and those whose key the world has.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -558,9 +481,6 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public void OnBought(TradeItem item) { }
-    public void OnSold() { }
 }
 
 /// <summary>The trader's window: open or not, and for which trader.</summary>
@@ -588,22 +508,12 @@ public partial class StoreGui : MonoBehaviour
         m_visible = true;
         if (m_rootPanel != null) m_rootPanel.SetActive(true);
     }
-
-    public void Hide()
-    {
-        m_trader = null;
-        m_visible = false;
-        if (m_rootPanel != null) m_rootPanel.SetActive(false);
-    }
 }
 
 /// <summary>A cart.</summary>
 public partial class Vagon : MonoBehaviour
 {
-    public Transform m_attachPoint;
     public string m_name = "Cart";
-    public float m_detachDistance = 2f;
-    public float m_itemWeightMassFactor = 1f;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Rigidbody m_body;
     [NonSerialized] public Container m_container;
@@ -622,7 +532,6 @@ public partial class Vagon : MonoBehaviour
 public partial class Catapult : MonoBehaviour
 {
     public Projectile m_projectile;
-    public float m_shootVelocity = 30f;
     public EffectList m_shootEffect = new EffectList();
 }
 
@@ -630,13 +539,7 @@ public partial class Catapult : MonoBehaviour
 public partial class Turret : MonoBehaviour
 {
     public Transform m_eye;
-    public Transform m_turretBody;
-    public Transform m_turretNeck;
     public EffectList m_shootEffect = new EffectList();
-    public EffectList m_reloadEffect = new EffectList();
-    public float m_viewDistance = 30f;
-    public int m_maxAmmo = 40;
-    public string m_ammoType = "$ammo_turretbolt";
     [NonSerialized] public ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();

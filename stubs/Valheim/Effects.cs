@@ -15,9 +15,6 @@ public partial class EffectList
         public int m_variant = -1;
         public bool m_attach;
         public bool m_follow;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
-        public bool m_multiplyParentVisualScale;
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
@@ -73,17 +70,11 @@ public partial class EffectArea : MonoBehaviour
         Fire = 2,
         PlayerBase = 4,
         Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
     }
 
     public static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
 
     public Type m_type = Type.None;
-    public string m_statusEffect = "";
-    public bool m_playerOnly;
     /// <summary>Radius of the area round the object (the game takes it from the collider).</summary>
     public float m_radius = 3f;
 
@@ -99,18 +90,6 @@ public partial class EffectArea : MonoBehaviour
     {
         s_allAreas.RemoveAll(a => a == null);
         return s_allAreas;
-    }
-
-    public Type GetEffectType() => m_type;
-
-    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
-    {
-        foreach (EffectArea a in GetAllAreas())
-        {
-            if ((a.m_type & type) == 0 || !a.isActiveAndEnabled) continue;
-            if (Vector3.Distance(a.transform.position, p) <= a.m_radius + radius) return a;
-        }
-        return null;
     }
 
     public static int GetBaseValue(Vector3 p, float radius)
@@ -129,8 +108,6 @@ public partial class AudioMan : MonoBehaviour
     public static AudioMan instance => s_instance;
 
     public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
-    public UnityEngine.Audio.AudioMixerGroup m_masterMixer;
-    public float m_ambientVolume = 0.3f;
 
     public void Awake()
     {
@@ -151,7 +128,6 @@ public partial class Demister : MonoBehaviour
 
     public float m_disableForcefieldDelay;
     public ParticleSystemForceField m_forceField;
-    public float m_radius = 6f;
 
     public void Awake()
     {
@@ -165,8 +141,6 @@ public partial class Demister : MonoBehaviour
 
     public void OnDisable() => m_instances.Remove(this);
     public void OnDestroy() => m_instances.Remove(this);
-
-    public static List<Demister> GetDemisters() => m_instances;
 }
 
 /// <summary>Removes its object after a while.</summary>
@@ -215,33 +189,14 @@ public partial class FootStep : MonoBehaviour
     public partial class StepEffect
     {
         public string m_name = "";
-        public EffectList m_effect = new EffectList();
     }
-
-    public float m_footstepCullDistance = 20f;
-    public List<StepEffect> m_effects = new List<StepEffect>();
-    public Transform[] m_feet = new Transform[0];
-    [NonSerialized] public int m_steps;
-
-    public void OnFoot() => m_steps++;
 }
 
 /// <summary>A bird circling a spot, landing now and then.</summary>
 public partial class RandomFlyingBird : MonoBehaviour
 {
     public float m_flyRange = 20f;
-    public float m_minAlt = 5f;
-    public float m_maxAlt = 20f;
     public float m_speed = 10f;
-    public float m_turnRate = 10f;
-    public float m_wpDuration = 4f;
-    public float m_flapDuration = 2f;
-    public float m_sailDuration = 4f;
-    public float m_landChance = 0.5f;
-    public float m_landDuration = 2f;
-    public float m_avoidDangerDistance = 4f;
-    public bool m_noRandomFlightAtNight = true;
-    public bool m_randomNoiseIntervalMin;
     public bool m_singleModel;
     public GameObject m_flyingModel;
     public GameObject m_landedModel;

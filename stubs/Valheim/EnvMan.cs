@@ -14,7 +14,6 @@ public partial class EnvSetup
     public bool m_isFreezing;
     public bool m_isFreezingAtNight;
     public bool m_isCold;
-    public bool m_isColdAtNight;
     public bool m_alwaysDark;
     public Color m_ambColorNight = new Color(0.2f, 0.2f, 0.3f, 1f);
     public Color m_ambColorDay = new Color(0.6f, 0.6f, 0.6f, 1f);
@@ -36,12 +35,6 @@ public partial class EnvSetup
     public Color m_sunColorEvening = new Color(1f, 0.7f, 0.5f, 1f);
     public float m_lightIntensityDay = 1.2f;
     public float m_lightIntensityNight;
-    public float m_sunAngle = 60f;
-    public float m_windMin;
-    public float m_windMax = 1f;
-    public float m_rainCloudAlpha;
-    public GameObject m_envObject;
-    public GameObject[] m_psystems;
 
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
@@ -61,10 +54,6 @@ public partial class BiomeEnvSetup
     public string m_name = "";
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public List<EnvEntry> m_environments = new List<EnvEntry>();
-    public string m_musicMorning = "";
-    public string m_musicEvening = "";
-    public string m_musicDay = "";
-    public string m_musicNight = "";
 }
 
 /// <summary>Time of day (from ZNet time: day 0 starts at midnight, the day runs from a quarter to
@@ -130,7 +119,6 @@ public partial class EnvMan : MonoBehaviour
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
 
     public double GetMorningStartSec(int day) => day * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
-    public double GetEveningStartSec(int day) => day * (double)m_dayLengthSec + m_dayLengthSec * 0.75;
 
     public static bool IsNight()
     {
@@ -140,10 +128,6 @@ public partial class EnvMan : MonoBehaviour
     }
 
     public static bool IsDay() => !IsNight();
-    public static bool IsDaylight() => IsDay() && (s_instance == null || s_instance.m_currentEnv == null || !s_instance.m_currentEnv.m_alwaysDark);
-    public static bool IsAfternoon() => s_instance != null && s_instance.GetDayFraction() > 0.5f && s_instance.GetDayFraction() <= 0.75f;
-
-    public bool IsTimeSkipping() => false;
 
     /// <summary>Jumps the clock to the next morning.</summary>
     public void SkipToMorning()
@@ -170,13 +154,7 @@ public partial class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
-    public bool IsEnvironment(string name) => m_currentEnv != null && m_currentEnv.m_name == name;
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
-
-    public bool IsWet() => m_currentEnv != null && m_currentEnv.m_isWet;
-    public bool IsCold() => m_currentEnv != null && (m_currentEnv.m_isCold || (m_currentEnv.m_isColdAtNight && IsNight()));
-    public bool IsFreezing() => m_currentEnv != null && (m_currentEnv.m_isFreezing || (m_currentEnv.m_isFreezingAtNight && IsNight()));
 
     public BiomeEnvSetup GetBiomeEnvSetup(Heightmap.Biome biome)
     {

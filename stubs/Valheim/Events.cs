@@ -15,13 +15,9 @@ public partial class SpawnSystem : MonoBehaviour
         public bool m_devDisabled;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.All;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
-        public float m_spawnRadiusMin;
-        public float m_spawnRadiusMax;
         public string m_requiredGlobalKey = "";
         public List<string> m_requiredEnvironments = new List<string>();
         public int m_groupSizeMin = 1;
@@ -31,19 +27,13 @@ public partial class SpawnSystem : MonoBehaviour
         public bool m_spawnAtDay = true;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public float m_minTilt;
-        public float m_maxTilt = 35f;
-        public bool m_inForest = true;
-        public bool m_outsideForest = true;
         public float m_minOceanDepth;
         public float m_maxOceanDepth;
         public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
         public int m_maxLevel = 1;
         public int m_minLevel = 1;
-        public float m_levelUpMinCenterDistance;
         public float m_overrideLevelupChance = -1f;
-        public bool m_foldout;
 
         public SpawnData Clone() => (SpawnData)MemberwiseClone();
     }
@@ -220,13 +210,11 @@ public partial class SpawnArea : MonoBehaviour
     public float m_levelupChance = 15f;
     public float m_spawnIntervalSec = 30f;
     public float m_triggerDistance = 256f;
-    public bool m_setPatrolSpawnPoint = true;
     public float m_spawnRadius = 2f;
     public float m_nearRadius = 10f;
     public float m_farRadius = 1000f;
     public int m_maxNear = 3;
     public int m_maxTotal = 20;
-    public bool m_onGroundOnly;
     public EffectList m_spawnEffects = new EffectList();
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public float m_spawnTimer;
@@ -313,17 +301,12 @@ public partial class RandomEvent
     public Heightmap.Biome m_biome = Heightmap.Biome.All;
     public List<string> m_requiredGlobalKeys = new List<string>();
     public List<string> m_notRequiredGlobalKeys = new List<string>();
-    public List<string> m_altRequiredPlayerKeysAny = new List<string>();
-    public List<string> m_altNotRequiredPlayerKeys = new List<string>();
     public string m_startMessage = "";
     public string m_endMessage = "";
-    public string m_forceMusic = "";
-    public string m_forceEnvironment = "";
     public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
     [NonSerialized] public float m_time;
     [NonSerialized] public bool m_active;
     [NonSerialized] public Vector3 m_pos;
-    [NonSerialized] public bool m_firstActivation = true;
 
     public RandomEvent Clone()
     {
@@ -332,10 +315,6 @@ public partial class RandomEvent
         foreach (SpawnSystem.SpawnData s in m_spawn) ev.m_spawn.Add(s.Clone());
         return ev;
     }
-
-    public bool IsActive() => m_active;
-    public float GetTime() => m_time;
-    public string GetHudText() => Localization.instance.Localize(m_startMessage);
 }
 
 /// <summary>Starts raids now and then at a player's base, runs the current one, ends it.</summary>
@@ -356,7 +335,6 @@ public partial class RandEventSystem : MonoBehaviour
     public float m_eventIntervalMin = 46f;
     /// <summary>Percent chance per try.</summary>
     public float m_eventChance = 20f;
-    public float m_randomEventRange = 200f;
     public List<RandomEvent> m_events = new List<RandomEvent>();
     [NonSerialized] public float m_eventTimer;
     [NonSerialized] public RandomEvent m_randomEvent;
@@ -525,13 +503,6 @@ public partial class RandEventSystem : MonoBehaviour
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, Localization.instance.Localize(ev.m_endMessage));
     }
 
-    public void SetForcedEvent(RandomEvent ev) => m_forcedEvent = ev;
-    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
-    public RandomEvent GetActiveEvent() => m_activeEvent;
-    public string GetCurrentRandomEventName() => m_randomEvent != null ? m_randomEvent.m_name : "";
-
     /// <summary>The spawners of the event the local player is in, if any.</summary>
     public List<SpawnSystem.SpawnData> GetCurrentSpawners() => m_activeEvent != null ? m_activeEvent.m_spawn : null;
-
-    public static bool InEvent() => s_instance != null && s_instance.m_activeEvent != null;
 }

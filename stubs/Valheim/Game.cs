@@ -11,12 +11,6 @@ public partial class Game : MonoBehaviour
 
     public static int m_worldLevel;
     public static float m_foodRate = 1f;
-    public static float m_playerDamageRate = 1f;
-    public static float m_enemyDamageRate = 1f;
-    public static float m_resourceRate = 1f;
-    public static float m_staminaRate = 1f;
-    public static float m_skillGainRate = 1f;
-    public static float m_caveMapStatic;
 
     public GameObject m_playerPrefab;
     public string m_playerName = "Tester";
@@ -80,6 +74,4 @@ public partial class Game : MonoBehaviour
         player.OnSpawned(false);
         return player;
     }
-
-    public bool IsShuttingDown() => false;
 }

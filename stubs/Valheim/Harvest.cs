@@ -78,7 +78,6 @@ public partial class DropOnDestroyed : MonoBehaviour
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
     public float m_spawnYOffset = 0.5f;
-    public float m_spawnYStep = 0.3f;
 
     public void OnDestroyed()
     {
@@ -94,23 +93,17 @@ public partial class Destructible : MonoBehaviour, IDestructible
         None = 0,
         Default = 1,
         Tree = 2,
-        Character = 4,
         Everything = 7,
     }
 
-    public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea;
     public float m_ttl;
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public bool m_autoCreateFragments;
 
     public ZNetView m_nview;
     public bool m_destroyed;
@@ -126,11 +119,6 @@ public partial class Destructible : MonoBehaviour, IDestructible
     public float GetHealth()
     {
         return HarvestUtil.GetHealth(m_nview, m_health, m_localHealth);
-    }
-
-    public DestructibleType GetDestructibleType()
-    {
-        return m_destructibleType;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -206,8 +194,6 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
     public bool m_removeWhenDestroyed = true;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public GameObject m_areaRoot;
-    public GameObject m_baseModel;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -222,11 +208,6 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
     }
 
     public string GetHoverText()
-    {
-        return m_name;
-    }
-
-    public string GetHoverName()
     {
         return m_name;
     }
@@ -268,7 +249,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 2f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public bool m_supportCheck = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -283,11 +263,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     }
 
     public string GetHoverText()
-    {
-        return m_name;
-    }
-
-    public string GetHoverName()
     {
         return m_name;
     }
@@ -327,14 +302,11 @@ public partial class TreeBase : MonoBehaviour, IDestructible, Hoverable
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_respawnEffect = new EffectList();
-    public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
     public Transform m_logSpawnPoint;
     public DropTable m_dropWhenDestroyed = new DropTable();
     public float m_spawnYOffset = 0.5f;
-    public float m_spawnYStep = 0.3f;
 
     public ZNetView m_nview;
     public bool m_destroyed;
@@ -346,11 +318,6 @@ public partial class TreeBase : MonoBehaviour, IDestructible, Hoverable
     }
 
     public string GetHoverText()
-    {
-        return "$prop_tree";
-    }
-
-    public string GetHoverName()
     {
         return "$prop_tree";
     }
@@ -409,7 +376,6 @@ public partial class TreeLog : MonoBehaviour, IDestructible, Hoverable
     public Transform[] m_subLogPoints = new Transform[0];
     public bool m_useSubLogPointRotation;
     public float m_spawnDistance = 2f;
-    public float m_hitNoise = 100f;
 
     public ZNetView m_nview;
     public bool m_destroyed;
@@ -421,11 +387,6 @@ public partial class TreeLog : MonoBehaviour, IDestructible, Hoverable
     }
 
     public string GetHoverText()
-    {
-        return "$prop_treelog";
-    }
-
-    public string GetHoverName()
     {
         return "$prop_treelog";
     }
@@ -472,19 +433,11 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
-    public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
-    public float m_respawnTimeInitMin;
-    public float m_respawnTimeInitMax;
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
-    public bool m_pickEffectAtSpawnPoint;
-    public bool m_useInteractAnimation;
-    public bool m_tarPreventsPicking;
-    public float m_aggravateRange;
     public bool m_defaultPicked;
     public bool m_defaultEnabled = true;
     public GameObject m_hideWhenPicked;
@@ -652,7 +605,6 @@ public partial class Plant : MonoBehaviour, Hoverable
         WrongBiome,
         NoAttachPiece,
         TooHot,
-        TooCold,
     }
 
     public string m_name = "Plant";
@@ -661,16 +613,6 @@ public partial class Plant : MonoBehaviour, Hoverable
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_minScale = 1f;
     public float m_maxScale = 1f;
-    public float m_growRadius = 1f;
-    public float m_growRadiusVines;
-    public bool m_needCultivatedGround;
-    public bool m_destroyIfCantGrow;
-    public bool m_tolerateHeat;
-    public bool m_tolerateCold;
-    public GameObject m_healthy;
-    public GameObject m_unhealthy;
-    public GameObject m_healthyGrown;
-    public GameObject m_unhealthyGrown;
     public Heightmap.Biome m_biome;
     public EffectList m_growEffect = new EffectList();
 
@@ -686,11 +628,6 @@ public partial class Plant : MonoBehaviour, Hoverable
         {
             m_nview.GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks);
         }
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
     }
 
     public string GetHoverText()

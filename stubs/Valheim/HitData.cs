@@ -23,8 +23,6 @@ public partial class HitData
         Lightning = 128,
         Poison = 256,
         Spirit = 512,
-        Physical = 31,
-        Elemental = 224,
     }
 
     public enum DamageModifier
@@ -63,7 +61,6 @@ public partial class HitData
         Stalagtite,
         Catapult,
         CinderFire,
-        AshlandsOcean,
     }
 
     /// <summary>A damage type with the modifier that applies to it.</summary>
@@ -123,21 +120,6 @@ public partial class HitData
             m_spirit *= multiplier;
         }
 
-        public void Modify(DamageTypes multipliers)
-        {
-            m_damage *= 1f + multipliers.m_damage;
-            m_blunt *= 1f + multipliers.m_blunt;
-            m_slash *= 1f + multipliers.m_slash;
-            m_pierce *= 1f + multipliers.m_pierce;
-            m_chop *= 1f + multipliers.m_chop;
-            m_pickaxe *= 1f + multipliers.m_pickaxe;
-            m_fire *= 1f + multipliers.m_fire;
-            m_frost *= 1f + multipliers.m_frost;
-            m_lightning *= 1f + multipliers.m_lightning;
-            m_poison *= 1f + multipliers.m_poison;
-            m_spirit *= 1f + multipliers.m_spirit;
-        }
-
         /// <summary>All damage of the hit (characters ignore chop and pickaxe before it is counted).</summary>
         public float GetTotalDamage()
         {
@@ -147,17 +129,6 @@ public partial class HitData
         public float GetTotalPhysicalDamage()
         {
             return m_blunt + m_slash + m_pierce;
-        }
-
-        public float GetTotalElementalDamage()
-        {
-            return m_fire + m_frost + m_lightning;
-        }
-
-        public float GetMajorityDamageAmount()
-        {
-            return Mathf.Max(Mathf.Max(Mathf.Max(m_blunt, m_slash), Mathf.Max(m_pierce, m_fire)),
-                Mathf.Max(Mathf.Max(m_frost, m_lightning), Mathf.Max(m_poison, m_spirit)));
         }
 
         public bool HaveDamage()
@@ -299,7 +270,6 @@ public partial class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
@@ -310,8 +280,6 @@ public partial class HitData
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
-    public float m_healthReturn;
     public byte m_itemLevel;
     public byte m_itemWorldLevel;
     public HitType m_hitType;
@@ -362,11 +330,6 @@ public partial class HitData
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
     {
         m_damage.ApplyResistance(modifiers, out significantModifier);
-    }
-
-    public void ApplyModifier(float multiplier)
-    {
-        m_damage.Modify(multiplier);
     }
 
     public override string ToString()

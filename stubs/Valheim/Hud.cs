@@ -68,7 +68,6 @@ public partial class MessageHud : MonoBehaviour
 
     public TextMeshProUGUI m_messageText;
     public TextMeshProUGUI m_messageCenterText;
-    public GameObject m_biomeFoundPrefab;
     public string m_lastMessage = "";
     public MessageType m_lastType;
 
@@ -122,11 +121,6 @@ public partial class MessageHud : MonoBehaviour
     {
         ShowMessage(MessageType.Center, text);
     }
-
-    public void QueueUnlockMsg(Sprite icon, string topic, string description)
-    {
-        ShowMessage(MessageType.TopLeft, topic + " " + description, 0, icon);
-    }
 }
 
 /// <summary>The player's HUD roots (health, food, stamina, eitr, guardian power).</summary>
@@ -144,8 +138,6 @@ public partial class Hud : MonoBehaviour
     public RectTransform m_gpRoot;
     public Image[] m_foodIcons = new Image[0];
     public TextMeshProUGUI m_hoverName;
-    public GameObject m_crosshair;
-    public bool m_userHidden;
 
     public void Awake()
     {
@@ -197,11 +189,6 @@ public partial class Hud : MonoBehaviour
         }
     }
 
-    public static bool IsUserHidden()
-    {
-        return s_instance != null && s_instance.m_userHidden;
-    }
-
     /// <summary>Shows the hover text of what the local player looks at.</summary>
     public void Update()
     {
@@ -215,8 +202,6 @@ public partial class Hud : MonoBehaviour
 /// <summary>The hotbar (looks only).</summary>
 public partial class HotkeyBar : MonoBehaviour
 {
-    public GameObject m_elementPrefab;
-    public int m_selected = -1;
 }
 
 /// <summary>The key hint rows at the screen's bottom right.</summary>
@@ -270,7 +255,6 @@ public partial class EnemyHud : MonoBehaviour
         public RectTransform m_alerted;
         public RectTransform m_aware;
         public TextMeshProUGUI m_name;
-        public float m_hoverTimer = 99999f;
     }
 
     public static EnemyHud s_instance;
@@ -278,11 +262,7 @@ public partial class EnemyHud : MonoBehaviour
     public static EnemyHud instance => s_instance;
 
     public GameObject m_hudRoot;
-    public GameObject m_baseHud;
-    public GameObject m_baseHudBoss;
-    public GameObject m_baseHudPlayer;
     public float m_maxShowDistance = 10f;
-    public float m_hoverShowDuration = 60f;
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public void Awake()
@@ -395,9 +375,6 @@ public partial class DamageText : MonoBehaviour
 
     public static DamageText instance => s_instance;
 
-    public float m_textDuration = 1.5f;
-    public float m_maxTextDistance = 30f;
-    public GameObject m_hudBase;
     public string m_lastText = "";
     public TextType m_lastType;
     public Vector3 m_lastPos;
@@ -478,7 +455,6 @@ public partial class Minimap : MonoBehaviour
         EventArea,
         Hildir1,
         Hildir2,
-        Hildir3,
     }
 
     /// <summary>One pin on the map.</summary>
@@ -486,15 +462,11 @@ public partial class Minimap : MonoBehaviour
     {
         public string m_name = "";
         public PinType m_type;
-        public Sprite m_icon;
         public Vector3 m_pos;
         public bool m_save;
         public long m_ownerID;
         public string m_author = "";
         public bool m_checked;
-        public bool m_doubleSize;
-        public bool m_animate;
-        public RectTransform m_uiElement;
     }
 
     public static Minimap s_instance;
@@ -517,7 +489,6 @@ public partial class Minimap : MonoBehaviour
     public float m_pixelSize = 64f;
     public List<PinData> m_pins = new List<PinData>();
     public MapMode m_mode = MapMode.Small;
-    public bool m_wasFocused;
     public Heightmap.Biome m_biome;
 
     public void Awake()
@@ -659,50 +630,6 @@ public partial class Minimap : MonoBehaviour
         m_pins.Add(pin);
         return pin;
     }
-
-    public void RemovePin(PinData pin)
-    {
-        m_pins.Remove(pin);
-    }
-
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData closest = GetClosestPin(pos, radius);
-        if (closest == null)
-        {
-            return false;
-        }
-        m_pins.Remove(closest);
-        return true;
-    }
-
-    public PinData GetClosestPin(Vector3 pos, float radius)
-    {
-        PinData best = null;
-        float bestDist = radius;
-        foreach (PinData pin in m_pins)
-        {
-            float d = Vector3.Distance(pin.m_pos, pos);
-            if (d < bestDist)
-            {
-                best = pin;
-                bestDist = d;
-            }
-        }
-        return best;
-    }
-
-    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save)
-    {
-        foreach (PinData pin in m_pins)
-        {
-            if (pin.m_type == type && pin.m_name == name && pin.m_save == save && Vector3.Distance(pin.m_pos, pos) < 1f)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
 }
 
 /// <summary>The in-game menu (Escape).</summary>
@@ -710,10 +637,7 @@ public partial class Menu : MonoBehaviour
 {
     public static Menu s_instance;
 
-    public static Menu instance => s_instance;
-
     public GameObject m_root;
-    public GameObject m_menuDialog;
     public bool m_visible;
 
     public void Awake()
@@ -782,9 +706,6 @@ public partial class GameCamera : MonoBehaviour
 
     public Camera m_camera;
     public float m_distance = 4f;
-    public float m_minDistance = 1f;
-    public float m_maxDistance = 6f;
-    public float m_fov = 65f;
     public bool m_mouseCapture;
     public float m_shakeIntensity;
     public float m_shakeTimer;
@@ -852,11 +773,6 @@ public partial class GameCamera : MonoBehaviour
         m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength * (1f - dist / range));
         m_shakeTimer = 1f;
     }
-
-    public static bool InFreeFly()
-    {
-        return false;
-    }
 }
 
 /// <summary>A hover tooltip on a UI element; the shared popup has a "Topic" and a "Text" label.</summary>
@@ -865,12 +781,10 @@ public partial class UITooltip : MonoBehaviour
     public static UITooltip m_current;
     public static GameObject m_tooltip;
 
-    public GameObject m_tooltipPrefab;
     public RectTransform m_anchor;
     public Vector2 m_fixedPosition;
     public string m_text = "";
     public string m_topic = "";
-    public GameObject m_gamepadFocusObject;
 
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
     {
@@ -882,37 +796,6 @@ public partial class UITooltip : MonoBehaviour
         {
             UpdateTextElements();
         }
-    }
-
-    /// <summary>Shows this tooltip (the pointer is over it).</summary>
-    public void OnHoverStart()
-    {
-        if (m_tooltip == null)
-        {
-            m_tooltip = HudBuild.Node("Tooltip", null);
-            HudBuild.Text("Topic", m_tooltip.transform);
-            HudBuild.Text("Text", m_tooltip.transform);
-        }
-        m_current = this;
-        m_tooltip.SetActive(true);
-        UpdateTextElements();
-    }
-
-    public void OnHoverEnd()
-    {
-        if (m_current == this)
-        {
-            HideTooltip();
-        }
-    }
-
-    public static void HideTooltip()
-    {
-        if (m_tooltip != null)
-        {
-            m_tooltip.SetActive(false);
-        }
-        m_current = null;
     }
 
     public void UpdateTextElements()

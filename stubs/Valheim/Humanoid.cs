@@ -14,16 +14,12 @@ public partial class Humanoid : Character
         public GameObject[] m_items = new GameObject[0];
     }
 
-    public float m_equipStaminaDrain = 10f;
-    public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
-    public EffectList m_pickupEffects = new EffectList();
-    public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
 
@@ -589,21 +585,6 @@ public partial class Humanoid : Character
         }
     }
 
-    public ItemDrop.ItemData GetRightItem()
-    {
-        return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
-    }
-
-    public ItemDrop.ItemData GetAmmoItem()
-    {
-        return m_ammoItem;
-    }
-
     /// <summary>The weapon in hand, or the unarmed weapon.</summary>
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -698,11 +679,6 @@ public partial class Humanoid : Character
     }
 
     public bool m_sitting;
-
-    public bool IsBlocking()
-    {
-        return false;
-    }
 
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {

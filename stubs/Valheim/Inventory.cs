@@ -24,16 +24,6 @@ public partial class Inventory
         m_height = h;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
-    public Sprite GetBkg()
-    {
-        return m_bkg;
-    }
-
     public int GetWidth()
     {
         return m_width;
@@ -49,36 +39,9 @@ public partial class Inventory
         return m_inventory;
     }
 
-    /// <summary>Items of a given name (and quality when >= 0).</summary>
-    public void GetAllItems(string name, List<ItemDrop.ItemData> items)
-    {
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (it.m_shared.m_name == name)
-            {
-                items.Add(it);
-            }
-        }
-    }
-
     public int NrOfItems()
     {
         return m_inventory.Count;
-    }
-
-    public int NrOfItemsIncludingStacks()
-    {
-        int n = 0;
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            n += it.m_stack;
-        }
-        return n;
-    }
-
-    public float SlotsUsedPercentage()
-    {
-        return (float)m_inventory.Count / (m_width * m_height) * 100f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -105,24 +68,6 @@ public partial class Inventory
         return null;
     }
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            string n = isPrefabName ? (it.m_dropPrefab != null ? it.m_dropPrefab.name : "") : it.m_shared.m_name;
-            if (n == name && (quality < 0 || it.m_quality == quality))
-            {
-                return it;
-            }
-        }
-        return null;
-    }
-
-    public ItemDrop.ItemData GetItem(int index)
-    {
-        return m_inventory[index];
-    }
-
     public bool ContainsItem(ItemDrop.ItemData item)
     {
         return m_inventory.Contains(item);
@@ -133,18 +78,6 @@ public partial class Inventory
         foreach (ItemDrop.ItemData it in m_inventory)
         {
             if (it.m_shared.m_name == name)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    public bool HaveItem(ItemDrop.ItemData.ItemType type, bool matchWorldLevel = true)
-    {
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (it.m_shared.m_itemType == type)
             {
                 return true;
             }
@@ -244,19 +177,6 @@ public partial class Inventory
         return true;
     }
 
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
-    {
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (it.m_shared.m_name == name && it.m_quality == quality && it.m_worldLevel == (int)worldLevel
-                && it.m_stack < it.m_shared.m_maxStackSize && it.m_customData.Count == 0)
-            {
-                return it;
-            }
-        }
-        return null;
-    }
-
     /// <summary>Free room for this item in existing stacks.</summary>
     public int FindFreeStackSpace(ItemDrop.ItemData item)
     {
@@ -284,12 +204,6 @@ public partial class Inventory
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
         int room = FindFreeStackSpace(item) + GetEmptySlotsRaw() * max;
         return room >= stack;
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
     private int GetEmptySlotsRaw()
@@ -534,18 +448,6 @@ public partial class Inventory
 
     // ---- moving ----------------------------------------------------------
 
-    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
-    {
-        if (fromInventory == null || item == null)
-        {
-            return;
-        }
-        if (AddItem(item))
-        {
-            fromInventory.RemoveItem(item);
-        }
-    }
-
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (fromInventory == null || item == null)
@@ -571,18 +473,6 @@ public partial class Inventory
             }
         }
         return ok;
-    }
-
-    public void MoveAll(Inventory fromInventory)
-    {
-        foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(fromInventory.m_inventory))
-        {
-            if (AddItem(it.Clone()))
-            {
-                fromInventory.RemoveItem(it);
-            }
-        }
-        Changed();
     }
 
     /// <summary>A grave takes every item of the dead player's inventory, at their cells.</summary>

@@ -18,7 +18,6 @@ public partial class InventoryGrid : MonoBehaviour
     public GameObject m_elementPrefab;
     public RectTransform m_gridRoot;
     public Inventory m_inventory;
-    public System.Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public System.Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
 
     public void Awake()
@@ -184,11 +183,6 @@ public partial class InventoryGui : MonoBehaviour
     public static bool IsVisible()
     {
         return s_instance != null && s_instance.m_animatorOpen;
-    }
-
-    public bool IsContainerOpen()
-    {
-        return m_currentContainer != null;
     }
 
     /// <summary>Opens the window (with a container when given).</summary>

@@ -23,7 +23,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Helmet = 6,
             Chest = 7,
             Ammo = 9,
-            Customization = 10,
             Legs = 11,
             Hands = 12,
             Trophy = 13,
@@ -33,7 +32,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Shoulder = 17,
             Utility = 18,
             Tool = 19,
-            Attach_Atgeir = 20,
             Fish = 21,
             TwoHandedWeaponLeft = 22,
             AmmoNonEquipable = 23,
@@ -59,7 +57,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             MagicItem,
             DualAxes,
             Feaster,
-            Scythe,
         }
 
         /// <summary>What every item of one kind has in common.</summary>
@@ -67,33 +64,24 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_variants;
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
-            public float m_scaleWeightByQuality;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
             public float m_equipDuration = 1f;
-            public int m_variantsNr;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
             public float m_movementModifier;
-            public float m_eitrRegenModifier;
-            public float m_homeItemsStaminaModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -103,17 +91,9 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_armorPerLevel = 1f;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public float m_blockPower = 10f;
-            public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
-            public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public int m_toolTier;
@@ -123,31 +103,14 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public bool m_tamedOnly;
-            public bool m_alwaysRotate;
             public string m_ammoType = "";
             public PieceTable m_buildPieces;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
-            public GameObject m_spawnOnHit;
-            public GameObject m_spawnOnHitTerrain;
-            public List<string> m_consumeStatusEffectNames = new List<string>();
             public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiWhenFlying = true;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
-            public bool m_aiInDungeonOnly;
-            public bool m_aiInMistOnly;
             public float m_aiMaxHealthPercentage = 1f;
             public float m_aiMinHealthPercentage;
-            public EffectList m_hitEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
-            public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
 
             public SharedData Clone()
             {
@@ -171,7 +134,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos = new Vector2i(0, 0);
         public bool m_equipped;
         [System.NonSerialized] public GameObject m_dropPrefab; // like the game: an instance takes it from ObjectDB, not from its prefab
-        public float m_lastAttackTime;
         public GameObject m_lastProjectile;
         public SharedData m_shared = new SharedData();
 
@@ -221,25 +183,10 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 || m_shared.m_itemType == ItemType.Bow;
         }
 
-        public bool HavePrimaryAttack()
-        {
-            return m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        }
-
-        public bool HaveSecondaryAttack()
-        {
-            return m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
-        }
-
         public float GetWeight(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
             return m_shared.m_weight * stack;
-        }
-
-        public float GetNonStackedWeight()
-        {
-            return m_shared.m_weight;
         }
 
         public HitData.DamageTypes GetDamage()
@@ -347,7 +294,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
     public Rigidbody m_body;
@@ -388,11 +334,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             name += " x" + m_itemData.m_stack;
         }
         return name + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
-    }
-
-    public string GetHoverName()
-    {
-        return m_itemData.m_shared.m_name;
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -527,24 +468,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             drop.Save();
         }
-    }
-
-    public static void OnCreateNew(ItemDrop item)
-    {
-        if (item != null)
-        {
-            item.Save();
-        }
-    }
-
-    public bool IsPiece()
-    {
-        return GetComponent<Piece>() != null;
-    }
-
-    public static GameObject GetPrefab(ItemData item)
-    {
-        return item?.m_dropPrefab;
     }
 }
 

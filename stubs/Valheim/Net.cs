@@ -55,7 +55,6 @@ public partial class ZNet : MonoBehaviour
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public SyncedList m_adminList = new SyncedList();
     public SyncedList m_bannedList = new SyncedList();
-    public SyncedList m_permittedList = new SyncedList();
     public ZDOMan m_zdoMan;
     public ZRoutedRpc m_routedRpc;
     public int m_loadedArea = 2;
@@ -90,13 +89,10 @@ public partial class ZNet : MonoBehaviour
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public static bool IsSinglePlayer => true;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
-    public string GetWorldName() => m_world != null ? m_world.m_name : "";
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => EnvMan.instance != null ? (float)(m_netTime % EnvMan.instance.m_dayLengthSec) : (float)m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
 
     public SimulationDistance GetSyncedSimulationDistance() => new SimulationDistance { LoadedArea = m_loadedArea, DistantArea = m_distantArea };
@@ -116,18 +112,10 @@ public partial class ZNet : MonoBehaviour
     // ---- peers and players ------------------------------------------------------------------
 
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-    public List<ZNetPeer> GetConnectedPeers() => GetPeers();
-    public int GetNrOfPlayers() => m_peers.Count + 1;
 
     public ZNetPeer GetPeer(long uid)
     {
         foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p;
-        return null;
-    }
-
-    public ZNetPeer GetPeerByPlayerName(string name)
-    {
-        foreach (ZNetPeer p in m_peers) if (p.m_playerName == name) return p;
         return null;
     }
 
@@ -184,8 +172,6 @@ public partial class ZNet : MonoBehaviour
 
     public bool ListContainsId(SyncedList list, string id) => list != null && id != null && list.Contains(id);
 
-    public bool IsAdmin(string hostName) => ListContainsId(m_adminList, hostName);
-
     public void Kick(string user)
     {
         ZNetPeer p = FindPeer(user);
@@ -227,16 +213,12 @@ public partial class ZNetPeer
         m_rpc = new ZRpc(socket);
         m_server = server;
     }
-
-    public bool IsReady() => m_uid != 0L;
 }
 
 /// <summary>A connection's socket.</summary>
 public partial interface ISocket
 {
     string GetHostName();
-    bool IsConnected();
-    string GetEndPointString();
 }
 
 /// <summary>The RPC channel of one connection.</summary>
@@ -307,20 +289,6 @@ public partial class RoutedMethod<T, U, V> : RoutedMethodBase
     public override void Invoke(long sender, object[] args) => m_action(sender, Arg<T>(args, 0), Arg<U>(args, 1), Arg<V>(args, 2));
 }
 
-public partial class RoutedMethod<T, U, V, B> : RoutedMethodBase
-{
-    private readonly Action<long, T, U, V, B> m_action;
-    public RoutedMethod(Action<long, T, U, V, B> action) { m_action = action; }
-    public override void Invoke(long sender, object[] args) => m_action(sender, Arg<T>(args, 0), Arg<U>(args, 1), Arg<V>(args, 2), Arg<B>(args, 3));
-}
-
-public partial class RoutedMethod<T, U, V, B, K> : RoutedMethodBase
-{
-    private readonly Action<long, T, U, V, B, K> m_action;
-    public RoutedMethod(Action<long, T, U, V, B, K> action) { m_action = action; }
-    public override void Invoke(long sender, object[] args) => m_action(sender, Arg<T>(args, 0), Arg<U>(args, 1), Arg<V>(args, 2), Arg<B>(args, 3), Arg<K>(args, 4));
-}
-
 /// <summary>Calls by name to a peer, to everybody, or to one network object. With no peers, every
 /// call that reaches this machine runs at once.</summary>
 public partial class ZRoutedRpc
@@ -333,7 +301,6 @@ public partial class ZRoutedRpc
     public bool m_server;
     public long m_id;
     public readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
-    public Action<long> m_onNewPeer;
 
     public ZRoutedRpc(bool server)
     {
@@ -347,21 +314,12 @@ public partial class ZRoutedRpc
         if (s_instance == this) s_instance = null;
     }
 
-    public void SetUID(long uid) => m_id = uid;
-
     public long GetServerPeerID() => m_server ? m_id : 0L;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B, K>(f);
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    /// <summary>To the server.</summary>
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 

@@ -11,13 +11,10 @@ public partial class Piece : StaticTarget
         Misc = 0,
         Crafting = 1,
         BuildingWorkbench = 2,
-        Building = 2,
         BuildingStonecutter = 3,
         Furniture = 4,
-        Feasts = 5,
         Food = 6,
         Meads = 7,
-        Max = 8,
         All = 100,
     }
 
@@ -29,7 +26,6 @@ public partial class Piece : StaticTarget
         Banner,
         Chair,
         Table,
-        Carpet,
     }
 
     /// <summary>One ingredient of a piece or recipe.</summary>
@@ -38,7 +34,6 @@ public partial class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -59,46 +54,11 @@ public partial class Piece : StaticTarget
     public Sprite m_icon;
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
-    public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
-    public bool m_groundOnly;
-    public bool m_cultivatedGroundOnly;
     public bool m_waterPiece;
-    public bool m_clipGround;
-    public bool m_clipEverything;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
-    public bool m_noClipping;
-    public bool m_onlyInTeleportArea;
-    public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
-    public bool m_removePiece;
-    public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
-    public List<Piece> m_blockingPieces = new List<Piece>();
-    public float m_blockRadius;
-    public ZNetView m_mustConnectTo;
-    public float m_connectRadius;
-    public bool m_mustBeAboveConnected;
-    public bool m_noVines;
-    public int m_extraPlacementDistance;
-    public Heightmap.Biome m_onlyInBiome;
     public EffectList m_placeEffect = new EffectList();
-    public string m_dlc = "";
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public GameObject m_destroyedLootPrefab;
-    public bool m_targetNonPlayerBuilt = true;
 
     public ZNetView m_nview;
     public long m_creator;
@@ -120,23 +80,6 @@ public partial class Piece : StaticTarget
     public void OnDestroy()
     {
         s_allPieces.Remove(this);
-    }
-
-    public static List<Piece> GetAllPieces()
-    {
-        s_allPieces.RemoveAll(p => p == null);
-        return s_allPieces;
-    }
-
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        foreach (Piece piece in GetAllPieces())
-        {
-            if (Vector3.Distance(p, piece.transform.position) < radius)
-            {
-                pieces.Add(piece);
-            }
-        }
     }
 
     public void SetCreator(long uid)
@@ -165,24 +108,9 @@ public partial class Piece : StaticTarget
         return m_creator;
     }
 
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
-    }
-
-    public bool IsCreator()
-    {
-        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    }
-
     public bool CanBeRemoved()
     {
         return m_canBeRemoved;
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
     }
 
     /// <summary>Drops the recoverable resources around the piece.</summary>
@@ -209,36 +137,6 @@ public partial class Piece : StaticTarget
 public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
-    public Piece.PieceCategory m_selectedCategory;
-    public int m_selectedPiece;
-
-    public Piece GetPiece(string name)
-    {
-        foreach (GameObject go in m_pieces)
-        {
-            if (go != null && go.name == name)
-            {
-                return go.GetComponent<Piece>();
-            }
-        }
-        return null;
-    }
-
-    public List<Piece> GetPiecesInCategory(Piece.PieceCategory category)
-    {
-        List<Piece> list = new List<Piece>();
-        foreach (GameObject go in m_pieces)
-        {
-            Piece p = go != null ? go.GetComponent<Piece>() : null;
-            if (p != null && (category == Piece.PieceCategory.All || p.m_category == category))
-            {
-                list.Add(p);
-            }
-        }
-        return list;
-    }
 }
 
 /// <summary>Health of a built piece; destroyed at zero.</summary>
@@ -258,27 +156,11 @@ public partial class WearNTear : MonoBehaviour, IDestructible, Hoverable
     public static List<WearNTear> s_allInstances = new List<WearNTear>();
 
     public GameObject m_new;
-    public GameObject m_worn;
-    public GameObject m_broken;
-    public GameObject m_wet;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public MaterialType m_materialType;
-    public bool m_supports = true;
-    public Vector3 m_comOffset = Vector3.zero;
-    public bool m_forceCorrectCOMCalculation;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea = true;
-    public bool m_autoCreateFragments = true;
-    public GameObject[] m_fragmentRoots = new GameObject[0];
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_switchEffect = new EffectList();
-    public bool m_burnable = true;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -303,18 +185,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible, Hoverable
         s_allInstances.Remove(this);
     }
 
-    public static List<WearNTear> GetAllInstances()
-    {
-        s_allInstances.RemoveAll(w => w == null);
-        return s_allInstances;
-    }
-
     public string GetHoverText()
-    {
-        return m_piece != null ? m_piece.m_name : "";
-    }
-
-    public string GetHoverName()
     {
         return m_piece != null ? m_piece.m_name : "";
     }
@@ -432,8 +303,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible, Hoverable
 public partial class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
-    public int m_nrOfSegments = 20;
-    public GameObject m_prefab;
 }
 
 /// <summary>A ward: inside its radius only the permitted may build, open and use.</summary>
@@ -443,9 +312,7 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Guard stone";
     public float m_radius = 10f;
-    public float m_updateConnectionsInterval = 5f;
     public bool m_enabledByDefault;
-    public Character.Faction m_ownerFaction;
     public GameObject m_enabledEffect;
     public CircleProjector m_areaMarker;
     public EffectList m_flashEffect = new EffectList();
@@ -455,7 +322,6 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public EffectList m_removedPermittedEffect = new EffectList();
     public GameObject m_connectEffect;
     public GameObject m_inRangeEffect;
-    public MeshRenderer m_model;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -619,11 +485,6 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
         m_flashEffect?.Create(transform.position, Quaternion.identity);
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public string GetHoverText()
     {
         string s = m_name + " ( " + (IsEnabled() ? "$piece_guardstone_active" : "$piece_guardstone_inactive") + " )";
@@ -687,29 +548,6 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
         }
         return ok;
     }
-
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction)
-    {
-        foreach (PrivateArea area in m_allAreas)
-        {
-            if (area != null && area.m_ownerFaction == faction && area.IsInside(point, 0f))
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    public static void OnObjectDamaged(Vector3 point, Character attacker, bool destroyed)
-    {
-        foreach (PrivateArea area in m_allAreas)
-        {
-            if (area != null && area.IsEnabled() && area.IsInside(point, 0f))
-            {
-                area.FlashShield(false);
-            }
-        }
-    }
 }
 
 /// <summary>A workbench, forge or other crafting station; its level grows with extensions.</summary>
@@ -718,23 +556,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
 
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
-    public float m_extraRangePerLevel;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public Transform m_roofCheckPoint;
-    public Transform m_connectionPoint;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
-    public int m_useAnimation;
-    public GameObject m_areaMarker;
-    public GameObject m_inUseObject;
-    public GameObject m_haveFireObject;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
     public ZNetView m_nview;
 
     public void Awake()
@@ -766,16 +587,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return 1 + kinds.Count;
     }
 
-    public bool InUseDistance(Humanoid human)
-    {
-        return Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public string GetHoverText()
     {
         return m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
@@ -798,34 +609,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     {
         return false;
     }
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation s in m_allStations)
-        {
-            if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild)
-            {
-                return s;
-            }
-        }
-        return null;
-    }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        CraftingStation best = null;
-        float bestDist = float.MaxValue;
-        foreach (CraftingStation s in m_allStations)
-        {
-            float d = s != null ? Vector3.Distance(s.transform.position, point) : float.MaxValue;
-            if (d < s?.m_rangeBuild && d < bestDist)
-            {
-                best = s;
-                bestDist = d;
-            }
-        }
-        return best;
-    }
 }
 
 /// <summary>An add-on that raises a nearby crafting station's level.</summary>
@@ -836,9 +619,6 @@ public partial class StationExtension : MonoBehaviour, Hoverable
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
     public bool m_stack;
-    public GameObject m_connectionPrefab;
-    public Vector3 m_connectionOffset = Vector3.zero;
-    public bool m_continousConnection;
 
     public void Awake()
     {
@@ -862,25 +642,5 @@ public partial class StationExtension : MonoBehaviour, Hoverable
     public string GetHoverText()
     {
         return GetHoverName();
-    }
-
-    public CraftingStation FindClosestStationInRange(Vector3 point)
-    {
-        CraftingStation best = null;
-        float bestDist = m_maxStationDistance;
-        foreach (CraftingStation s in CraftingStation.m_allStations)
-        {
-            if (s == null || m_craftingStation == null || s.m_name != m_craftingStation.m_name)
-            {
-                continue;
-            }
-            float d = Vector3.Distance(s.transform.position, point);
-            if (d <= bestDist)
-            {
-                best = s;
-                bestDist = d;
-            }
-        }
-        return best;
     }
 }

@@ -27,7 +27,6 @@ public partial class Player : Humanoid
     {
         CanBuild,
         IsKnown,
-        CanAlmostBuild,
     }
 
     public static Player m_localPlayer;
@@ -50,8 +49,6 @@ public partial class Player : Humanoid
     public HashSet<string> m_knownBiome = new HashSet<string>();
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public HashSet<string> m_knownRecipes = new HashSet<string>();
-    public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
-    public HashSet<string> m_knownTexts = new HashSet<string>();
     public List<Food> m_foods = new List<Food>();
     public bool m_noPlacementCost;
     public bool m_godMode;
@@ -509,11 +506,6 @@ public partial class Player : Humanoid
         return m_maxEitr;
     }
 
-    public void AddEitr(float v)
-    {
-        m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
-    }
-
     public float GetMaxCarryWeight()
     {
         float w = m_maxCarryWeight;
@@ -703,39 +695,9 @@ public partial class Player : Humanoid
         return m_ghostMode;
     }
 
-    public void SetGodMode(bool godMode)
-    {
-        m_godMode = godMode;
-    }
-
-    public bool InGodMode()
-    {
-        return m_godMode;
-    }
-
-    public bool NoCostCheat()
-    {
-        return m_noPlacementCost;
-    }
-
     public bool InPlaceMode()
     {
         return m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
-    }
-
-    public PieceTable GetBuildPieces()
-    {
-        return m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
-    }
-
-    public void SetSelectedPiece(Piece piece)
-    {
-        m_buildPiece = piece;
-    }
-
-    public Piece GetSelectedPiece()
-    {
-        return m_buildPiece;
     }
 
     public bool IsCrouching()
@@ -1102,29 +1064,6 @@ public partial class Player : Humanoid
         return s_players;
     }
 
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player p in GetAllPlayers())
-        {
-            if (p.GetPlayerID() == playerID)
-            {
-                return p;
-            }
-        }
-        return null;
-    }
-
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player p in GetAllPlayers())
-        {
-            if (Vector3.Distance(p.transform.position, point) < range)
-            {
-                players.Add(p);
-            }
-        }
-    }
-
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
         foreach (Player p in GetAllPlayers())
@@ -1135,21 +1074,5 @@ public partial class Player : Humanoid
             }
         }
         return false;
-    }
-
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDist = maxRange;
-        foreach (Player p in GetAllPlayers())
-        {
-            float d = Vector3.Distance(p.transform.position, point);
-            if (d < bestDist)
-            {
-                bestDist = d;
-                best = p;
-            }
-        }
-        return best;
     }
 }

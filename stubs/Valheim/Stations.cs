@@ -8,11 +8,6 @@ public partial class Fire : MonoBehaviour
 {
     public static List<Fire> s_fires = new List<Fire>();
 
-    public float m_dotInterval = 1f;
-    public float m_dotRadius = 0.5f;
-    public float m_fireDamage = 10f;
-    public bool m_burnsItems;
-
     public void Awake()
     {
         if (!s_fires.Contains(this))
@@ -37,17 +32,12 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public bool m_disableCoverCheck;
     public ItemDrop m_fuelItem;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
-    public GameObject m_fullObject;
-    public GameObject m_halfObject;
     public GameObject m_emptyObject;
-    public GameObject m_playerBaseObject;
     public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_igniteEffects = new EffectList();
 
     public ZNetView m_nview;
     public float m_localFuel = -1f;
@@ -148,11 +138,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public string GetHoverText()
     {
         return m_name + " ( $piece_fire_fuel " + Mathf.Ceil(GetFuel()) + "/" + (int)m_maxFuel + " )"
@@ -216,7 +201,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public string m_addItemTooltip = "";
     public Transform m_spawnPoint;
-    public float m_spawnForce = 5f;
     public ItemDrop m_overCookedItem;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform[] m_slots = new Transform[0];
@@ -224,7 +208,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public Transform[] m_fireCheckPoints = new Transform[0];
     public float m_fireCheckRadius = 0.25f;
     public bool m_useFuel;
-    public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
     public int m_secPerFuel = 5000;
     public EffectList m_addEffect = new EffectList();
@@ -513,11 +496,6 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public string GetHoverText()
     {
         return m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_addItemTooltip;
@@ -590,18 +568,13 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
     }
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "";
-    public string m_emptyOreTooltip = "";
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
     public int m_fuelPerProduct = 4;
     public float m_secPerProduct = 10f;
     public bool m_spawnStack;
-    public bool m_requiresRoof;
-    public float m_addOreAnimationDuration;
     public Transform m_outputPoint;
-    public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
@@ -802,11 +775,6 @@ public partial class Smelter : MonoBehaviour, Hoverable, Interactable
         zdo.Set(ZDOVars.s_accTime, acc);
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public string GetHoverText()
     {
         return m_name + " ( ore " + GetQueueSize() + "/" + m_maxOre + ", fuel " + Mathf.Ceil(GetFuel()) + "/" + m_maxFuel + " )";
@@ -870,9 +838,6 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Fermentation barrel";
     public float m_fermentationDuration = 2400f;
-    public GameObject m_fermentingObject;
-    public GameObject m_readyObject;
-    public GameObject m_topObject;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
@@ -965,11 +930,6 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
             ItemDrop.OnCreateNew(go);
         }
         m_spawnEffects?.Create(at, Quaternion.identity);
-    }
-
-    public string GetHoverName()
-    {
-        return m_name;
     }
 
     public string GetHoverText()

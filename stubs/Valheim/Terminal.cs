@@ -8,7 +8,6 @@ using UnityEngine;
 public partial interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 /// <summary>Something the player can use (E) or use an item on.</summary>
@@ -31,15 +30,12 @@ public partial class GuiInputField : MonoBehaviour
     public string m_text = "";
     public bool m_focused;
     public int characterLimit;
-    public Action<string> m_onSubmit;
 
     public string text
     {
         get => m_text;
         set => m_text = value ?? "";
     }
-
-    public bool isFocused => m_focused;
 
     public void ActivateInputField()
     {
@@ -49,11 +45,6 @@ public partial class GuiInputField : MonoBehaviour
     public void DeactivateInputField()
     {
         m_focused = false;
-    }
-
-    public void Select()
-    {
-        m_focused = true;
     }
 }
 
@@ -83,31 +74,6 @@ public partial class Terminal : MonoBehaviour
         public int Length => Args.Length;
 
         public string this[int i] => Args[i];
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex],
-                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++)
-            {
-                if ((toLower ? Args[i].ToLowerInvariant() : Args[i]) == value)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
     }
 
     /// <summary>A console command; creating one registers it (by its lowercase name).</summary>
@@ -132,15 +98,6 @@ public partial class Terminal : MonoBehaviour
             bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
         {
             this.action = action;
-            Init(command, description, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher,
-                alwaysRefreshTabOptions, remoteCommand, onlyAdmin);
-        }
-
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
-            bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-        {
-            actionFailable = action;
             Init(command, description, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher,
                 alwaysRefreshTabOptions, remoteCommand, onlyAdmin);
         }
@@ -189,11 +146,6 @@ public partial class Terminal : MonoBehaviour
                 return false;
             }
             return true;
-        }
-
-        public List<string> GetTabOptions()
-        {
-            return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : new List<string>();
         }
     }
 
@@ -436,9 +388,7 @@ public partial class Chat : Terminal
 
     public static Chat instance => s_instance;
 
-    public float m_hideDelay = 10f;
     public float m_hideTimer = 9999f;
-    public GameObject m_worldTextBase;
 
     public override void Awake()
     {
@@ -457,11 +407,6 @@ public partial class Chat : Terminal
     public bool HasFocus()
     {
         return m_focused;
-    }
-
-    public bool IsChatDialogWindowVisible()
-    {
-        return m_hideTimer < m_hideDelay || m_focused;
     }
 
     public void Update()
@@ -541,19 +486,6 @@ public partial class Talker : MonoBehaviour
         Whisper,
         Normal,
         Shout,
-        Ping,
-    }
-
-    public float m_visperDistance = 4f;
-    public float m_normalDistance = 15f;
-    public float m_shoutDistance = 70f;
-
-    public void Say(Type type, string text)
-    {
-        if (Chat.instance != null)
-        {
-            Chat.instance.SendText(type, text);
-        }
     }
 }
 

@@ -26,7 +26,6 @@ public partial class TerrainComp : MonoBehaviour
     public static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
     private static readonly int s_dataHash = "TCData".GetStableHashCode();
 
-    public float m_size = 64f;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public List<Edit> m_edits = new List<Edit>();
     [NonSerialized] public int m_operations;
@@ -69,17 +68,6 @@ public partial class TerrainComp : MonoBehaviour
         }
         return height;
     }
-
-    /// <summary>The paint at a point (Reset when never painted).</summary>
-    public TerrainModifier.PaintType GetPaint(Vector3 pos)
-    {
-        TerrainModifier.PaintType paint = TerrainModifier.PaintType.Reset;
-        foreach (Edit e in m_edits)
-            if (e.m_paint && Utils.DistanceXZ(pos, e.m_pos) <= e.m_paintRadius) paint = e.m_paintType;
-        return paint;
-    }
-
-    public bool IsPaved(Vector3 pos) => GetPaint(pos) == TerrainModifier.PaintType.Paved;
 
     public void DoOperation(Vector3 pos, TerrainOp.Settings modifier) => DoOperation(pos, Vector3.zero, modifier);
 
@@ -147,15 +135,7 @@ public partial class TerrainModifier : MonoBehaviour
         Dirt,
         Cultivate,
         Paved,
-        Reset
     }
-
-    public int m_sortOrder;
-    public bool m_level;
-    public float m_levelRadius = 2f;
-    public bool m_paintCleared = true;
-    public PaintType m_paintType;
-    public float m_paintRadius = 2f;
 }
 
 /// <summary>A one-shot terrain edit: on Awake it applies its settings to the zones it touches and removes itself.</summary>
@@ -167,14 +147,11 @@ public partial class TerrainOp : MonoBehaviour
         public float m_levelOffset;
         public bool m_level;
         public float m_levelRadius = 10f;
-        public bool m_square = true;
         public bool m_raise;
         public float m_raiseRadius = 10f;
-        public float m_raisePower;
         public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 10f;
-        public float m_smoothPower = 3f;
         public bool m_paintCleared = true;
         public bool m_paintHeightCheck;
         public TerrainModifier.PaintType m_paintType;
@@ -197,8 +174,6 @@ public partial class TerrainOp : MonoBehaviour
     public EffectList m_onPlacedEffect = new EffectList();
     public GameObject m_spawnOnPlaced;
     public float m_chanceToSpawn = 1f;
-    public int m_maxSpawned = 1;
-    public bool m_spawnAtMaxLevelDepth = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -218,15 +193,12 @@ public partial class TerrainOp : MonoBehaviour
             UnityEngine.Object.Instantiate(m_spawnOnPlaced, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         UnityEngine.Object.Destroy(gameObject);
     }
-
-    public float GetRadius() => m_settings.GetRadius();
 }
 
 /// <summary>A body of water; its surface is the sea level.</summary>
 public partial class WaterVolume : MonoBehaviour
 {
     public float m_surfaceOffset;
-    public bool m_useGlobalWind = true;
 
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
     {
@@ -237,12 +209,6 @@ public partial class WaterVolume : MonoBehaviour
 /// <summary>Makes a body float; also answers the water level at a point.</summary>
 public partial class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset;
-    public float m_forceDistance = 1f;
-    public float m_force = 0.5f;
-    public float m_balanceForceFraction = 0.02f;
-    public float m_damping = 0.05f;
-
     /// <summary>The sea surface inside the world, -10000 where there is no water.</summary>
     public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
     {
@@ -250,8 +216,6 @@ public partial class Floating : MonoBehaviour
         if (new Vector2(p.x, p.z).magnitude > WorldGenerator.waterEdge + 1000f) return -10000f;
         return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
     }
-
-    public bool HaveLiquidLevel() => true;
 }
 
 /// <summary>Draws many copies of a mesh (grass): keeps the instances it is given.</summary>
@@ -265,15 +229,9 @@ public partial class InstanceRenderer : MonoBehaviour
         public float m_scale;
     }
 
-    public Mesh m_mesh;
     public Material m_material;
-    public Vector3 m_scale = Vector3.one;
-    public bool m_frustumCull = true;
-    public bool m_useLod;
-    public bool m_useXZLodDistance = true;
     public float m_lodMinDistance = 5f;
     public float m_lodMaxDistance = 20f;
-    public UnityEngine.Rendering.ShadowCastingMode m_shadowCasting;
     [NonSerialized] public List<Instance> m_instances = new List<Instance>();
 
     public void AddInstance(Vector3 pos, Quaternion rot, float scale)
@@ -281,11 +239,7 @@ public partial class InstanceRenderer : MonoBehaviour
         (m_instances ??= new List<Instance>()).Add(new Instance { m_position = pos, m_rotation = rot, m_scale = scale });
     }
 
-    public void AddInstance(Vector3 pos, Quaternion rot) => AddInstance(pos, rot, 1f);
-
     public void Clear() => m_instances?.Clear();
-
-    public int GetInstanceCount() => m_instances != null ? m_instances.Count : 0;
 }
 
 /// <summary>Grass and ground cover: the layer rules and the draw settings (drawing itself is left out).</summary>
@@ -337,10 +291,7 @@ public partial class ClutterSystem : MonoBehaviour
     public List<Clutter> m_clutter = new List<Clutter>();
     public float m_grassPatchSize = 8f;
     public float m_distance = 40f;
-    public float m_waterLevel = 27f;
-    public float m_playerPushFade = 0.05f;
     public float m_amountScale = 1f;
-    public bool m_menuHack;
     public Quality m_quality = Quality.High;
     /// <summary>How many times the drawn grass was thrown away (ClearAll).</summary>
     [NonSerialized] public int m_clearCount;
@@ -359,8 +310,4 @@ public partial class ClutterSystem : MonoBehaviour
 
     /// <summary>Drops every drawn patch so the grass is built again from the layer rules.</summary>
     public void ClearAll() => m_clearCount++;
-
-    public void ResetGrass(Vector3 center, float radius) => m_clearCount++;
-
-    public bool IsGrassPatchVisible(Vector3 point) => true;
 }

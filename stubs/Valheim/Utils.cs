@@ -32,8 +32,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
     public int x;
     public int y;
 
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public Vector2i(int x, int y)
     {
         this.x = x;
@@ -42,28 +40,18 @@ public partial struct Vector2i : IEquatable<Vector2i>
 
     public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
-    public static Vector2i operator +(Vector2i a, Vector2i b) => new Vector2i(a.x + b.x, a.y + b.y);
-    public static Vector2i operator -(Vector2i a, Vector2i b) => new Vector2i(a.x - b.x, a.y - b.y);
     public bool Equals(Vector2i other) => this == other;
     public override bool Equals(object obj) => obj is Vector2i v && this == v;
     public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
-    public int Magnitude() => Math.Abs(x) + Math.Abs(y);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 /// <summary>A list of strings kept by the server (admins, bans).</summary>
 public partial class SyncedList
 {
-    public string m_fileName = "";
     public List<string> m_list = new List<string>();
 
     public SyncedList() { }
-
-    public SyncedList(string fileName, string defaults)
-    {
-        m_fileName = fileName ?? "";
-        if (!string.IsNullOrEmpty(defaults)) m_list.AddRange(defaults.Split(new[] { '\n', ',' }, StringSplitOptions.RemoveEmptyEntries));
-    }
 
     public List<string> GetList() => new List<string>(m_list);
     public int Count() => m_list.Count;
@@ -133,8 +121,6 @@ public static partial class Utils
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-
     /// <summary>Fractal noise in 0..1 over the x/z plane.</summary>
     public static float Fbm(Vector3 p, int octaves, float lacunarity, float gain) => Fbm(new Vector2(p.x, p.z), octaves, lacunarity, gain);
 
@@ -179,19 +165,9 @@ public static partial class Utils
 /// <summary>Keyboard/mouse reading as the game does it, on top of UnityEngine.Input.</summary>
 public partial class ZInput
 {
-    public static ZInput instance = new ZInput();
-
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
-    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
-    public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
-    public static Vector3 mousePosition => Input.mousePosition;
     public static Vector2 pointerPosition => new Vector2(Input.mousePosition.x, Input.mousePosition.y);
-    public static bool IsGamepadActive() => false;
-    public static bool IsNonClassicFunctionality() => false;
 }
 
 /// <summary>The game's cursor wrapper.</summary>
@@ -204,12 +180,6 @@ public static partial class ZCursor
     {
         get => s_lockState;
         set => s_lockState = value;
-    }
-
-    public static bool Visible
-    {
-        get => s_visible;
-        set => s_visible = value;
     }
 
     public static void Show() => s_visible = true;
@@ -229,8 +199,6 @@ public partial class Localization
     /// <summary>Stand-in: drops the word table (GameHost.Reset).</summary>
     public static void ResetInstance() => s_instance = null;
 
-    public string GetSelectedLanguage() => "English";
-
     public void AddWord(string key, string value)
     {
         if (string.IsNullOrEmpty(key)) return;
@@ -241,14 +209,6 @@ public partial class Localization
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
         return s_words.Replace(text, m => Translate(m.Value.Substring(1)));
-    }
-
-    /// <summary>Localizes the text, then fills $1, $2... with the given words (themselves localized).</summary>
-    public string Localize(string text, params string[] words)
-    {
-        string s = text ?? "";
-        for (int i = 0; i < words.Length; i++) s = s.Replace("$" + (i + 1), Localize(words[i]));
-        return Localize(s);
     }
 
     public string Translate(string word)
@@ -283,8 +243,6 @@ namespace Splatform
             m_platform = cut > 0 ? text.Substring(0, cut) : (text.Length > 0 ? "Steam" : "");
             m_userID = cut > 0 ? text.Substring(cut + 1) : text;
         }
-
-        public bool IsValid => !string.IsNullOrEmpty(m_userID);
 
         public static bool operator ==(PlatformUserID a, PlatformUserID b) => a.Equals(b);
         public static bool operator !=(PlatformUserID a, PlatformUserID b) => !a.Equals(b);

@@ -11,16 +11,9 @@ public partial class VisEquipment : MonoBehaviour
     public Player m_playerComponent;
     public bool m_isPlayer;
     public bool m_isArmorStand;
-    public bool m_useAllTrails;
     public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
-    public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
-    public Transform m_backTool;
-    public Transform m_backAtgeir;
 
     public ZNetView m_nview;
 

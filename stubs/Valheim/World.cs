@@ -11,8 +11,6 @@ public partial class World
     public string m_seedName = "";
     public int m_seed;
     public long m_uid;
-    public int m_worldGenVersion = 2;
-    public bool m_menu;
 
     public World() { }
 
@@ -134,19 +132,8 @@ public partial class WorldGenerator
         return m_waterLevel + 0.2f + (rise - 0.2f) * shore;
     }
 
-    public float GetHeight(float wx, float wy, out Color mask)
-    {
-        mask = Color.black;
-        return GetHeight(wx, wy);
-    }
-
     /// <summary>0..1.15-ish forest density, lower = denser (as the game's "forest factor").</summary>
     public static float GetForestFactor(Vector3 pos) => Utils.Fbm(new Vector2(pos.x * 0.01f, pos.z * 0.01f), 3, 1.6f, 0.7f) * 1.2f;
-
-    public static bool InForest(Vector3 pos) => GetForestFactor(pos) < 1.15f;
-
-    public bool IsAshlands(float x, float y) => GetBiome(x, y) == Heightmap.Biome.AshLands;
-    public bool IsDeepnorth(float x, float y) => GetBiome(x, y) == Heightmap.Biome.DeepNorth;
 }
 
 /// <summary>The terrain of one zone. Heights come from the WorldGenerator plus the zone's
@@ -172,8 +159,6 @@ public partial class Heightmap : MonoBehaviour
     [Flags]
     public enum BiomeArea
     {
-        Edge = 1,
-        Median = 2,
         Everything = 3
     }
 
@@ -184,7 +169,6 @@ public partial class Heightmap : MonoBehaviour
     public Material m_material;
     [NonSerialized] public Material m_materialInstance;
     public bool m_isDistantLod;
-    public bool m_distantLod;
     [NonSerialized] public TerrainComp m_terrainCompiler;
 
     public void Awake()
@@ -201,8 +185,6 @@ public partial class Heightmap : MonoBehaviour
         s_heightmaps.RemoveAll(h => h == null);
         return s_heightmaps;
     }
-
-    public Vector2i GetZone() => ZoneSystem.GetZone(transform.position);
 
     public bool IsPointInside(Vector3 point, float radius = 0f)
     {
@@ -229,8 +211,6 @@ public partial class Heightmap : MonoBehaviour
     {
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
     }
-
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 
     /// <summary>Ground height where a loaded heightmap covers the point.</summary>
     public static bool GetHeight(Vector3 worldPos, out float height)
@@ -268,8 +248,6 @@ public partial class Heightmap : MonoBehaviour
         m_terrainCompiler = comp;
         return comp;
     }
-
-    public TerrainComp GetTerrainCompiler() => m_terrainCompiler != null ? m_terrainCompiler : TerrainComp.FindTerrainCompiler(transform.position);
 }
 
 /// <summary>World-wide switches and flags kept as global keys.</summary>

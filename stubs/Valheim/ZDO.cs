@@ -94,18 +94,6 @@ public partial class ZDO
         set => m_type = value;
     }
 
-    public uint DataRevision
-    {
-        get => m_dataRevision;
-        set => m_dataRevision = value;
-    }
-
-    public uint OwnerRevision
-    {
-        get => m_ownerRevision;
-        set => m_ownerRevision = value;
-    }
-
     public bool IsValid() => m_valid;
 
     public void SetDistant(bool distant)
@@ -113,8 +101,6 @@ public partial class ZDO
         m_distant = distant;
         Changed();
     }
-
-    public void SetType(ObjectType type) => m_type = type;
 
     // ---- owner ------------------------------------------------------------------------------
 
@@ -189,23 +175,16 @@ public partial class ZDO
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public bool GetInt(int hash, out int value) => m_ints.TryGetValue(hash, out value);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public bool GetFloat(int hash, out float value) => m_floats.TryGetValue(hash, out value);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public bool GetString(int hash, out string value) => m_strings.TryGetValue(hash, out value);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public bool GetVec3(int hash, out Vector3 value) => m_vec3.TryGetValue(hash, out value);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None;
@@ -221,15 +200,7 @@ public partial class ZDO
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
 
-    public void UpdateConnection(ZDOExtraData.ConnectionType type, ZDOID target) => SetConnection(type, target);
-
     // ---- removal ----------------------------------------------------------------------------
-
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
-    public bool RemoveVec3(int hash) => m_vec3.Remove(hash);
-    public bool RemoveQuaternion(int hash) => m_quats.Remove(hash);
 
     /// <summary>Drops all values and marks the object gone (ZDOMan.DestroyZDO).</summary>
     public void Reset()
@@ -255,10 +226,7 @@ public static partial class ZDOExtraData
     public enum ConnectionType : byte
     {
         None = 0,
-        Portal = 1,
-        SyncTransform = 2,
         Spawned = 3,
-        Target = 16
     }
 }
 
@@ -270,25 +238,16 @@ public static partial class ZDOVars
     public static readonly int s_aliveTime = "alive_time".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_aggravated = "aggravated".GetStableHashCode();
-    public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_creatorName = "creatorName".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_huntPlayer = "huntplayer".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
-    public static readonly int s_noise = "noise".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_patrol = "patrol".GetStableHashCode();
@@ -299,21 +258,9 @@ public static partial class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
-    public static readonly int s_rudder = "rudder".GetStableHashCode();
     public static readonly int s_scale = "scale".GetStableHashCode();
-    public static readonly int s_seed = "seed".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
-    public static readonly int s_tamedNameAuthor = "TamedNameAuthor".GetStableHashCode();
-    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
-    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_forward = "forward".GetStableHashCode();
-    public static readonly int s_aiTarget = "aiTarget".GetStableHashCode();
 }

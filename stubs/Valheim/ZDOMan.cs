@@ -75,8 +75,6 @@ public partial class ZDOMan
         zdo.Reset();
     }
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
     /// <summary>Every ZDO of the prefab, collected in steps; true when the search is done.</summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
@@ -86,14 +84,6 @@ public partial class ZDOMan
             if (z.GetPrefab() == hash) zdos.Add(z);
         index = 1;
         return true;
-    }
-
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        var list = new List<ZDO>();
-        int done = 0;
-        GetAllZDOsWithPrefabIterative(prefab, list, ref done);
-        return list;
     }
 
     /// <summary>The ZDOs in the zones within `area` of the sector; the distant ones one ring further out.</summary>
@@ -110,11 +100,6 @@ public partial class ZDOMan
                 else if (z.Distant) (distantSectorObjects ?? sectorObjects).Add(z);
             }
         }
-    }
-
-    public void FindObjects(Vector2i sector, List<ZDO> objects)
-    {
-        if (m_objectsBySector.TryGetValue(sector, out List<ZDO> list)) objects.AddRange(list);
     }
 
     // ---- sectors ----------------------------------------------------------------------------

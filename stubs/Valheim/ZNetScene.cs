@@ -58,17 +58,6 @@ public partial class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public int GetPrefabHash(GameObject go) => go == null ? 0 : Utils.GetPrefabName(go).GetStableHashCode();
-
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (GameObject p in m_prefabs) if (p != null) names.Add(p.name);
-        return names;
-    }
-
-    public bool IsPrefabZDOValid(ZDO zdo) => zdo != null && GetPrefab(zdo.GetPrefab()) != null;
-
     // ---- instances --------------------------------------------------------------------------
 
     public void AddInstance(ZDO zdo, ZNetView nview)
@@ -90,8 +79,6 @@ public partial class ZNetScene : MonoBehaviour
         ZNetView v = FindInstance(zdo);
         return v != null ? v.gameObject : null;
     }
-
-    public int NrOfInstances() => m_instances.Count;
 
     /// <summary>A ZNetView went away: forget it; one removed by a plain Destroy takes its ZDO along.</summary>
     public void OnViewDestroyed(ZNetView view)
@@ -148,8 +135,6 @@ public partial class ZNetScene : MonoBehaviour
         Vector3 reference = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
         return !InActiveArea(ZoneSystem.GetZone(point), reference);
     }
-
-    public bool IsAreaReady(Vector3 point) => true;
 
     // ---- frame ------------------------------------------------------------------------------
 

@@ -12,13 +12,11 @@ public partial class ZNetView : MonoBehaviour
     /// <summary>Set by ZNetScene while it builds an object for an existing ZDO.</summary>
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
-    public static bool m_ghostInit;
 
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
-    public bool m_ghost;
 
     public ZDO m_zdo;
     public Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
@@ -70,17 +68,10 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public void ResetZDO() => m_zdo = null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
 
     public void ClaimOwnership()
     {
         if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null) m_zdo.Persistent = persistent;
     }
 
     public void SetLocalScale(Vector3 scale)
@@ -102,10 +93,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B, K>(f);
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>To the object's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)

@@ -23,13 +23,6 @@ public partial class ZPackage
         Load(data);
     }
 
-    public ZPackage(byte[] data, int dataSize)
-    {
-        Open();
-        m_writer.Write(data, 0, dataSize);
-        m_stream.Position = 0;
-    }
-
     public ZPackage(string base64String)
     {
         Open();
@@ -65,32 +58,7 @@ public partial class ZPackage
 
     public string GetBase64() => Convert.ToBase64String(GetArray());
 
-    public void SetPos(int pos)
-    {
-        m_writer.Flush();
-        m_stream.Position = pos;
-    }
-
-    public int GetPos() => (int)m_stream.Position;
-
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
     public ZPackage Clone() => new ZPackage(GetArray());
-
-    public int GetHash()
-    {
-        byte[] a = GetArray();
-        unchecked
-        {
-            int h = 17;
-            foreach (byte b in a) h = h * 31 + b;
-            return h;
-        }
-    }
 
     // ---- writes -----------------------------------------------------------------------------
 
@@ -170,64 +138,14 @@ public partial class ZPackage
     }
 
     public int ReadInt() => R.ReadInt32();
-    public uint ReadUInt() => R.ReadUInt32();
     public long ReadLong() => R.ReadInt64();
-    public ulong ReadULong() => R.ReadUInt64();
-    public short ReadShort() => R.ReadInt16();
-    public ushort ReadUShort() => R.ReadUInt16();
-    public byte ReadByte() => R.ReadByte();
-    public sbyte ReadSByte() => R.ReadSByte();
-    public char ReadChar() => R.ReadChar();
     public float ReadSingle() => R.ReadSingle();
-    public float ReadFloat() => R.ReadSingle();
-    public double ReadDouble() => R.ReadDouble();
     public bool ReadBool() => R.ReadBoolean();
     public string ReadString() => R.ReadString();
-
-    public byte[] ReadByteArray()
-    {
-        int n = R.ReadInt32();
-        return R.ReadBytes(n);
-    }
-
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-
-    public void ReadPackage(ref ZPackage pkg)
-    {
-        if (pkg == null) pkg = new ZPackage();
-        pkg.Load(ReadByteArray());
-    }
 
     public Vector3 ReadVector3()
     {
         float x = R.ReadSingle(), y = R.ReadSingle(), z = R.ReadSingle();
         return new Vector3(x, y, z);
     }
-
-    public Vector2 ReadVector2()
-    {
-        float x = R.ReadSingle(), y = R.ReadSingle();
-        return new Vector2(x, y);
-    }
-
-    public Vector2i ReadVector2i()
-    {
-        int x = R.ReadInt32(), y = R.ReadInt32();
-        return new Vector2i(x, y);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = R.ReadSingle(), y = R.ReadSingle(), z = R.ReadSingle(), w = R.ReadSingle();
-        return new Quaternion(x, y, z, w);
-    }
-
-    public ZDOID ReadZDOID()
-    {
-        long user = R.ReadInt64();
-        uint id = R.ReadUInt32();
-        return new ZDOID(user, id);
-    }
-
-    public Splatform.PlatformUserID ReadPlatformUserID() => new Splatform.PlatformUserID(ReadString());
 }

@@ -17,26 +17,11 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public bool m_forcePlacement;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
-        public float m_randTilt;
-        public float m_chanceToUseGroundTilt;
         public Heightmap.Biome m_biome;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public bool m_blockCheck = true;
-        public bool m_snapToStaticSolid;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public float m_minVegetation;
-        public float m_maxVegetation;
-        public float m_minOceanDepth;
-        public float m_maxOceanDepth;
-        public float m_minTilt;
-        public float m_maxTilt = 90f;
-        public float m_terrainDeltaRadius;
-        public float m_maxTerrainDelta = 2f;
-        public float m_minTerrainDelta;
         public bool m_snapToWater;
         public float m_groundOffset;
         public int m_groupSizeMin = 1;
@@ -45,7 +30,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_inForest;
         public float m_forestTresholdMin;
         public float m_forestTresholdMax = 1f;
-        public bool m_foldout;
 
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
@@ -57,12 +41,9 @@ public partial class ZoneSystem : MonoBehaviour
         public string m_prefabName = "";
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_quantity = 1;
-        public bool m_prioritized;
         public bool m_centerFirst;
         public bool m_unique;
-        public string m_group = "";
         public float m_minDistance;
         public float m_maxDistance;
         public float m_minAltitude = -1000f;
@@ -71,7 +52,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_iconPlaced;
         public bool m_randomRotation = true;
         public float m_exteriorRadius = 10f;
-        public float m_interiorRadius = 10f;
         [NonSerialized] public int m_hash;
 
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
@@ -89,13 +69,11 @@ public partial class ZoneSystem : MonoBehaviour
 
     public const float c_ZoneSize = 64f;
 
-    public float m_zoneSize = 64f;
     public int m_activeArea = 2;
     public int m_activeDistantArea = 1;
     public float m_waterLevel = 30f;
     public GameObject m_zonePrefab;
     public GameObject m_zoneCtrlPrefab;
-    public GameObject m_locationProxyPrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
@@ -106,7 +84,6 @@ public partial class ZoneSystem : MonoBehaviour
     public HashSet<Vector2i> m_generatedZones = new HashSet<Vector2i>();
     /// <summary>Vegetation and creature spawners in new zones (GameHost sets it; tests keep it off).</summary>
     public bool m_livingWorld;
-    public bool m_didZoneTest;
     private bool m_locationsGenerated;
 
     public void Awake()
@@ -142,11 +119,6 @@ public partial class ZoneSystem : MonoBehaviour
     }
 
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-
-    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
-    public bool IsZoneLoaded(Vector2i zone) => m_zones.ContainsKey(zone);
-    public bool IsZoneGenerated(Vector2i zone) => m_generatedZones.Contains(zone);
-    public bool IsActiveAreaLoaded() => ZNet.instance == null || IsZoneLoaded(ZNet.instance.GetReferencePosition());
 
     /// <summary>Builds the zones of the active area round a point.</summary>
     public void LoadArea(Vector3 center)
@@ -194,33 +166,8 @@ public partial class ZoneSystem : MonoBehaviour
         return h;
     }
 
-    public bool GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
-    {
-        GetGroundHeight(p, out float h);
-        p.y = h;
-        normal = Vector3.up;
-        biome = Heightmap.FindBiome(p);
-        biomeArea = Heightmap.BiomeArea.Everything;
-        hmap = Heightmap.FindHeightmap(p);
-        return true;
-    }
-
     /// <summary>Height of what one would stand on: the ground (the stand-in has no solid pieces to hit).</summary>
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) => GetGroundHeight(p, out height);
-
-    public bool GetSolidHeight(Vector3 p, out float height, Transform ignore) => GetGroundHeight(p, out height);
-
-    public bool GetSolidHeight(Vector3 p, float radius, out float height, Transform ignore) => GetGroundHeight(p, out height);
-
-    public float GetSolidHeight(Vector3 p)
-    {
-        GetGroundHeight(p, out float h);
-        return h;
-    }
-
-    public bool FindFloor(Vector3 p, out float height) => GetGroundHeight(p, out height);
-
-    public static bool IsUnderWater(Vector3 p) => s_instance != null && p.y < s_instance.m_waterLevel;
 
     // ---- global keys ------------------------------------------------------------------------
 
@@ -240,9 +187,7 @@ public partial class ZoneSystem : MonoBehaviour
         m_globalKeysValues[key] = value;
     }
 
-    public void SetGlobalKey(string name, float value) => SetGlobalKey(name + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-    public void SetGlobalKey(GlobalKeys key, float value) => SetGlobalKey(key.ToString(), value);
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(KeyName(name, out _));
 
@@ -260,11 +205,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
-    /// <summary>The key's value as a number (0 when unset or not a number).</summary>
-    public float GetGlobalKeyFloat(string name)
-    {
-        return GetGlobalKey(name, out string s) && float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0f;
-    }
 
     public void RemoveGlobalKey(string name)
     {
@@ -273,8 +213,6 @@ public partial class ZoneSystem : MonoBehaviour
         m_globalKeysValues.Remove(key);
     }
 
-    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
-
     /// <summary>Every key, with its value after a space when it has one.</summary>
     public List<string> GetGlobalKeys()
     {
@@ -282,12 +220,6 @@ public partial class ZoneSystem : MonoBehaviour
         foreach (string k in m_globalKeys)
             list.Add(m_globalKeysValues.TryGetValue(k, out string v) && v.Length > 0 ? k + " " + v : k);
         return list;
-    }
-
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
-        m_globalKeysValues.Clear();
     }
 
     // ---- locations --------------------------------------------------------------------------
@@ -329,12 +261,6 @@ public partial class ZoneSystem : MonoBehaviour
     {
         m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
         if (location.m_iconAlways) m_locationIcons[pos] = location.m_prefabName;
-    }
-
-    public ZoneLocation GetLocation(string name)
-    {
-        foreach (ZoneLocation l in m_locations) if (l.m_prefabName == name) return l;
-        return null;
     }
 
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
@@ -427,10 +353,7 @@ public partial class Location : MonoBehaviour
     public float m_interiorRadius = 20f;
     public bool m_noBuild = true;
     public float m_noBuildRadiusOverride;
-    public bool m_clearArea = true;
     public bool m_hasInterior;
-    public float m_interiorY = 5000f;
-    public bool m_applyRandomDamage;
     public Heightmap.Biome m_biome;
 
     public void Awake()
@@ -440,8 +363,6 @@ public partial class Location : MonoBehaviour
     }
 
     public void OnDestroy() => s_allLocations.Remove(this);
-
-    public float GetMaxRadius() => Mathf.Max(m_exteriorRadius, m_interiorRadius);
 
     public bool IsInside(Vector3 point, float radius, bool buildCheck = false)
     {
@@ -462,12 +383,6 @@ public partial class Location : MonoBehaviour
         return null;
     }
 
-    public static bool IsInsideLocation(Vector3 point, float distance)
-    {
-        foreach (Location l in s_allLocations) if (l != null && l.IsInside(point, distance)) return true;
-        return false;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
@@ -475,6 +390,4 @@ public partial class Location : MonoBehaviour
             if (l != null && l.m_noBuild && l.IsInside(point, 0f, true)) return true;
         return false;
     }
-
-    public static bool IsInsideActiveBossDungeon(Vector3 point) => false;
 }

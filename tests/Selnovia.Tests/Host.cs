@@ -24,6 +24,7 @@ namespace Selnovia.Tests
         protected Host(bool licensed, Action beforeWorld = null, params Type[] mods)
         {
             Environment.SetEnvironmentVariable("SELNOVIA_BEPINEX_ROOT", Root);
+            UnityEngine.Random.InitState(20261210); // the same rolls each run
             License.s_assumeLicensedForTests = licensed;
             Chainloader.LoadPlugin(typeof(Plugin));
             foreach (Type mod in mods) Chainloader.LoadPlugin(mod);

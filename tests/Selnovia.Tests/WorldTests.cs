@@ -187,7 +187,12 @@ namespace Selnovia.Tests
     {
         private readonly Host m_host;
 
-        public SkyIslandTests(Host host) { m_host = host; }
+        public SkyIslandTests(Host host)
+        {
+            m_host = host;
+            host.Player.SetMaxHealth(1000f); // a player who outlasts the island monsters
+            host.Player.SetHealth(1000f);
+        }
 
         [Fact]
         public void TheSkyShrineLiftsThePlayerToAHomeIslandWithItsChestAndMonstersAndSetsHimDownAgain()

@@ -48,12 +48,6 @@ namespace BepInEx.Bootstrap
             return plugin;
         }
 
-        /// <summary>Stand-in only: typed form of LoadPlugin.</summary>
-        public static T LoadPlugin<T>() where T : BaseUnityPlugin
-        {
-            return (T)LoadPlugin(typeof(T));
-        }
-
         /// <summary>Stand-in only: forgets every loaded plugin (between tests).</summary>
         public static void Reset()
         {

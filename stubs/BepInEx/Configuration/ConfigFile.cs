@@ -28,10 +28,6 @@ namespace BepInEx.Configuration
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -79,24 +75,6 @@ namespace BepInEx.Configuration
                 if (SaveOnConfigSet) Save();
                 return entry;
             }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            ConfigEntryBase found;
-            lock (_ioLock)
-            {
-                if (Entries.TryGetValue(configDefinition, out found) && found is ConfigEntry<T> typed)
-                {
-                    entry = typed;
-                    return true;
-                }
-            }
-            entry = null;
-            return false;
         }
 
         /// <summary>Reads the file again: bound entries take its values, others wait as orphans.</summary>
@@ -191,8 +169,6 @@ namespace BepInEx.Configuration
             get { lock (_ioLock) return Entries[key]; }
             set => throw new InvalidOperationException("Directly setting a config entry is not supported");
         }
-
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
         public int Count { get { lock (_ioLock) return Entries.Count; } }
         public bool IsReadOnly => false;

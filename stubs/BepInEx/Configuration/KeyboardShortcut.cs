@@ -31,9 +31,6 @@ namespace BepInEx.Configuration
         /// <summary>True while the main key and the modifiers are held.</summary>
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
 
-        /// <summary>True in the frame the main key was released while the modifiers are held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         private bool ModifiersHeld()
         {
             foreach (var k in Modifiers)
@@ -69,8 +66,5 @@ namespace BepInEx.Configuration
             foreach (var k in Modifiers) h = h * 31 + (int)k;
             return h;
         }
-
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }

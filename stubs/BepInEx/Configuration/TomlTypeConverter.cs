@@ -42,13 +42,6 @@ namespace BepInEx.Configuration
         public static bool CanConvert(Type type) =>
             type.IsEnum || s_converters.ContainsKey(type) || Array.IndexOf(s_numbers, type) >= 0;
 
-        public static bool AddConverter(Type type, TypeConverter converter)
-        {
-            if (s_converters.ContainsKey(type)) return false;
-            s_converters[type] = converter;
-            return true;
-        }
-
         public static TypeConverter GetConverter(Type type)
         {
             TypeConverter c;
@@ -73,9 +66,6 @@ namespace BepInEx.Configuration
                 return Convert.ChangeType(value.Trim(), valueType, CultureInfo.InvariantCulture);
             throw new InvalidOperationException("Cannot convert to type " + valueType);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
 
         private static string Escape(string s)
         {

@@ -38,7 +38,6 @@ namespace BepInEx.Logging
     public partial interface ILogSource : IDisposable
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     /// <summary>A named log source; every line goes to standard output as "[Info   :Name] message".</summary>
@@ -59,10 +58,8 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
 

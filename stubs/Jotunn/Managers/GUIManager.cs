@@ -20,9 +20,6 @@ namespace Jotunn.Managers
         /// <summary>Canvas drawn behind the game's own UI (created on first use).</summary>
         public static GameObject CustomGUIBack => s_back != null ? s_back : (s_back = NewCanvas("CustomGUIBack", -10000));
 
-        /// <summary>Stand-in only: true while some window has called BlockInput(true) more often than BlockInput(false).</summary>
-        public static bool IsInputBlocked => s_blockCount > 0;
-
         /// <summary>Blocks (true) or releases (false) the game's keyboard and mouse input while a window is open; calls nest.</summary>
         public static void BlockInput(bool state)
         {

@@ -38,9 +38,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        /// <summary>A custom item by prefab name, or null.</summary>
-        public CustomItem GetItem(string itemName) => Items.Find(i => i.ItemPrefab != null && i.ItemPrefab.name == itemName);
-
         /// <summary>Registers the status effect into ObjectDB. False if invalid or the name is taken.</summary>
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {

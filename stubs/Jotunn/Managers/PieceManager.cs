@@ -36,9 +36,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        /// <summary>A custom piece by prefab name, or null.</summary>
-        public CustomPiece GetPiece(string pieceName) => Pieces.Find(p => p.PiecePrefab != null && p.PiecePrefab.name == pieceName);
-
         /// <summary>The piece table called by a tool's item name ("Hammer", "Hoe", "Cultivator") or by its own name ("_HammerPieceTable"); null if none.</summary>
         public PieceTable GetPieceTable(string name)
         {

@@ -148,9 +148,6 @@ namespace Jotunn.Managers
             return null;
         }
 
-        /// <summary>Stand-in only: true when the prefab is one of the custom ones.</summary>
-        public bool IsCustomPrefab(GameObject prefab) => prefab != null && Prefabs.TryGetValue(prefab.name, out var p) && p == prefab;
-
         internal void SyncGame()
         {
             _order.RemoveAll(p => p == null);

@@ -6,20 +6,14 @@ namespace Jotunn.Utils
     /// <summary>Who must have the mod installed for a connection.</summary>
     public enum CompatibilityLevel
     {
-        NotEnforced = 0,
-        VersionCheckOnly = 1,
         EveryoneMustHaveMod = 2,
-        ClientMustHaveMod = 3,
-        ServerMustHaveMod = 4,
     }
 
     /// <summary>How closely client and server versions must match.</summary>
     public enum VersionStrictness
     {
         None = 0,
-        Major = 1,
         Minor = 2,
-        Patch = 3,
     }
 
     /// <summary>Declares a plugin's network compatibility (single-player stand-in: only recorded).</summary>
