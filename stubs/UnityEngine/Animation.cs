@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     /// <summary>Parameters by hash; no animation plays.</summary>
     public partial class Animator : Behaviour

@@ -145,7 +145,7 @@ namespace UnityEngine
         }
     }
 
-    public enum GradientMode { Fixed = 1, }
+    public enum GradientMode { Fixed = 1 }
 
     public partial struct GradientColorKey
     {

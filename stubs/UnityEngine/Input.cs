@@ -48,7 +48,7 @@ namespace UnityEngine
         Mouse0 = 323,
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     /// <summary>The engine's input queries, plus stand-in setters (SetKey, SetMouseButton, SetAxis, mousePosition...).</summary>
     public static partial class Input

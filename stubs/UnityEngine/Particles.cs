@@ -10,12 +10,12 @@ namespace UnityEngine
     public enum ParticleSystemNoiseQuality { Medium = 1, High = 2 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, None = 5 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10, }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemStopAction { None = 0, Destroy = 2, }
+    public enum ParticleSystemStopAction { None = 0, Destroy = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemTrailMode { PerParticle = 0, }
-    public enum ParticleSystemForceFieldShape { Sphere = 0, Cylinder = 2, }
+    public enum ParticleSystemTrailMode { PerParticle = 0 }
+    public enum ParticleSystemForceFieldShape { Sphere = 0, Cylinder = 2 }
     public enum ParticleSystemInheritVelocityMode { }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
     public enum ParticleSystemCollisionMode { }

@@ -5,18 +5,18 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum IndexFormat { UInt32 = 1 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4 }
     public enum CullMode { Off = 0, Back = 2 }
-    public enum TextureDimension { None = 0, Tex2D = 2, Cube = 4, Tex2DArray = 5, }
+    public enum TextureDimension { None = 0, Tex2D = 2, Cube = 4, Tex2DArray = 5 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Directional = 1, Point = 2, }
-    public enum LightShadows { None = 0, }
-    public enum LineAlignment { View = 0, }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LineAlignment { View = 0 }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     /// <summary>A named shader with the list of properties it declares.</summary>

@@ -9,10 +9,10 @@ namespace UnityEngine
         RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12,
         RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, BC6H = 24,
     }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum SpriteMeshType { Tight = 1 }
 
     /// <summary>Base of textures: size, sampling settings, and texel access for Blit/CopyTexture.</summary>

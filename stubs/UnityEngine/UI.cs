@@ -32,7 +32,7 @@ namespace UnityEngine.EventSystems
 
     public partial class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, }
+        public enum InputButton { Left = 0, Right = 1 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
@@ -91,7 +91,7 @@ namespace UnityEngine.UI
     {
         public enum Type { Sliced = 1, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Radial360 = 4 }
-        public enum Origin360 { Top = 2, }
+        public enum Origin360 { Top = 2 }
 
         public Sprite m_Sprite;
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }

@@ -831,7 +831,7 @@ public static partial class VanillaPrefabs
         if (f.Length > 6)
         {
             BuildItem(name + "_attack|W1|1|0|" + f[6]);
-            ((Humanoid)c).m_defaultItems = new[] { s_items[s_items.Count - 1] };
+            ((Humanoid)c).m_defaultItems = new[] { s_byName[name + "_attack"] };
         }
         c.m_name = Word("enemy_", name);
         c.m_faction = (Character.Faction)Enum.Parse(typeof(Character.Faction), f[1]);

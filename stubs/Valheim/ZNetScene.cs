@@ -17,6 +17,7 @@ public partial class ZNetScene : MonoBehaviour
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private readonly List<ZDO> m_tempNear = new List<ZDO>();
+    private readonly List<ZDO> m_tempGone = new List<ZDO>();
     private bool m_loading;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -152,10 +153,10 @@ public partial class ZNetScene : MonoBehaviour
         Vector2i center = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
         int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
         int distant = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeDistantArea : 1;
-        var gone = new List<ZDO>();
+        m_tempGone.Clear();
         foreach (var kv in m_instances)
-            if (kv.Value != null && !InActiveArea(kv.Key.GetSector(), center, kv.Key.Distant ? area + distant : area)) gone.Add(kv.Key);
-        foreach (ZDO zdo in gone)
+            if (kv.Value != null && !InActiveArea(kv.Key.GetSector(), center, kv.Key.Distant ? area + distant : area)) m_tempGone.Add(kv.Key);
+        foreach (ZDO zdo in m_tempGone)
         {
             ZNetView v = m_instances[zdo];
             m_instances.Remove(zdo);
