@@ -424,7 +424,7 @@ public static class Market
         foreach (var l in Listings)
             sb.Append("L\t").Append(l.Id).Append('\t').Append(l.Seller).Append('\t').Append(Clean(l.SellerName)).Append('\t')
               .Append(l.Item).Append('\t').Append(l.Prefab).Append('\t').Append(l.Stack).Append('\t').Append(l.Quality).Append('\t')
-              .Append(l.Price).Append('\t').Append(l.Trade).Append('\t').Append(l.Posted).Append('\n');
+              .Append(l.Price).Append('\t').Append(Clean(l.Trade)).Append('\t').Append(l.Posted).Append('\n');
         foreach (var o in Orders)
             sb.Append("O\t").Append(o.Id).Append('\t').Append(o.Buyer).Append('\t').Append(Clean(o.BuyerName)).Append('\t')
               .Append(o.Prefab).Append('\t').Append(o.Amount).Append('\t').Append(o.MinQuality).Append('\t').Append(o.Pay).Append('\t').Append(o.Posted).Append('\n');
