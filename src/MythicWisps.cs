@@ -570,8 +570,7 @@ namespace Selnovia
             }
             if (d < 4f && Vector3.Distance(pos, w.GuideTo) < 10f)       // arrived, celebrate
             {
-                if (w.Mood != Mood.Playful) Log(w, "guide arrived with you, celebrating");
-                SetMood(w, Mood.Playful, 4f);
+                if (w.Mood != Mood.Playful) { Log(w, "guide arrived with you, celebrating"); SetMood(w, Mood.Playful, 4f); }
                 w.Target = w.GuideTo + Vector3.up * 2.5f + Wobble(w, 1.2f);
                 if (Time.time - w.MoodUntil > -0.5f) { w.Guide = false; w.Goal = Goal.Leave; }
                 return;

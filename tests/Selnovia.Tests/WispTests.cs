@@ -39,4 +39,34 @@ namespace Selnovia.Tests
             Assert.True(p.IsDead());
         }
     }
+
+    public class WispGuideTests : IClassFixture<Host>
+    {
+        private readonly Host m_host;
+
+        public WispGuideTests(Host host) { m_host = host; }
+
+        [Fact]
+        public void AGuideWispLeadsYouToARunestoneCelebratesAndThenLeaves()
+        {
+            Player p = m_host.Player;
+            m_host.Type("selnovia wisp spawn");
+            m_host.Type("selnovia wisp guide");
+            Vector3 stone = Location.s_allLocations.Where(l => l.name.StartsWith("Runestone"))
+                .OrderBy(l => Vector3.Distance(l.transform.position, p.transform.position)).First().transform.position;
+            string log = Host.Printed(() =>
+            {
+                for (int i = 0; i < 120; i++) // a minute's walk behind the guide, at 4 m/s
+                {
+                    Vector3 to = stone - p.transform.position; to.y = 0f;
+                    Vector3 next = p.transform.position + to.normalized * Mathf.Min(2f, to.magnitude);
+                    next.y = WorldGenerator.instance.GetHeight(next.x, next.z);
+                    p.transform.position = next;
+                    Frames.Run(25);
+                }
+            });
+            Assert.Contains("guide arrived with you, celebrating", log);
+            Assert.DoesNotContain(", guide", m_host.Type("selnovia wisp status"));
+        }
+    }
 }
