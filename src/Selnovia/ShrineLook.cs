@@ -230,7 +230,7 @@ namespace Selnovia
         {
             m_t += Time.deltaTime;
             // Always turning; faster as the activity rises.
-            transform.localRotation = Quaternion.Euler(0f, m_t * (8f + 30f * Activity), 0f);
+            transform.localRotation *= Quaternion.Euler(0f, Time.deltaTime * (8f + 30f * Activity), 0f);
             for (int i = 0; i < Runes.Count; i++)
             {
                 var rune = Runes[i];
