@@ -53,6 +53,9 @@ namespace Selnovia.Tests
             Vector3 ahead = p.transform.position + p.transform.forward * 70f;
             Assert.True(Vector3.Distance(new Vector3(ahead.x, 0f, ahead.z), new Vector3(island.transform.position.x, 0f, island.transform.position.z)) < 1f);
             Assert.Matches(@"8\. Admin Island: \w+, ground \w+, 100 m across, 0 m up, \d+ m away", m_host.Type("selnovia skyisland"));
+            ZNet.instance.m_isServer = AdminNet.IsAdmin = false; // a player on a client, without admin rights
+            try { Assert.Equal("Only admins can go to the Admin Island this way; use a key.\n", m_host.Type("selnovia skyisland 8")); }
+            finally { ZNet.instance.m_isServer = AdminNet.IsAdmin = true; }
 
             Assert.Contains("The Admin Island will vanish", m_host.Type("selnovia skyisland admin remove", 10));
             Assert.Null(Root("Admin Island"));

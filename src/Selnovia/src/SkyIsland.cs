@@ -340,6 +340,7 @@ namespace Selnovia
             {
                 if (n < 1 || n > s_islands.Count) return "Pick 1-" + s_islands.Count + ".";
                 var isl = s_islands[n - 1];
+                if (isl.Admin && !IsAdminHere()) return "Only admins can go to the Admin Island this way; use a key.";
                 if (isl.Root == null || player == null) return "That island isn't built yet (go near the spawn).";
                 player.TeleportTo(isl.Center + Vector3.up * (TopAt(isl, 0f, 0f, 0f) + 3f), player.transform.rotation, false);
                 return "Up to '" + isl.Name + "'.";
