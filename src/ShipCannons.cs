@@ -330,7 +330,7 @@ namespace Selnovia
             if (Time.time < m_nextShot) return false;
             if (!Deck.Enemy && ShipGuns.Bolts(Deck.m_ship) <= 0)
             {
-                if (shooter == Player.m_localPlayer)
+                if (shooter != null && shooter == Player.m_localPlayer)
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center, "No Ship Bolts in the ship's storage");
                 m_nextShot = Time.time + 1f;   // not every update
                 return false;
