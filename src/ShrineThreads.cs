@@ -61,7 +61,7 @@ namespace Selnovia
                 foreach (var c in workers)
                 {
                     if (c == null || c.IsDead()) continue;
-                    if (c.m_nview != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound)) continue;
+                    if (c.m_nview == null || !c.m_nview.IsValid() || c.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound)) continue;
                     var off = c.transform.position - m_shrine.position; off.y = 0;
                     if (off.magnitude <= r + ShrineTiers.ReachBonus(c)) far.Add(c);
                 }
