@@ -315,6 +315,8 @@ namespace Selnovia
             }
 
             List<float> prefabCuts = new List<float>();
+            if (v[13] >= 1) { prefabCuts.Add(stripeTopY); prefabCuts.Add(stripeBotY); }
+            if (v[13] == 2) { prefabCuts.Add(stripe2TopY); prefabCuts.Add(stripe2BotY); }
             foreach ((MeshRenderer mr, MeshFilter mf) in parts)
             {
                 if (!mf.sharedMesh.isReadable) continue;
