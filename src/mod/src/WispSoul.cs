@@ -69,7 +69,7 @@ namespace Selnovia {
       item.m_customData[ColorKey] = ColorUtility.ToHtmlStringRGB(col);
       item.m_crafterName = p.GetPlayerName();
       WispPowers.Roll(item);
-      if (Worn(p) == null) {
+      if (inv.GetItemAt(7, inv.GetHeight()) == null) {
         item.m_gridPos = new Vector2i(7, inv.GetHeight());
         inv.m_inventory.Add(item);
         inv.Changed();
