@@ -315,7 +315,7 @@ namespace Selnovia
             if (!keepFx)
             {
                 foreach (ParticleSystemRenderer ps in go.GetComponentsInChildren<ParticleSystemRenderer>(true))
-                    UnityEngine.Object.DestroyImmediate(
+                    if (ps != null) UnityEngine.Object.DestroyImmediate(
                         ps.gameObject != go ? (UnityEngine.Object)ps.gameObject : ps);
             }
             foreach (AudioSource a in go.GetComponentsInChildren<AudioSource>(true))
