@@ -194,9 +194,9 @@ namespace Selnovia
                             long pid = PlayerIdOf(uid, out string name, out Vector3 pos, out ZDO z);
                             if (pid == 0) continue;
                             float hp = z != null ? z.GetFloat(ZDOVars.s_health, 0f) : 0f;
-                            float minutes = s_joined.TryGetValue(uid, out float joined) ? Time.realtimeSinceStartup - joined : 0f;
+                            float onlineSeconds = s_joined.TryGetValue(uid, out float joined) ? Time.realtimeSinceStartup - joined : 0f;
                             string biome = WorldGenerator.instance == null ? "" : WorldGenerator.instance.GetBiome(pos).ToString();
-                            sb.Append($"{uid}|{pid}|{name}|{Guilds.Of(pid)?.Tag ?? ""}|{pos.x:0}|{pos.y:0}|{pos.z:0}|{hp:0}|{minutes:0}|{(s_frozen.Contains(pid) ? 1 : 0)}|{biome}|{BossProgress.Short(z)}\n");
+                            sb.Append($"{uid}|{pid}|{name}|{Guilds.Of(pid)?.Tag ?? ""}|{pos.x:0}|{pos.y:0}|{pos.z:0}|{hp:0}|{onlineSeconds:0}|{(s_frozen.Contains(pid) ? 1 : 0)}|{biome}|{BossProgress.Short(z)}\n");
                         }
                         Reply(sender, "players", sb.ToString());
                         return;

@@ -351,9 +351,9 @@ namespace Selnovia
             y += 6f;
             Label("<color=#ffcc66>Ward log</color>  <color=#bbbbbb>(newest first; Go jumps there)</color>", 20f, y, W - 40f, 22f, 14);
             y += 24f;
-            int per2 = Mathf.Max(1, (int)((H - y - 20f) / 26f));
-            Pager(ref y, log.Count, per2);
-            foreach (var line in log.Skip(s_scroll).Take(per2))
+            int logPer = Mathf.Max(1, (int)((H - y - 20f) / 26f));
+            Pager(ref y, log.Count, logPer);
+            foreach (var line in log.Skip(s_scroll).Take(logPer))
             {
                 string where = Pos(line);
                 Label(line.Contains(" #") ? line.Substring(0, line.LastIndexOf(" #")) : line, 20f, y + 3f, W - 100f, 24f, 13);
