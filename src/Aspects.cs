@@ -221,22 +221,22 @@ public static class Aspects
             aspect = (Aspect)Rng.Range((int)Aspect.Fire, (int)Aspect.Arcane + 1);
             return;
         }
-        float num = Rng.Value;
-        if (num < Plugin.ShinyChance.Value)
+        float roll = Rng.Value;
+        if (roll < Plugin.ShinyChance.Value)
         {
-            List<Aspect> list = new List<Aspect>();
+            List<Aspect> rare = new List<Aspect>();
             for (Aspect a = Aspect.Fire; a <= Aspect.Arcane; a++)
             {
                 if (a != natural && Array.IndexOf(pool, a) < 0)
                 {
-                    list.Add(a);
+                    rare.Add(a);
                 }
             }
-            aspect = list[Rng.Range(0, list.Count)];
+            aspect = rare[Rng.Range(0, rare.Count)];
             shiny = true;
             return;
         }
-        if (num < Plugin.ShinyChance.Value + Plugin.NaturalChance.Value)
+        if (roll < Plugin.ShinyChance.Value + Plugin.NaturalChance.Value)
         {
             aspect = natural;
             return;
@@ -414,22 +414,22 @@ public static class Aspects
     {
         float elem = Mathf.Clamp01(Plugin.ElementShare.Value);
         HitData.DamageTypes t = hit.m_damage;
-        float blunt = t.m_blunt + t.m_slash + t.m_pierce;
-        if (blunt <= 0f)
+        float physical = t.m_blunt + t.m_slash + t.m_pierce;
+        if (physical <= 0f)
         {
             return;
         }
-        float conv = blunt * elem;
+        float conv = physical * elem;
         float keep = 1f - elem;
         if (aspect == Aspect.Stone)
         {
-            t.m_blunt = blunt * 1.15f;
+            t.m_blunt = physical * 1.15f;
             t.m_slash = 0f;
             t.m_pierce = 0f;
         }
         else if (aspect == Aspect.Beast)
         {
-            t.m_slash = blunt * 1.15f;
+            t.m_slash = physical * 1.15f;
             t.m_blunt = 0f;
             t.m_pierce = 0f;
         }
