@@ -240,9 +240,9 @@ namespace Selnovia
             ParticleSystem.SizeOverLifetimeModule sz = ps.sizeOverLifetime;
             sz.enabled = true;
             sz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.7f, 1f, 1.3f));
-            ParticleSystem.ColorOverLifetimeModule c2 = ps.colorOverLifetime;
-            c2.enabled = true;
-            c2.color = Fade(c, c, 0.3f, 0.6f);
+            ParticleSystem.ColorOverLifetimeModule colors = ps.colorOverLifetime;
+            colors.enabled = true;
+            colors.color = Fade(c, c, 0.3f, 0.6f);
             ps.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.Billboard;
             Start(ps);
         }

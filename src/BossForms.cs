@@ -62,8 +62,8 @@ namespace Selnovia
             ch.m_bossEvent = "";
             ch.m_defeatSetGlobalKey = "";
             // Nothing may mention the real boss name: these are the child's own fight.
-            var baiSplashless = go.GetComponent<BaseAI>();
-            if (baiSplashless != null) { baiSplashless.m_spawnMessage = ""; baiSplashless.m_alertedMessage = ""; baiSplashless.m_deathMessage = ""; }
+            var ai = go.GetComponent<BaseAI>();
+            if (ai != null) { ai.m_spawnMessage = ""; ai.m_alertedMessage = ""; ai.m_deathMessage = ""; }
 
             var baseChar = PrefabManager.Instance.GetPrefab(f.From);
             float baseHp = baseChar != null && baseChar.GetComponent<Character>() != null ? baseChar.GetComponent<Character>().m_health : 200f;
@@ -134,10 +134,10 @@ namespace Selnovia
 
         private static bool Summons(GameObject item)
         {
-            var iz = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (iz == null) return false;
-            var s = iz.m_itemData.m_shared;
-            return SpawnsCreatures(s.m_attack) || SpawnsCreatures(s.m_secondaryAttack);
+            var drop = item != null ? item.GetComponent<ItemDrop>() : null;
+            if (drop == null) return false;
+            var shared = drop.m_itemData.m_shared;
+            return SpawnsCreatures(shared.m_attack) || SpawnsCreatures(shared.m_secondaryAttack);
         }
 
         private static bool SpawnsCreatures(Attack a)
@@ -176,8 +176,8 @@ namespace Selnovia
             float best = 0f;
             foreach (var item in h.m_defaultItems)
             {
-                var iz = item != null ? item.GetComponent<ItemDrop>() : null;
-                if (iz != null) best = Mathf.Max(best, iz.m_itemData.m_shared.m_damages.GetTotalDamage());
+                var drop = item != null ? item.GetComponent<ItemDrop>() : null;
+                if (drop != null) best = Mathf.Max(best, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
             }
             return best > 0f ? best : fallback;
         }

@@ -32,7 +32,7 @@ namespace Selnovia
         public static Dictionary<string, string> Offspring(Dictionary<string, string> a, Dictionary<string, string> b)
         {
             var inv = CultureInfo.InvariantCulture;
-            var parent0 = Rng.Value < 0.5f ? a : b;
+            var formParent = Rng.Value < 0.5f ? a : b;
 
             int.TryParse(a.GetValueSafe("cb.aspect"), out int aspectA);
             int.TryParse(b.GetValueSafe("cb.aspect"), out int aspectB);
@@ -69,15 +69,15 @@ namespace Selnovia
             }
             while (traits.Count > 3) traits.RemoveAt(Rng.Range(0, traits.Count));
 
-            var prefab = BaseForm(parent0.GetValueSafe("cb.prefab"));
+            var prefab = BaseForm(formParent.GetValueSafe("cb.prefab"));
             var proto = ZNetScene.instance.GetPrefab(prefab);
             var childCh = proto != null ? proto.GetComponent<Character>() : null;
             string baseName = childCh != null
-                ? childCh.m_name : parent0.GetValueSafe("cb.name");
+                ? childCh.m_name : formParent.GetValueSafe("cb.name");
 
             var child = new Dictionary<string, string>
             {
-                ["cb.core"] = Capture.CoreOf(parent0), ["cb.prefab"] = prefab, ["cb.level"] = "1",
+                ["cb.core"] = Capture.CoreOf(formParent), ["cb.prefab"] = prefab, ["cb.level"] = "1",
                 ["cb.hp"] = "1", ["cb.name"] = baseName, ["cb.tamedname"] = "",
                 ["cb.aspect"] = ((int)primary).ToString(), ["cb.shiny"] = shiny ? "1" : "0",
                 ["cb.clvl"] = "1", ["cb.xp"] = 0f.ToString(inv), ["cb.friend"] = 10f.ToString(inv),

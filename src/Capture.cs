@@ -152,10 +152,10 @@ namespace Selnovia
                     Finish(__instance, hitPoint);
                     return false;
                 }
-                if (item.m_customData.TryGetValue(KOut, out string out_))
+                if (item.m_customData.TryGetValue(KOut, out string outId))
                 {
                     bool yours = target != null && Progression.IsCompanion(target)
-                        && target.m_nview.GetZDO().GetString(Companions.ZCoreId, "") == out_;
+                        && target.m_nview.GetZDO().GetString(Companions.ZCoreId, "") == outId;
                     Finish(__instance, hitPoint);
                     // Consume the core item and put it back in the inventory as a fresh copy.
                     GiveItem(owner, "CB_SoulSelnoVia", item.m_customData, hitPoint);
@@ -287,13 +287,13 @@ namespace Selnovia
             if (c.IsTamed())
             {
                 ZNetView nv = c.m_nview;
-                long owner2 = nv.GetZDO().GetLong(Companions.ZOwner, 0L);
-                if (owner2 != 0 && owner2 != owner.GetPlayerID())
+                long ownerId = nv.GetZDO().GetLong(Companions.ZOwner, 0L);
+                if (ownerId != 0 && ownerId != owner.GetPlayerID())
                 {
                     return "That companion is bound to someone else.";
                 }
                 // A companion that already has a core is recalled, not captured again.
-                if (owner2 != 0 && !string.IsNullOrEmpty(nv.GetZDO().GetString(
+                if (ownerId != 0 && !string.IsNullOrEmpty(nv.GetZDO().GetString(
                         Companions.ZCoreId, "")))
                 {
                     return $"{Progression.DisplayName(c)} already has its own core. " +
@@ -417,24 +417,24 @@ namespace Selnovia
                 item.m_customData.GetValueSafe(KShiny) == "1", (Aspect)aspect));
             Character spawned = go.GetComponent<Character>();
             if (spawned == null) return null;
-            ZDO sZ = spawned.m_nview.GetZDO();
+            ZDO zdo = spawned.m_nview.GetZDO();
             string tamedName = item.m_customData.GetValueSafe(KTamedName);
-            if (!string.IsNullOrEmpty(tamedName)) sZ.Set(ZDOVars.s_tamedName, tamedName);
+            if (!string.IsNullOrEmpty(tamedName)) zdo.Set(ZDOVars.s_tamedName, tamedName);
             // Carry the captured creature's life story into its new companion shell.
             CultureInfo inv = CultureInfo.InvariantCulture;
             int cLvl; float cXp, cFr;
             int.TryParse(item.m_customData.GetValueSafe("cb.clvl"), out cLvl);
             float.TryParse(item.m_customData.GetValueSafe("cb.xp"), NumberStyles.Float, inv, out cXp);
             float.TryParse(item.m_customData.GetValueSafe("cb.friend"), NumberStyles.Float, inv, out cFr);
-            sZ.Set(Progression.ZLevel, Mathf.Max(1, cLvl));
-            sZ.Set(Progression.ZXp, cXp);
-            sZ.Set(Progression.ZFriend, cFr);
+            zdo.Set(Progression.ZLevel, Mathf.Max(1, cLvl));
+            zdo.Set(Progression.ZXp, cXp);
+            zdo.Set(Progression.ZFriend, cFr);
             Companions.Bind(spawned, owner);
             // A released companion remembers which core it came out of.
-            sZ.Set(ZCore, CoreOf(item.m_customData));
+            zdo.Set(ZCore, CoreOf(item.m_customData));
             // A fresh id for this release.
             string myId = System.Guid.NewGuid().ToString("N");
-            sZ.Set(Companions.ZCoreId, myId);
+            zdo.Set(Companions.ZCoreId, myId);
             if (level > 1)
             {
                 spawned.SetLevel(level);

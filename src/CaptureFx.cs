@@ -399,7 +399,7 @@ namespace Selnovia
             bool m_set;
             readonly List<GameObject> m_hidden = new List<GameObject>();
             Vector3 m_hold;
-            Character m_c;
+            Character m_character;
 
             public void Remember(Vector3 s, Vector3 p, BaseAI ai)
             {
@@ -412,9 +412,9 @@ namespace Selnovia
                 Scale = s;
                 Pos = p;
                 AI = ai;
-                m_c = GetComponent<Character>();
+                m_character = GetComponent<Character>();
                 m_hold = transform.position;
-                var keep = m_c != null && m_c.m_visual != null ? m_c.m_visual.transform : null;
+                var keep = m_character != null && m_character.m_visual != null ? m_character.m_visual.transform : null;
                 foreach (Transform child in transform)
                 {
                     if (child == keep || !child.gameObject.activeSelf)
@@ -444,16 +444,16 @@ namespace Selnovia
             // Hold the creature still every frame while it is being pulled: no movement input, no velocity.
             void LateUpdate()
             {
-                if (!m_set || m_c == null)
+                if (!m_set || m_character == null)
                 {
                     return;
                 }
 
-                m_c.SetMoveDir(Vector3.zero);
-                m_c.SetRun(false);
-                if (m_c.m_body != null)
+                m_character.SetMoveDir(Vector3.zero);
+                m_character.SetRun(false);
+                if (m_character.m_body != null)
                 {
-                    m_c.m_body.linearVelocity = Vector3.zero;
+                    m_character.m_body.linearVelocity = Vector3.zero;
                 }
 
                 // keep the height free so it follows the terrain, but pin the horizontal position
