@@ -65,11 +65,11 @@ public static class ShipBolts
                         if (PrefabManager.Instance.GetPrefab(candidate) != null) { pick = candidate; break; }
                     reqs.Add(new RequirementConfig(pick, amount, 0, true));
                 }
-                var forge = PrefabManager.Instance.GetPrefab(tier.Station) != null;
+                var hasStation = PrefabManager.Instance.GetPrefab(tier.Station) != null;
                 var ci = new CustomItem(tier.Prefab, "TurretBoltWood", new ItemConfig
                 {
                     Name = tier.Name, Description = tier.Desc,
-                    CraftingStation = forge ? tier.Station : "forge", Amount = 20,
+                    CraftingStation = hasStation ? tier.Station : "forge", Amount = 20,
                     Requirements = reqs.ToArray(),
                 });
                 var sd = ci.ItemDrop.m_itemData.m_shared;
@@ -80,10 +80,10 @@ public static class ShipBolts
                     foreach (var src in new[] { "TurretBolt", "BoltBlackmetal", "BoltIron" })
                     {
                         var go = PrefabManager.Instance.GetPrefab(src);
-                        var id = go != null ? go.GetComponent<ItemDrop>() : null;
-                        if (id != null && id.m_itemData.m_shared.m_icons != null && id.m_itemData.m_shared.m_icons.Length > 0)
+                        var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                        if (drop != null && drop.m_itemData.m_shared.m_icons != null && drop.m_itemData.m_shared.m_icons.Length > 0)
                         {
-                            sd.m_icons = id.m_itemData.m_shared.m_icons;
+                            sd.m_icons = drop.m_itemData.m_shared.m_icons;
                             break;
                         }
                     }
@@ -189,8 +189,8 @@ public static class ShipBoltsDiscover
         if (idx < 0 || piece.m_resources == null) return;
         var known = HarmonyLib.Traverse.Create(__instance).Field("m_knownMaterial").GetValue<System.Collections.Generic.HashSet<string>>();
         if (known == null) return;
-        var r0 = piece.m_resources.Length > 1 && idx > 0 ? piece.m_resources[1] : piece.m_resources[0];
-        if (r0 != null && r0.m_resItem != null && known.Contains(r0.m_resItem.m_itemData.m_shared.m_name))
+        var keyMaterial = piece.m_resources.Length > 1 && idx > 0 ? piece.m_resources[1] : piece.m_resources[0];
+        if (keyMaterial != null && keyMaterial.m_resItem != null && known.Contains(keyMaterial.m_resItem.m_itemData.m_shared.m_name))
             __result = true;
     }
 }

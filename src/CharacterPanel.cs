@@ -98,8 +98,8 @@ namespace Selnovia
 
             // Stats column right of the slots, made a real scroller since its rows have no cap.
             // The mask sits on this column only.
-            float stats = 330f + (W - 330f) / 2f, stw = W - 350f;
-            RectTransform view = At(m_panel, stats, 252f, stw, 400f);
+            float statsX = 330f + (W - 330f) / 2f, statsW = W - 350f;
+            RectTransform view = At(m_panel, statsX, 252f, statsW, 400f);
             m_view = view;
             Img(view, HudArt.White, new Color(0.05f, 0.035f, 0.025f, 0.55f), true);
             view.gameObject.AddComponent<RectMask2D>();
@@ -135,8 +135,8 @@ namespace Selnovia
             ui.Label.color = new Color(0.82f, 0.72f, 0.58f, 0.55f);
             ui.Icon = Img(At(r, 32f, 30f, 48f, 48f), null, Color.white, false);
             ui.Icon.preserveAspect = true;
-            RectTransform db = At(r, 32f, S - 7f, S - 18f, 4f);
-            ui.Dur = Img(db, HudArt.White, Color.green, false);
+            RectTransform bar = At(r, 32f, S - 7f, S - 18f, 4f);
+            ui.Dur = Img(bar, HudArt.White, Color.green, false);
             ui.Dur.type = Image.Type.Filled;
             ui.Dur.fillMethod = Image.FillMethod.Horizontal;
             // Same frame art as the vanilla inventory grid, laid over the slot.
@@ -354,11 +354,11 @@ namespace Selnovia
                 InventoryGui gi = InventoryGui.instance;
                 bool fits = gi != null && gi.m_dragItem != null && Equipment.Fits(gi.m_dragItem, Slot);
                 // Drag target, hover and item rarity each light up the frame.
-                Color? rar = has ? EpicLootCompat.RarityColor(it) : null;
-                Back.color = rar.HasValue ? new Color(rar.Value.r * 0.45f, rar.Value.g * 0.45f, rar.Value.b * 0.45f, 0.7f)
+                Color? rarity = has ? EpicLootCompat.RarityColor(it) : null;
+                Back.color = rarity.HasValue ? new Color(rarity.Value.r * 0.45f, rarity.Value.g * 0.45f, rarity.Value.b * 0.45f, 0.7f)
                     : new Color(0.1f, 0.065f, 0.04f, 0.55f);
-                Frame.enabled = fits || Panel.m_hover == this || rar.HasValue;
-                Frame.color = fits ? new Color(1f, 0.82f, 0.4f) : Panel.m_hover == this ? new Color(1f, 0.92f, 0.75f, 0.8f) : (rar ?? (Color)Color.white);
+                Frame.enabled = fits || Panel.m_hover == this || rarity.HasValue;
+                Frame.color = fits ? new Color(1f, 0.82f, 0.4f) : Panel.m_hover == this ? new Color(1f, 0.92f, 0.75f, 0.8f) : (rarity ?? (Color)Color.white);
             }
 
             public void OnPointerClick(PointerEventData e)
