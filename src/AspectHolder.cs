@@ -224,7 +224,7 @@ namespace Selnovia
             var ai = m_character.GetBaseAI() as MonsterAI;
             if (ai == null) return;
 
-            Character target = ai.GetTargetCreature() as Character;
+            Character target = ai.GetTargetCreature();
             if (target == null || target.IsDead())
             {
                 m_combatSince = -1f;

@@ -358,7 +358,7 @@ namespace Selnovia
                 Back.color = rarity.HasValue ? new Color(rarity.Value.r * 0.45f, rarity.Value.g * 0.45f, rarity.Value.b * 0.45f, 0.7f)
                     : new Color(0.1f, 0.065f, 0.04f, 0.55f);
                 Frame.enabled = fits || Panel.m_hover == this || rarity.HasValue;
-                Frame.color = fits ? new Color(1f, 0.82f, 0.4f) : Panel.m_hover == this ? new Color(1f, 0.92f, 0.75f, 0.8f) : (rarity ?? (Color)Color.white);
+                Frame.color = fits ? new Color(1f, 0.82f, 0.4f) : Panel.m_hover == this ? new Color(1f, 0.92f, 0.75f, 0.8f) : (rarity ?? Color.white);
             }
 
             public void OnPointerClick(PointerEventData e)
