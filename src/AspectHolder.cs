@@ -330,7 +330,7 @@ namespace Selnovia
                 {
                     if (!Progression.IsCompanion(m_character))
                     {
-                        transform.localScale *= 1.4f;
+                        transform.localScale *= Genes.AlphaScaleWild;
                     }
                     m_alphaFx = AlphaFx.Aura(m_character);
                     m_alphaEyes = Evolution.AddEyes(m_character, m_aspect, AlphaFx.EyeYellow);

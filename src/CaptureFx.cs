@@ -42,7 +42,7 @@ namespace Selnovia
                     ZNetScene.instance.Destroy(target.gameObject);
                 }
 
-                int skin = aspect == Aspect.None ? 0 : shiny ? 10 + (int)aspect : (int)aspect;
+                int skin = aspect == Aspect.None ? CoreSkins.Empty : shiny ? 10 + (int)aspect : (int)aspect;
                 CoreSkin.Apply(core, skin);
                 var glow = core.GetComponentInChildren<Light>();
                 for (int i = 0; i < 3; i++)
@@ -99,7 +99,7 @@ namespace Selnovia
         {
             var corePos = AirPos(hitPoint, target);
             var tier = CoreTiers.ByPrefab(corePrefab);
-            var core = FloatingCore.Make(corePos, tier?.Skin ?? 0);
+            var core = FloatingCore.Make(corePos, tier?.Skin ?? CoreSkins.Empty);
             yield return PullIn(target, corePos, 1f, tier?.Level ?? 2);
             var glow = core.GetComponentInChildren<Light>();
             int rocks = chance >= 0.5f ? 3 : 2;
