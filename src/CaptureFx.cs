@@ -72,7 +72,7 @@ namespace Selnovia
                 {
                     t += Time.deltaTime;
                     var c = t / 0.35f;
-                    core.transform.position = Vector3.Lerp(from, owner.GetCenterPoint(), c * c) + Vector3.up * Mathf.Sin(c * Mathf.PI) * AbsorbTime;
+                    core.transform.position = Vector3.Lerp(from, owner.GetCenterPoint(), c * c) + Vector3.up * Mathf.Sin(c * Mathf.PI) * 0.8f;
                     core.transform.localScale = Vector3.one * (1f - 0.6f * c);
                     yield return null;
                 }
@@ -131,7 +131,7 @@ namespace Selnovia
             var rb = dropped ? dropped.GetComponent<Rigidbody>() : null;
             if (rb != null)
             {
-                rb.linearVelocity = Vector3.up * 1.5f + Random.insideUnitSphere * AbsorbTime;
+                rb.linearVelocity = Vector3.up * 1.5f + Random.insideUnitSphere * 0.8f;
             }
         }
 
