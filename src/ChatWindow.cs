@@ -32,12 +32,12 @@ public static class ChatWindowPlayerLine
             long id = z != null ? z.GetLong(ZDOVars.s_playerID, 0L) : 0L;
             bool mine = Player.m_localPlayer != null && id == Player.m_localPlayer.GetPlayerID();
 
-            int tab = type == Talker.Type.Shout   ? 1
-                    : type == Talker.Type.Whisper ? 3
-                    :                               0;
+            Chan tab = type == Talker.Type.Shout   ? Chan.Server
+                     : type == Talker.Type.Whisper ? Chan.Whisper
+                     :                               Chan.Local;
             string colour = type == Talker.Type.Shout ? "#ffd25a" : mine ? "#ffffff" : "#e0c88f";
             string body = type == Talker.Type.Whisper ? "<i>" + text + "</i>" : text;
-            ChatLog.Add((Chan)tab, ChatLog.Who(who.m_name, id, colour) + " > " + body);
+            ChatLog.Add(tab, ChatLog.Who(who.m_name, id, colour) + " > " + body);
         }
         catch { /* chat must never fail to print */ }
     }

@@ -248,7 +248,7 @@ namespace Selnovia
                         Progression.ApplyXp(c, amount / Mathf.Max(0.01f, Plugin.XpMultiplier.Value)); // cancels the XP multiplier
                     else
                     {
-                        c.m_nview.GetZDO().Set(Progression.ZLevel, Mathf.Clamp((int)amount, 1, 30));
+                        c.m_nview.GetZDO().Set(Progression.ZLevel, Mathf.Clamp((int)amount, 1, Progression.MaxLevel));
                         c.m_nview.GetZDO().Set(Progression.ZXp, 0f);
                         c.SetupMaxHealth();
                         Progression.TryEvolve(c);

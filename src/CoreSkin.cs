@@ -17,7 +17,7 @@ public class CoreSkin : MonoBehaviour, IEquipmentVisual
 
     public static void Apply(GameObject root, int style)
     {
-        if (style < 0 || style >= 31 || CoreSkins.Materials[style] == null) return;
+        if (style < 0 || style >= CoreSkins.Count || CoreSkins.Materials[style] == null) return;
         var mats = CoreSkins.Materials[style];
         foreach (var mr in root.GetComponentsInChildren<MeshRenderer>(true))
         {

@@ -15,7 +15,7 @@ public class CoreTier
     public float CatchMult;
     public Color Color;
     /// <summary>The skin index in CoreSkins (0 for the Soul Core at level 2).</summary>
-    public int Skin => Level == 2 ? 0 : 22 + (Level - 1);
+    public int Skin => Level == 2 ? 0 : CoreSkins.TierBase + (Level - 1);
 }
 
 public static class CoreTiers

@@ -59,7 +59,7 @@ public static class Discoveries
         var pl = Player.m_localPlayer;
         if (pl == null || ZRoutedRpc.instance == null || worker.GetLong(Companions.ZOwner, 0L) != pl.GetPlayerID()) return;
         int skillLv = WorkerSkills.LevelOf(
-            WorkerSkills.ParseSkills(worker.GetString("cb_skills", "")).GetValueSafe(4194304));
+            WorkerSkills.ParseSkills(worker.GetString("cb_skills", "")).GetValueSafe((int)Duties.Duty.Expedition));
         float chance = (expedition ? 0.15f : 0.04f) + 0.03f * (skillLv - 1);
         if (Random.value > chance) return;
         string who = worker.GetString(ZDOVars.s_tamedName, "");
