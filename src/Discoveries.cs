@@ -79,9 +79,8 @@ public static class Discoveries
     {
         if (ZoneSystem.instance == null) return;
         var found = new List<(float dist, Vector3 at, string label)>();
-        foreach (var kv in ZoneSystem.instance.m_locationInstances.Values)
+        foreach (var li in ZoneSystem.instance.m_locationInstances.Values)
         {
-            var li = kv;
             string label = Label(li.m_location?.m_prefabName);
             if (label == null) continue;
             float d = UnityEngine.Vector2.Distance(new UnityEngine.Vector2(li.m_position.x, li.m_position.z),

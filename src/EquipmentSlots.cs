@@ -225,7 +225,7 @@ namespace Selnovia
         {
             Equipment.s_pending = new Vector2i(-1, -1);
             var inv = __instance is Player && __instance == Player.m_localPlayer
-                ? ((Humanoid)__instance).GetInventory() : null;
+                ? __instance.GetInventory() : null;
             if (inv != null && item != null && Equipment.On && Equipment.CellFor(item) >= 0 && Equipment.IsBag(inv, item))
                 Equipment.s_pending = item.m_gridPos;            // this was taken out of the bag
         }
@@ -236,7 +236,7 @@ namespace Selnovia
             try
             {
                 var inv = __instance is Player && __instance == Player.m_localPlayer
-                    ? ((Humanoid)__instance).GetInventory() : null;
+                    ? __instance.GetInventory() : null;
                 if (inv != null && __result && item != null && item.m_equipped && Equipment.On && inv.ContainsItem(item))
                     Equipment.ToRow(inv, item);            // home in the row
             }
@@ -252,7 +252,7 @@ namespace Selnovia
         static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
         {
             var inv = __instance is Player && __instance == Player.m_localPlayer
-                ? ((Humanoid)__instance).GetInventory() : null;
+                ? __instance.GetInventory() : null;
             if (inv == null || item == null || Equipment.s_dying || !Equipment.InRow(inv, item) || !inv.ContainsItem(item)) return true;
             if (Equipment.HasRoom(inv) || Equipment.s_pending.x >= 0) return true;
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, "No room in your bag to take that off");
@@ -264,7 +264,7 @@ namespace Selnovia
         static void Postfix(Humanoid __instance, ItemDrop.ItemData item)
         {
             var inv = __instance is Player && __instance == Player.m_localPlayer
-                ? ((Humanoid)__instance).GetInventory() : null;
+                ? __instance.GetInventory() : null;
             if (inv == null || item == null || Equipment.s_dying || item.m_equipped || !inv.ContainsItem(item)) return;
             Equipment.ToBag(inv, item, Equipment.s_pending);
         }
