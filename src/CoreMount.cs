@@ -9,7 +9,7 @@ namespace Selnovia
     public class CoreMount : MonoBehaviour, IDoodadController
     {
         public bool Ridden { get; private set; }
-        private Character m_c;
+        private Character m_character;
         private MonsterAI m_ai;
         private ZNetView m_nview;
         private Transform m_seat;
@@ -40,15 +40,15 @@ namespace Selnovia
 
         private void Awake()
         {
-            m_c = GetComponent<Character>();
+            m_character = GetComponent<Character>();
             m_ai = GetComponent<MonsterAI>();
             m_nview = GetComponent<ZNetView>();
 
             var seat = new GameObject("cb_seat");
             seat.transform.SetParent(transform, false);
-            float height = Mathf.Max(0.6f, m_c.GetHeight());
-            bool scaley = height > 2.2f && !m_c.m_flying;
-            seat.transform.localPosition = new Vector3(0f, height * (scaley ? 0.92f : 0.85f), scaley ? -0.05f * height : -0.08f * height);
+            float height = Mathf.Max(0.6f, m_character.GetHeight());
+            bool tall = height > 2.2f && !m_character.m_flying;
+            seat.transform.localPosition = new Vector3(0f, height * (tall ? 0.92f : 0.85f), tall ? -0.05f * height : -0.08f * height);
             m_seat = seat.transform;
         }
 
@@ -62,13 +62,13 @@ namespace Selnovia
         // not have a person floating in the air next to it
         private void PlaceSeat()
         {
-            if (m_c.m_visual == null) return;
+            if (m_character.m_visual == null) return;
             m_seatBone = null;
 
             // a serpent has no saddle, its rider holds on to its head
-            if (RidesOnHead(m_c))
+            if (RidesOnHead(m_character))
             {
-                foreach (Transform t in m_c.m_visual.GetComponentsInChildren<Transform>(true))
+                foreach (Transform t in m_character.m_visual.GetComponentsInChildren<Transform>(true))
                 {
                     string n = t.name.ToLowerInvariant();
                     if (!n.Contains("head") || n.EndsWith("_end")) continue;
@@ -82,9 +82,9 @@ namespace Selnovia
                 }
             }
             // anything but a big walker with a shoulder rides on its back
-            if (m_c.m_flying || !(m_c.GetHeight() > 2.2f) || FindShoulder(m_c.m_visual.transform) == null)
+            if (m_character.m_flying || !(m_character.GetHeight() > 2.2f) || FindShoulder(m_character.m_visual.transform) == null)
             {
-                m_seatBone = FindBack(m_c.m_visual.transform);
+                m_seatBone = FindBack(m_character.m_visual.transform);
                 m_backOffset = -1f;
                 if (m_seatBone == null) m_seatBone = BodyBone(out m_backOffset);
                 if (m_seatBone != null)
@@ -96,9 +96,9 @@ namespace Selnovia
                 }
             }
             // a big walking creature like a dvergr master rides on its shoulder, like Freya on Thor
-            if (!m_c.m_flying && m_c.GetHeight() > 2.2f)
+            if (!m_character.m_flying && m_character.GetHeight() > 2.2f)
             {
-                m_seatBone = FindShoulder(m_c.m_visual.transform);
+                m_seatBone = FindShoulder(m_character.m_visual.transform);
                 if (m_seatBone != null)
                 {
                     m_onShoulder = true; m_onBack = false;
@@ -109,10 +109,10 @@ namespace Selnovia
             }
             bool found = false;
             Bounds b = new Bounds();
-            foreach (SkinnedMeshRenderer smr in m_c.m_visual.GetComponentsInChildren<SkinnedMeshRenderer>(false))
+            foreach (SkinnedMeshRenderer smr in m_character.m_visual.GetComponentsInChildren<SkinnedMeshRenderer>(false))
             {
                 if (!smr.enabled || smr.name.StartsWith("cb_")) continue;
-                if (AspectFx.IsEquipment(smr.transform, m_c.m_visual.transform)) continue;
+                if (AspectFx.IsEquipment(smr.transform, m_character.m_visual.transform)) continue;
                 if (!found) { b = smr.bounds; found = true; }
                 else b.Encapsulate(smr.bounds);
             }
@@ -126,7 +126,7 @@ namespace Selnovia
 
             // a tall upright creature rides high up behind the neck; a ground mount rides
             // up high over the barrel
-            bool wyvern = !m_c.m_flying && b.size.y > Mathf.Max(depth, width * 0.8f) * 1.15f;
+            bool wyvern = !m_character.m_flying && b.size.y > Mathf.Max(depth, width * 0.8f) * 1.15f;
             Vector3 ground = new Vector3(transform.position.x, 0f, transform.position.z);
             Vector3 seat;
             if (wyvern) seat = ground + Vector3.up * (b.max.y - 0.2f * b.size.y) - fwd * 0.12f * depth;
@@ -148,8 +148,8 @@ namespace Selnovia
             p.StartDoodadControl(this);
             p.AttachStart(m_seat, gameObject, false, false, false, "attach_lox", new Vector3(0f, 0.5f, 0f), null);
             p.Message(MessageHud.MessageType.TopLeft, CanLand
-                ? $"Riding {Progression.DisplayName(m_c)}. Space to take off / land, {Plugin.RideKey.Value} to get off."
-                : $"Riding {Progression.DisplayName(m_c)}. Jump or press {Plugin.RideKey.Value} to get off.");
+                ? $"Riding {Progression.DisplayName(m_character)}. Space to take off / land, {Plugin.RideKey.Value} to get off."
+                : $"Riding {Progression.DisplayName(m_character)}. Jump or press {Plugin.RideKey.Value} to get off.");
         }
 
         public void OnUseStop(Player player)
@@ -165,7 +165,7 @@ namespace Selnovia
         public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
         {
             Vector3 want = lookDir;
-            if (!m_c.m_flying && !m_c.IsFlying()) want.y = 0f;   // ground mounts only turn level
+            if (!m_character.m_flying && !m_character.IsFlying()) want.y = 0f;   // ground mounts only turn level
             if (want.sqrMagnitude > 0.001f) m_dir = want.normalized;
             m_moving = moveDir.z > 0.3f | autoRun;
             if (moveDir.z < -0.5f) m_moving = false;
@@ -212,7 +212,7 @@ namespace Selnovia
             offset = -1f;
             bool any = false;
             Bounds b = new Bounds();
-            foreach (SkinnedMeshRenderer smr in m_c.m_visual.GetComponentsInChildren<SkinnedMeshRenderer>(false))
+            foreach (SkinnedMeshRenderer smr in m_character.m_visual.GetComponentsInChildren<SkinnedMeshRenderer>(false))
             {
                 if (!smr.enabled || smr.name.StartsWith("cb_")) continue;
                 if (!any) { b = smr.bounds; any = true; } else b.Encapsulate(smr.bounds);
@@ -225,7 +225,7 @@ namespace Selnovia
             // so keep to the ones that make up the body
             string[] skip = { "leg", "arm", "foot", "hand", "claw", "toe", "finger", "wing", "tail",
                 "_end", "cb_", "eye", "jaw", "mandible", "antenna" };
-            foreach (Transform t in m_c.m_visual.GetComponentsInChildren<Transform>(true))
+            foreach (Transform t in m_character.m_visual.GetComponentsInChildren<Transform>(true))
             {
                 if (t.GetComponent<Renderer>() != null) continue;
                 string n = t.name.ToLowerInvariant();
@@ -240,7 +240,7 @@ namespace Selnovia
 
             // the rider stands on whatever the saddle is resting on, and sits on the bone
             float sit = best.position.y + 0.5f;
-            Collider col = m_c.GetComponent<Collider>() ?? m_c.GetComponentInChildren<Collider>();
+            Collider col = m_character.GetComponent<Collider>() ?? m_character.GetComponentInChildren<Collider>();
             if (col != null)
             {
                 Ray ray = new Ray(new Vector3(best.position.x, b.max.y + 5f, best.position.z), Vector3.down);
@@ -299,13 +299,13 @@ namespace Selnovia
             Vector3 fwd = -transform.forward;
             if (m_onShoulder)
             {
-                m_seat.position = m_seatBone.position + Vector3.up * (0.12f * m_c.GetHeight() * s) + fwd * 0.1f * s;
+                m_seat.position = m_seatBone.position + Vector3.up * (0.12f * m_character.GetHeight() * s) + fwd * 0.1f * s;
             }
             else if (m_onBack)
             {
                 // a body bone already sits at the surface, so the extra height is only what
                 // frees the legs
-                m_seat.position = m_seatBone.position + Vector3.up * (m_backOffset >= 0f ? m_backOffset : 0.08f * m_c.GetHeight() * s);
+                m_seat.position = m_seatBone.position + Vector3.up * (m_backOffset >= 0f ? m_backOffset : 0.08f * m_character.GetHeight() * s);
             }
             else m_seat.position = m_seatBone.position + Vector3.up * 0.55f * s + fwd * 0.9f * s;
             m_seat.rotation = Quaternion.LookRotation(new Vector3(transform.forward.x, 0f, transform.forward.z).normalized, Vector3.up);
@@ -317,16 +317,16 @@ namespace Selnovia
         public void ToggleFlight()
         {
             if (!CanLand || m_nview == null || !m_nview.IsOwner()) return;
-            if (m_c.IsFlying()) m_c.Land(); else m_c.TakeOff();
+            if (m_character.IsFlying()) m_character.Land(); else m_character.TakeOff();
         }
 
-        public Component GetControlledComponent() => m_c;
+        public Component GetControlledComponent() => m_character;
         // seat position rather than the root's, since serpents and wyverns root at their tail
         public Vector3 GetPosition() => m_seat != null ? m_seat.position : transform.position;
 
         public bool IsValid()
         {
-            return this != null && m_c != null && !m_c.IsDead() && m_nview != null && m_nview.IsValid();
+            return this != null && m_character != null && !m_character.IsDead() && m_nview != null && m_nview.IsValid();
         }
 
         private static float s_lastSpecialPress;
@@ -346,22 +346,22 @@ namespace Selnovia
                 return;
             }
 
-            Character t = TargetAhead();
-            if (t != null && m_ai != null)
+            Character target = TargetAhead();
+            if (target != null && m_ai != null)
             {
-                Vector3 tt = t.transform.position - transform.position;
-                tt.y = 0f;
-                if (tt.sqrMagnitude > 0.01f) { m_ai.LookTowards(tt.normalized); m_dir = tt.normalized; }
+                Vector3 to = target.transform.position - transform.position;
+                to.y = 0f;
+                if (to.sqrMagnitude > 0.01f) { m_ai.LookTowards(to.normalized); m_dir = to.normalized; }
             }
 
             // aimed from the rider's own facing when nothing hostile is ahead, so a beam or a wave
             // has somewhere to go
             Vector3 look = p != null ? p.GetLookDir() : transform.forward;
-            Specials.RiderAim = t != null ? (Vector3?)null : m_c.GetCenterPoint() + look.normalized * 18f;
+            Specials.RiderAim = target != null ? (Vector3?)null : m_character.GetCenterPoint() + look.normalized * 18f;
             float cd = default;
             try
             {
-                cd = ah.RiderSpecial(t);
+                cd = ah.RiderSpecial(target);
             }
             finally
             {
@@ -375,12 +375,12 @@ namespace Selnovia
         private Character TargetAhead()
         {
             Character best = null;
-            float bestDist = 9f + m_c.GetRadius() * 2f + 12f;
+            float bestDist = 9f + m_character.GetRadius() * 2f + 12f;
             Vector3 fwd = transform.forward;
             fwd.y = 0f;
             foreach (Character c in Companions.Snapshot())
             {
-                if (c == null || c == m_c || c.IsDead() || !BaseAI.IsEnemy(m_c, c)) continue;
+                if (c == null || c == m_character || c.IsDead() || !BaseAI.IsEnemy(m_character, c)) continue;
                 Vector3 to = c.transform.position - transform.position;
                 float d = to.magnitude - c.GetRadius();
                 if (d > bestDist) continue;
@@ -395,16 +395,16 @@ namespace Selnovia
         // same as F while following
         public void Attack()
         {
-            Humanoid h = m_c as Humanoid;
+            Humanoid h = m_character as Humanoid;
             if (h == null || m_nview == null || !m_nview.IsOwner()) return;
 
             Character target = null;
-            float bestDist = 9f + m_c.GetRadius() * 2f;
+            float bestDist = 9f + m_character.GetRadius() * 2f;
             Vector3 fwd = transform.forward;
             fwd.y = 0f;
             foreach (Character c in Companions.Snapshot())
             {
-                if (c == null || c == m_c || c.IsDead() || !BaseAI.IsEnemy(m_c, c)) continue;
+                if (c == null || c == m_character || c.IsDead() || !BaseAI.IsEnemy(m_character, c)) continue;
                 Vector3 to = c.transform.position - transform.position;
                 float d = to.magnitude - c.GetRadius();
                 if (d > bestDist) continue;
@@ -422,7 +422,7 @@ namespace Selnovia
                 to.y = 0f;
                 if (to.sqrMagnitude > 0.01f) { m_ai.LookTowards(to.normalized); m_dir = to.normalized; }
             }
-            m_c.StartAttack(target, false);
+            m_character.StartAttack(target, false);
         }
 
         // keeps the creature's own AI going while it is ridden, so its legs and wings work
