@@ -10,8 +10,8 @@ namespace Selnovia
     {
         public static int Tend(Vector3 at, float radius)
         {
-            int s, l;
-            return Tend(at, radius, out s, out l);
+            int stations, lit;
+            return Tend(at, radius, out stations, out lit);
         }
 
         public static int Tend(Vector3 at, float radius, out int stations, out int lit)
@@ -112,16 +112,16 @@ namespace Selnovia
             if (share <= 0f) return false;
             var conv = st.GetItemConversion(rawName);
             if (conv == null || conv.m_to == null) return true;
-            string cooked = conv.m_to.gameObject.name;
+            string cookedName = conv.m_to.gameObject.name;
             int raw = CountIn(chests, rawName);
-            int cooked2 = CountIn(chests, cooked);
+            int cooked = CountIn(chests, cookedName);
             foreach (var s in stations)
                 for (int i = 0; i < s.m_slots.Length; i++)
                 {
                     s.GetSlot(i, out var item, out var _t, out var _s, out var _f);
-                    if (item == rawName || item == cooked) cooked2++;
+                    if (item == rawName || item == cookedName) cooked++;
                 }
-            return cooked2 < share * (raw + cooked2);
+            return cooked < share * (raw + cooked);
         }
 
         private static bool TakeRaw(CookingStation st, List<Container> chests, List<CookingStation> stations, out string raw)

@@ -50,12 +50,12 @@ namespace Selnovia
         {
             Player p = Player.m_localPlayer;
             if (p == null || p.m_nview == null || !p.m_nview.IsValid()) return;
-            bool g = p.InGhostMode();
+            bool ghost = p.InGhostMode();
             ZDO z = p.m_nview.GetZDO();
-            if (z.GetBool(ZGhost, false) != g) z.Set(ZGhost, g);
-            if (g == s_wasGhost || ZNet.instance == null) return;
-            s_wasGhost = g;
-            if (g)
+            if (z.GetBool(ZGhost, false) != ghost) z.Set(ZGhost, ghost);
+            if (ghost == s_wasGhost || ZNet.instance == null) return;
+            s_wasGhost = ghost;
+            if (ghost)
             {
                 s_hadPublicPos = ZNet.instance.IsReferencePositionPublic();
                 ZNet.instance.SetPublicReferencePosition(false);
@@ -79,17 +79,17 @@ namespace Selnovia
     // lights and footsteps, and puts them back when the flag goes false.
     public class GhostCloakView : MonoBehaviour
     {
-        private Player m_p;
+        private Player m_player;
         private readonly System.Collections.Generic.List<Renderer> m_off = new System.Collections.Generic.List<Renderer>();
         private readonly System.Collections.Generic.List<Light> m_lightsOff = new System.Collections.Generic.List<Light>();
         private readonly System.Collections.Generic.List<Behaviour> m_stepsOff = new System.Collections.Generic.List<Behaviour>();
         private bool m_hidden;
         private float m_next;
-        private void Awake() { m_p = GetComponent<Player>(); }
+        private void Awake() { m_player = GetComponent<Player>(); }
         private void LateUpdate()
         {
-            if (m_p == null || m_p == Player.m_localPlayer) return;
-            if (GhostCloak.IsHidden(m_p))
+            if (m_player == null || m_player == Player.m_localPlayer) return;
+            if (GhostCloak.IsHidden(m_player))
             {
                 if (Time.time < m_next && m_hidden) return; // cheap rescan
                 m_next = Time.time + 0.2f;

@@ -138,7 +138,7 @@ public static class Destinations
     public static int Strength(ZDO z)
     {
         var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
-        int s = prefab != null && CoreTiers.Species.TryGetValue(prefab.name, out int b) ? b : 2;
+        int s = prefab != null && CoreTiers.Species.TryGetValue(prefab.name, out int tier) ? tier : 2;
         if (z.GetInt(Progression.ZLevel, 1) >= 10) s += 1;
         return s;
     }
