@@ -32,16 +32,16 @@ public static class DragonQueen
         PrefabManager.Instance.AddPrefab(go);
 
         // Cap at twice the strongest default attack of a Hatchling.
-        GameObject hatch = PrefabManager.Instance.GetPrefab("Hatchling");
-        Humanoid hh = hatch != null ? hatch.GetComponent<Humanoid>() : null;
-        float puff = 0f;
-        if (hh != null && hh.m_defaultItems != null)
-            foreach (GameObject ig in hh.m_defaultItems)
+        GameObject hatchling = PrefabManager.Instance.GetPrefab("Hatchling");
+        Humanoid humanoid = hatchling != null ? hatchling.GetComponent<Humanoid>() : null;
+        float strongest = 0f;
+        if (humanoid != null && humanoid.m_defaultItems != null)
+            foreach (GameObject itemPrefab in humanoid.m_defaultItems)
             {
-                ItemDrop idr = ig != null ? ig.GetComponent<ItemDrop>() : null;
-                if (idr != null) puff = Mathf.Max(puff, idr.m_itemData.m_shared.m_damages.GetTotalDamage());
+                ItemDrop drop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
+                if (drop != null) strongest = Mathf.Max(strongest, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
             }
-        if (puff > 0f) HitCap = puff * 2f;
+        if (strongest > 0f) HitCap = strongest * 2f;
 
         Plugin.Log.LogInfo($"Dragon Queen registered (from Moder), hits capped at {HitCap:0}");
     }

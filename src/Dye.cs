@@ -87,15 +87,15 @@ public static class Dye
         tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
         RenderTexture.active = prev;
         RenderTexture.ReleaseTemporary(rt);
-        Color a = GuildHulls.ColourOf(main), n2 = GuildHulls.ColourOf(trim);
+        Color mainColour = GuildHulls.ColourOf(main), trimColour = GuildHulls.ColourOf(trim);
         Color[] px = tex.GetPixels();
         for (int i = 0; i < px.Length; i++)
         {
             Color c = px[i];
             Color.RGBToHSV(c, out _, out float sa, out float va);
-            bool vivid = sa < 0.16f && va > 0.32f; // pale, bright pixels take the trim colour
-            if ((vivid ? trim : main) == 0) continue;  // 0 = none: left as authored
-            Color t = vivid ? n2 : a;
+            bool pale = sa < 0.16f && va > 0.32f; // pale, bright pixels take the trim colour
+            if ((pale ? trim : main) == 0) continue;  // 0 = none: left as authored
+            Color t = pale ? trimColour : mainColour;
             float lum = Mathf.Lerp(0.35f, 1.20f, c.grayscale); // the piece's structure still reads
             px[i] = new Color(Mathf.Lerp(c.r, t.r * lum, 0.85f), Mathf.Lerp(c.g, t.g * lum, 0.85f),
                               Mathf.Lerp(c.b, t.b * lum, 0.85f), c.a);

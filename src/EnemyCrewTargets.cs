@@ -15,8 +15,8 @@ public static class EnemyCrewTargets
     {
         var tPlayer = s_target(__instance) as Player;
         if (tPlayer == null || EnemyShips.AtSea(tPlayer)) return;
-        var tView = __instance.GetComponent<ZNetView>();
-        if (tView == null || !tView.IsValid() || tView.GetZDO().GetInt(EnemyShips.ZCrew, 0) == 0) return;
+        var view = __instance.GetComponent<ZNetView>();
+        if (view == null || !view.IsValid() || view.GetZDO().GetInt(EnemyShips.ZCrew, 0) == 0) return;
         s_target(__instance) = null;
         canHearTarget = false;
         canSeeTarget = false;
