@@ -21,15 +21,15 @@ public class EnemyShipGhost : MonoBehaviour
         m_seed = UnityEngine.Random.value * 10f;
         bool big = EnemyShips.Scheme(m_ship) == 1;
         var c = m_ship.m_floatCollider;
-        var ci = transform.InverseTransformPoint(c.transform.TransformPoint(c.center));
-        var ss = Vector3.Scale(c.size, c.transform.lossyScale);
+        var centre = transform.InverseTransformPoint(c.transform.TransformPoint(c.center));
+        var size = Vector3.Scale(c.size, c.transform.lossyScale);
         if (s_spark == null) s_spark = new Material(Shader.Find("Sprites/Default")) { color = new Color(0.6f, 1f, 0.7f), name = "cb_ghost_spark" };
         foreach (float side in new[] { 0.42f, -0.42f })   // a pair of lanterns, fore and aft of the hull's centre
         {
-            var lo = new GameObject("cb_ghost_lantern");
-            lo.transform.SetParent(transform, false);
-            lo.transform.localPosition = new Vector3(0f, ci.y + 2.2f, ci.z + ss.z * side);
-            var l = lo.AddComponent<Light>();
+            var lantern = new GameObject("cb_ghost_lantern");
+            lantern.transform.SetParent(transform, false);
+            lantern.transform.localPosition = new Vector3(0f, centre.y + 2.2f, centre.z + size.z * side);
+            var l = lantern.AddComponent<Light>();
             l.type = LightType.Point;
             l.color = new Color(0.45f, 1f, 0.6f);
             l.range = big ? 11f : 8f;
@@ -38,33 +38,33 @@ public class EnemyShipGhost : MonoBehaviour
             m_lights.Add(l);
             var spark = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             Destroy(spark.GetComponent<Collider>());
-            spark.transform.SetParent(lo.transform, false);
+            spark.transform.SetParent(lantern.transform, false);
             spark.transform.localScale = Vector3.one * 0.18f;
             var sr = spark.GetComponent<Renderer>();
             sr.sharedMaterial = s_spark;
             sr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
         // one mist emitter around the hull, a little above its centre
-        var em = new GameObject("cb_ghost_mist");
-        em.SetActive(false);             // configure it before it wakes up
-        em.transform.SetParent(transform, false);
-        em.transform.localPosition = new Vector3(ci.x, ci.y + 0.4f, ci.z);
-        m_mist = em.AddComponent<ParticleSystem>();
-        var mpf = m_mist.main;
-        mpf.loop = true;
-        mpf.playOnAwake = true;
-        mpf.startLifetime = new ParticleSystem.MinMaxCurve(3f, 5f);
-        mpf.startSpeed = new ParticleSystem.MinMaxCurve(0.05f, 0.3f);
-        mpf.startSize = new ParticleSystem.MinMaxCurve(2.5f, 5f);
-        mpf.startColor = new ParticleSystem.MinMaxGradient(new Color(0.4f, 1f, 0.6f, big ? 0.16f : 0.09f), new Color(0.6f, 0.9f, 0.8f, big ? 0.1f : 0.05f));
-        mpf.simulationSpace = ParticleSystemSimulationSpace.World;
-        mpf.maxParticles = big ? 60 : 30;
-        mpf.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
-        var ems = m_mist.emission;
-        ems.rateOverTime = big ? 10f : 5f;
-        var shp = m_mist.shape;
-        shp.shapeType = ParticleSystemShapeType.Box;
-        shp.scale = new Vector3(ss.x * 1.1f, 0.6f, ss.z * 1.05f);
+        var emitter = new GameObject("cb_ghost_mist");
+        emitter.SetActive(false);             // configure it before it wakes up
+        emitter.transform.SetParent(transform, false);
+        emitter.transform.localPosition = new Vector3(centre.x, centre.y + 0.4f, centre.z);
+        m_mist = emitter.AddComponent<ParticleSystem>();
+        var main = m_mist.main;
+        main.loop = true;
+        main.playOnAwake = true;
+        main.startLifetime = new ParticleSystem.MinMaxCurve(3f, 5f);
+        main.startSpeed = new ParticleSystem.MinMaxCurve(0.05f, 0.3f);
+        main.startSize = new ParticleSystem.MinMaxCurve(2.5f, 5f);
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.4f, 1f, 0.6f, big ? 0.16f : 0.09f), new Color(0.6f, 0.9f, 0.8f, big ? 0.1f : 0.05f));
+        main.simulationSpace = ParticleSystemSimulationSpace.World;
+        main.maxParticles = big ? 60 : 30;
+        main.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
+        var emission = m_mist.emission;
+        emission.rateOverTime = big ? 10f : 5f;
+        var shape = m_mist.shape;
+        shape.shapeType = ParticleSystemShapeType.Box;
+        shape.scale = new Vector3(size.x * 1.1f, 0.6f, size.z * 1.05f);
         var col = m_mist.colorOverLifetime;
         col.enabled = true;
         var fade = new Gradient();         // fade in, then out again
@@ -73,10 +73,10 @@ public class EnemyShipGhost : MonoBehaviour
             new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.3f), new GradientAlphaKey(0f, 1f) });
         col.color = fade;
         if (s_mistMat == null) s_mistMat = new Material(Shader.Find("Sprites/Default")) { mainTexture = MythicLights.GlowTex(), name = "cb_ghost_mist" };
-        var pr = em.GetComponent<ParticleSystemRenderer>();
-        pr.sharedMaterial = s_mistMat;
-        pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        em.SetActive(true);
+        var mistRenderer = emitter.GetComponent<ParticleSystemRenderer>();
+        mistRenderer.sharedMaterial = s_mistMat;
+        mistRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        emitter.SetActive(true);
         Plugin.Log.LogInfo("navy: " + Utils.GetPrefabName(gameObject) + " sails as the " + EnemyShips.SchemeNames[EnemyShips.Scheme(m_ship)]);
     }
 

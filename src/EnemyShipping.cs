@@ -184,8 +184,8 @@ namespace Selnovia {
       if (Unsticking) return;
       ThinkCourse();
       try { AvoidLand(); } catch { }
-      float moved = m_ship.m_body != null ? m_ship.m_body.linearVelocity.magnitude : 0f;
-      if (!Far && m_throttle > 0.1f && moved < 0.6f) m_stuckFor += 0.5f; else m_stuckFor = 0f;
+      float speed = m_ship.m_body != null ? m_ship.m_body.linearVelocity.magnitude : 0f;
+      if (!Far && m_throttle > 0.1f && speed < 0.6f) m_stuckFor += 0.5f; else m_stuckFor = 0f;
       if (m_stuckFor >= 4f) {
         m_stuckFor = 0f;
         m_unstickUntil = Time.time + 3f;
@@ -389,36 +389,36 @@ namespace Selnovia {
     private static void Postfix(Ship __instance, float fixedDeltaTime) {
       if (__instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
       EnemyShip mine = __instance.GetComponent<EnemyShip>();
-      Rigidbody b = __instance.m_body;
-      if (mine == null || b == null || b.isKinematic) return;
+      Rigidbody body = __instance.m_body;
+      if (mine == null || body == null || body.isKinematic) return;
       mine.Ticks++;
       mine.LastTick = Time.time;
       {
         WaterVolume _w = null;
-        mine.NoWater = Floating.GetWaterLevel(b.worldCenterOfMass, ref _w) < -1000f;
+        mine.NoWater = Floating.GetWaterLevel(body.worldCenterOfMass, ref _w) < -1000f;
       }
       // Track the height the water actually lifts it to so the far-position lift does not fight the water.
       if (!mine.NoWater)
         mine.FloatOffset = Mathf.Lerp(mine.FloatOffset, __instance.transform.position.y - ZoneSystem.instance.m_waterLevel, 0.02f);
       // Keep the horizontal velocity from before the game's update and damp the sideways slide.
       Vector3 fwd = __instance.transform.forward; fwd.y = 0f; fwd.Normalize();
-      Vector3 v = b.linearVelocity;
+      Vector3 v = body.linearVelocity;
       v.x = mine.SavedVel.x; v.z = mine.SavedVel.z; // vertical owned by buoyancy, not the save
       Vector3 right = Vector3.Cross(Vector3.up, fwd);
       float side = Vector3.Dot(v, right);
       v -= right * side * Mathf.Clamp01(1.5f * fixedDeltaTime);
-      b.linearVelocity = v;
+      body.linearVelocity = v;
       float maxSpeed = mine.m_throttle > 0.8f ? 7f : mine.m_throttle > 0.1f ? 4.5f : 0f;
       maxSpeed *= Mathf.Lerp(1f, 0.35f, Mathf.InverseLerp(30f, 150f, mine.TurnNeed));
       if (mine.Unsticking) maxSpeed = -2.5f;
-      float speed = Vector3.Dot(b.linearVelocity, fwd);
+      float speed = Vector3.Dot(body.linearVelocity, fwd);
       float push = Mathf.Clamp(maxSpeed - speed, -1f, 1f) * 0.8f * fixedDeltaTime;
-      b.AddForce(fwd * push, ForceMode.VelocityChange);
+      body.AddForce(fwd * push, ForceMode.VelocityChange);
       // Yaw toward the rudder's offered heading, matching the far hull's turn rate.
       float yaw = Mathf.Clamp(-mine.Rudder, -1f, 1f) * 24f * Mathf.Deg2Rad;
-      Vector3 wv = b.angularVelocity;
+      Vector3 wv = body.angularVelocity;
       wv.y = Mathf.MoveTowards(wv.y, yaw, 0.9f * fixedDeltaTime);
-      b.angularVelocity = wv;
+      body.angularVelocity = wv;
     }
   }
 

@@ -26,14 +26,14 @@ namespace Selnovia
             s_looked = true;
             try
             {
-                var tName = Type.GetType("EpicLoot.ItemDataExtensions, EpicLoot");
-                if (tName == null) return;       // not installed
+                var tItemExt = Type.GetType("EpicLoot.ItemDataExtensions, EpicLoot");
+                if (tItemExt == null) return;       // not installed
                 var itemType = typeof(ItemDrop.ItemData);
-                s_isMagic = tName.GetMethod("IsMagic", BindingFlags.Public | BindingFlags.Static, null,
+                s_isMagic = tItemExt.GetMethod("IsMagic", BindingFlags.Public | BindingFlags.Static, null,
                     new Type[] { itemType }, null);
-                s_color = tName.GetMethod("GetRarityColor", BindingFlags.Public | BindingFlags.Static, null,
+                s_color = tItemExt.GetMethod("GetRarityColor", BindingFlags.Public | BindingFlags.Static, null,
                     new Type[] { itemType }, null);
-                s_name = tName.GetMethod("GetDecoratedName", BindingFlags.Public | BindingFlags.Static, null,
+                s_name = tItemExt.GetMethod("GetDecoratedName", BindingFlags.Public | BindingFlags.Static, null,
                     new Type[] { itemType, typeof(string) }, null);
                 Plugin.Log.LogInfo("Epic Loot found: rarity colours " + (s_color != null ? "on" : "missing")
                     + ", item names " + (s_name != null ? "on" : "missing"));
