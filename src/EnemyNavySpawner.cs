@@ -119,7 +119,7 @@ public static class EnemyNavySpawner
             long key = CellKey(x, z);
             if (s_cellWait.TryGetValue(key, out var wait) && Time.time < wait) continue;
 
-            if (!CellAnchor(x, z, out var anchor)) { s_cellWait[key] = Time.time + Cell; continue; } // empty: revisit occasionally
+            if (!CellAnchor(x, z, out var anchor)) { s_cellWait[key] = Time.time + 600f; continue; } // empty: revisit occasionally
 
             float dist = new Vector2(anchor.x - pos.x, anchor.z - pos.z).magnitude;
             if (dist > 650f || dist < SpawnFar() + 20f) continue;
