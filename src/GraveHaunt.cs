@@ -36,7 +36,7 @@ public class GraveHaunt : MonoBehaviour
     private static GraveHaunt s_instance;
 
     private TombStone m_grave;
-    private float m_k;           // net haunting level now, 0..1
+    private float m_level;           // net haunting level now, 0..1
     private float m_linger;      // how long you've stayed near it
     private float m_nextScan;
     private float m_nextWhisper;
@@ -185,7 +185,7 @@ public class GraveHaunt : MonoBehaviour
         }
 
         float target = m_grave == null || p.IsDead() ? 0f : Mathf.Clamp01(Mathf.InverseLerp(Far, Near, dist) + m_linger / 40f);
-        m_k = Mathf.MoveTowards(m_k, target, dt * (target > m_k ? 0.15f : 0.35f));
+        m_level = Mathf.MoveTowards(m_level, target, dt * (target > m_level ? 0.15f : 0.35f));
 
         HauntedStatus(p);
         Hum(p);
@@ -209,7 +209,7 @@ public class GraveHaunt : MonoBehaviour
             m_fogBase = fog;
         }
 
-        if (m_k <= 0.001f)
+        if (m_level <= 0.001f)
         {
             if (m_fogTinted)
             {
@@ -220,7 +220,7 @@ public class GraveHaunt : MonoBehaviour
             return;
         }
 
-        m_fogSet = Color.Lerp(m_fogBase, new Color(0.55f, 0.68f, 0.75f), m_k * 0.6f);
+        m_fogSet = Color.Lerp(m_fogBase, new Color(0.55f, 0.68f, 0.75f), m_level * 0.6f);
         RenderSettings.fogColor = m_fogSet;
         m_fogTinted = true;
     }
@@ -554,7 +554,7 @@ public class GraveHaunt : MonoBehaviour
         float turn = Mathf.Abs(Mathf.DeltaAngle(m_lastYaw, yaw)) / Mathf.Max(0.001f, Time.deltaTime);
         m_lastYaw = yaw;
 
-        if (m_shadow != null || m_grave == null || dist > Mid || m_k < 0.45f || Time.time < m_nextShadow || turn < 220f)
+        if (m_shadow != null || m_grave == null || dist > Mid || m_level < 0.45f || Time.time < m_nextShadow || turn < 220f)
         {
             return;
         }
@@ -697,7 +697,7 @@ public class GraveHaunt : MonoBehaviour
 
     private void Hum(Player p)
     {
-        if (m_k <= 0.001f)
+        if (m_level <= 0.001f)
         {
             if (m_hum != null && m_hum.isPlaying)
             {
@@ -719,7 +719,7 @@ public class GraveHaunt : MonoBehaviour
             m_hum.Play();
         }
 
-        m_hum.volume = m_k * 0.35f;
+        m_hum.volume = m_level * 0.35f;
     }
 
     private void PlayAround(Player p, AudioClip clip, float volume, bool behind)
@@ -740,7 +740,7 @@ public class GraveHaunt : MonoBehaviour
     // few footsteps behind you.
     private void Sounds(Player p, float dist)
     {
-        if (dist > Mid || m_k < 0.3f)
+        if (dist > Mid || m_level < 0.3f)
         {
             return;
         }
@@ -748,7 +748,7 @@ public class GraveHaunt : MonoBehaviour
         Clips();
         if (Time.time > m_nextWhisper)
         {
-            m_nextWhisper = Time.time + UnityEngine.Random.Range(7f, 14f) / Mathf.Max(0.5f, m_k);
+            m_nextWhisper = Time.time + UnityEngine.Random.Range(7f, 14f) / Mathf.Max(0.5f, m_level);
             if (m_whisper == null)
             {
                 m_whisper = Source("cb_grave_whisper", false);
@@ -761,7 +761,7 @@ public class GraveHaunt : MonoBehaviour
             dir.y = 0f;
             m_whisper.transform.position = p.transform.position + dir.normalized * 2.5f + Vector3.up * 1.6f;
             m_whisper.pitch = UnityEngine.Random.Range(0.85f, 1.1f);
-            m_whisper.PlayOneShot(s_whispers[UnityEngine.Random.Range(0, s_whispers.Length)], Mathf.Lerp(0.7f, 1f, m_k));
+            m_whisper.PlayOneShot(s_whispers[UnityEngine.Random.Range(0, s_whispers.Length)], Mathf.Lerp(0.7f, 1f, m_level));
             GhostSounds();
             if (UnityEngine.Random.value < 0.6f)
             {
@@ -780,7 +780,7 @@ public class GraveHaunt : MonoBehaviour
     {
         for (int i = 0; i < n && p != null; i++)
         {
-            PlayAround(p, s_stepClip, 0.7f * m_k, true);
+            PlayAround(p, s_stepClip, 0.7f * m_level, true);
             yield return new WaitForSeconds(0.55f);
         }
     }
@@ -788,7 +788,7 @@ public class GraveHaunt : MonoBehaviour
     // Mist rising from the ground around the grave.
     private void Mist()
     {
-        if (m_grave == null || m_k <= 0.001f)
+        if (m_grave == null || m_level <= 0.001f)
         {
             if (m_mist != null && m_mist.isEmitting)
             {
@@ -832,7 +832,7 @@ public class GraveHaunt : MonoBehaviour
 
         m_mist.transform.position = m_grave.transform.position + Vector3.up * 0.3f;
         ParticleSystem.EmissionModule em = m_mist.emission;
-        em.rateOverTime = 14f * Mathf.InverseLerp(0.25f, 1f, m_k);
+        em.rateOverTime = 14f * Mathf.InverseLerp(0.25f, 1f, m_level);
         if (!m_mist.isEmitting)
         {
             m_mist.Play();
@@ -843,13 +843,13 @@ public class GraveHaunt : MonoBehaviour
     // dark too. All of it comes back once the haunting lets up.
     private void Lights(Player p)
     {
-        if (m_k < 0.2f)
+        if (m_level < 0.2f)
         {
             RestoreLights();
             return;
         }
 
-        bool dark = m_k >= 0.4f;
+        bool dark = m_level >= 0.4f;
         foreach (Light l in p.GetComponentsInChildren<Light>())
         {
             if (l == null)
@@ -991,7 +991,7 @@ public class GraveHaunt : MonoBehaviour
     // grave.
     private void Frost(float dist)
     {
-        float target = m_grave == null ? 0f : Mathf.Clamp01(m_k * 0.6f + m_linger / 50f) * Mathf.InverseLerp(25f, 12f, dist);
+        float target = m_grave == null ? 0f : Mathf.Clamp01(m_level * 0.6f + m_linger / 50f) * Mathf.InverseLerp(25f, 12f, dist);
         if (m_frost == null && target <= 0.01f)
         {
             return;
@@ -1202,16 +1202,16 @@ public class GraveHaunt : MonoBehaviour
             ClearBirds();
         }
 
-        TombStone g = m_birdTarget ?? m_birdGrave;
-        if (g == null)
+        TombStone grave = m_birdTarget ?? m_birdGrave;
+        if (grave == null)
         {
             return;
         }
 
-        float playerDist = Vector3.Distance(g.transform.position, p.transform.position);
+        float playerDist = Vector3.Distance(grave.transform.position, p.transform.position);
 
         // A new flock, set down while you're still some way off.
-        if (m_birdGrave != g && playerDist > 20f)
+        if (m_birdGrave != grave && playerDist > 20f)
         {
             ClearBirds();
             GameObject pf = BirdPrefab();
@@ -1220,7 +1220,7 @@ public class GraveHaunt : MonoBehaviour
                 return;
             }
 
-            m_birdGrave = g;
+            m_birdGrave = grave;
             m_scattered = false;
             int n = UnityEngine.Random.Range(3, 6);
             for (int i = 0; i < n; i++)
@@ -1264,10 +1264,10 @@ public class GraveHaunt : MonoBehaviour
                 }
 
                 // One on the stone, the rest in a ring on the ground around it.
-                Vector3 at = g.transform.position + (i == 0 ? Vector3.up * 1.1f : Quaternion.Euler(0f, i * 360f / n, 0f) * Vector3.forward * UnityEngine.Random.Range(1f, 2.2f));
-                if (i > 0 && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float gras))
+                Vector3 at = grave.transform.position + (i == 0 ? Vector3.up * 1.1f : Quaternion.Euler(0f, i * 360f / n, 0f) * Vector3.forward * UnityEngine.Random.Range(1f, 2.2f));
+                if (i > 0 && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float ground))
                 {
-                    at.y = gras;
+                    at.y = ground;
                 }
 
                 body.transform.position = at;
@@ -1390,7 +1390,7 @@ public class GraveHaunt : MonoBehaviour
 
     private void Breath(Player p)
     {
-        if (m_k < 0.2f)
+        if (m_level < 0.2f)
         {
             return;
         }
@@ -1457,7 +1457,7 @@ public class GraveHaunt : MonoBehaviour
 
     private void Vignette(float dist)
     {
-        float k = dist <= 8f && m_linger > 20f ? m_k : 0f;
+        float k = dist <= 8f && m_linger > 20f ? m_level : 0f;
         if (m_vignette == null && k <= 0.01f)
         {
             return;
