@@ -437,7 +437,7 @@ public class GraveHaunt : MonoBehaviour
 
         if (m_grave != null)
         {
-            if (dist > 8f && m_linger < 8f)
+            if (dist > Near && m_linger < 8f)
             {
                 return;
             }
@@ -771,7 +771,7 @@ public class GraveHaunt : MonoBehaviour
 
         if (Time.time > m_nextStep)
         {
-            m_nextStep = Time.time + UnityEngine.Random.Range(Mid, 22f);
+            m_nextStep = Time.time + UnityEngine.Random.Range(12f, 22f);
             StartCoroutine(Steps(p, UnityEngine.Random.Range(2, 4)));
         }
     }
@@ -991,7 +991,7 @@ public class GraveHaunt : MonoBehaviour
     // grave.
     private void Frost(float dist)
     {
-        float target = m_grave == null ? 0f : Mathf.Clamp01(m_level * 0.6f + m_linger / 50f) * Mathf.InverseLerp(25f, 12f, dist);
+        float target = m_grave == null ? 0f : Mathf.Clamp01(m_level * 0.6f + m_linger / 50f) * Mathf.InverseLerp(Far, Mid, dist);
         if (m_frost == null && target <= 0.01f)
         {
             return;
@@ -1443,7 +1443,7 @@ public class GraveHaunt : MonoBehaviour
 
     private void Words(Player p, float dist)
     {
-        if (dist > 8f || m_linger < 20f || Time.time < m_nextWord)
+        if (dist > Near || m_linger < 20f || Time.time < m_nextWord)
         {
             return;
         }
@@ -1457,7 +1457,7 @@ public class GraveHaunt : MonoBehaviour
 
     private void Vignette(float dist)
     {
-        float k = dist <= 8f && m_linger > 20f ? m_level : 0f;
+        float k = dist <= Near && m_linger > 20f ? m_level : 0f;
         if (m_vignette == null && k <= 0.01f)
         {
             return;
