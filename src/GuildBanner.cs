@@ -423,8 +423,8 @@ namespace Selnovia
         {
             int[] v = Parse(banner);
             const int W = 128;
-            int Hh = Mathf.Clamp(Mathf.RoundToInt(W * aspect), W, 512);
-            string key = Join(v) + "|tall" + Hh;
+            int H = Mathf.Clamp(Mathf.RoundToInt(W * aspect), W, 512);
+            string key = Join(v) + "|tall" + H;
             if (s_tex.TryGetValue(key, out var cached) && cached != null)
             {
                 return cached;
@@ -433,17 +433,17 @@ namespace Selnovia
             Texture2D emblem = TextureOf(banner);
             Color back = Color.Lerp(Col(v[1]), Color.black, 0.35f);
             Color border = Color.Lerp(Col(v[7]), Color.white, 0.1f);
-            var px = new Color[W * Hh];
+            var px = new Color[W * H];
 
             int inner = (int)(W * 0.86f);
             int ox = (W - inner) / 2;
-            int oy = Hh - inner - (int)(W * 0.12f);
+            int oy = H - inner - (int)(W * 0.12f);
 
-            for (int y = 0; y < Hh; y++)
+            for (int y = 0; y < H; y++)
             {
                 for (int x = 0; x < W; x++)
                 {
-                    Color c = (x < 5 || x >= W - 5 || y < 5 || y >= Hh - 5 || Motif(v[6], x, y, W, oy)) ? border : back;
+                    Color c = (x < 5 || x >= W - 5 || y < 5 || y >= H - 5 || Motif(v[6], x, y, W, oy)) ? border : back;
                     int ex = x - ox, ey = y - oy;
                     if (ex >= 0 && ex < inner && ey >= 0 && ey < inner)
                     {
@@ -454,7 +454,7 @@ namespace Selnovia
                     px[y * W + x] = c;
                 }
             }
-            var t = new Texture2D(W, Hh, TextureFormat.RGBA32, true)
+            var t = new Texture2D(W, H, TextureFormat.RGBA32, true)
             {
                 wrapMode = TextureWrapMode.Clamp,
                 name = "cb_guild_banner_cloth"
@@ -528,8 +528,8 @@ namespace Selnovia
                         {
                             continue;
                         }
-                        float d2 = y - (yy - dip);
-                        if (d2 >= 0 && d2 < 9)
+                        float above = y - (yy - dip);
+                        if (above >= 0 && above < 9)
                         {
                             return true;
                         }
@@ -543,8 +543,8 @@ namespace Selnovia
                     }
                     if (y >= 6 && y < 22)
                     {
-                        float f2 = (x % 18) / 18f;
-                        return y - 6 < 14 * (1f - Mathf.Abs(f2 - 0.5f) * 2f);
+                        float f = (x % 18) / 18f;
+                        return y - 6 < 14 * (1f - Mathf.Abs(f - 0.5f) * 2f);
                     }
                     return false;
                 case 5: // side stripes
