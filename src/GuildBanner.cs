@@ -552,7 +552,7 @@ namespace Selnovia
                 case 6: // lozenges: a row of diamonds and more down the sides
                     if (y >= 10 && y < 40 && x >= 8 && x < W - 8)
                     {
-                        float period = (W - Fields) / 5f;
+                        float period = (W - 16) / 5f;
                         float hu = ((x - 8) % period) / period - 0.5f;
                         float vv = (y - 25) / 15f;
                         float rr = Mathf.Abs(hu) * 2f + Mathf.Abs(vv);
@@ -560,7 +560,7 @@ namespace Selnovia
                     }
                     if (edge >= 8 && edge < 20 && y > 46)
                     {
-                        float fv = ((y - 46) % Fields) / 16f - 0.5f;
+                        float fv = ((y - 46) % 16) / 16f - 0.5f;
                         return Mathf.Abs((edge - 14) / 6f) + Mathf.Abs(fv) * 2f < 0.9f;
                     }
                     return false;
