@@ -373,43 +373,43 @@ namespace Selnovia
                             continue;
                         }
                         if (woodMat == null) woodMat = mat;
-                        List<int> natural = new List<int>(), trimC = new List<int>(), body2 = new List<int>();
+                        List<int> natural = new List<int>(), hullFaces = new List<int>(), trimFaces = new List<int>();
                         for (int tr = 0; tr < tris.Length; tr += 3)
                         {
                             Vector3 p0 = sv[tris[tr]], p1 = sv[tris[tr + 1]], p2 = sv[tris[tr + 2]];
                             Vector3 c = (p0 + p1 + p2) / 3f;
-                            Vector3 n3 = Vector3.Cross(p1 - p0, p2 - p0);
-                            Vector3 nn = n3.normalized;
+                            Vector3 cross = Vector3.Cross(p1 - p0, p2 - p0);
+                            Vector3 normal = cross.normalized;
                             float norm = (c.y - minY) / height;
                             bool end = figure || Mathf.Abs(c.z) > halfL * 0.84f && norm > 1.05f;
-                            bool blank = norm > 0.95f && norm < 1.05f && Mathf.Abs(c.x) > halfW * 0.35f && nn.y > 0.4f;
+                            bool blank = norm > 0.95f && norm < 1.05f && Mathf.Abs(c.x) > halfW * 0.35f && normal.y > 0.4f;
                             // facing inboard or down
-                            bool back = nn.x * Mathf.Sign(c.x) > 0.25f || nn.y < -0.4f;
+                            bool back = normal.x * Mathf.Sign(c.x) > 0.25f || normal.y < -0.4f;
                             List<int> poly = new List<int>() { tris[tr], tris[tr + 1], tris[tr + 2] };
-                            if (mast) { Fan(poly, trimC); continue; }
-                            if (end || blank) { Fan(poly, body2); continue; }   // ends and the rail's top
+                            if (mast) { Fan(poly, hullFaces); continue; }
+                            if (end || blank) { Fan(poly, trimFaces); continue; }   // ends and the rail's top
                             if (!back) { Fan(poly, natural); continue; }
-                            if (prefabCuts.Count == 0) { Fan(poly, trimC); continue; }
-                            List<List<int>> poly2 = new List<List<int>>() { poly };
+                            if (prefabCuts.Count == 0) { Fan(poly, hullFaces); continue; }
+                            List<List<int>> pieces = new List<List<int>>() { poly };
                             foreach (float depth in prefabCuts)
                             {
                                 List<List<int>> next = new List<List<int>>();
-                                foreach (List<int> pl in poly2)
+                                foreach (List<int> pl in pieces)
                                 {
                                     List<int> lower = new List<int>(), upper = new List<int>();
                                     Cut(pl, 1, depth, lower, upper);
                                     if (lower.Count >= 3) next.Add(lower);
                                     if (upper.Count >= 3) next.Add(upper);
                                 }
-                                poly2 = next;
+                                pieces = next;
                             }
-                            foreach (List<int> pl in poly2)
+                            foreach (List<int> pl in pieces)
                             {
                                 Vector3 mid = Vector3.zero;
                                 foreach (int id in pl) mid += sv[id];
                                 mid /= pl.Count;
-                                if (!InStripes(mid.y)) Fan(pl, trimC);
-                                else if (v[13] != 3) Fan(pl, body2);
+                                if (!InStripes(mid.y)) Fan(pl, hullFaces);
+                                else if (v[13] != 3) Fan(pl, trimFaces);
                                 else
                                 {
                                     // checked band: squares along the hull
@@ -433,7 +433,7 @@ namespace Selnovia
                                         float mean = 0f;
                                         foreach (int id in frame) mean += sv[id].z;
                                         mean /= frame.Count;
-                                        Fan(frame, Mathf.FloorToInt(mean / 0.9f) % 2 == 0 ? body2 : trimC);
+                                        Fan(frame, Mathf.FloorToInt(mean / 0.9f) % 2 == 0 ? trimFaces : hullFaces);
                                     }
                                 }
                             }
@@ -441,9 +441,9 @@ namespace Selnovia
                         keptT.Add(natural.ToArray());
                         keptM.Add(Natural(v[15]) ? mat : Retextured(mat, Dyed(tex, v[15])));
                         if (!Natural(v[15])) faces += natural.Count / 3;
-                        if (trimC.Count > 0) { keptT.Add(trimC.ToArray()); keptM.Add(Natural(v[11]) ? mat : Retextured(mat, Dyed(tex, v[11]))); }
-                        if (body2.Count > 0) { keptT.Add(body2.ToArray()); keptM.Add(Natural(v[12]) ? mat : Retextured(mat, Dyed(tex, v[12]))); }
-                        faces += trimC.Count / 3 + body2.Count / 3;
+                        if (hullFaces.Count > 0) { keptT.Add(hullFaces.ToArray()); keptM.Add(Natural(v[11]) ? mat : Retextured(mat, Dyed(tex, v[11]))); }
+                        if (trimFaces.Count > 0) { keptT.Add(trimFaces.ToArray()); keptM.Add(Natural(v[12]) ? mat : Retextured(mat, Dyed(tex, v[12]))); }
+                        faces += hullFaces.Count / 3 + trimFaces.Count / 3;
                     }
                     Mesh m = new Mesh() { name = src.name + "_guild", indexFormat = IndexFormat.UInt32 };
                     m.SetVertices(pos);
@@ -464,18 +464,18 @@ namespace Selnovia
             int shields = 0;
             if (v[14] == 1 && halfL > 4.5f)
             {
-                List<Renderer> guildShields = new List<Renderer>();
+                List<Renderer> gameShields = new List<Renderer>();
                 foreach (Renderer r in ship.GetComponentsInChildren<Renderer>(true))
                     if (r.enabled && r.gameObject.activeInHierarchy && r.name.StartsWith("Shield"))
-                        guildShields.Add(r);
-                if (guildShields.Count > 0)
+                        gameShields.Add(r);
+                if (gameShields.Count > 0)
                 {
                     // the game has its own shields on the hull: put ours just outside them and hide
                     // theirs, along with any other shield parts
                     if (s_shieldPathLogged++ < 3)
-                        Plugin.Log.LogInfo($"guild shields: {Utils.GetPrefabName(ship.gameObject)} shields in place of its own {guildShields.Count}");
+                        Plugin.Log.LogInfo($"guild shields: {Utils.GetPrefabName(ship.gameObject)} shields in place of its own {gameShields.Count}");
                     foreach (Renderer r in ship.GetComponentsInChildren<Renderer>(true))
-                        if (r.enabled && !guildShields.Contains(r) && !r.name.StartsWith("cb_") && r.name.ToLowerInvariant().Contains("shield")) { r.enabled = false; hidden.Add(r); }
+                        if (r.enabled && !gameShields.Contains(r) && !r.name.StartsWith("cb_") && r.name.ToLowerInvariant().Contains("shield")) { r.enabled = false; hidden.Add(r); }
                     if (woodMat == null)
                         foreach ((MeshRenderer mr, MeshFilter mf) in parts)
                         {
@@ -483,16 +483,16 @@ namespace Selnovia
                             if (woodMat != null) break;
                         }
                     float totalShieldX = 0f, totalShieldY = 0f;
-                    foreach (Renderer gr in guildShields)
+                    foreach (Renderer gr in gameShields)
                     {
                         Vector3 c = t.InverseTransformPoint(gr.bounds.center);
                         Vector3 s = t.InverseTransformVector(gr.bounds.size);
                         totalShieldX += Mathf.Abs(c.x) + Mathf.Abs(s.x) * 0.5f + 0.02f;
                         totalShieldY += c.y;
                     }
-                    float shieldX = totalShieldX / guildShields.Count;
-                    float shieldY = totalShieldY / guildShields.Count;
-                    foreach (Renderer gr in guildShields)
+                    float shieldX = totalShieldX / gameShields.Count;
+                    float shieldY = totalShieldY / gameShields.Count;
+                    foreach (Renderer gr in gameShields)
                     {
                         Bounds b = gr.bounds;
                         Vector3 c = t.InverseTransformPoint(b.center);
@@ -683,25 +683,25 @@ namespace Selnovia
         // a plank behind the shield, its thinnest axis turned into the hull and scaled a little wider than the disc
         private static void Backing(Transform face, int kind)
         {
-            Mesh sb = null;
-            Material[] sbm = null;
-            for (int i = 0; i < s_backNames.Length && sb == null; i++)
-                BackModel(s_backNames[(kind + i) % s_backNames.Length], out sb, out sbm);
-            if (sb == null) return;
-            Bounds wb = sb.bounds;
-            Vector3 ws = wb.size;
-            Vector3 thinAxis = ws.x <= ws.y && ws.x <= ws.z ? Vector3.right : ws.y <= ws.z ? Vector3.up : Vector3.forward;
-            float thinExtent = Mathf.Max(new float[]{ ws.x * (thinAxis == Vector3.right ? 0f : 1f), ws.y * (thinAxis == Vector3.up ? 0f : 1f), ws.z * (thinAxis == Vector3.forward ? 0f : 1f) });
+            Mesh backMesh = null;
+            Material[] backMats = null;
+            for (int i = 0; i < s_backNames.Length && backMesh == null; i++)
+                BackModel(s_backNames[(kind + i) % s_backNames.Length], out backMesh, out backMats);
+            if (backMesh == null) return;
+            Bounds bounds = backMesh.bounds;
+            Vector3 size = bounds.size;
+            Vector3 thinAxis = size.x <= size.y && size.x <= size.z ? Vector3.right : size.y <= size.z ? Vector3.up : Vector3.forward;
+            float thinExtent = Mathf.Max(new float[]{ size.x * (thinAxis == Vector3.right ? 0f : 1f), size.y * (thinAxis == Vector3.up ? 0f : 1f), size.z * (thinAxis == Vector3.forward ? 0f : 1f) });
             GameObject back = new GameObject("cb_guild_shield_back");
             back.transform.SetParent(face, false);
             Quaternion map = Quaternion.FromToRotation(thinAxis, Vector3.back);   // the thinnest part faces into the hull
             float fit = 1.16f / Mathf.Max(0.01f, thinExtent);             // a little wider than the field itself
-            float throughThin = Vector3.Dot(ws, new Vector3(Mathf.Abs(thinAxis.x), Mathf.Abs(thinAxis.y), Mathf.Abs(thinAxis.z))) * 0.5f * fit;
+            float throughThin = Vector3.Dot(size, new Vector3(Mathf.Abs(thinAxis.x), Mathf.Abs(thinAxis.y), Mathf.Abs(thinAxis.z))) * 0.5f * fit;
             back.transform.localRotation = map;
             back.transform.localScale = Vector3.one * fit;
-            back.transform.localPosition = -(map * (wb.center * fit)) + new Vector3(0f, 0f, throughThin - 0.045f);
-            back.AddComponent<MeshFilter>().sharedMesh = sb;
-            back.AddComponent<MeshRenderer>().sharedMaterials = sbm;
+            back.transform.localPosition = -(map * (bounds.center * fit)) + new Vector3(0f, 0f, throughThin - 0.045f);
+            back.AddComponent<MeshFilter>().sharedMesh = backMesh;
+            back.AddComponent<MeshRenderer>().sharedMaterials = backMats;
         }
 
         // a copy of a material with another main texture, cached per material and texture
