@@ -70,8 +70,8 @@ namespace Selnovia
             Color[] cols = new Color[64 * 64];
             for (int i = 0; i < cols.Length; i++)
             {
-                float g2 = 0.86f + 0.08f * Mathf.PerlinNoise((i % 64) * 0.3f, (i / 64) * 0.3f);
-                cols[i] = new Color(g2, g2 * 0.97f, g2 * 0.9f, 1f);
+                float grey = 0.86f + 0.08f * Mathf.PerlinNoise((i % 64) * 0.3f, (i / 64) * 0.3f);
+                cols[i] = new Color(grey, grey * 0.97f, grey * 0.9f, 1f);
             }
             tex.SetPixels(cols); tex.Apply();
             return s_previewBase = tex;
@@ -82,18 +82,18 @@ namespace Selnovia
             string key = sail.name + "|" + banner;
             if (s_cache.TryGetValue(key, out Texture2D got) && got != null) return got;
 
-            int size = Mathf.Clamp(sail.width, 64, 1024);
+            int w = Mathf.Clamp(sail.width, 64, 1024);
             int h = Mathf.Clamp(sail.height, 64, 1024);
 
             // Read the base through a temporary render texture, so that sail
             // textures that are not readable can still be copied.
-            RenderTexture rt = RenderTexture.GetTemporary(size, h, 0, RenderTextureFormat.ARGB32);
+            RenderTexture rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
             Graphics.Blit(sail, rt);
             RenderTexture prev = RenderTexture.active;
             RenderTexture.active = rt;
-            Texture2D dup = new Texture2D(size, h, TextureFormat.RGBA32, true)
+            Texture2D dup = new Texture2D(w, h, TextureFormat.RGBA32, true)
                 { name = sail.name + "_guild", wrapMode = sail.wrapMode };
-            dup.ReadPixels(new Rect(0, 0, size, h), 0, 0);
+            dup.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(rt);
 
@@ -101,21 +101,21 @@ namespace Selnovia
             int[] spec = GuildBanner.Parse(banner);
             Color[] px = dup.GetPixels();
             bool hasGround = spec[8] > 0;
-            Color sky = hasGround ? GuildBanner.Colour(spec[8] - 1) : Color.white;
+            Color field = hasGround ? GuildBanner.Colour(spec[8] - 1) : Color.white;
             Color charge = GuildBanner.Colour(spec[10]);
 
             // Field colour and motif from the banner, shaded by the cloth's
             // own brightness.
             for (int yy = 0; yy < h; yy++)
-                for (int xx = 0; xx < size; xx++)
+                for (int xx = 0; xx < w; xx++)
                 {
-                    int idx = yy * size + xx;
+                    int idx = yy * w + xx;
                     Color b = px[idx];
                     float keep = Mathf.Lerp(0.6f, 1.1f, b.grayscale);
                     Color f = hasGround
-                        ? new Color(sky.r * keep, sky.g * keep, sky.b * keep, b.a)
+                        ? new Color(field.r * keep, field.g * keep, field.b * keep, b.a)
                         : b;
-                    if (SailMotif(spec[9], (xx + 0.5f) / size, (yy + 0.5f) / h))
+                    if (SailMotif(spec[9], (xx + 0.5f) / w, (yy + 0.5f) / h))
                         f = new Color(charge.r * keep, charge.g * keep, charge.b * keep, b.a);
                     px[idx] = f;
                 }
@@ -126,14 +126,14 @@ namespace Selnovia
             if (emblem != null)
             {
                 Color[] pxView = dup.GetPixels();
-                int e = Mathf.RoundToInt(Mathf.Min(size, h) * 0.5f);
-                int ox = (size - e) / 2, oy = (h - e) / 2;
+                int e = Mathf.RoundToInt(Mathf.Min(w, h) * 0.5f);
+                int ox = (w - e) / 2, oy = (h - e) / 2;
                 for (int yy = 0; yy < e; yy++)
                     for (int xx = 0; xx < e; xx++)
                     {
                         Color em = emblem.GetPixelBilinear((xx + 0.5f) / e, (yy + 0.5f) / e);
                         if (em.a <= 0.01f) continue;
-                        int idx = (oy + yy) * size + (ox + xx);
+                        int idx = (oy + yy) * w + (ox + xx);
                         Color bb = pxView[idx];
                         float keep = Mathf.Lerp(0.75f, 1.05f, bb.grayscale);
                         Color mixed = new Color(em.r * keep, em.g * keep, em.b * keep, bb.a);
