@@ -332,7 +332,7 @@ namespace Selnovia
             Guild mine = Of(me);
             Member mineM = mine?.Of(me);
             long.TryParse(a, out long target);
-            int.TryParse(a, out int num);
+            int.TryParse(a, out int choice);
             switch (action)
             {
                 case "create":
@@ -364,18 +364,18 @@ namespace Selnovia
                 }
                 case "accept":
                 {
-                    Guild g = Find(num);
+                    Guild g = Find(choice);
                     if (g == null || !g.Invites.Any(p => p.Id == me)) return "That invitation is gone.";
                     if (mine != null) return "Leave your guild first.";
                     Enter(g, me, myName, Rank.Member);
                     return null;
                 }
                 case "decline":
-                    Find(num)?.Invites.RemoveAll(p => p.Id == me);
+                    Find(choice)?.Invites.RemoveAll(p => p.Id == me);
                     return null;
                 case "join":
                 {
-                    Guild g = Find(num);
+                    Guild g = Find(choice);
                     if (g == null) return "That guild is gone.";
                     if (mine != null) return "Leave your guild first.";
                     if (g.Mode == Join.Open) { Enter(g, me, myName, Rank.Recruit); return null; }
@@ -462,11 +462,11 @@ namespace Selnovia
                     return null;
                 case "mode":
                     if (mineM == null || mineM.Rank != Rank.Leader) return "Only the leader can change that.";
-                    mine.Mode = (Join)Mathf.Clamp(num, 0, 2);
+                    mine.Mode = (Join)Mathf.Clamp(choice, 0, 2);
                     return null;
                 case "color":
                     if (mineM == null || mineM.Rank != Rank.Leader) return "Only the leader can change that.";
-                    mine.Color = Colors[Mathf.Abs(num) % Colors.Length];
+                    mine.Color = Colors[Mathf.Abs(choice) % Colors.Length];
                     return null;
                 case "tag":
                 {
