@@ -289,20 +289,20 @@ namespace Selnovia
                 decal.transform.SetParent(shield.transform, true);
                 return;
             }
-            var d = GameObject.CreatePrimitive(PrimitiveType.Quad);
-            Object.Destroy(d.GetComponent<Collider>());
-            d.name = "cb_dye_emblem";
-            d.transform.SetParent(best.transform, false);
+            var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            Object.Destroy(quad.GetComponent<Collider>());
+            quad.name = "cb_dye_emblem";
+            quad.transform.SetParent(best.transform, false);
             // Off the surface it sits on: toward the front
-            d.transform.localPosition = bounds.center + front * (radius * 0.55f);
+            quad.transform.localPosition = bounds.center + front * (radius * 0.55f);
             // The face's own edges keep their direction on the board, whichever way it lies
-            d.transform.localRotation = Quaternion.LookRotation(-front,
+            quad.transform.localRotation = Quaternion.LookRotation(-front,
                 face == 1 ? Vector3.forward : Vector3.up);
-            d.transform.localScale = Vector3.one * diameter * 0.6f;
-            var rend = d.GetComponent<Renderer>();
+            quad.transform.localScale = Vector3.one * diameter * 0.6f;
+            var rend = quad.GetComponent<Renderer>();
             rend.sharedMaterial = EmblemMat(emblem);
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            d.transform.SetParent(shield.transform, true);
+            quad.transform.SetParent(shield.transform, true);
         }
 
         // Which side of the board is the front: the mean height along the axis of the verts near
@@ -312,18 +312,18 @@ namespace Selnovia
             try
             {
                 var verts = m.vertices;
-                float firstHalf = 0, lastHalf = 0; int firstN = 0, lastN = 0;
+                float middleSum = 0, rimSum = 0; int middleN = 0, rimN = 0;
                 foreach (var v in verts)
                 {
                     var p = v - centre;
                     float h = Vector3.Dot(p, axis);
                     var off = p - axis * h;
                     float r = off.magnitude;
-                    if (r < radius * 0.25f) { firstHalf += h; firstN++; }
-                    else if (r > radius * 0.75f) { lastHalf += h; lastN++; }
+                    if (r < radius * 0.25f) { middleSum += h; middleN++; }
+                    else if (r > radius * 0.75f) { rimSum += h; rimN++; }
                 }
-                if (firstN == 0 || lastN == 0) return fallback;
-                float d = firstHalf / firstN - lastHalf / lastN;
+                if (middleN == 0 || rimN == 0) return fallback;
+                float d = middleSum / middleN - rimSum / rimN;
                 if (Mathf.Abs(d) < 1e-3f) return fallback;
                 return d > 0f ? axis : -axis;
             }
@@ -344,12 +344,12 @@ namespace Selnovia
                 Vector3 u = Vector3.Cross(outward, Mathf.Abs(Vector3.Dot(outward, Vector3.up)) > 0.9f ? Vector3.forward : Vector3.up).normalized;
                 Vector3 v = Vector3.Cross(u, outward).normalized;
                 float lift = Mathf.Max(0.002f, src.bounds.size.magnitude * 0.004f);
-                var vv = new Vector3[verts.Length]; var uvv = new Vector2[verts.Length];
+                var lifted = new Vector3[verts.Length]; var uvs = new Vector2[verts.Length];
                 for (int i = 0; i < verts.Length; i++)
                 {
-                    vv[i] = verts[i] + nrm[i] * lift;
+                    lifted[i] = verts[i] + nrm[i] * lift;
                     var q = verts[i] - centre;
-                    uvv[i] = new Vector2(Vector3.Dot(q, u) / size + 0.5f, Vector3.Dot(q, v) / size + 0.5f);
+                    uvs[i] = new Vector2(Vector3.Dot(q, u) / size + 0.5f, Vector3.Dot(q, v) / size + 0.5f);
                 }
                 var pick = new System.Collections.Generic.List<int>();
                 for (int i = 0; i + 2 < tris.Length; i += 3)
@@ -358,7 +358,7 @@ namespace Selnovia
                     bool touches = false;
                     for (int k = 0; k < 3; k++)
                     {
-                        var p = uvv[tris[i + k]];
+                        var p = uvs[tris[i + k]];
                         if (p.x > -0.05f && p.x < 1.05f && p.y > -0.05f && p.y < 1.05f) touches = true;
                     }
                     if (!touches) continue;
@@ -366,8 +366,8 @@ namespace Selnovia
                 }
                 if (pick.Count == 0) return null;
                 made = new Mesh { name = src.name + "_emblem" };
-                if (vv.Length > 65000) made.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                made.vertices = vv; made.normals = nrm; made.uv = uvv;
+                if (lifted.Length > 65000) made.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                made.vertices = lifted; made.normals = nrm; made.uv = uvs;
                 made.triangles = pick.ToArray();
                 made.RecalculateBounds();
                 Plugin.Log.LogInfo($"dye: shield '{src.name}' emblem skin, {pick.Count / 3} faces");
