@@ -490,7 +490,7 @@ namespace Selnovia
                 Tip(it, rightX, y - 4f, 320f, 40f);
                 Label(Describe(it, l.Stack), rightX + 42f, y - 2f, 300f, 22f, 15);
                 Label("<color=#999999>" + l.SellerName + "</color>", rightX + 42f, y + 16f, 300f, 18f, 12);
-                Label(Price(l), rightX + 330f, y + 2f, TreeW, 40f, 14);
+                Label(Price(l), rightX + 330f, y + 2f, 250f, 40f, 14);
                 bool mine = l.Seller == Me;
                 if (mine) Label("<color=#888888>yours</color>", 960f, y + 2f, 60f, 22f, 13);
                 else
