@@ -155,28 +155,28 @@ namespace Selnovia
             if (src == null) return null;
             bool wasOn = src.activeSelf;
             src.SetActive(false);
-            GameObject m;
-            try { m = UnityEngine.Object.Instantiate(src, transform); }
+            GameObject model;
+            try { model = UnityEngine.Object.Instantiate(src, transform); }
             finally { src.SetActive(wasOn); }
-            m.name = "cb_market_ware_" + prefab;
+            model.name = "cb_market_ware_" + prefab;
             // everything but transforms, meshes, renderers and LOD groups goes
             for (int pass = 0; pass < 3; pass++)
-                foreach (var c in m.GetComponentsInChildren<Component>(true))
+                foreach (var c in model.GetComponentsInChildren<Component>(true))
                 {
                     if (c == null || c is Transform || c is MeshFilter || c is Renderer || c is LODGroup) continue;
                     try { UnityEngine.Object.DestroyImmediate(c); } catch { }
                 }
-            foreach (var ps in m.GetComponentsInChildren<ParticleSystemRenderer>(true))
+            foreach (var ps in model.GetComponentsInChildren<ParticleSystemRenderer>(true))
                 UnityEngine.Object.DestroyImmediate(ps);
             // shrink around the mesh's own centre
-            m.transform.localRotation = Quaternion.identity;
-            m.transform.localScale = Vector3.one;
-            m.SetActive(true);
+            model.transform.localRotation = Quaternion.identity;
+            model.transform.localScale = Vector3.one;
+            model.SetActive(true);
             var pivot = new GameObject("cb_market_ware");
             pivot.transform.SetParent(transform, false);
-            m.transform.SetParent(pivot.transform, true);
+            model.transform.SetParent(pivot.transform, true);
             Bounds b = default; bool first = true;
-            foreach (var mf in m.GetComponentsInChildren<MeshFilter>())
+            foreach (var mf in model.GetComponentsInChildren<MeshFilter>())
             {
                 if (mf.sharedMesh == null || mf.GetComponent<Renderer>() == null || !mf.GetComponent<Renderer>().enabled) continue;
                 mf.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -189,10 +189,10 @@ namespace Selnovia
                     if (first) { b = new Bounds(w, Vector3.zero); first = false; } else b.Encapsulate(w);
                 }
             }
-            if (first) { UnityEngine.Object.Destroy(m); UnityEngine.Object.Destroy(pivot); return null; }
+            if (first) { UnityEngine.Object.Destroy(model); UnityEngine.Object.Destroy(pivot); return null; }
             float scale = size / Mathf.Max(0.01f, Mathf.Max(b.size.x, b.size.y, b.size.z));
-            m.transform.localScale = m.transform.localScale * scale;
-            m.transform.localPosition = (m.transform.localPosition - b.center) * scale;
+            model.transform.localScale = model.transform.localScale * scale;
+            model.transform.localPosition = (model.transform.localPosition - b.center) * scale;
             return pivot.transform;
         }
 
