@@ -314,9 +314,9 @@ namespace Selnovia
                 return false;
             }
 
-            List<float> prefabCuts = new List<float>();
-            if (v[13] >= 1) { prefabCuts.Add(stripeTopY); prefabCuts.Add(stripeBotY); }
-            if (v[13] == 2) { prefabCuts.Add(stripe2TopY); prefabCuts.Add(stripe2BotY); }
+            List<float> stripeCuts = new List<float>();
+            if (v[13] >= 1) { stripeCuts.Add(stripeTopY); stripeCuts.Add(stripeBotY); }
+            if (v[13] == 2) { stripeCuts.Add(stripe2TopY); stripeCuts.Add(stripe2BotY); }
             foreach ((MeshRenderer mr, MeshFilter mf) in parts)
             {
                 if (!mf.sharedMesh.isReadable) continue;
@@ -327,11 +327,11 @@ namespace Selnovia
                     List<Vector3> nrm = new List<Vector3>(src.normals);
                     List<Vector2> uvs = new List<Vector2>(src.uv);
                     bool hasN = nrm.Count == pos.Count, hasUV = uvs.Count == pos.Count;
-                    List<Vector3> sv = new List<Vector3>(pos.Count);
+                    List<Vector3> shipPos = new List<Vector3>(pos.Count);
                     int Mid(int a, int b, float f)
                     {
                         pos.Add(Vector3.Lerp(pos[a], pos[b], f));
-                        sv.Add(Vector3.Lerp(sv[a], sv[b], f));
+                        shipPos.Add(Vector3.Lerp(shipPos[a], shipPos[b], f));
                         if (hasN) nrm.Add(Vector3.Lerp(nrm[a], nrm[b], f).normalized);
                         if (hasUV) uvs.Add(Vector2.Lerp(uvs[a], uvs[b], f));
                         return pos.Count - 1;
@@ -342,8 +342,8 @@ namespace Selnovia
                         for (int i = 0; i < poly.Count; i++)
                         {
                             int a = poly[i], b = poly[(i + 1) % poly.Count];
-                            float da = axis == 1 ? sv[a].y : sv[a].z;
-                            float db = axis == 1 ? sv[b].y : sv[b].z;
+                            float da = axis == 1 ? shipPos[a].y : shipPos[a].z;
+                            float db = axis == 1 ? shipPos[b].y : shipPos[b].z;
                             if (da <= depth) smaller.Add(a); else bigger.Add(a);
                             if ((da < depth && db > depth) || (da > depth && db < depth))
                             {
@@ -352,7 +352,7 @@ namespace Selnovia
                             }
                         }
                     }
-                    foreach (Vector3 vert in pos) sv.Add(t.InverseTransformPoint(mr.transform.TransformPoint(vert)));
+                    foreach (Vector3 vert in pos) shipPos.Add(t.InverseTransformPoint(mr.transform.TransformPoint(vert)));
                     Material[] fallback = mr.sharedMaterials;
                     List<Material> keptM = new List<Material>();
                     List<int[]> keptT = new List<int[]>();
@@ -376,7 +376,7 @@ namespace Selnovia
                         List<int> natural = new List<int>(), hullFaces = new List<int>(), trimFaces = new List<int>();
                         for (int tr = 0; tr < tris.Length; tr += 3)
                         {
-                            Vector3 p0 = sv[tris[tr]], p1 = sv[tris[tr + 1]], p2 = sv[tris[tr + 2]];
+                            Vector3 p0 = shipPos[tris[tr]], p1 = shipPos[tris[tr + 1]], p2 = shipPos[tris[tr + 2]];
                             Vector3 c = (p0 + p1 + p2) / 3f;
                             Vector3 cross = Vector3.Cross(p1 - p0, p2 - p0);
                             Vector3 normal = cross.normalized;
@@ -389,9 +389,9 @@ namespace Selnovia
                             if (mast) { Fan(poly, hullFaces); continue; }
                             if (end || blank) { Fan(poly, trimFaces); continue; }   // ends and the rail's top
                             if (!back) { Fan(poly, natural); continue; }
-                            if (prefabCuts.Count == 0) { Fan(poly, hullFaces); continue; }
+                            if (stripeCuts.Count == 0) { Fan(poly, hullFaces); continue; }
                             List<List<int>> pieces = new List<List<int>>() { poly };
-                            foreach (float depth in prefabCuts)
+                            foreach (float depth in stripeCuts)
                             {
                                 List<List<int>> next = new List<List<int>>();
                                 foreach (List<int> pl in pieces)
@@ -406,7 +406,7 @@ namespace Selnovia
                             foreach (List<int> pl in pieces)
                             {
                                 Vector3 mid = Vector3.zero;
-                                foreach (int id in pl) mid += sv[id];
+                                foreach (int id in pl) mid += shipPos[id];
                                 mid /= pl.Count;
                                 if (!InStripes(mid.y)) Fan(pl, hullFaces);
                                 else if (v[13] != 3) Fan(pl, trimFaces);
@@ -415,7 +415,7 @@ namespace Selnovia
                                     // checked band: squares along the hull
                                     List<List<int>> frames = new List<List<int>>() { pl };
                                     float lo = float.MaxValue, hi = float.MinValue;
-                                    foreach (int id in pl) { lo = Mathf.Min(lo, sv[id].z); hi = Mathf.Max(hi, sv[id].z); }
+                                    foreach (int id in pl) { lo = Mathf.Min(lo, shipPos[id].z); hi = Mathf.Max(hi, shipPos[id].z); }
                                     for (float z = Mathf.Ceil(lo / 0.9f) * 0.9f; z < hi; z += 0.9f)
                                     {
                                         List<List<int>> next = new List<List<int>>();
@@ -431,7 +431,7 @@ namespace Selnovia
                                     foreach (List<int> frame in frames)
                                     {
                                         float mean = 0f;
-                                        foreach (int id in frame) mean += sv[id].z;
+                                        foreach (int id in frame) mean += shipPos[id].z;
                                         mean /= frame.Count;
                                         Fan(frame, Mathf.FloorToInt(mean / 0.9f) % 2 == 0 ? trimFaces : hullFaces);
                                     }
