@@ -62,7 +62,7 @@ namespace Selnovia
         public static void Tick()
         {
             Player p = Player.m_localPlayer;
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null || !Plugin.RingsEnabled.Value) return;
+            if (p == null || !Plugin.RingsEnabled.Value) return;
             if (Time.time < s_next) return;
             s_next = Time.time + 1f;
             int ring = RingAt(p.transform.position);
