@@ -335,7 +335,7 @@ namespace Selnovia
             int rank = Destinations.Rank(WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(there) : Heightmap.Biome.Meadows);
             float mult = Mathf.Max(0.1f, Plugin.WorkerOutput.Value) * 0.75f * ShrineTiers.HaulMult(z)
                        * (sentThere ? 1f + 0.1f * (rank - 1) : 1f)
-                       * (1f + 0.1f * (WorkerSkills.LevelOf(WorkerSkills.ParseSkills(z.GetString("cb_skills", "")).GetValueSafe(4194304)) - 1));
+                       * (1f + 0.1f * (WorkerSkills.LevelOf(WorkerSkills.ParseSkills(z.GetString("cb_skills", "")).GetValueSafe((int)Duties.Duty.Expedition)) - 1));
             bool hurt = false;
             int barrier = rank - Destinations.Strength(z);
             if (sentThere && barrier > 0 && Random.value < Mathf.Min(0.85f, 0.3f + 0.15f * (barrier - 1)))
