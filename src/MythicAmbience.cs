@@ -263,7 +263,7 @@ namespace Selnovia
             {
                 s_fallSeason = season;
                 bool glowy = season == "Summer" || season == "Winter";
-                Texture glow = glowy ? MythicLightsGlowTex() : LeafTex();
+                Texture glow = glowy ? GlowTex() : LeafTex();
                 rend.sharedMaterial = glowy
                     ? Additive(glow, "cb_mythic_seed")
                     : new Material(Shader.Find("Sprites/Default")) { mainTexture = glow, name = "cb_mythic_leaf" };
@@ -313,7 +313,7 @@ namespace Selnovia
         }
 
         /// <summary>A soft round glow, built once and shared.</summary>
-        private static Texture2D MythicLightsGlowTex()
+        private static Texture2D GlowTex()
             => s_glowTex ??= Tex(32, 32, (u, v) =>
             {
                 // soft round glow — a hot core and a faint halo
@@ -397,12 +397,12 @@ namespace Selnovia
                 trails.widthOverTrail = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                     new Keyframe(0f, 1f), new Keyframe(1f, 0f)));
                 var rend = go.GetComponent<ParticleSystemRenderer>();
-                rend.sharedMaterial = Additive(MythicLightsGlowTex(), "cb_mythic_star");
+                rend.sharedMaterial = Additive(GlowTex(), "cb_mythic_star");
                 rend.trailMaterial = rend.sharedMaterial;
             }
-            bool r = show && Opt(Plugin.MythicSky) && night > 0.05f;
-            s_sky.SetActive(r);
-            if (!r)
+            bool visible = show && Opt(Plugin.MythicSky) && night > 0.05f;
+            s_sky.SetActive(visible);
+            if (!visible)
                 return;
             float t = Time.time;
             for (int i = 0; i < s_ribbons.Count; i++)
@@ -439,8 +439,8 @@ namespace Selnovia
 
         private static void Mist(Vector3 feet, bool show, MythicRealm.Palette pal)
         {
-            float night = Dusk01();
-            bool on = show && Opt(Plugin.MythicMist) && night > 0.02f;
+            float dusk = Dusk01();
+            bool on = show && Opt(Plugin.MythicMist) && dusk > 0.02f;
             if (!s_mist)
             {
                 if (!on) return;
@@ -469,7 +469,7 @@ namespace Selnovia
                     new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(0.06f, 0.3f), new GradientAlphaKey(0.06f, 0.7f), new GradientAlphaKey(0f, 1f) });
                 col.color = g;
                 var r = go.GetComponent<ParticleSystemRenderer>();
-                r.sharedMaterial = Additive(MythicLightsGlowTex(), "cb_mythic_mist");
+                r.sharedMaterial = Additive(GlowTex(), "cb_mythic_mist");
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 r.maxParticleSize = 2f;
             }
@@ -484,7 +484,7 @@ namespace Selnovia
             t.position = new Vector3(feet.x, gy + 0.4f, feet.z); // ground pocket, centred on the player
             MythicLights.Wrap(s_mist, feet, 30f, 30f, false);
             var em = s_mist.emission;
-            em.rateOverTime = 4f * night;
+            em.rateOverTime = 4f * dusk;
             var main = s_mist.main;
             main.startColor = new ParticleSystem.MinMaxGradient(
                 Color.Lerp(pal.MoteA, Color.white, 0.6f) * 0.5f,

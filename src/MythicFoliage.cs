@@ -75,7 +75,7 @@ namespace Selnovia
         internal static bool IsOurs(Texture t) => t != null && s_ours.Contains(t.GetInstanceID());
         // Plant families, first match wins. Hue is in degrees (-1 leaves the plant
         // alone); the second number scales the saturation.
-        static readonly (string tex, float hue, float sat)[] Rules =
+        static readonly (string key, float hue, float sat)[] Rules =
         {
             // plants of the deep regions stay their own colours
             ("fire", -1, 0), ("deepnorth", -1, 0), ("snow", -1, 0), ("frost", -1, 0), ("ice", -1, 0),
@@ -152,11 +152,11 @@ namespace Selnovia
             foreach (var n in Natural)
                 if (a.Contains(n)) return false;
             if (a.Contains("grasscross_meadows") || a.Contains("_mythic")) return false;
-            foreach (var (tex, h, s) in Rules)
+            foreach (var (key, h, s) in Rules)
             {
-                if (!a.Contains(tex) && !b.Contains(tex)) continue;
+                if (!a.Contains(key) && !b.Contains(key)) continue;
                 hue = h; sat = s;
-                if (h >= 0f && System.Array.IndexOf(BlackForestKeys, tex) >= 0)
+                if (h >= 0f && System.Array.IndexOf(BlackForestKeys, key) >= 0)
                     BlackForestSeason(a + " " + b, ref hue, ref sat);
                 return hue >= 0f;
             }
@@ -286,27 +286,27 @@ namespace Selnovia
                     // share of green pixels in the layer, and its mean brightness,
                     // from every 37th pixel
                     int green = 0;
-                    float lout = 0f;
+                    float light = 0f;
                     for (int k = 0; k < px.Length; k += 37)
                     {
                         Color.RGBToHSV(px[k], out float hh, out float ss, out float vv);
-                        lout += vv;
+                        light += vv;
                         if (hh >= 0.14f && hh <= 0.49f && ss >= 0.15f) green++;
                     }
-                    int step = (px.Length + 36) / 37;
-                    float green_frac = (float)green / step, lout_f = lout / step;
+                    int samples = (px.Length + 36) / 37;
+                    float greenShare = (float)green / samples, meanLight = light / samples;
                     // Only a mostly green layer is recoloured: violet when bright,
                     // emerald when dark.
-                    float hue = green_frac < 0.75f ? -1f : lout_f > 0.36f ? 268f : 162f;
-                    var outPx = (Color32[])px.Clone();
+                    float hue = greenShare < 0.75f ? -1f : meanLight > 0.36f ? 268f : 162f;
+                    var origPx = (Color32[])px.Clone();
                     if (hue >= 0f)
                         RecolorGreens(px, hue / 360f, hue == 268f ? 1.1f : 0.8f);
                     dst.SetPixels32(px, i, 0);
                     var fallPx = new Color32[px.Length];
                     for (int k = 0; k < px.Length; k++)
-                        fallPx[k] = Color32.Lerp(outPx[k], px[k], 0.35f);
+                        fallPx[k] = Color32.Lerp(origPx[k], px[k], 0.35f);
                     fall.SetPixels32(fallPx, i, 0);
-                    notes.Add($"{i}:{(hue < 0 ? "kept" : hue == 268f ? "violet" : "emerald")}({green_frac:0.00} green, {lout_f:0.00} light)");
+                    notes.Add($"{i}:{(hue < 0 ? "kept" : hue == 268f ? "violet" : "emerald")}({greenShare:0.00} green, {meanLight:0.00} light)");
                     yield return null; // stagger: one layer a frame
                 }
                 RenderTexture.ReleaseTemporary(rt);

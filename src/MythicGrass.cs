@@ -55,8 +55,8 @@ namespace Selnovia
                 GameObject template = UnityEngine.Object.Instantiate(layer.m_prefab, Holder().transform);
                 template.name = layer.m_prefab.name + "_mythic";
                 template.SetActive(true);
-                foreach (InstanceRenderer template_renderer in template.GetComponentsInChildren<InstanceRenderer>(true))
-                    template_renderer.m_material = violet;
+                foreach (InstanceRenderer templateRenderer in template.GetComponentsInChildren<InstanceRenderer>(true))
+                    templateRenderer.m_material = violet;
 
                 // A layer without noise gets one, so its grass grows in patches of about patchSize.
                 bool hadNoise = layer.m_fractalScale > 0f;
@@ -116,7 +116,7 @@ namespace Selnovia
         {
             if (green == null || !s_violet.TryGetValue(green, out Material violet)) return;
             Texture src = green.HasProperty("_MainTex") ? green.GetTexture("_MainTex") : null;
-            if (src == null || s_ours(violet, src)) return;
+            if (src == null || AlreadyRepainted(violet, src)) return;
 
             // Follow the green material's changes, then repaint its new texture.
             violet.CopyPropertiesFromMaterial(green);
@@ -127,7 +127,7 @@ namespace Selnovia
                 Plugin.Log.LogInfo($"mythic grass: season texture '{src.name}' on {green.name} -> {(dst != null ? "violet" : "left green (couldn't repaint)")}");
         }
 
-        private static bool s_ours(Material violet, Texture src)
+        private static bool AlreadyRepainted(Material violet, Texture src)
             => s_last.TryGetValue(violet, out int id) && id == src.GetInstanceID();
 
         // ----- the violet material -----

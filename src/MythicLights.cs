@@ -407,25 +407,25 @@ namespace Selnovia
                 }
 
             // What is on the trees nearby: up to six trees found by their root's name.
-            int clips = 0;
+            int trees = 0;
             foreach (var c in UnityEngine.Physics.OverlapSphere(at, 30f))
             {
-                if (clips >= 6) break;
-                var r = c.transform.root; var rn = r.name.ToLowerInvariant();
+                if (trees >= 6) break;
+                var root = c.transform.root; var rn = root.name.ToLowerInvariant();
                 if (!(rn.Contains("beech") || rn.Contains("birch") || rn.Contains("oak") || rn.Contains("pine")
                    || rn.Contains("fir") || rn.Contains("tree") || rn.Contains("yggashoot") || rn.Contains("swamptree"))) continue;
                 // a tree counts only if it brought a material not logged yet
                 bool wrote = false;
-                foreach (var r2 in r.GetComponentsInChildren<Renderer>())
+                foreach (var r in root.GetComponentsInChildren<Renderer>())
                 {
-                    foreach (var m in r2.sharedMaterials)
+                    foreach (var m in r.sharedMaterials)
                         if (m != null && seen.Add(m))
                         {
-                            Describe(sb, "tree " + r.name + "/" + r2.name, m);
+                            Describe(sb, "tree " + root.name + "/" + r.name, m);
                             wrote = true;
                         }
                 }
-                if (wrote) clips++;
+                if (wrote) trees++;
             }
 
             Plugin.Log.LogInfo(sb.ToString());

@@ -82,8 +82,8 @@ namespace Selnovia
             Blend(dt);
             float s = Strength;
             // Dawn and dusk count as half a day.
-            float night01 = Mathf.Clamp01(dayInt + 0.5f * (morningInt + eveningInt));
-            Color fog = Color.Lerp(s_cur.FogNight, s_cur.FogDay, night01);
+            float day01 = Mathf.Clamp01(dayInt + 0.5f * (morningInt + eveningInt));
+            Color fog = Color.Lerp(s_cur.FogNight, s_cur.FogDay, day01);
             RenderSettings.fogColor = Tint(RenderSettings.fogColor, fog, 0.70f * s);
             env.m_sunFogColor = Tint(env.m_sunFogColor, Color.Lerp(fog, s_cur.Sun, 0.40f), 0.60f * s);
             RenderSettings.ambientLight = Tint(RenderSettings.ambientLight, s_cur.Ambient, 0.50f * s);

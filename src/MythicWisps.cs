@@ -185,14 +185,14 @@ namespace Selnovia
         internal static void Tick(MythicRealm.Palette pal, bool night)
         {
             s_night01 = Mathf.MoveTowards(s_night01, night ? 1f : 0f, Time.deltaTime / 20f);  // follows the night over ~20 s
-            float n = s_night01;
-            s_dawn = !night && n > 0.02f;
-            s_dusk = night && n < 0.98f;
+            float night01 = s_night01;
+            s_dawn = !night && night01 > 0.02f;
+            s_dusk = night && night01 < 0.98f;
             Player p = Player.m_localPlayer;
             if (!On || p == null || pal == null || p.IsDead())
             {
                 foreach (var w in s_wisps) if (!w.Bonded || p == null) w.Goal = Goal.Leave;
-                Step(p, pal, n);
+                Step(p, pal, night01);
                 return;
             }
             if (p.InInterior())
@@ -205,7 +205,7 @@ namespace Selnovia
 
             if (Time.time > s_nextScan) { s_nextScan = Time.time + 2f; Scan(p); }
 
-            int target = p.InInterior() ? 0 : Mathf.RoundToInt(Mathf.Lerp(4f, 14f, n) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(Plugin.MythicStrength?.Value ?? 1f)));
+            int target = p.InInterior() ? 0 : Mathf.RoundToInt(Mathf.Lerp(4f, 14f, night01) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(Plugin.MythicStrength?.Value ?? 1f)));
             int count = 0;
             foreach (var w in s_wisps) if (!w.Bonded && w.Goal != Goal.Leave) count++;
             if (count < target && UnityEngine.Random.value < 0.08f) Spawn(p, pal, false);
@@ -221,7 +221,7 @@ namespace Selnovia
                 TryGuide(p);
             }
 
-            Step(p, pal, n);
+            Step(p, pal, night01);
             // Headline status every 15 s when debug logging is on; details only on request
             if (Dbg && Time.time > s_nextSummary) { s_nextSummary = Time.time + 15f; Log(Status(p, false)); }
         }
@@ -670,8 +670,8 @@ namespace Selnovia
             {
                 if (!w.Bonded || w.Light == null) { if (w.Demist != null && w.Demist.activeSelf) w.Demist.SetActive(false); continue; }
                 bool lantern = WispPowers.Has(WispSoul.Worn(p), WispPowers.Perk.Lantern);
-                bool wastes = WorldGenerator.instance != null && WorldGenerator.instance.GetBiome(p.transform.position) == Heightmap.Biome.Mistlands && !p.InInterior();
-                float need = Mathf.Max(night01, p.InInterior() ? 1f : 0f, wastes ? 0.8f : 0f);
+                bool mistlands = WorldGenerator.instance != null && WorldGenerator.instance.GetBiome(p.transform.position) == Heightmap.Biome.Mistlands && !p.InInterior();
+                float need = Mathf.Max(night01, p.InInterior() ? 1f : 0f, mistlands ? 0.8f : 0f);
                 float flare = Time.time < s_flareUntil ? 3f : 1f;
                 if (need > 0.15f || flare > 1f)
                 {
@@ -679,7 +679,7 @@ namespace Selnovia
                     w.Light.range = (lantern ? 14f : 9f) * (flare > 1f ? 1.5f : 1f);
                     w.Light.intensity = (lantern ? 2.2f : 1.5f) * Mathf.Max(need, 0.4f) * w.Alpha * flare;
                 }
-                Demist(w, wastes, lantern);
+                Demist(w, mistlands, lantern);
             }
         }
 
@@ -843,13 +843,13 @@ namespace Selnovia
                 case "bond":
                     if (p == null) return "No player.";
                     if (BondedSaved(p)) return "Your Wisp slot already holds a soul.";
-                    Wisp near = null; float bd = 1e9f;
+                    Wisp near = null; float nearDist = 1e9f;
                     foreach (var w in s_wisps)
                         if (!w.Bonded && !w.Freed && !w.Guide && w.Goal != Goal.Leave)
-                        { float d2 = Vector3.Distance(w.T.position, p.transform.position); if (d2 < bd) { bd = d2; near = w; } }
+                        { float d = Vector3.Distance(w.T.position, p.transform.position); if (d < nearDist) { nearDist = d; near = w; } }
                     if (near == null) return "No wisp around to bond with.";
                     near.Trust = 20f;
-                    return "Wisp #" + near.Id + " (" + bd.ToString("0") + " m away) will bond now.";
+                    return "Wisp #" + near.Id + " (" + nearDist.ToString("0") + " m away) will bond now.";
                 default:
                     return "selnovia wisp status | labels | log | guide | spawn [n] | bond | release | revive | reroll";
             }
