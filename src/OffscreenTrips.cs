@@ -150,11 +150,11 @@ namespace Selnovia
             return false;
         }
 
-        private static float NearestPlayer(Vector3 p)
+        private static float NearestPlayer(Vector3 pos)
         {
             float d = float.MaxValue;
             foreach (Player pl in Player.GetAllPlayers())
-                if (pl != null) { Vector3 off = pl.transform.position - p; off.y = 0f; d = Mathf.Min(d, off.magnitude); }
+                if (pl != null) { Vector3 off = pl.transform.position - pos; off.y = 0f; d = Mathf.Min(d, off.magnitude); }
             return d;
         }
 
@@ -221,10 +221,10 @@ namespace Selnovia
         {
             if (Time.time < s_next || ZNet.instance == null || ZDOMan.instance == null || ZNetScene.instance == null) return;
             s_next = Time.time + 5f;
-            Player mine0 = Player.m_localPlayer;
-            if (mine0 == null) return;
+            Player localPlayer = Player.m_localPlayer;
+            if (localPlayer == null) return;
 
-            long me = mine0.GetPlayerID();
+            long me = localPlayer.GetPlayerID();
             if (s_firstSeen < 0f) s_firstSeen = Time.time;
 
             {
@@ -246,9 +246,9 @@ namespace Selnovia
                         if (z.GetLong(Companions.ZOwner, 0L) != me)
                         {
                             // Another player's worker whose trip is long overdue and nobody owns: bring it home here.
-                            long o = z.GetLong(ZAway, 0L);
+                            long awaySince = z.GetLong(ZAway, 0L);
                             float limit = TripSeconds(z) + 180f;
-                            if (o > 0L && Now - o > limit && !z.HasOwner() && !s_away.Contains(z.m_uid))
+                            if (awaySince > 0L && Now - awaySince > limit && !z.HasOwner() && !s_away.Contains(z.m_uid))
                             {
                                 s_away.Add(z.m_uid);
                                 Plugin.Log.LogInfo("off-screen trips: bringing home another player's overdue worker (" + ZNetScene.instance.GetPrefab(z.GetPrefab())?.name + ")");
@@ -318,17 +318,17 @@ namespace Selnovia
             }
 
             Heightmap.Biome goal = Destinations.Of(z);
-            Vector3 post2 = z.GetVec3(CompanionCommands.ZWorkPos, start), where = post2;
-            bool sentThere = goal != Heightmap.Biome.None && IsExpedition(z) && Destinations.Unlocked(goal) && Destinations.Find(post2, goal, out where);
-            if (sentThere) there = where; else there = TravelFor(jobs, post2, there);
+            Vector3 workPos = z.GetVec3(CompanionCommands.ZWorkPos, start), where = workPos;
+            bool sentThere = goal != Heightmap.Biome.None && IsExpedition(z) && Destinations.Unlocked(goal) && Destinations.Find(workPos, goal, out where);
+            if (sentThere) there = where; else there = TravelFor(jobs, workPos, there);
 
             if (got < 40) Haul(jobs, there, picked);
             if (sentThere && !Destinations.BossDown(goal))
             {
-                int den = picked.RemoveAll(p => p.item.Contains("Ore") ||
+                int leftBehind = picked.RemoveAll(p => p.item.Contains("Ore") ||
                     p.item.Contains("Scrap") && !p.item.Contains("Leather") ||
                     p.item == "Obsidian" || p.item == "BlackMarble" || p.item == "Crystal");
-                if (den > 0) Plugin.Log.LogInfo($"worker trip to {goal}: {den} kinds of ore left behind (that biome's boss is still alive)");
+                if (leftBehind > 0) Plugin.Log.LogInfo($"worker trip to {goal}: {leftBehind} kinds of ore left behind (that biome's boss is still alive)");
             }
 
             // Farther biomes pay better; so does a more charismatic worker.
@@ -342,8 +342,8 @@ namespace Selnovia
             {
                 hurt = true;
                 mult *= 0.5f;
-                float mx = z.GetFloat(ZDOVars.s_maxHealth, 0f);
-                if (mx > 0f) z.Set(ZDOVars.s_health, mx * 0.3f); // came back hurt
+                float maxHealth = z.GetFloat(ZDOVars.s_maxHealth, 0f);
+                if (maxHealth > 0f) z.Set(ZDOVars.s_health, maxHealth * 0.3f); // came back hurt
                 WorkerSkills.Tally(z, "times came back hurt", 1);
             }
 
@@ -362,22 +362,22 @@ namespace Selnovia
 
             // Come home near the work position: with a player around, just within reach of them,
             // otherwise a few steps off the post.
-            Vector3 post3 = z.GetVec3(CompanionCommands.ZWorkPos, start), away = post3, backDir = start - post3;
+            Vector3 homePos = z.GetVec3(CompanionCommands.ZWorkPos, start), away = homePos, backDir = start - homePos;
             backDir.y = 0f;
             if (backDir.sqrMagnitude < 1f)
             {
-                Vector2 dom = Random.insideUnitCircle.normalized;
-                backDir = new Vector3(dom.x, 0f, dom.y);
+                Vector2 dir = Random.insideUnitCircle.normalized;
+                backDir = new Vector3(dir.x, 0f, dir.y);
             }
             backDir.Normalize();
             bool someoneNear = false;
             foreach (Player pl in Player.GetAllPlayers())
-                if (pl != null && Vector3.Distance(pl.transform.position, post3) < 90f) someoneNear = true;
+                if (pl != null && Vector3.Distance(pl.transform.position, homePos) < 90f) someoneNear = true;
             if (someoneNear)
             {
-                away = post3 + backDir * Mathf.Min(50f, Mathf.Max(10f, (start - post3).magnitude));
+                away = homePos + backDir * Mathf.Min(50f, Mathf.Max(10f, (start - homePos).magnitude));
                 for (int tries = 0; tries < 10 && NearestPlayer(away) > 50f; tries++)
-                    away = Vector3.Lerp(away, post3, 0.25f);
+                    away = Vector3.Lerp(away, homePos, 0.25f);
             }
             else
             {
@@ -401,12 +401,12 @@ namespace Selnovia
             z.Set(ZAway, 0L);
             z.Set(ZOutbound, false);
 
-            GameObject wp = ZNetScene.instance.GetPrefab(z.GetPrefab());
+            GameObject prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
             var found = new StringBuilder();
             foreach ((string item, int amt) in picked)
                 if (amt > 0) found.Append($"{amt} {item}, ");
-            Heightmap.Biome spot = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(there) : Heightmap.Biome.None;
-            Plugin.Log.LogInfo($"worker {(wp != null ? wp.name : "?")}: back from an off-screen trip ({jobs}, {spot}{(sentThere ? ", sent there" : "")}{(hurt ? ", came back hurt" : "")}, x{mult:0.00}) carrying {got} items{(found.Length > 0 ? " + " + found.ToString().TrimEnd(' ', ',') : "")}");
+            Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(there) : Heightmap.Biome.None;
+            Plugin.Log.LogInfo($"worker {(prefab != null ? prefab.name : "?")}: back from an off-screen trip ({jobs}, {biome}{(sentThere ? ", sent there" : "")}{(hurt ? ", came back hurt" : "")}, x{mult:0.00}) carrying {got} items{(found.Length > 0 ? " + " + found.ToString().TrimEnd(' ', ',') : "")}");
         }
 
         // Where the job sends the worker: the nearest unlocked biome of its kind around the post,
