@@ -70,18 +70,18 @@ namespace Selnovia
         internal static void Disturb(TombStone grave, ZDO z, Player p)
         {
             ZDOID gid = z.m_uid;
-            s_disturbed.TryGetValue(gid, out var dz);
-            if (Time.time - dz.last > 90f) dz.count = 0; // cold grave: the warnings start over
-            dz.count++;
-            dz.last = Time.time;
-            s_disturbed[gid] = dz;
+            s_disturbed.TryGetValue(gid, out var record);
+            if (Time.time - record.last > 90f) record.count = 0; // cold grave: the warnings start over
+            record.count++;
+            record.last = Time.time;
+            s_disturbed[gid] = record;
             string who = OwnerName(z);
-            if (dz.count == 1)
+            if (record.count == 1)
             {
                 p.Message(MessageHud.MessageType.Center, "These are the remains of <color=#cfe8ff>" + who +
                     "</color>.\n<size=20>Let the dead rest.</size>");
             }
-            else if (dz.count == 2)
+            else if (record.count == 2)
             {
                 p.Message(MessageHud.MessageType.Center, "The earth beneath your feet grows cold...\n<size=20>Leave " + who + " in peace.</size>");
                 if (GameCamera.instance != null) GameCamera.instance.AddShake(grave.transform.position, 10f, 0.6f, false);
@@ -118,11 +118,11 @@ namespace Selnovia
             string worn = gv != null && gv.IsValid() ? gv.GetZDO().GetString(ZWorn) : "";
             string fromChest = GraveGear(grave);
             if (string.IsNullOrEmpty(worn)) return fromChest;
-            string[] wt = worn.Split('|'), ct = fromChest.Split('|');
-            string[] o = new string[6];
+            string[] wornSlots = worn.Split('|'), chestSlots = fromChest.Split('|');
+            string[] slots = new string[6];
             for (int i = 0; i < 6; i++)
-                o[i] = i < wt.Length && wt[i] != "" ? wt[i] : (i < ct.Length ? ct[i] : "");
-            return string.Join("|", o);
+                slots[i] = i < wornSlots.Length && wornSlots[i] != "" ? wornSlots[i] : (i < chestSlots.Length ? chestSlots[i] : "");
+            return string.Join("|", slots);
         }
 
         /// <summary>What one is wearing right now: chest legs helmet cape right left, prefab names.</summary>
@@ -188,27 +188,27 @@ namespace Selnovia
             GameObject go = Object.Instantiate(prefab, at, toTarget.sqrMagnitude > 0.01f ? Quaternion.LookRotation(toTarget) : Quaternion.identity);
             var c = go.GetComponent<Character>();
             if (c == null) return;
-            ZDO s = c.m_nview.GetZDO();
-            s.Set(ZGhost, true);
-            s.Set(ZGrave, z.m_uid);
-            s.Set(ZTarget, p.GetZDOID());
-            s.Set(ZHome, pos);
-            s.Set(ZGear, Gear(grave));
-            s.Set(ZName, OwnerName(z));
-            string[] worn = s.GetString(ZGear).Split('|');
-            GameObject wprefab = worn.Length > 4 && worn[4] != "" ? ObjectDB.instance.GetItemPrefab(worn[4]) : null;
-            if (wprefab == null) wprefab = ObjectDB.instance.GetItemPrefab("PlayerUnarmed");
-            ItemDrop.ItemData.SharedData wsd = wprefab != null ? wprefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
-            if (wsd != null && wsd.m_attack != null)
+            ZDO ghost = c.m_nview.GetZDO();
+            ghost.Set(ZGhost, true);
+            ghost.Set(ZGrave, z.m_uid);
+            ghost.Set(ZTarget, p.GetZDOID());
+            ghost.Set(ZHome, pos);
+            ghost.Set(ZGear, Gear(grave));
+            ghost.Set(ZName, OwnerName(z));
+            string[] worn = ghost.GetString(ZGear).Split('|');
+            GameObject weaponPrefab = worn.Length > 4 && worn[4] != "" ? ObjectDB.instance.GetItemPrefab(worn[4]) : null;
+            if (weaponPrefab == null) weaponPrefab = ObjectDB.instance.GetItemPrefab("PlayerUnarmed");
+            ItemDrop.ItemData.SharedData weapon = weaponPrefab != null ? weaponPrefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
+            if (weapon != null && weapon.m_attack != null)
             {   // the swing script's own verbs, from the weapon's blueprint
-                s.Set(ZSwing, wsd.m_attack.m_attackAnimation ?? "");
-                s.Set(ZChain, wsd.m_attack.m_attackChainLevels);
-                s.Set(ZRandom, wsd.m_attack.m_attackRandomAnimations);
-                s.Set(ZStance, (int)wsd.m_animationState);
+                ghost.Set(ZSwing, weapon.m_attack.m_attackAnimation ?? "");
+                ghost.Set(ZChain, weapon.m_attack.m_attackChainLevels);
+                ghost.Set(ZRandom, weapon.m_attack.m_attackRandomAnimations);
+                ghost.Set(ZStance, (int)weapon.m_animationState);
             }
             CharacterDrop cd = go.GetComponent<CharacterDrop>();
             if (cd != null) cd.enabled = false;
-            Plugin.Log.LogInfo($"graves: the ghost of {OwnerName(z)} rises against {p.GetPlayerName()} (gear: {s.GetString(ZGear)})");
+            Plugin.Log.LogInfo($"graves: the ghost of {OwnerName(z)} rises against {p.GetPlayerName()} (gear: {ghost.GetString(ZGear)})");
         }
     }
 
@@ -374,9 +374,9 @@ namespace Selnovia
             // find the intruder: gone, fallen, fled past the leash or out of time - sink back
             ZDO z = m_c.m_nview.GetZDO();
             Character who = null;
-            ZDOID wid = z.GetZDOID(GraveGuard.ZTarget);
+            ZDOID targetId = z.GetZDOID(GraveGuard.ZTarget);
             foreach (Player p in Player.GetAllPlayers())
-                if (p != null && p.GetZDOID() == wid) { who = p; break; }
+                if (p != null && p.GetZDOID() == targetId) { who = p; break; }
             Vector3 home = z.GetVec3(GraveGuard.ZHome, transform.position);
             if (who == null || who.IsDead() || Vector3.Distance(who.transform.position, home) > GraveGuard.Leash
                 || Time.time - m_born > GraveGuard.Life)
@@ -470,9 +470,9 @@ namespace Selnovia
         /// Every mesh of the dead one, tinted a translucent ghostly teal with its own
         /// texture kept; particle meshes are left alone.
         /// </summary>
-        internal static void Ghostly(GameObject b)
+        internal static void Ghostly(GameObject body)
         {
-            foreach (Renderer r in b.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer r in body.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) continue;
                 Material[] ms = r.sharedMaterials;
@@ -481,14 +481,14 @@ namespace Selnovia
                 {
                     Material m = ms[i];
                     if (m == null || m.name.StartsWith("cb_ghostly")) continue;
-                    if (!s_ghostly.TryGetValue(m, out Material gw) || gw == null)
+                    if (!s_ghostly.TryGetValue(m, out Material ghostly) || ghostly == null)
                     {   // one ghostly material per source material, cached
-                        gw = new Material(Shader.Find("Sprites/Default")) { name = "cb_ghostly_" + m.name,
+                        ghostly = new Material(Shader.Find("Sprites/Default")) { name = "cb_ghostly_" + m.name,
                             color = new Color(0.55f, 0.95f, 0.85f, 0.42f) };
-                        if (m.HasProperty("_MainTex") && m.mainTexture != null) gw.mainTexture = m.mainTexture;
-                        s_ghostly[m] = gw;
+                        if (m.HasProperty("_MainTex") && m.mainTexture != null) ghostly.mainTexture = m.mainTexture;
+                        s_ghostly[m] = ghostly;
                     }
-                    ms[i] = gw;
+                    ms[i] = ghostly;
                     any = true;
                 }
                 if (any) r.sharedMaterials = ms;
