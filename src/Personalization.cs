@@ -48,8 +48,8 @@ namespace Selnovia
             z.Set(ZRing, ring);
             if (!c.IsBoss())
             {
-                float f = ring * Plugin.RingStars.Value;
-                int bump = Mathf.FloorToInt(f) + (UnityEngine.Random.value < f - Mathf.Floor(f) ? 1 : 0);
+                float stars = ring * Plugin.RingStars.Value;
+                int bump = Mathf.FloorToInt(stars) + (UnityEngine.Random.value < stars - Mathf.Floor(stars) ? 1 : 0);
                 if (bump > 0) c.SetLevel(c.GetLevel() + bump);
                 else c.SetupMaxHealth();
             }

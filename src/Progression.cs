@@ -185,7 +185,7 @@ namespace Selnovia
             string core = zdo.GetString(Capture.ZCore, "");
             int level = Level(c);
             float xp = Xp(c), friend = Friend(c);
-            int hitLevel = c.GetLevel();
+            int creatureLevel = c.GetLevel();
             float hp01 = c.GetHealthPercentage();
             string display = DisplayName(c);
 
@@ -212,9 +212,9 @@ namespace Selnovia
             if (!string.IsNullOrEmpty(coreId)) nz.Set(Companions.ZCoreId, coreId);
             if (!string.IsNullOrEmpty(core)) nz.Set(Capture.ZCore, core);
             if (!string.IsNullOrEmpty(nickname)) nz.Set(ZDOVars.s_tamedName, nickname);
-            if (hitLevel > 1)
+            if (creatureLevel > 1)
             {
-                next.SetLevel(hitLevel);
+                next.SetLevel(creatureLevel);
             }
             else
             {

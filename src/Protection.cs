@@ -385,11 +385,11 @@ public static class ProtectPieces
         // walls around them. Anything with physical damage still lands. A ward whose people are
         // all offline takes no damage at all.
         if (owner == 0) return true;
-        bool indoors = Protection.WardsAt(pos).Any();
-        if (attacker == 0 && hit.m_attacker.IsNone() && indoors
+        bool inWard = Protection.WardsAt(pos).Any();
+        if (attacker == 0 && hit.m_attacker.IsNone() && inWard
             && hit.m_damage.m_fire > 0f && hit.m_damage.GetTotalPhysicalDamage() <= 0f) return false;
 
-        if (indoors && Protection.Sleeping(pos)) return false;
+        if (inWard && Protection.Sleeping(pos)) return false;
         return true;
     }
 }
@@ -455,10 +455,10 @@ public static class ProtectUse
 
         // Shared-use things stay open: portals, tombstones, ladders, creatures, ship controls,
         // chairs and runestones.
-        var i = go.GetComponentInParent<Interactable>();
-        if (i == null) return true;
+        var interactable = go.GetComponentInParent<Interactable>();
+        if (interactable == null) return true;
 
-        var use = (MonoBehaviour)i;
+        var use = (MonoBehaviour)interactable;
         if (use is Teleport || use is TombStone || use is Ladder || use is Character
             || use is ShipControlls || use is Chair || use is Vegvisir) return true;
 
