@@ -59,7 +59,7 @@ namespace Selnovia
             Image ring = ringRt.gameObject.AddComponent<Image>();
             ring.sprite = HudArt.Ring;
             ring.raycastTarget = false;
-            float rr = ringRt.sizeDelta.x * 0.5f * 0.88f;
+            float radius = ringRt.sizeDelta.x * 0.5f * 0.88f;
 
             // Compass points. N in red, the rest in bone, each with a dark outline.
             foreach (var d in new (string L, float ang, Color col)[]
@@ -73,7 +73,7 @@ namespace Selnovia
                 RectTransform ch = NewRect("CB_Compass" + d.L, ringRt);
                 ch.pivot = ch.anchorMin = ch.anchorMax = new Vector2(0.5f, 0.5f);
                 ch.sizeDelta = new Vector2(30, 30);
-                Vector2 o = new Vector2(Mathf.Cos(d.ang * Mathf.Deg2Rad), Mathf.Sin(d.ang * Mathf.Deg2Rad)) * rr;
+                Vector2 o = new Vector2(Mathf.Cos(d.ang * Mathf.Deg2Rad), Mathf.Sin(d.ang * Mathf.Deg2Rad)) * radius;
                 ch.anchoredPosition = o;
                 Text t = ch.gameObject.AddComponent<Text>();
                 t.font = Jotunn.Managers.GUIManager.Instance.AveriaSerifBold;

@@ -90,7 +90,7 @@ namespace Selnovia
             {
                 // rows spread from ahead to astern
                 float z = deck.z + (perSide == 1 ? 0f : Mathf.Lerp(-halfLen * 0.42f, halfLen * 0.42f, (float)row / (perSide - 1)));
-                var xs = new Vector3[2];
+                var spots = new Vector3[2];
                 float fit = float.MaxValue;
                 for (int n = 0; n < 2; n++)
                 {
@@ -117,7 +117,7 @@ namespace Selnovia
                     // split the samples into level runs; the outermost run that is long enough and near the deck's
                     // height is the gun's band (a short run right before the floor ends doesn't count)
                     float bandIn = -1f, bandOut = -1f, here = strip;
-                    bool wouldBeSpent = false, ledge = false;
+                    bool pastLedge = false, ledge = false;
                     int start = 0;
                     for (int j = 1; j <= samples.Count; j++)
                         if (j == samples.Count || samples[j] == float.MinValue || samples[start] == float.MinValue
@@ -125,15 +125,15 @@ namespace Selnovia
                         {
                             float h = samples[start];
                             if (h != float.MinValue && h < strip - 0.3f) ledge = true;
-                            bool nearest = start > 0 && (j == samples.Count || samples[j] == float.MinValue)
+                            bool shortAtEnd = start > 0 && (j == samples.Count || samples[j] == float.MinValue)
                                 && (j - start) * 0.15f < 0.8f;
-                            if (h != float.MinValue && !nearest && (j - start) * 0.15f >= 0.45f
+                            if (h != float.MinValue && !shortAtEnd && (j - start) * 0.15f >= 0.45f
                                 && h >= strip - 0.6f && h <= strip + 1.6f)
                             {
                                 bandIn = start * 0.15f;
                                 bandOut = (j - 1) * 0.15f;
                                 here = h;
-                                wouldBeSpent = ledge;
+                                pastLedge = ledge;
                             }
                             start = j;
                         }
@@ -155,15 +155,15 @@ namespace Selnovia
                         for (int s = 0; s < samples.Count; s++)
                             steps.Append(samples[s] == float.MinValue ? " -" : " " + (samples[s] - strip).ToString("0.0"));
                         Plugin.Log.LogInfo(string.Format("ship guns: {0} floor across from the middle (every {1} m, vs the deck):{2}; gun strip {3:0.0}-{4:0.0} m{5}",
-                            Utils.GetPrefabName(gameObject), 0.15f, steps, bandIn, bandOut, wouldBeSpent ? " (a ledge past a drop)" : ""));
+                            Utils.GetPrefabName(gameObject), 0.15f, steps, bandIn, bandOut, pastLedge ? " (a ledge past a drop)" : ""));
                     }
-                    xs[n] = local;
+                    spots[n] = local;
                 }
                 // both guns of a row stand at the narrower side's distance out
                 for (int n = 0; n < 2; n++)
                 {
                     int side = n == 0 ? -1 : 1;
-                    Vector3 local = xs[n];
+                    Vector3 local = spots[n];
                     if (fit < Mathf.Abs(local.x - deck.x)) local.x = deck.x + side * fit;
                     ShipGun gun = MakeGun(idx++, side, local);
                     if (gun != null) m_guns.Add(gun);
@@ -199,9 +199,9 @@ namespace Selnovia
                 GameObject part;
                 try { part = GameObject.Instantiate(look); }
                 finally { look.SetActive(wasActive); }
-                Turret t = part.GetComponent<Turret>();
+                Turret turret = part.GetComponent<Turret>();
                 // the Turret's eye is looked up by name once the scripts are gone
-                string eyeName = t != null && t.m_eye != null ? t.m_eye.name : null;
+                string eyeName = turret != null && turret.m_eye != null ? turret.m_eye.name : null;
                 foreach (MonoBehaviour script in part.GetComponentsInChildren<MonoBehaviour>(true)) if (script != null) Object.DestroyImmediate(script);
                 foreach (Rigidbody rb in part.GetComponentsInChildren<Rigidbody>(true)) Object.DestroyImmediate(rb);
                 foreach (Collider col in part.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(col);
@@ -213,8 +213,8 @@ namespace Selnovia
                 part.transform.localScale = Vector3.one * 0.55f;
                 part.SetActive(true);
                 if (eyeName != null)
-                    foreach (Transform t2 in part.GetComponentsInChildren<Transform>(true))
-                        if (t2.name == eyeName) { gun.Eye = t2; break; }
+                    foreach (Transform child in part.GetComponentsInChildren<Transform>(true))
+                        if (child.name == eyeName) { gun.Eye = child; break; }
                 // turn the model so its eye looks along the pivot's forward
                 if (gun.Eye != null)
                 {
@@ -370,33 +370,33 @@ namespace Selnovia
             {
                 m_nextScan = Time.time + 0.5f;
                 m_target = null; m_targetShip = null;
-                bool toSinks = Deck.Enemy;           // an enemy ship's gun goes after the players
+                bool enemyGun = Deck.Enemy;           // an enemy ship's gun goes after the players
                 int mode = Mode;
                 bool otherShips = mode == ModeShips || mode == ModeBoth;
                 bool monsters = mode == ModeMonsters || mode == ModeBoth;
-                float top = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+                float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
                 float best = 110f;
                 if (otherShips)
                 {
                     foreach (Ship s in UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
                     {
                         if (s == Deck.m_ship || s.m_body == null) continue;
-                        bool wanted = toSinks ? !EnemyShips.IsEnemy(s) : EnemyShips.IsEnemy(s);
+                        bool wanted = enemyGun ? !EnemyShips.IsEnemy(s) : EnemyShips.IsEnemy(s);
                         if (!wanted || ShipSinkingCheck.Sinking(s)) continue;
-                        if (toSinks && !s.HasPlayerOnboard()) continue;    // only ships with players aboard
+                        if (enemyGun && !s.HasPlayerOnboard()) continue;    // only ships with players aboard
                         Vector3 d = s.m_body.worldCenterOfMass + Vector3.up * 0.4f - Muzzle;
                         if (d.magnitude < best && InArc(d)) { best = d.magnitude; m_targetShip = s; }
                     }
                 }
-                if (m_targetShip == null && (monsters || toSinks))
+                if (m_targetShip == null && (monsters || enemyGun))
                 {
                     best = 110f;
                     foreach (Character c in Character.GetAllCharacters())
                     {
-                        bool wanted = toSinks
+                        bool wanted = enemyGun
                             ? c is Player pl && !pl.IsDead() && !pl.InGhostMode() && EnemyShips.AtSea(pl)
                             : ShipGuns.IsTarget(c);
-                        if (!wanted || c.GetCenterPoint().y < top - 1f) continue;
+                        if (!wanted || c.GetCenterPoint().y < waterLevel - 1f) continue;
                         if (c.m_nview != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetInt(EnemyShips.ZCrew, 0) != 0)
                             continue;                                  // an enemy ship's crew
                         Vector3 d = c.GetCenterPoint() - Muzzle;
@@ -409,7 +409,7 @@ namespace Selnovia
                     {
                         s_nextAimLog = Time.time + 5f;
                         Plugin.Log.LogInfo(string.Format("ship guns: {0} ballista {1} aiming at {2} ({3:0} m)",
-                            toSinks ? "enemy" : "our", Index,
+                            enemyGun ? "enemy" : "our", Index,
                             m_target != null ? Utils.GetPrefabName(m_target.gameObject) : "enemy ship " + Utils.GetPrefabName(m_targetShip.gameObject),
                             Vector3.Distance(m_target != null ? m_target.transform.position : m_targetShip.transform.position, Muzzle)));
                     }
@@ -446,21 +446,21 @@ namespace Selnovia
             Vector3 relV = wantV - ownV;
             float gravity = ShipGuns.BoltGravity();
             float flight = Vector3.Distance(want, Muzzle) / speed;
-            Vector3 muzzlevel = want - Muzzle;
+            Vector3 aim = want - Muzzle;
             for (int k = 0; k < 3; k++)
             {
-                muzzlevel = want + relV * flight - Muzzle + Vector3.up * (0.5f * gravity * flight * flight);
-                flight = muzzlevel.magnitude / speed;
+                aim = want + relV * flight - Muzzle + Vector3.up * (0.5f * gravity * flight * flight);
+                flight = aim.magnitude / speed;
             }
             if (Deck.Enemy) // enemy guns wobble a little so they don't hit every time
             {
                 if (Time.time > m_nextWobble) { m_nextWobble = Time.time + 2.5f; m_wobble = new Vector2(Random.Range(-1.5f, 1.5f), Random.Range(-1f, 1f)); }
-                muzzlevel = Quaternion.AngleAxis(m_wobble.x, Vector3.up) * Quaternion.AngleAxis(m_wobble.y, Vector3.Cross(muzzlevel, Vector3.up).normalized) * muzzlevel;
+                aim = Quaternion.AngleAxis(m_wobble.x, Vector3.up) * Quaternion.AngleAxis(m_wobble.y, Vector3.Cross(aim, Vector3.up).normalized) * aim;
             }
             // smooth the aim direction
-            m_smoothAim = m_smoothAim == Vector3.zero ? muzzlevel.normalized : Vector3.Slerp(m_smoothAim, muzzlevel.normalized, Mathf.Clamp01(8f * dt));
+            m_smoothAim = m_smoothAim == Vector3.zero ? aim.normalized : Vector3.Slerp(m_smoothAim, aim.normalized, Mathf.Clamp01(8f * dt));
             AimAt(m_smoothAim);
-            if (Vector3.Angle(Pivot.forward, muzzlevel) < 2.5f)
+            if (Vector3.Angle(Pivot.forward, aim) < 2.5f)
                 TryFire(null);
         }
 

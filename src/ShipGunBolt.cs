@@ -80,13 +80,13 @@ namespace Selnovia
             s_lookedFx = true;
             GameObject turret = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("piece_turret") : null;
             s_shoot = turret != null && turret.GetComponent<Turret>() != null ? turret.GetComponent<Turret>().m_shootEffect : null;
-            var l = new List<GameObject>();
+            var impacts = new List<GameObject>();
             foreach (GameObject p in ZNetScene.instance.m_prefabs)
             {
                 Catapult c = p != null ? p.GetComponent<Catapult>() : null;
                 if (c == null || c.m_projectile == null) continue;
                 foreach (var e in c.m_projectile.m_hitEffects.m_effectPrefabs)
-                    if (e != null && e.m_prefab != null) l.Add(e.m_prefab);   // stone break, sparks, the works
+                    if (e != null && e.m_prefab != null) impacts.Add(e.m_prefab);   // stone break, sparks, the works
                 foreach (var e in c.m_projectile.m_hitWaterEffects.m_effectPrefabs)
                     if (e != null && e.m_prefab != null) s_waterBoom.Add(e.m_prefab);
                 break;
@@ -95,11 +95,11 @@ namespace Selnovia
                                          "sfx_bomb_explode", "vfx_bomb_explode", "fx_catapult_hit", "sfx_ballista_hit", "vfx_explosion" })
             {
                 GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(n) : null;
-                if (g != null) l.Add(g);
+                if (g != null) impacts.Add(g);
             }
-            s_boom = l.ToArray();
+            s_boom = impacts.ToArray();
             Plugin.Log.LogInfo("ship guns: firing effect " + (s_shoot != null ? "found" : "missing")
-                + ", impact effects: " + string.Join(", ", l.ConvertAll(g => g.name)));
+                + ", impact effects: " + string.Join(", ", impacts.ConvertAll(g => g.name)));
         }
 
         internal static float BoltGravity()
@@ -341,18 +341,18 @@ namespace Selnovia
             var ring = new GameObject("ring");
             ring.transform.position = at + Vector3.up * 0.1f;
             ring.transform.SetParent(go.transform, true);
-            var psr = Burst1(ring, mat, 1, 0.5f, 0.5f, 0f, 0f, 1f, 1f,
+            var ringPs = Burst1(ring, mat, 1, 0.5f, 0.5f, 0f, 0f, 1f, 1f,
                 water ? new Color(0.9f, 0.95f, 1f, 0.6f) : new Color(0.7f, 0.62f, 0.5f, 0.6f),
                 water ? new Color(0.9f, 0.95f, 1f, 0.6f) : new Color(0.7f, 0.62f, 0.5f, 0.6f), 0f, 0f);
-            var ringShape = psr.shape; ringShape.enabled = false;
-            var ringSz = psr.sizeOverLifetime;
+            var ringShape = ringPs.shape; ringShape.enabled = false;
+            var ringSz = ringPs.sizeOverLifetime;
             ringSz.enabled = true;
             ringSz.size = new ParticleSystem.MinMaxCurve(14f, new AnimationCurve(new Keyframe(0f, 0.1f), new Keyframe(1f, 1f)));
-            var ringCol = psr.colorOverLifetime;
+            var ringCol = ringPs.colorOverLifetime;
             ringCol.enabled = true;
             ringCol.color = Fade();
             ring.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.HorizontalBillboard;
-            psr.Play();
+            ringPs.Play();
 
             UnityEngine.Object.Destroy(go, 3f);
         }

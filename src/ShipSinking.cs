@@ -172,7 +172,7 @@ public static class ShipSinking
         int key = EnemyShips.IsEnemy(ship) ? EnemyShips.Key(ship) : 0;
         Vector3 start = ship.transform.position;
         Quaternion rot0 = ship.transform.rotation;
-        float roll = Random.Range(-1f, 1f) < 0f ? -1f : 1f;
+        float rollSign = Random.Range(-1f, 1f) < 0f ? -1f : 1f;
         float t = 0f;
         float nextFx = 0f;
         while (t < 8f && ship != null)
@@ -180,10 +180,10 @@ public static class ShipSinking
             t += Time.deltaTime;
             float f = t / 8f;
             float pitch = Mathf.SmoothStep(0f, 28f, Mathf.Clamp01(f * 1.6f));
-            float rl = Mathf.SmoothStep(0f, 14f, Mathf.Clamp01(f * 1.2f)) * roll;
+            float rollAngle = Mathf.SmoothStep(0f, 14f, Mathf.Clamp01(f * 1.2f)) * rollSign;
             float down = f * f * 9f;
             Vector3 pos = start + Vector3.down * down;
-            Quaternion rot = rot0 * Quaternion.Euler(pitch, 0f, rl);
+            Quaternion rot = rot0 * Quaternion.Euler(pitch, 0f, rollAngle);
             if (body != null)
             {
                 body.MovePosition(pos);
