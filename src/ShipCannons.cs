@@ -305,8 +305,8 @@ namespace Selnovia
         void AimAt(Vector3 worldDir)
         {
             Vector3 local = transform.InverseTransformDirection(worldDir);
-            float yaw = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -60f, 60f);
-            float pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg, -30f, 30f);
+            float yaw = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -ShipGuns.ArcYaw, ShipGuns.ArcYaw);
+            float pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg, -ShipGuns.ArcPitch, ShipGuns.ArcPitch);
             // elevation a little slower than the swing
             m_yaw = Mathf.MoveTowardsAngle(m_yaw, yaw, 140f * Time.deltaTime);
             m_pitch = Mathf.MoveTowardsAngle(m_pitch, pitch, 90f * Time.deltaTime);
@@ -318,8 +318,8 @@ namespace Selnovia
         {
             Vector3 local = transform.InverseTransformDirection(worldDir.normalized);
             if (local.z <= 0f) return false;     // behind its own mount
-            if (Mathf.Abs(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg) > 60f) return false;
-            return Mathf.Abs(Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg) <= 30f;
+            if (Mathf.Abs(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg) > ShipGuns.ArcYaw) return false;
+            return Mathf.Abs(Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg) <= ShipGuns.ArcPitch;
         }
 
         // the tip of the barrel, where its bolt comes from
@@ -335,7 +335,7 @@ namespace Selnovia
                 m_nextShot = Time.time + 1f;   // not every update
                 return false;
             }
-            m_nextShot = Time.time + 2.5f;
+            m_nextShot = Time.time + ShipGuns.Cooldown;
             int tier = Deck.Enemy ? ShipBolts.ForWaters(transform.position) : ShipBolts.Best(Deck.m_ship);
             ShipGuns.Fire(Muzzle, Pivot.forward, shooter, Deck.m_ship, tier);
             if (!Deck.Enemy) // the bolt comes out of the ship's storage, taken by the ship's owner
@@ -375,7 +375,7 @@ namespace Selnovia
                 bool otherShips = mode == ModeShips || mode == ModeBoth;
                 bool monsters = mode == ModeMonsters || mode == ModeBoth;
                 float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-                float best = 110f;
+                float best = ShipGuns.Range;
                 if (otherShips)
                 {
                     foreach (Ship s in UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
@@ -390,7 +390,7 @@ namespace Selnovia
                 }
                 if (m_targetShip == null && (monsters || enemyGun))
                 {
-                    best = 110f;
+                    best = ShipGuns.Range;
                     foreach (Character c in Character.GetAllCharacters())
                     {
                         bool wanted = enemyGun
