@@ -430,11 +430,10 @@ namespace Selnovia
             float speed = bolt != null ? Mathf.Max(10f, bolt.m_shared.m_attack.m_projectileVel) : 60f;
             Vector3 want = m_target != null ? m_target.GetCenterPoint() : m_targetShip.m_body.worldCenterOfMass + Vector3.up * 0.4f;
             Vector3 wantV = m_target != null ? m_target.GetVelocity() : m_targetShip.m_body.linearVelocity;
-            UnityEngine.Object targetObj = m_target as UnityEngine.Object;
+            UnityEngine.Object targetObj = m_target;
             if (targetObj == null) targetObj = m_targetShip;
-            UnityEngine.Object mine = targetObj;
             wantV.y = 0f;
-            if (mine != m_smoothFor) { m_smoothFor = mine; m_smoothVel = wantV; m_smoothY = want.y; m_smoothAim = Vector3.zero; }
+            if (targetObj != m_smoothFor) { m_smoothFor = targetObj; m_smoothVel = wantV; m_smoothY = want.y; m_smoothAim = Vector3.zero; }
             float dt = Time.deltaTime;
             m_smoothVel = Vector3.Lerp(m_smoothVel, wantV, Mathf.Clamp01(2.5f * dt));      // ease the prediction
             m_smoothY = Mathf.Lerp(m_smoothY, want.y, Mathf.Clamp01((m_target != null ? 6f : 1.5f) * dt));

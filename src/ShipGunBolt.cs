@@ -361,8 +361,7 @@ namespace Selnovia
         internal static void Bubbles(Vector3 at)
         {
             Fx();
-            float water = ZoneSystem.instance.m_waterLevel;
-            at.y = water;   // the splash sits on the surface
+            at.y = ZoneSystem.instance.m_waterLevel;   // the splash sits on the surface
             foreach (GameObject g in s_waterBoom)
                 if (g != null && UnityEngine.Random.value < 0.5f)
                     UnityEngine.Object.Instantiate(g, at, Quaternion.identity);  // splash sound and puffs
