@@ -116,13 +116,13 @@ public static class ShrineColors
             }
         }
         // the dais rune: a lighter tint of the colour
-        foreach (Transform c2 in shrine.transform)
+        foreach (Transform child in shrine.transform)
         {
-            if (c2.name != "cb_dais_rune")
+            if (child.name != "cb_dais_rune")
             {
                 continue;
             }
-            MeshRenderer mr = c2.GetComponent<MeshRenderer>();
+            MeshRenderer mr = child.GetComponent<MeshRenderer>();
             Material src = mr != null ? mr.sharedMaterial : null;
             if (src == null)
             {

@@ -76,9 +76,9 @@ namespace Selnovia
             var core = coreGo.AddComponent<LineRenderer>();
             core.material = s_line; core.useWorldSpace = true; core.positionCount = 2;
             core.widthCurve = new AnimationCurve(new Keyframe(0f, 0.4f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0.6f));
-            var cc = col; cc.a = 0f;
-            var ce = col; ce.a = 0.22f;
-            core.startColor = cc; core.endColor = ce;
+            var coreStart = col; coreStart.a = 0f;
+            var coreEnd = col; coreEnd.a = 0.22f;
+            core.startColor = coreStart; core.endColor = coreEnd;
             stream.Core = core;
             return stream;
         }

@@ -110,13 +110,13 @@ namespace Selnovia
             {
                 var c = px[i];
                 Color.RGBToHSV(c, out float h, out float s, out float v);
-                bool blueStone = !isGlowMap && h > 0.09f && h < 0.18f && s > 0.55f && v > 0.85f;
+                bool goldHighlight = !isGlowMap && h > 0.09f && h < 0.18f && s > 0.55f && v > 0.85f;
                 if (isGlowMap)
                 {
                     if (v > 0.05f)
                         c = Color.HSVToRGB(GlowHue, Mathf.Max(s, 0.7f), v);
                 }
-                else if (blueStone)
+                else if (goldHighlight)
                 {
                     // Bright, saturated gold highlights take the glow's hue.
                     c = Color.HSVToRGB(GlowHue, 0.75f, v * 0.9f);
@@ -236,9 +236,9 @@ namespace Selnovia
                 var rune = Runes[i];
                 if (rune == null) continue;
                 float pulse = 0.5f + 0.5f * Mathf.Sin(m_t * 1.6f + i * 0.8f);
-                var white = Color.Lerp(Color, Color.Lerp(Color, Color.white, 0.6f), Activity * 0.6f);
-                white.a = Mathf.Lerp(0.25f, 0.55f, pulse) + 0.4f * Activity;
-                rune.color = white;
+                var tint = Color.Lerp(Color, Color.Lerp(Color, Color.white, 0.6f), Activity * 0.6f);
+                tint.a = Mathf.Lerp(0.25f, 0.55f, pulse) + 0.4f * Activity;
+                rune.color = tint;
                 var p = rune.transform.localPosition;
                 rune.transform.localPosition = new Vector3(p.x, Mathf.Sin(m_t * 1.2f + i) * 0.06f, p.z);
             }

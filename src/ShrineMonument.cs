@@ -21,7 +21,7 @@ namespace Selnovia
         const float StepR     = 1.8f;   // upper step radius
         const int   Segments  = 40;     // segments round the circle
 
-        static int s_stairLogged, s_wardLogged, s_logged;
+        static int s_stairLogged, s_wardLogged, s_brazierLogged;
 
         public const float DemistRadius = 18f;
 
@@ -42,16 +42,16 @@ namespace Selnovia
             }
             Dais(shrine.transform, stone);
             if (stone != null) Sides(shrine.transform, stone);
-            int n = 0;
+            int braziers = 0;
             for (int i = 0; i < 4; i++)
             {
                 float ang = (45f + 90f * i) * Mathf.Deg2Rad;
                 var torchDir = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 // A brazier on each diagonal of the dais, with its offerings beside it.
-                if (Brazier(shrine.transform, torchDir * 2.3f + Vector3.up * DaisTop)) n++;
+                if (Brazier(shrine.transform, torchDir * 2.3f + Vector3.up * DaisTop)) braziers++;
                 Offerings(shrine.transform, torchDir, i);
             }
-            Plugin.Log.LogInfo($"Town Shrine monument: dais, {n} braziers" + (stone != null ? ", clean gold-glyph stone" : ""));
+            Plugin.Log.LogInfo($"Town Shrine monument: dais, {braziers} braziers" + (stone != null ? ", clean gold-glyph stone" : ""));
         }
 
         // The glyph mesh's origin is not its bottom, so the stone is placed by where its own
@@ -71,13 +71,13 @@ namespace Selnovia
                         foot = Mathf.Min(foot, shrine.InverseTransformPoint(f.transform.TransformPoint(c)).y);
                     continue;
                 }
-                var vv = m.vertices;
-                var nn = m.normals;
-                for (int i = 0; i < vv.Length; i++)
+                var verts = m.vertices;
+                var normals = m.normals;
+                for (int i = 0; i < verts.Length; i++)
                 {
-                    var p = shrine.InverseTransformPoint(f.transform.TransformPoint(vv[i]));
+                    var p = shrine.InverseTransformPoint(f.transform.TransformPoint(verts[i]));
                     foot = Mathf.Min(foot, p.y);
-                    if (nn.Length > i && shrine.InverseTransformDirection(f.transform.TransformDirection(nn[i])).y < -0.5f)
+                    if (normals.Length > i && shrine.InverseTransformDirection(f.transform.TransformDirection(normals[i])).y < -0.5f)
                         broad = Mathf.Max(broad, p.y);
                 }
             }
@@ -135,22 +135,22 @@ namespace Selnovia
                     continue;
                 }
                 var v = m.vertices;
-                var n = m.normals;
+                var normals = m.normals;
                 var uv = m.uv;
                 var tris = m.triangles;
-                var b = m.bounds;
-                bool thinAlongZ = b.size.x < b.size.z;
+                var bounds = m.bounds;
+                bool thinAlongZ = bounds.size.x < bounds.size.z;
                 var axis = thinAlongZ ? Vector3.right : Vector3.forward;
                 // UV area per facing: the front is whichever face carries more of the texture.
                 float areaPlus = 0f, areaMinus = 0f;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
                     var fn = Vector3.Cross(v[tris[i + 1]] - v[tris[i]], v[tris[i + 2]] - v[tris[i]]);
-                    var fs = Vector3.Dot(fn.normalized, axis);
-                    if (Mathf.Abs(fs) < 0.7f || uv.Length == 0) continue; // skip the rim
+                    var facing = Vector3.Dot(fn.normalized, axis);
+                    if (Mathf.Abs(facing) < 0.7f || uv.Length == 0) continue; // skip the rim
                     float a = Mathf.Abs((uv[tris[i + 1]].x - uv[tris[i]].x) * (uv[tris[i + 2]].y - uv[tris[i]].y)
                                       - (uv[tris[i + 2]].x - uv[tris[i]].x) * (uv[tris[i + 1]].y - uv[tris[i]].y));
-                    if (fs > 0) areaPlus += a; else areaMinus += a;
+                    if (facing > 0) areaPlus += a; else areaMinus += a;
                 }
                 float front = areaPlus >= areaMinus ? 1f : -1f;
                 if (stone.parent != null)
@@ -160,53 +160,53 @@ namespace Selnovia
                     if (side.sqrMagnitude > 0.01f) s_front = Mathf.Abs(side.x) > Mathf.Abs(side.z) ? new Vector3(Mathf.Sign(side.x), 0, 0) : new Vector3(0, 0, Mathf.Sign(side.z));
                 }
                 // Average depth of the front and back faces, the fallback thickness.
-                float topA = 0f, sideA = 0f, minSide = float.MaxValue;
-                int topN = 0, sideN = 0;
+                float frontSum = 0f, backSum = 0f, minBack = float.MaxValue;
+                int frontN = 0, backN = 0;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
                     var v0 = v[tris[i]]; var v1 = v[tris[i + 1]]; var v2 = v[tris[i + 2]];
                     var tri = Vector3.Cross(v1 - v0, v2 - v0);
                     var s = Vector3.Dot(tri.normalized, axis) * front;
                     var d = Vector3.Dot((v0 + v1 + v2) / 3f, axis) * front;
-                    if (s > 0.7f) { topA += d; topN++; }
-                    else if (s < -0.4f) { sideA += d; sideN++; for (int j = 0; j < 3; j++) minSide = Mathf.Min(minSide, Vector3.Dot(v[tris[i + j]], axis) * front); }
+                    if (s > 0.7f) { frontSum += d; frontN++; }
+                    else if (s < -0.4f) { backSum += d; backN++; for (int j = 0; j < 3; j++) minBack = Mathf.Min(minBack, Vector3.Dot(v[tris[i + j]], axis) * front); }
                 }
                 // Least-squares plane of the front face (depth against height).
-                double sw = 0, sz = 0, szz = 0, szy = 0; int cn = 0;
+                double sumY = 0, sumU = 0, sumYY = 0, sumYU = 0; int count = 0;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
                     var tri = Vector3.Cross(v[tris[i + 1]] - v[tris[i]], v[tris[i + 2]] - v[tris[i]]);
                     if (Vector3.Dot(tri.normalized, axis) * front <= 0.7f) continue;
                     for (int j = 0; j < 3; j++)
                     {
-                        var P = v[tris[i + j]];
-                        double y = P.y, u = Vector3.Dot(P, axis) * front;
-                        sw += y; sz += u; szz += y * y; szy += y * u; cn++;
+                        var vert = v[tris[i + j]];
+                        double y = vert.y, u = Vector3.Dot(vert, axis) * front;
+                        sumY += y; sumU += u; sumYY += y * y; sumYU += y * u; count++;
                     }
                 }
-                double den = cn * szz - sw * sw;
-                float slope = cn > 1 && System.Math.Abs(den) > 1e-9 ? (float)((cn * szy - sw * sz) / den) : 0f;
-                float icept = cn > 0 ? (float)((sz - slope * sw) / cn) : 0f;
+                double den = count * sumYY - sumY * sumY;
+                float slope = count > 1 && System.Math.Abs(den) > 1e-9 ? (float)((count * sumYU - sumY * sumU) / den) : 0f;
+                float intercept = count > 0 ? (float)((sumU - slope * sumY) / count) : 0f;
                 // Thickness: how far the back faces lie behind that plane.
-                float topEdge = 0f;
+                float backDepth = 0f;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
                     var tri = Vector3.Cross(v[tris[i + 1]] - v[tris[i]], v[tris[i + 2]] - v[tris[i]]);
                     if (Vector3.Dot(tri.normalized, axis) * front >= -0.4f) continue;
                     for (int j = 0; j < 3; j++)
                     {
-                        var P = v[tris[i + j]];
-                        topEdge = Mathf.Max(topEdge, icept + slope * P.y - Vector3.Dot(P, axis) * front);
+                        var vert = v[tris[i + j]];
+                        backDepth = Mathf.Max(backDepth, intercept + slope * vert.y - Vector3.Dot(vert, axis) * front);
                     }
                 }
-                float thick2 = topEdge > 0f ? topEdge : topN > 0 && sideN > 0 ? topA / topN - sideA / sideN : (thinAlongZ ? b.size.x : b.size.z);
-                var bv = new List<Vector3>();
-                var bn = new List<Vector3>();
-                var bt = new List<Vector2>();
+                float thick = backDepth > 0f ? backDepth : frontN > 0 && backN > 0 ? frontSum / frontN - backSum / backN : (thinAlongZ ? bounds.size.x : bounds.size.z);
+                var backVerts = new List<Vector3>();
+                var backNormals = new List<Vector3>();
+                var backUvs = new List<Vector2>();
                 var newTris = new List<int>();
-                var banks = new Dictionary<int, int>();
-                var skipBank = new HashSet<int>();
-                float maxPush2 = (thinAlongZ ? b.size.x : b.size.z) * 0.04f;
+                var backOf = new Dictionary<int, int>();
+                var noSurface = new HashSet<int>();
+                float maxPush = (thinAlongZ ? bounds.size.x : bounds.size.z) * 0.04f;
                 for (int i = 0; i < tris.Length; i += 3)
                 {
                     var fn = Vector3.Cross(v[tris[i + 1]] - v[tris[i]], v[tris[i + 2]] - v[tris[i]]);
@@ -214,22 +214,22 @@ namespace Selnovia
                     for (int k = 2; k >= 0; k--)
                     {
                         int vi = tris[i + k];
-                        if (banks.TryGetValue(vi, out int bv2)) { newTris.Add(bv2); continue; }
-                        bool rayHit = BackHit(v[vi], -axis * front, v, tris, axis * front, out var surf2);
-                        var rayOk = rayHit && Vector3.Distance(surf2, v[vi]) < thick2 * 1.6f + 0.05f;
+                        if (backOf.TryGetValue(vi, out int mapped)) { newTris.Add(mapped); continue; }
+                        bool rayHit = BackHit(v[vi], -axis * front, v, tris, axis * front, out var surf);
+                        var rayOk = rayHit && Vector3.Distance(surf, v[vi]) < thick * 1.6f + 0.05f;
                         // A hit further than the stone is thick grazed something else: then
                         // the full thickness is used instead.
-                        var pos = rayOk ? surf2 - axis * front * maxPush2 // just behind the back surface
-                                        : v[vi] - axis * front * (thick2 + maxPush2);
-                        int j2 = bv.Count;
-                        banks[vi] = j2;
-                        if (!rayOk) skipBank.Add(j2);
-                        bv.Add(pos);
+                        var pos = rayOk ? surf - axis * front * maxPush // just behind the back surface
+                                        : v[vi] - axis * front * (thick + maxPush);
+                        int index = backVerts.Count;
+                        backOf[vi] = index;
+                        if (!rayOk) noSurface.Add(index);
+                        backVerts.Add(pos);
                         // The front normal mirrored to the back.
-                        var nn = n.Length > vi ? n[vi] : axis * front;
-                        bn.Add(nn - 2f * Vector3.Dot(nn, axis) * axis);
-                        bt.Add(uv.Length > vi ? uv[vi] : Vector2.zero);
-                        newTris.Add(j2);
+                        var normal = normals.Length > vi ? normals[vi] : axis * front;
+                        backNormals.Add(normal - 2f * Vector3.Dot(normal, axis) * axis);
+                        backUvs.Add(uv.Length > vi ? uv[vi] : Vector2.zero);
+                        newTris.Add(index);
                     }
                 }
                 // Drop any back triangle with a vertex that found no surface behind it.
@@ -237,7 +237,7 @@ namespace Selnovia
                 var keepTris = new List<int>(newTris.Count);
                 for (int i = 0; i < newTris.Count; i += 3)
                 {
-                    if (skipBank.Contains(newTris[i]) || skipBank.Contains(newTris[i + 1]) || skipBank.Contains(newTris[i + 2]))
+                    if (noSurface.Contains(newTris[i]) || noSurface.Contains(newTris[i + 1]) || noSurface.Contains(newTris[i + 2]))
                     { cut++; continue; }
                     keepTris.Add(newTris[i]); keepTris.Add(newTris[i + 1]); keepTris.Add(newTris[i + 2]);
                 }
@@ -246,19 +246,19 @@ namespace Selnovia
                 if (newTris.Count == 0) { Plugin.Log.LogWarning("Town Shrine: found no front face to copy to the back"); continue; }
 
                 var back = new Mesh { name = m.name + "_cb_back" };
-                if (bv.Count > 65000) back.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                if (backVerts.Count > 65000) back.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 Vector3 mid = Vector3.zero;
-                foreach (var p in bv) mid += p;
-                mid /= Mathf.Max(1, bv.Count);
-                for (int i = 0; i < bv.Count; i++)
+                foreach (var p in backVerts) mid += p;
+                mid /= Mathf.Max(1, backVerts.Count);
+                for (int i = 0; i < backVerts.Count; i++)
                 {
-                    var rel = bv[i] - mid;
+                    var rel = backVerts[i] - mid;
                     var inPlane = rel - Vector3.Dot(rel, axis) * axis;
-                    bv[i] -= inPlane * 0.05f; // 5% toward the middle
+                    backVerts[i] -= inPlane * 0.05f; // 5% toward the middle
                 }
-                back.SetVertices(bv);
-                back.SetNormals(bn);
-                back.SetUVs(0, bt);
+                back.SetVertices(backVerts);
+                back.SetNormals(backNormals);
+                back.SetUVs(0, backUvs);
                 back.SetTriangles(newTris, 0);
                 back.RecalculateBounds();
                 back.RecalculateTangents();
@@ -268,7 +268,7 @@ namespace Selnovia
                 go.AddComponent<MeshFilter>().sharedMesh = back;
                 go.AddComponent<MeshRenderer>().sharedMaterials =
                     f.GetComponent<MeshRenderer>().sharedMaterials;
-                Plugin.Log.LogInfo($"Town Shrine: glyph copied to the back ({newTris.Count / 3} triangles, thin axis {(thinAlongZ ? "x" : "z")}, front {(front > 0 ? "+" : "-")}, {thick2:0.00} thick)");
+                Plugin.Log.LogInfo($"Town Shrine: glyph copied to the back ({newTris.Count / 3} triangles, thin axis {(thinAlongZ ? "x" : "z")}, front {(front > 0 ? "+" : "-")}, {thick:0.00} thick)");
             }
         }
 
@@ -552,22 +552,22 @@ namespace Selnovia
                 x0 %= cells; y0 %= cells;
                 return Mathf.Lerp(Mathf.Lerp(t[x0, y0], t[x1, y0], tx), Mathf.Lerp(t[x0, y1], t[x1, y1], tx), ty);
             }
-            var rng2 = new System.Random(4242);
+            var rng = new System.Random(4242);
             float[,] Lattice(int cells)
             {
                 var lat = new float[cells, cells];
                 for (int y = 0; y < cells; y++)
                     for (int x = 0; x < cells; x++)
-                        lat[x, y] = (float)rng2.NextDouble();
+                        lat[x, y] = (float)rng.NextDouble();
                 return lat;
             }
-            var base_ = Lattice(4); var mid = Lattice(8); var fine = Lattice(16);
+            var coarse = Lattice(4); var mid = Lattice(8); var fine = Lattice(16);
             for (int y = 0; y < 64; y++)
                 for (int x = 0; x < 64; x++)
                 {
                     float u = (x + 0.5f) / 64f, v = (y + 0.5f) / 64f;
-                    var value = Sample(base_, 4, u, v) * 0.55f + Sample(mid, 8, u, v) * 0.3f + Sample(fine, 16, u, v) * 0.15f;
-                    float jitter = ((float)rng2.NextDouble() - 0.5f) * 0.08f; // de-bands the steps
+                    var value = Sample(coarse, 4, u, v) * 0.55f + Sample(mid, 8, u, v) * 0.3f + Sample(fine, 16, u, v) * 0.15f;
+                    float jitter = ((float)rng.NextDouble() - 0.5f) * 0.08f; // de-bands the steps
                     float s = Mathf.Clamp01((value - 0.3f) / 0.45f + jitter);
                     s = Mathf.Round(s * 4f) / 4f; // five shades
                     px[y * 64 + x] = s < 0.5f ? Color.Lerp(dark, tone, s * 2f) : Color.Lerp(tone, bright, (s - 0.5f) * 2f);
@@ -870,12 +870,12 @@ namespace Selnovia
                 // Leave the two stair sides free.
                 if (Mathf.Abs(Mathf.DeltaAngle(ang, frontAng)) < 25f || Mathf.Abs(Mathf.DeltaAngle(ang, frontAng)) > 155f) continue;
                 var dir = new Vector3(Mathf.Cos(ang * Mathf.Deg2Rad), 0f, Mathf.Sin(ang * Mathf.Deg2Rad));
-                float ruinR = DaisR + 0.12f * Mathf.InverseLerp(0.43f, -0.65f, 0.27f) + 0.015f; // just proud of the flared wall
+                float runeR = DaisR + 0.12f * Mathf.InverseLerp(0.43f, -0.65f, 0.27f) + 0.015f; // just proud of the flared wall
                 var rune = GameObject.CreatePrimitive(PrimitiveType.Quad);
                 UnityEngine.Object.DestroyImmediate(rune.GetComponent<Collider>());
                 rune.name = "cb_dais_rune";
                 rune.transform.SetParent(parent, false);
-                rune.transform.localPosition = dir * ruinR + Vector3.up * 0.27f;
+                rune.transform.localPosition = dir * runeR + Vector3.up * 0.27f;
                 rune.transform.localRotation = Quaternion.LookRotation(-dir, Vector3.up);
                 rune.transform.localScale = Vector3.one * 0.3f;
                 var rr = rune.GetComponent<MeshRenderer>();
@@ -888,7 +888,7 @@ namespace Selnovia
         static Texture2D RuneTex(int variant)
         {
             const int sz = 48;
-            var t = new Texture2D(sz, sz, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp };
+            var tex = new Texture2D(sz, sz, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp };
             var segs = new List<(Vector2 a, Vector2 b)> { (new Vector2(0.5f, 0.1f), new Vector2(0.5f, 0.9f)) };
             switch (variant)
             {
@@ -910,10 +910,10 @@ namespace Selnovia
                     }
                     float alpha = Mathf.Clamp01(1f - (dist - 0.035f) / 0.02f);  // anti-aliased stroke
                     float glow = Mathf.Clamp01(1f - dist / 0.14f) * 0.35f;      // soft bloom around the stroke
-                    t.SetPixel(x, y, new Color(1, 1, 1, Mathf.Max(alpha, glow)));
+                    tex.SetPixel(x, y, new Color(1, 1, 1, Mathf.Max(alpha, glow)));
                 }
-            t.Apply(true);
-            return t;
+            tex.Apply(true);
+            return tex;
         }
 
         // Up to twelve stones of varied size scattered in a belt outside the dais, clear of
@@ -928,7 +928,7 @@ namespace Selnovia
                 Plugin.Log.LogWarning("Town Shrine: no stone mesh for rubble");
                 return;
             }
-            float mSize = Mathf.Max(0.01f, srcMesh.sharedMesh.bounds.size.magnitude);
+            float meshSize = Mathf.Max(0.01f, srcMesh.sharedMesh.bounds.size.magnitude);
             var rng = new System.Random(7177);
             float frontAng = Mathf.Atan2(front.z, front.x) * Mathf.Rad2Deg;
             int placed = 0;
@@ -946,7 +946,7 @@ namespace Selnovia
                                                               (float)rng.NextDouble() * 40f - 20f);
                 // One in every four may be a larger stone.
                 float target = 0.18f + (float)rng.NextDouble() * (placed % 4 == 0 ? 0.45f : 0.2f);
-                float mul = target / mSize;
+                float mul = target / meshSize;
                 go.transform.localScale = new Vector3(mul * (0.8f + (float)rng.NextDouble() * 0.5f),
                                                       mul * (0.6f + (float)rng.NextDouble() * 0.3f),
                                                       mul);
@@ -1227,7 +1227,7 @@ namespace Selnovia
             }
             go.transform.localScale = Vector3.one * 1.25f;
             if (any) go.transform.localPosition = at - Vector3.up * (box.min.y * 1.25f);
-            if (s_logged++ == 0)
+            if (s_brazierLogged++ == 0)
                 Plugin.Log.LogInfo(string.Format("Town Shrine braziers: {0} meshes and flames {1}from {2}, {3:0.0} m tall", meshes, flames, src.name, box.size.y * 1.25f));
             return meshes > 0;
         }
@@ -1287,7 +1287,7 @@ namespace Selnovia
 
         // Offerings round a brazier: two lit candles, a skull or coins with gems, and a core
         // of a tier picked by the brazier's index.
-        static void Offerings(Transform shrine, Vector3 torchDir, int i)
+        static void Offerings(Transform shrine, Vector3 torchDir, int brazier)
         {
             float ang = Mathf.Atan2(torchDir.z, torchDir.x) * Mathf.Rad2Deg;
             float Toward(float target) => Mathf.Sign(Mathf.DeltaAngle(ang, target));
@@ -1298,7 +1298,7 @@ namespace Selnovia
             if (Model(shrine, "Candle_resin", ms(ang + 8f), 0.9f, 0f, true)) placed++;
             if (Model(shrine, "Candle_resin", ms(ang - 8f), 0.9f, 0f, true)) placed++;
             float beside = ang + Toward(northSouth) * 22f;
-            if (i % 2 == 0)
+            if (brazier % 2 == 0)
             {
                 if (Model(shrine, "TrophySkeleton", ms(beside), 1.1f, face + 180f, false,
                           Quaternion.Euler(18f, 0f, 0f) * Quaternion.Euler(-90f, 0f, 0f), 0.09f)) placed++;
@@ -1311,14 +1311,14 @@ namespace Selnovia
                 if (Model(shrine, "Ruby", ms(beside + k * 12f, 2.3f + 0.12f), 0.9f, face - 30f, false)) placed++;
             }
             var tierIndex = new[] { 0, 2, 4, 5 };
-            var tier = CoreTiers.All[Mathf.Min(tierIndex[i % 4], CoreTiers.All.Count - 1)];
-            if (Model(shrine, tier.Prefab, ms(ang + Toward(eastWest) * 20f), 1f, face + 25f * i, false))
+            var tier = CoreTiers.All[Mathf.Min(tierIndex[brazier % 4], CoreTiers.All.Count - 1)];
+            if (Model(shrine, tier.Prefab, ms(ang + Toward(eastWest) * 20f), 1f, face + 25f * brazier, false))
             {
                 placed++;
                 CoreSkin.Apply(shrine.GetChild(shrine.childCount - 1).gameObject, tier.Skin);
             }
             if (s_offerLogged++ < 4)
-                Plugin.Log.LogInfo($"Town Shrine offerings at torch {i}: {placed} pieces");
+                Plugin.Log.LogInfo($"Town Shrine offerings at torch {brazier}: {placed} pieces");
         }
 
         // A copy of a game prefab's visible meshes (first LOD only) resting on the dais top;

@@ -55,7 +55,7 @@ namespace Selnovia
 
             // Threads only for those still within reach and not away on a trip.
             float r = Plugin.TownRadius.Value + 15f;
-            var far = new List<Character>();
+            var inReach = new List<Character>();
             if (inGui || atHeart)
             {
                 foreach (var c in workers)
@@ -63,13 +63,13 @@ namespace Selnovia
                     if (c == null || c.IsDead()) continue;
                     if (c.m_nview == null || !c.m_nview.IsValid() || c.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound)) continue;
                     var off = c.transform.position - m_shrine.position; off.y = 0;
-                    if (off.magnitude <= r + ShrineTiers.ReachBonus(c)) far.Add(c);
+                    if (off.magnitude <= r + ShrineTiers.ReachBonus(c)) inReach.Add(c);
                 }
             }
 
             if (s_mat == null) s_mat = new Material(Shader.Find("Sprites/Default")) { name = "cb_thread" };
 
-            while (m_lines.Count < far.Count)
+            while (m_lines.Count < inReach.Count)
             {
                 var go = new GameObject("cb_town_thread");
                 go.transform.SetParent(m_shrine, false);
@@ -85,14 +85,14 @@ namespace Selnovia
             }
 
             var collar = m_shrine.position + Vector3.up * 2.8f;
-            int n = 0;
-            if (m_buf.Length < far.Count * MotesPer) m_buf = new ParticleSystem.Particle[far.Count * MotesPer];
+            int moteCount = 0;
+            if (m_buf.Length < inReach.Count * MotesPer) m_buf = new ParticleSystem.Particle[inReach.Count * MotesPer];
 
             for (int i = 0; i < m_lines.Count; i++)
             {
                 var lr = m_lines[i];
-                if (i >= far.Count) { lr.enabled = false; continue; }
-                var c = far[i];
+                if (i >= inReach.Count) { lr.enabled = false; continue; }
+                var c = inReach[i];
                 lr.enabled = true;
                 var zdo = c.m_nview.GetZDO();
                 int key = c.GetInstanceID();
@@ -108,8 +108,8 @@ namespace Selnovia
                 float alpha = Mathf.Clamp01(.55f * w * (strained ? .35f + .25f * Mathf.PerlinNoise(Time.time * 6f, i) : 1f) + pulse * .6f);
 
                 var tp = c.GetCenterPoint();
-                float dd = Vector3.Distance(collar, tp);
-                var ctrl = (collar + tp) * .5f + Vector3.down * Mathf.Min(dd * .18f, 4f);
+                float dist = Vector3.Distance(collar, tp);
+                var ctrl = (collar + tp) * .5f + Vector3.down * Mathf.Min(dist * .18f, 4f);
                 for (int k = 0; k < Points; k++)
                 {
                     float u = k / (float)(Points - 1);
@@ -131,7 +131,7 @@ namespace Selnovia
                     float u = 1f - Mathf.Repeat(Time.time * .22f + k / (float)MotesPer + i * .137f, 1f);
                     var p = (1 - u) * (1 - u) * collar + 2 * (1 - u) * u * ctrl + u * u * tp;
                     float fade = Mathf.Clamp01(Mathf.Min(u, 1 - u) * 6f);
-                    m_buf[n++] = new ParticleSystem.Particle
+                    m_buf[moteCount++] = new ParticleSystem.Particle
                     {
                         position = p,
                         startSize = .16f * (.8f + .4f * w) * (1f + pulse),
@@ -141,10 +141,10 @@ namespace Selnovia
                 }
             }
 
-            if (n > 0 || m_motes != null)
+            if (moteCount > 0 || m_motes != null)
             {
                 if (m_motes == null) m_motes = MakeMotes();
-                if (m_motes != null) m_motes.SetParticles(m_buf, n);
+                if (m_motes != null) m_motes.SetParticles(m_buf, moteCount);
             }
         }
 
