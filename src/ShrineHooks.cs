@@ -38,7 +38,7 @@ namespace Selnovia
         private static bool Prefix(InventoryGrid __instance, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
         {
             if (!ShrineSlots.IsOpenShrine(__instance.GetInventory())) return true;   // normal inventory
-            if (pos.x >= 2) { ShrineSlots.Say("The right-hand slot is where the new soul forms."); __result = false; return false; }
+            if (pos.x >= SoulShrine.OutputSlot) { ShrineSlots.Say("The right-hand slot is where the new soul forms."); __result = false; return false; }
             if (item != null && item.m_customData.ContainsKey("cb.prefab")) return true;
             ShrineSlots.Say("Only bound Soul Cores can rest in the shrine."); __result = false; return false;
         }
@@ -55,7 +55,7 @@ namespace Selnovia
             if (SoulShrine.s_placingOffspring || !ShrineSlots.IsOpenShrine(__instance)) return true;
             bool core = item != null && item.m_customData.ContainsKey("cb.prefab");
             bool free = false;
-            for (int x = 0; x < 2; x++)
+            for (int x = 0; x < SoulShrine.OutputSlot; x++)
                 if (__instance.GetItemAt(x, 0) == null) free = true;
             if (core && free) return true;
             ShrineSlots.Say(core ? "Both soul slots are full." : "Only bound Soul Cores can rest in the shrine.");
