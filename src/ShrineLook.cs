@@ -31,7 +31,6 @@ namespace Selnovia
         public static void Restyle(GameObject shrine, Color glow)
         {
             s_glow = glow;
-            Color tint = glow;
             foreach (var r in shrine.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer)
@@ -40,7 +39,7 @@ namespace Selnovia
                     if (ps != null)
                     {
                         var m = ps.main;
-                        m.startColor = new ParticleSystem.MinMaxGradient(tint, Color.Lerp(tint, Color.white, 0.5f));
+                        m.startColor = new ParticleSystem.MinMaxGradient(glow, Color.Lerp(glow, Color.white, 0.5f));
                     }
                     continue;
                 }
@@ -49,7 +48,7 @@ namespace Selnovia
                     if (mats[i] != null) mats[i] = Restyle(mats[i]);
                 r.sharedMaterials = mats;
             }
-            foreach (var l in shrine.GetComponentsInChildren<Light>(true)) l.color = tint;
+            foreach (var l in shrine.GetComponentsInChildren<Light>(true)) l.color = glow;
         }
 
         /// <summary>
@@ -58,7 +57,6 @@ namespace Selnovia
         /// </summary>
         private static Material Restyle(Material m)
         {
-            var glow = s_glow;
             if (s_done.TryGetValue((m, s_glow), out var done)) return done;
             var copy = new Material(m) { name = m.name + "_cb_shrine" };
             string notes = "";
@@ -82,7 +80,7 @@ namespace Selnovia
                 float l = Mathf.Max(e.r, e.g, e.b);
                 if (l > 0.01f)
                 {
-                    copy.SetColor("_EmissionColor", glow * l * 1.2f);
+                    copy.SetColor("_EmissionColor", s_glow * l * 1.2f);
                     notes += " emission-color";
                 }
             }
