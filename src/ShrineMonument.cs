@@ -1295,24 +1295,24 @@ namespace Selnovia
             float northSouth = Mathf.Abs(Mathf.DeltaAngle(ang, 90f)) < Mathf.Abs(Mathf.DeltaAngle(ang, 270f)) ? 90f : 270f;
             float face = 90f - ang;
             int placed = 0;
-            if (Model(shrine, "Candle_resin", ms(ang + 8f), 0.9f, 0f, true)) placed++;
-            if (Model(shrine, "Candle_resin", ms(ang - 8f), 0.9f, 0f, true)) placed++;
+            if (Model(shrine, "Candle_resin", RingPoint(ang + 8f), 0.9f, 0f, true)) placed++;
+            if (Model(shrine, "Candle_resin", RingPoint(ang - 8f), 0.9f, 0f, true)) placed++;
             float beside = ang + Toward(northSouth) * 22f;
             if (brazier % 2 == 0)
             {
-                if (Model(shrine, "TrophySkeleton", ms(beside), 1.1f, face + 180f, false,
+                if (Model(shrine, "TrophySkeleton", RingPoint(beside), 1.1f, face + 180f, false,
                           Quaternion.Euler(18f, 0f, 0f) * Quaternion.Euler(-90f, 0f, 0f), 0.09f)) placed++;
             }
             else
             {
                 float k = Toward(northSouth);
-                if (Model(shrine, "Coins", ms(beside), 1.1f, face, false)) placed++;
-                if (Model(shrine, "Amber", ms(beside - k * 12f, 2.3f - 0.15f), 0.9f, face + 40f, false)) placed++;
-                if (Model(shrine, "Ruby", ms(beside + k * 12f, 2.3f + 0.12f), 0.9f, face - 30f, false)) placed++;
+                if (Model(shrine, "Coins", RingPoint(beside), 1.1f, face, false)) placed++;
+                if (Model(shrine, "Amber", RingPoint(beside - k * 12f, 2.3f - 0.15f), 0.9f, face + 40f, false)) placed++;
+                if (Model(shrine, "Ruby", RingPoint(beside + k * 12f, 2.3f + 0.12f), 0.9f, face - 30f, false)) placed++;
             }
             var tierIndex = new[] { 0, 2, 4, 5 };
             var tier = CoreTiers.All[Mathf.Min(tierIndex[brazier % 4], CoreTiers.All.Count - 1)];
-            if (Model(shrine, tier.Prefab, ms(ang + Toward(eastWest) * 20f), 1f, face + 25f * brazier, false))
+            if (Model(shrine, tier.Prefab, RingPoint(ang + Toward(eastWest) * 20f), 1f, face + 25f * brazier, false))
             {
                 placed++;
                 CoreSkin.Apply(shrine.GetChild(shrine.childCount - 1).gameObject, tier.Skin);
@@ -1457,9 +1457,9 @@ namespace Selnovia
         }
 
         // A point on a circle round the shrine centre at the given angle in degrees.
-        internal static Vector3 ms(float deg, float rad = 2.3f)
+        internal static Vector3 RingPoint(float deg, float radius = 2.3f)
         {
-            return new Vector3(Mathf.Cos(deg * Mathf.Deg2Rad), 0f, Mathf.Sin(deg * Mathf.Deg2Rad)) * rad;
+            return new Vector3(Mathf.Cos(deg * Mathf.Deg2Rad), 0f, Mathf.Sin(deg * Mathf.Deg2Rad)) * radius;
         }
     }
 }
