@@ -30,6 +30,6 @@ namespace Selnovia
         public Color FxColor = Color.white;
 
         // baked meshes
-        public List<GameObject> T, B, R, S, C, Rm, Mush;
+        public List<GameObject> TreePrefabs, BushPrefabs, RockPrefabs, SmallPrefabs, CliffPrefabs, RimPrefabs, Mush;
     }
 }

@@ -20,7 +20,7 @@ namespace Selnovia
                 : isl.Biome == Heightmap.Biome.Mountain ? new string[0]
                 : new[] { "Bush01", "Bush02_en", "Bush01_heath", "RaspberryBush" };
             var source = new List<GameObject>();
-            if (isl.Theme != null) source.AddRange(isl.Theme.Rm);
+            if (isl.Theme != null) source.AddRange(isl.Theme.RimPrefabs);
             else foreach (var p in prefabs) { var bp = ZNetScene.instance.GetPrefab(p); if (bp != null) source.Add(bp); }
             if (source.Count == 0) return 0;
             var rnd = new System.Random(isl.Seed * 3301);
@@ -460,8 +460,8 @@ namespace Selnovia
             }
 
             // the foliage for the rim: the theme's rim list, else its other list, else none
-            var cands = isl.Theme != null && isl.Theme.Rm.Count > 0 ? isl.Theme.Rm
-                : isl.Theme != null && isl.Theme.B.Count > 0 ? isl.Theme.B
+            var cands = isl.Theme != null && isl.Theme.RimPrefabs.Count > 0 ? isl.Theme.RimPrefabs
+                : isl.Theme != null && isl.Theme.BushPrefabs.Count > 0 ? isl.Theme.BushPrefabs
                 : null;
             int hanging = Mathf.RoundToInt(isl.Size / 14f);
             for (int i = 0; i < hanging; i++)

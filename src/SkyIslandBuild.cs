@@ -360,8 +360,8 @@ namespace Selnovia
         static int CliffPlants(Island isl)
         {
             var pool = new List<GameObject>();
-            if (isl.Theme != null && isl.Theme.C.Count > 0)
-                pool.AddRange(isl.Theme.C);
+            if (isl.Theme != null && isl.Theme.CliffPrefabs.Count > 0)
+                pool.AddRange(isl.Theme.CliffPrefabs);
             else if (s_cliffFlora.TryGetValue(isl.Biome, out var names))
                 foreach (var nm in names)
                 {

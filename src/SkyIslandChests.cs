@@ -240,16 +240,16 @@ namespace Selnovia
 
             foreach (SkyBiome biome in s_themes)
             {
-                biome.T = Find(biome.Trees, biome.AllowPieces);
-                biome.B = Find(biome.Bushes, false);
-                biome.R = Find(biome.Rocks, biome.AllowPieces);
-                biome.S = Find(biome.Small, false);
-                biome.C = Find(biome.Cliff, false);
-                biome.Rm = Find(biome.Rim, false);
+                biome.TreePrefabs = Find(biome.Trees, biome.AllowPieces);
+                biome.BushPrefabs = Find(biome.Bushes, false);
+                biome.RockPrefabs = Find(biome.Rocks, biome.AllowPieces);
+                biome.SmallPrefabs = Find(biome.Small, false);
+                biome.CliffPrefabs = Find(biome.Cliff, false);
+                biome.RimPrefabs = Find(biome.Rim, false);
                 biome.Mush = biome.GiantMushrooms > 0f ? Find(new[] { "pickable+mushroom" }, false) : new List<GameObject>();
-                Plugin.Log.LogInfo("sky biome '" + biome.Name + "': trees " + Names(biome.T) + " | bushes " + Names(biome.B) +
-                                   " | rocks " + Names(biome.R) + " | small " + Names(biome.S) + " | cliffs " + Names(biome.C) +
-                                   " | rim " + Names(biome.Rm) + (biome.Mush.Count > 0 ? " | giant mushrooms " + Names(biome.Mush) : ""));
+                Plugin.Log.LogInfo("sky biome '" + biome.Name + "': trees " + Names(biome.TreePrefabs) + " | bushes " + Names(biome.BushPrefabs) +
+                                   " | rocks " + Names(biome.RockPrefabs) + " | small " + Names(biome.SmallPrefabs) + " | cliffs " + Names(biome.CliffPrefabs) +
+                                   " | rim " + Names(biome.RimPrefabs) + (biome.Mush.Count > 0 ? " | giant mushrooms " + Names(biome.Mush) : ""));
             }
         }
 
@@ -407,10 +407,10 @@ namespace Selnovia
             if (theme.Fx == "snow" && !snowy)
                 theme.Fx = "motes";
 
-            theme.T = Pick(r, s_allTrees, 1, 3);
-            theme.B = Pick(r, s_allBushes, 1, 3);
-            theme.R = Pick(r, s_allRocks, 1, 2);
-            theme.S = Pick(r, s_allSmall, 2, 4);
+            theme.TreePrefabs = Pick(r, s_allTrees, 1, 3);
+            theme.BushPrefabs = Pick(r, s_allBushes, 1, 3);
+            theme.RockPrefabs = Pick(r, s_allRocks, 1, 2);
+            theme.SmallPrefabs = Pick(r, s_allSmall, 2, 4);
             theme.Mush = theme.GiantMushrooms > 0f ? Pick(r, s_allMush, 1, 3) : new List<GameObject>();
 
             string style;
@@ -422,14 +422,14 @@ namespace Selnovia
                 theme.GiantMushrooms = 10f + (float)r.NextDouble() * 8f;
                 theme.TreeArea = 900f;
                 theme.SmallArea = 30f;
-                theme.S.AddRange(Pick(r, s_allMush, 1, 3));
+                theme.SmallPrefabs.AddRange(Pick(r, s_allMush, 1, 3));
                 if (theme.Fx == "")
                     theme.Fx = "fireflies";
             }
             else if (roll < 0.42)
             {
                 style = "dense mixed forest";
-                theme.T = Pick(r, s_allTrees, 3, 5);
+                theme.TreePrefabs = Pick(r, s_allTrees, 3, 5);
                 theme.TreeArea = 90f + (float)r.NextDouble() * 60f;
                 theme.BushArea = 110f;
             }
@@ -438,13 +438,13 @@ namespace Selnovia
                 style = "open meadow";
                 theme.TreeArea = 900f + (float)r.NextDouble() * 900f;
                 theme.SmallArea = 28f;
-                theme.S = Pick(r, s_allSmall, 3, 6);
+                theme.SmallPrefabs = Pick(r, s_allSmall, 3, 6);
                 theme.GrassAmount = 1f;
             }
             else if (roll < 0.7)
             {
                 style = "rocky";
-                theme.R = Pick(r, s_allRocks, 2, 4);
+                theme.RockPrefabs = Pick(r, s_allRocks, 2, 4);
                 theme.RockArea = 110f;
                 theme.TreeArea = 700f;
                 theme.GrassAmount *= 0.6f;
@@ -452,7 +452,7 @@ namespace Selnovia
             else if (roll < 0.84)
             {
                 style = "grove and mushrooms";
-                theme.T = Pick(r, s_allTrees, 2, 3);
+                theme.TreePrefabs = Pick(r, s_allTrees, 2, 3);
                 theme.Mush = Pick(r, s_allMush, 1, 3);
                 theme.GiantMushrooms = 4f + (float)r.NextDouble() * 4f;
                 theme.TreeArea = 180f;
@@ -460,20 +460,20 @@ namespace Selnovia
             else
             {
                 style = "mixed";
-                theme.T = Pick(r, s_allTrees, 2, 4);
+                theme.TreePrefabs = Pick(r, s_allTrees, 2, 4);
                 theme.TreeArea = 160f + (float)r.NextDouble() * 300f;
             }
 
-            theme.C = new List<GameObject>(theme.B);
-            theme.C.AddRange(theme.R);
-            theme.Rm = new List<GameObject>(theme.B);
+            theme.CliffPrefabs = new List<GameObject>(theme.BushPrefabs);
+            theme.CliffPrefabs.AddRange(theme.RockPrefabs);
+            theme.RimPrefabs = new List<GameObject>(theme.BushPrefabs);
             theme.Name = theme.Name ?? "";
             Plugin.Log.LogInfo("sky biome style: " + style);
-            theme.C = new List<GameObject>(theme.B);
-            theme.C.AddRange(theme.R);
-            theme.Rm = new List<GameObject>(theme.B);
+            theme.CliffPrefabs = new List<GameObject>(theme.BushPrefabs);
+            theme.CliffPrefabs.AddRange(theme.RockPrefabs);
+            theme.RimPrefabs = new List<GameObject>(theme.BushPrefabs);
             Plugin.Log.LogInfo(string.Format("sky biome rolled '{0}': grass {1}{2}, trees {3} | bushes {4} | rocks {5} | plants {6}{7} | fx {8}",
-                theme.Name, theme.Grass, snowy ? " snowy" : "", Names(theme.T), Names(theme.B), Names(theme.R), Names(theme.S),
+                theme.Name, theme.Grass, snowy ? " snowy" : "", Names(theme.TreePrefabs), Names(theme.BushPrefabs), Names(theme.RockPrefabs), Names(theme.SmallPrefabs),
                 theme.Mush.Count > 0 ? " | giant " + Names(theme.Mush) : "", theme.Fx));
             return theme;
         }

@@ -145,13 +145,13 @@ namespace Selnovia
                 var trnd = new System.Random(isl.Seed * 7919 + 13);
                 float tarea = Mathf.PI * isl.Size * isl.Size * 0.18f * (isl.Admin ? 0.35f : 1f);
                 int tn = 0;
-                tn += ScatterList(isl, trnd, theme.T, true, Mathf.RoundToInt(tarea / theme.TreeArea), 0.1f, 0.75f, 0.85f, 1.2f, tilt: false, maxSize: isl.Size * 0.45f);
+                tn += ScatterList(isl, trnd, theme.TreePrefabs, true, Mathf.RoundToInt(tarea / theme.TreeArea), 0.1f, 0.75f, 0.85f, 1.2f, tilt: false, maxSize: isl.Size * 0.45f);
                 if (theme.GiantMushrooms > 0f)
                     tn += ScatterList(isl, trnd, theme.Mush, true, Mathf.RoundToInt(tarea / 1000f * theme.GiantMushrooms),
                         tMin: 0.05f, tMax: 0.8f, sMin: 6f, sMax: 13f, tilt: false, maxSize: isl.Size * 0.14f);
-                tn += ScatterList(isl, trnd, theme.B, false, Mathf.RoundToInt(tarea / theme.BushArea), 0.1f, 0.85f, 0.85f, 1.2f, tilt: false, maxSize: 4f);
-                tn += ScatterList(isl, trnd, theme.R, false, Mathf.RoundToInt(tarea / theme.RockArea) + 1, 0.15f, 0.9f, theme.AllowPieces ? 1f : 0.8f, theme.AllowPieces ? 1.6f : 1.3f, tilt: theme.AllowPieces, maxSize: isl.Size * 0.12f);
-                tn += ScatterList(isl, trnd, theme.S, false, Mathf.RoundToInt(tarea / theme.SmallArea), 0f, 0.9f, 0.85f, 1.2f, tilt: false, maxSize: 2f);
+                tn += ScatterList(isl, trnd, theme.BushPrefabs, false, Mathf.RoundToInt(tarea / theme.BushArea), 0.1f, 0.85f, 0.85f, 1.2f, tilt: false, maxSize: 4f);
+                tn += ScatterList(isl, trnd, theme.RockPrefabs, false, Mathf.RoundToInt(tarea / theme.RockArea) + 1, 0.15f, 0.9f, theme.AllowPieces ? 1f : 0.8f, theme.AllowPieces ? 1.6f : 1.3f, tilt: theme.AllowPieces, maxSize: isl.Size * 0.12f);
+                tn += ScatterList(isl, trnd, theme.SmallPrefabs, false, Mathf.RoundToInt(tarea / theme.SmallArea), 0f, 0.9f, 0.85f, 1.2f, tilt: false, maxSize: 2f);
                 return tn;
             }
 
