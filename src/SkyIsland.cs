@@ -161,11 +161,11 @@ namespace Selnovia
             foreach (var t in isl.Trees)
                 if ((new Vector2(x, z) - t).sqrMagnitude < Sq(2.4f + 1.6f * N(isl, x * 3f, z * 3f, 0.1f))) return 1;
             // a lower threshold gives more soil patches
-            float th = isl.Biome == Heightmap.Biome.BlackForest ? 0.56f
+            float threshold = isl.Biome == Heightmap.Biome.BlackForest ? 0.56f
                 : isl.Biome == Heightmap.Biome.Plains ? 0.66f : 0.7f;
             // the admin island's core: soil only next to its trees
             if (isl.Admin && dist < 0.55f) return 0;
-            return N(isl, x + 300f, z, 0.06f) > th ? 1 : 0;
+            return N(isl, x + 300f, z, 0.06f) > threshold ? 1 : 0;
         }
         static float Sq(float v) { return v * v; }
 
@@ -216,54 +216,54 @@ namespace Selnovia
             if (s_lookedTerrain) return;
             s_lookedTerrain = true;
             // the terrain's own layers
-            Texture2DArray arr = null;
+            Texture2DArray layers = null;
             var terrain = TerrainMaterial();
             if (terrain != null && terrain.HasProperty("_DiffuseArrayTex"))
-                arr = terrain.GetTexture("_DiffuseArrayTex") as Texture2DArray;
-            if (arr == null)
+                layers = terrain.GetTexture("_DiffuseArrayTex") as Texture2DArray;
+            if (layers == null)
             {
                 Plugin.Log.LogInfo("sky island: no terrain texture array found");
                 return;
             }
             // copy each slice out into a texture of its own
-            float bestD = -1f, bestR = -1f;
-            var brightness = new List<string>();
-            for (int i = 0; i < arr.depth; i++)
+            float bestDirt = -1f, bestRock = -1f;
+            var averages = new List<string>();
+            for (int i = 0; i < layers.depth; i++)
             {
                 Texture2D tex;
                 try
                 {
-                    var t = new Texture2D(arr.width, arr.height, arr.format, arr.mipmapCount > 1) { name = $"cb_terrain_{i}" };
+                    var t = new Texture2D(layers.width, layers.height, layers.format, layers.mipmapCount > 1) { name = $"cb_terrain_{i}" };
                     t.wrapMode = TextureWrapMode.Repeat;
                     tex = t;
-                    for (int m = 0; m < arr.mipmapCount; m++)
-                        Graphics.CopyTexture(arr, i, m, tex, 0, m);
+                    for (int m = 0; m < layers.mipmapCount; m++)
+                        Graphics.CopyTexture(layers, i, m, tex, 0, m);
                 }
                 catch (Exception e) { Plugin.Log.LogInfo($"sky island: terrain slice {i}: {e.Message}"); continue; }
                 var avg = Average(tex);
                 Color.RGBToHSV(avg, out float h, out float s, out float v);
-                brightness.Add($"{i}:{ColorUtility.ToHtmlStringRGB(avg)}");
+                averages.Add($"{i}:{ColorUtility.ToHtmlStringRGB(avg)}");
                 // the soil: brownish (red over green over blue), mid brightness
-                float dScore = avg.r > avg.g && avg.g > avg.b * 0.9f && v > 0.15f && v < 0.6f
+                float dirtScore = avg.r > avg.g && avg.g > avg.b * 0.9f && v > 0.15f && v < 0.6f
                     ? s * (1f - Mathf.Abs(v - 0.35f)) : -1f;
                 // the rock: grey, mid brightness
-                float rScore = s < 0.22f && v > 0.25f && v < 0.75f ? (1f - s) * (1f - Mathf.Abs(v - 0.45f)) : -1f;
-                if (dScore > bestD) { bestD = dScore; s_dirtTex = tex; }
-                if (rScore > bestR) { bestR = rScore; s_rockTex = tex; }
+                float rockScore = s < 0.22f && v > 0.25f && v < 0.75f ? (1f - s) * (1f - Mathf.Abs(v - 0.45f)) : -1f;
+                if (dirtScore > bestDirt) { bestDirt = dirtScore; s_dirtTex = tex; }
+                if (rockScore > bestRock) { bestRock = rockScore; s_rockTex = tex; }
             }
             // slice 3 becomes the soil whenever the array has it
-            if (arr.depth > 3)
+            if (layers.depth > 3)
                 try
                 {
-                    var t = new Texture2D(arr.width, arr.height, arr.format, arr.mipmapCount > 1) { name = "cb_terrain_3" };
+                    var t = new Texture2D(layers.width, layers.height, layers.format, layers.mipmapCount > 1) { name = "cb_terrain_3" };
                     t.wrapMode = TextureWrapMode.Repeat;
                     var g = t;
-                    for (int m = 0; m < arr.mipmapCount; m++)
-                        Graphics.CopyTexture(arr, 3, m, g, 0, m);
+                    for (int m = 0; m < layers.mipmapCount; m++)
+                        Graphics.CopyTexture(layers, 3, m, g, 0, m);
                     s_dirtTex = g;
                 }
                 catch { }
-            Plugin.Log.LogInfo("sky island: terrain textures " + string.Join(" ", brightness)
+            Plugin.Log.LogInfo("sky island: terrain textures " + string.Join(" ", averages)
                 + "; dirt " + (s_dirtTex != null ? s_dirtTex.name : "none")
                 + ", rock " + (s_rockTex != null ? s_rockTex.name : "none"));
         }
@@ -369,7 +369,7 @@ namespace Selnovia
                 go.SetActive(true);
                 // measure the root in its own space
                 Bounds b = new Bounds();
-                bool first = false;
+                bool any = false;
                 foreach (var rend in go.GetComponentsInChildren<Renderer>(true))
                 {
                     if (rend is ParticleSystemRenderer) continue;
@@ -379,17 +379,17 @@ namespace Selnovia
                     var box = new Bounds(go.transform.InverseTransformPoint(wb.center), Vector3.zero);
                     foreach (var corner in new[] { wb.min, wb.max, new Vector3(wb.min.x, wb.min.y, wb.max.z), new Vector3(wb.max.x, wb.max.y, wb.min.z) })
                         box.Encapsulate(go.transform.InverseTransformPoint(corner));
-                    if (!first) { b = box; first = true; }
+                    if (!any) { b = box; any = true; }
                     else b.Encapsulate(box);
                 }
-                if (!first) { UnityEngine.Object.Destroy(go); continue; }
+                if (!any) { UnityEngine.Object.Destroy(go); continue; }
                 // the box's longest axis is the root's length
                 var ext = b.size;
-                Vector3 ax = ext.x >= ext.y && ext.x >= ext.z ? Vector3.right : ext.y >= ext.z ? Vector3.up : Vector3.forward;
+                Vector3 axis = ext.x >= ext.y && ext.x >= ext.z ? Vector3.right : ext.y >= ext.z ? Vector3.up : Vector3.forward;
                 float len = Mathf.Max(ext.x, Mathf.Max(ext.y, ext.z));
                 // the end nearer the pivot, and the direction from there along the root
-                Vector3 endLocal = Vector3.Dot(b.center, ax) >= 0f ? b.center - ax * len * 0.5f : b.center + ax * len * 0.5f;
-                Vector3 localDir = Vector3.Dot(b.center, ax) >= 0f ? ax : -ax;
+                Vector3 endLocal = Vector3.Dot(b.center, axis) >= 0f ? b.center - axis * len * 0.5f : b.center + axis * len * 0.5f;
+                Vector3 localDir = Vector3.Dot(b.center, axis) >= 0f ? axis : -axis;
                 var rot = Quaternion.AngleAxis(Rand(0f, 360f), Vector3.down)
                     * Quaternion.Euler(Rand(-6f, 6f), 0f, Rand(-6f, 6f))
                     * Quaternion.FromToRotation(localDir, Vector3.down);
@@ -447,8 +447,8 @@ namespace Selnovia
                 if (spot.Item2 == Vector3.zero) continue;
                 float size = isl.Size * Rand(0.1f, 0.22f) * Mathf.Lerp(0.6f, 1f, fRing);
                 Spread(spot.Item1 - spot.Item2 * size * Rand(0.05f, 0.15f), size);
-                int floors = rnd.Next(2, 5);
-                for (int f = 0; f < floors; f++)
+                int smaller = rnd.Next(2, 5);
+                for (int f = 0; f < smaller; f++)
                 {
                     float fa = ang + Rand(-0.08f, 0.08f);
                     float fr = Mathf.Clamp(fRing + Rand(-0.06f, 0.06f), 0.2f, 0.98f);
@@ -480,19 +480,19 @@ namespace Selnovia
                 if (cands != null && !isl.Theme.AlwaysSnow)
                     for (int k = rnd.Next(1, 3), j = 0; j < k; j++)
                     {
-                        var f = ShapeCopy(cands[rnd.Next(cands.Count)]);
-                        if (f == null) continue;
-                        f.transform.SetParent(isl.Root.transform, false);
+                        var plant = ShapeCopy(cands[rnd.Next(cands.Count)]);
+                        if (plant == null) continue;
+                        plant.transform.SetParent(isl.Root.transform, false);
                         // on top of the rim rock, near its middle
-                        Bounds rb; rb = default; bool first = false;
-                        foreach (var r in go.GetComponentsInChildren<Renderer>(true)) { if (!first) { rb = r.bounds; first = true; } else rb.Encapsulate(r.bounds); }
-                        if (!first) { UnityEngine.Object.Destroy(f); continue; }
+                        Bounds rb; rb = default; bool any = false;
+                        foreach (var r in go.GetComponentsInChildren<Renderer>(true)) { if (!any) { rb = r.bounds; any = true; } else rb.Encapsulate(r.bounds); }
+                        if (!any) { UnityEngine.Object.Destroy(plant); continue; }
                         var sp = new Vector3(rb.center.x + Rand(-0.25f, 0.25f) * rb.extents.x, rb.max.y - 0.15f, rb.center.z + Rand(-0.25f, 0.25f) * rb.extents.z);
-                        f.transform.localPosition = isl.Root.transform.InverseTransformPoint(sp);
-                        f.transform.localRotation = Quaternion.Euler(0f, Rand(0f, 360f), 0f);
-                        foreach (var c in f.GetComponentsInChildren<Collider>(true)) c.enabled = false;
-                        f.SetActive(true);
-                        FitSize(f, size * 0.45f);
+                        plant.transform.localPosition = isl.Root.transform.InverseTransformPoint(sp);
+                        plant.transform.localRotation = Quaternion.Euler(0f, Rand(0f, 360f), 0f);
+                        foreach (var c in plant.GetComponentsInChildren<Collider>(true)) c.enabled = false;
+                        plant.SetActive(true);
+                        FitSize(plant, size * 0.45f);
                     }
             }
             return placed;

@@ -114,18 +114,18 @@ namespace Selnovia
             var d = p - isl.Apex;
             float ang = Mathf.Atan2(z, x);
             float rEdge = Mathf.Max(1f, EdgeAt(isl, ang < 0f ? ang + Mathf.PI * 2f : ang) + isl.Apex.magnitude * 0.6f);
-            float base_ = Mathf.Clamp01(d.magnitude / rEdge);
-            float basin = amp * thick * Mathf.Pow(1f - base_, 1.1f);
+            float edgeFrac = Mathf.Clamp01(d.magnitude / rEdge);
+            float basin = amp * thick * Mathf.Pow(1f - edgeFrac, 1.1f);
             float da = Mathf.Atan2(d.y, d.x);
             float sharp = Ridge(N(isl, Mathf.Cos(da) * 3f, Mathf.Sin(da) * 3f));
             float detail = Ridge(N(isl, Mathf.Cos(da) * 9f + 40f, Mathf.Sin(da) * 9f));
-            float spires = (sharp * sharp * 0.13f + detail * 0.05f) * amp * Mathf.Pow(1f - base_, 0.6f);
+            float spires = (sharp * sharp * 0.13f + detail * 0.05f) * amp * Mathf.Pow(1f - edgeFrac, 0.6f);
             float seams = Ridge(N(isl, x, z, 0.1f)) * amp * 0.025f * (1f - t) + (Ridge(N(isl, x + 17f, z + 9f, 0.33f)) - 0.5f) * Mathf.Min(1.4f, amp * 0.012f) * (1f - t);
             float tipBulge = 0f;
-            foreach (var (tp, ta, tr2) in isl.Tips)
+            foreach (var (tp, ta, tr) in isl.Tips)
             {
                 float td = (p - tp).magnitude;
-                if (td < tr2) tipBulge += ta * Mathf.Pow(1f - td / tr2, 1.6f);
+                if (td < tr) tipBulge += ta * Mathf.Pow(1f - td / tr, 1.6f);
             }
             float raw = basin + spires + seams + tipBulge;
             float cap = amp * 1.1f;
@@ -195,8 +195,8 @@ namespace Selnovia
             for (int i = 0; i < tris.Count; i += 3)
             {
                 var c = (verts[tris[i]] + verts[tris[i + 1]] + verts[tris[i + 2]]) / 3f;
-                int gr = GroundAt(isl, c.x, c.z);
-                onTop[gr].Add(tris[i]); onTop[gr].Add(tris[i + 1]); onTop[gr].Add(tris[i + 2]);
+                int ground = GroundAt(isl, c.x, c.z);
+                onTop[ground].Add(tris[i]); onTop[ground].Add(tris[i + 1]); onTop[ground].Add(tris[i + 2]);
             }
             var topMesh = new Mesh { name = "cb_skyisland_top" };
             topMesh.SetVertices(verts);
@@ -243,7 +243,7 @@ namespace Selnovia
             // Sub-mesh 0 = the earth fringe just under the edge,
             // 1 = bare rock, 2 = the deepest part. Banded per triangle by
             // its depth below the top.
-            var groupB = Triplanar(bverts, btris, 0.035f, (a, b, c) =>
+            var botMesh = Triplanar(bverts, btris, 0.035f, (a, b, c) =>
             {
                 var mid = (a + b + c) / 3f;
                 float ang = Mathf.Atan2(mid.z, mid.x);
@@ -252,7 +252,7 @@ namespace Selnovia
                 if (isl.Biome != Heightmap.Biome.Mountain && depth < fringe) return 0;
                 return depth > lowest * 0.55f ? 2 : 1;
             }, 3);
-            var botPart = Part(isl, "Underside", groupB, RockMaterial(), staticLayer);
+            var botPart = Part(isl, "Underside", botMesh, RockMaterial(), staticLayer);
             botPart.GetComponent<MeshRenderer>().sharedMaterials = new[] { SoilMaterial(), RockMaterial(), DarkRockMaterial() };
             if (lite)
             {
@@ -341,8 +341,8 @@ namespace Selnovia
         // miss - open air - comes back false; no collider at all counts as true.
         static bool SnapToUnderside(Island isl, ref Vector3 p, ref Vector3 n)
         {
-            var ut = isl.Root.transform.Find("Underside");
-            var mc = ut != null ? ut.GetComponent<MeshCollider>() : null;
+            var underside = isl.Root.transform.Find("Underside");
+            var mc = underside != null ? underside.GetComponent<MeshCollider>() : null;
             if (mc == null) return true;
             Physics.SyncTransforms();
             var rt = isl.Root.transform;
@@ -383,9 +383,9 @@ namespace Selnovia
                 var t2 = Mathf.Min(1f, t + 0.03f);
                 float x2 = Mathf.Cos(a) * EdgeAt(isl, a) * t2, z2 = Mathf.Sin(a) * EdgeAt(isl, a) * t2;
                 var drop = new Vector3(x2, TopAt(isl, x2, z2, t2) - DepthAt(isl, x2, z2, t2), z2) - new Vector3(x, top, z);
-                var up = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
-                var normal = Vector3.Cross(drop, Vector3.Cross(Vector3.up, up)).normalized;
-                if (Vector3.Dot(normal, up) < 0f) normal = -normal;
+                var outward = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                var normal = Vector3.Cross(drop, Vector3.Cross(Vector3.up, outward)).normalized;
+                if (Vector3.Dot(normal, outward) < 0f) normal = -normal;
                 var p0 = new Vector3(x, top, z);
                 if (!SnapToUnderside(isl, ref p0, ref normal)) continue;
                 x = p0.x; top = p0.y; z = p0.z;

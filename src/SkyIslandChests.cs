@@ -375,76 +375,76 @@ namespace Selnovia
             return picked;
         }
 
-        private static SkyBiome RollTheme(System.Random r)
+        private static SkyBiome RollTheme(System.Random rnd)
         {
             string Names(List<GameObject> list) =>
                 list.Count == 0 ? "-" : string.Join(" ", list.ConvertAll(p => p.name));
 
             Pools();
-            Heightmap.Biome first = s_grassBiomes[r.Next(s_grassBiomes.Length)];
-            Heightmap.Biome second = r.NextDouble() < 0.5 ? s_grassBiomes[r.Next(s_grassBiomes.Length)] : first;
-            bool snowy = (first == Heightmap.Biome.Mountain || first == Heightmap.Biome.DeepNorth) && r.NextDouble() < 0.7;
-            float hue = (float)r.NextDouble();
+            Heightmap.Biome first = s_grassBiomes[rnd.Next(s_grassBiomes.Length)];
+            Heightmap.Biome second = rnd.NextDouble() < 0.5 ? s_grassBiomes[rnd.Next(s_grassBiomes.Length)] : first;
+            bool snowy = (first == Heightmap.Biome.Mountain || first == Heightmap.Biome.DeepNorth) && rnd.NextDouble() < 0.7;
+            float hue = (float)rnd.NextDouble();
 
             var theme = new SkyBiome
             {
-                Name = s_adj[r.Next(s_adj.Length)] + " " + s_noun[r.Next(s_noun.Length)],
+                Name = s_adj[rnd.Next(s_adj.Length)] + " " + s_noun[rnd.Next(s_noun.Length)],
                 Ground = first == Heightmap.Biome.Mountain || first == Heightmap.Biome.DeepNorth ? Heightmap.Biome.Mountain : first,
                 Grass = first | second,
-                GrassAmount = 0.45f + (float)r.NextDouble() * 0.5f,
-                Tint = Color.Lerp(Color.white, Color.HSVToRGB(hue, 0.35f, 1f), 0.25f + (float)r.NextDouble() * 0.35f),
+                GrassAmount = 0.45f + (float)rnd.NextDouble() * 0.5f,
+                Tint = Color.Lerp(Color.white, Color.HSVToRGB(hue, 0.35f, 1f), 0.25f + (float)rnd.NextDouble() * 0.35f),
                 AlwaysSnow = snowy,
-                RockTop = r.NextDouble() < 0.08,
-                GiantMushrooms = r.NextDouble() < 0.08 ? 2f + (float)r.NextDouble() * 6f : 0f,
-                TreeArea = 140f + (float)r.NextDouble() * 600f,
-                BushArea = 120f + (float)r.NextDouble() * 200f,
-                RockArea = 250f + (float)r.NextDouble() * 600f,
-                SmallArea = 40f + (float)r.NextDouble() * 120f,
-                Ygg = 0.3f + (float)r.NextDouble() * 0.6f,
-                Fx = s_fxKinds[r.Next(s_fxKinds.Length)],
-                FxColor = Color.HSVToRGB((float)r.NextDouble(), 0.55f, 1f),
+                RockTop = rnd.NextDouble() < 0.08,
+                GiantMushrooms = rnd.NextDouble() < 0.08 ? 2f + (float)rnd.NextDouble() * 6f : 0f,
+                TreeArea = 140f + (float)rnd.NextDouble() * 600f,
+                BushArea = 120f + (float)rnd.NextDouble() * 200f,
+                RockArea = 250f + (float)rnd.NextDouble() * 600f,
+                SmallArea = 40f + (float)rnd.NextDouble() * 120f,
+                Ygg = 0.3f + (float)rnd.NextDouble() * 0.6f,
+                Fx = s_fxKinds[rnd.Next(s_fxKinds.Length)],
+                FxColor = Color.HSVToRGB((float)rnd.NextDouble(), 0.55f, 1f),
             };
             if (theme.Fx == "snow" && !snowy)
                 theme.Fx = "motes";
 
-            theme.TreePrefabs = Pick(r, s_allTrees, 1, 3);
-            theme.BushPrefabs = Pick(r, s_allBushes, 1, 3);
-            theme.RockPrefabs = Pick(r, s_allRocks, 1, 2);
-            theme.SmallPrefabs = Pick(r, s_allSmall, 2, 4);
-            theme.Mush = theme.GiantMushrooms > 0f ? Pick(r, s_allMush, 1, 3) : new List<GameObject>();
+            theme.TreePrefabs = Pick(rnd, s_allTrees, 1, 3);
+            theme.BushPrefabs = Pick(rnd, s_allBushes, 1, 3);
+            theme.RockPrefabs = Pick(rnd, s_allRocks, 1, 2);
+            theme.SmallPrefabs = Pick(rnd, s_allSmall, 2, 4);
+            theme.Mush = theme.GiantMushrooms > 0f ? Pick(rnd, s_allMush, 1, 3) : new List<GameObject>();
 
             string style;
-            double roll = r.NextDouble();
+            double roll = rnd.NextDouble();
             if (roll < 0.22)
             {
                 style = "mushroom forest";
-                theme.Mush = Pick(r, s_allMush, 2, 4);
-                theme.GiantMushrooms = 10f + (float)r.NextDouble() * 8f;
+                theme.Mush = Pick(rnd, s_allMush, 2, 4);
+                theme.GiantMushrooms = 10f + (float)rnd.NextDouble() * 8f;
                 theme.TreeArea = 900f;
                 theme.SmallArea = 30f;
-                theme.SmallPrefabs.AddRange(Pick(r, s_allMush, 1, 3));
+                theme.SmallPrefabs.AddRange(Pick(rnd, s_allMush, 1, 3));
                 if (theme.Fx == "")
                     theme.Fx = "fireflies";
             }
             else if (roll < 0.42)
             {
                 style = "dense mixed forest";
-                theme.TreePrefabs = Pick(r, s_allTrees, 3, 5);
-                theme.TreeArea = 90f + (float)r.NextDouble() * 60f;
+                theme.TreePrefabs = Pick(rnd, s_allTrees, 3, 5);
+                theme.TreeArea = 90f + (float)rnd.NextDouble() * 60f;
                 theme.BushArea = 110f;
             }
             else if (roll < 0.58)
             {
                 style = "open meadow";
-                theme.TreeArea = 900f + (float)r.NextDouble() * 900f;
+                theme.TreeArea = 900f + (float)rnd.NextDouble() * 900f;
                 theme.SmallArea = 28f;
-                theme.SmallPrefabs = Pick(r, s_allSmall, 3, 6);
+                theme.SmallPrefabs = Pick(rnd, s_allSmall, 3, 6);
                 theme.GrassAmount = 1f;
             }
             else if (roll < 0.7)
             {
                 style = "rocky";
-                theme.RockPrefabs = Pick(r, s_allRocks, 2, 4);
+                theme.RockPrefabs = Pick(rnd, s_allRocks, 2, 4);
                 theme.RockArea = 110f;
                 theme.TreeArea = 700f;
                 theme.GrassAmount *= 0.6f;
@@ -452,16 +452,16 @@ namespace Selnovia
             else if (roll < 0.84)
             {
                 style = "grove and mushrooms";
-                theme.TreePrefabs = Pick(r, s_allTrees, 2, 3);
-                theme.Mush = Pick(r, s_allMush, 1, 3);
-                theme.GiantMushrooms = 4f + (float)r.NextDouble() * 4f;
+                theme.TreePrefabs = Pick(rnd, s_allTrees, 2, 3);
+                theme.Mush = Pick(rnd, s_allMush, 1, 3);
+                theme.GiantMushrooms = 4f + (float)rnd.NextDouble() * 4f;
                 theme.TreeArea = 180f;
             }
             else
             {
                 style = "mixed";
-                theme.TreePrefabs = Pick(r, s_allTrees, 2, 4);
-                theme.TreeArea = 160f + (float)r.NextDouble() * 300f;
+                theme.TreePrefabs = Pick(rnd, s_allTrees, 2, 4);
+                theme.TreeArea = 160f + (float)rnd.NextDouble() * 300f;
             }
 
             theme.CliffPrefabs = new List<GameObject>(theme.BushPrefabs);

@@ -219,9 +219,9 @@ namespace Selnovia
             }
             if (!any) return;
 
-            Transform tmr = go.transform;
-            float sx = Mathf.Max(0.001f, tmr.lossyScale.x), sy = Mathf.Max(0.001f, tmr.lossyScale.y);
-            Vector3 ctr = tmr.InverseTransformPoint(b.center);
+            Transform tr = go.transform;
+            float sx = Mathf.Max(0.001f, tr.lossyScale.x), sy = Mathf.Max(0.001f, tr.lossyScale.y);
+            Vector3 ctr = tr.InverseTransformPoint(b.center);
             float height = b.size.y / sy;
             float rad = Mathf.Min(b.size.x, b.size.z) / sx;
 
@@ -306,10 +306,10 @@ namespace Selnovia
             go.name = Utils.GetPrefabName(pf) + "_sky";
 
             // Several passes, since a script another one requires cannot be destroyed before it.
-            MonoBehaviour[] ms = go.GetComponentsInChildren<MonoBehaviour>(true);
+            MonoBehaviour[] scripts = go.GetComponentsInChildren<MonoBehaviour>(true);
             for (int pass = 0; pass < 3; pass++)
-                foreach (MonoBehaviour m in ms)
-                    if (m != null) { try { UnityEngine.Object.DestroyImmediate(m); } catch { } }
+                foreach (MonoBehaviour script in scripts)
+                    if (script != null) { try { UnityEngine.Object.DestroyImmediate(script); } catch { } }
             foreach (Rigidbody rb in go.GetComponentsInChildren<Rigidbody>(true))
                 UnityEngine.Object.DestroyImmediate(rb);
             if (!keepFx)
@@ -363,8 +363,8 @@ namespace Selnovia
                             float ang = Mathf.Atan2(z, x);
                             float r = Mathf.Sqrt(x * x + z * z);
 
-                            float er = EdgeAt(isl, ang);
-                            if (r > er * 0.95f) continue;
+                            float edge = EdgeAt(isl, ang);
+                            if (r > edge * 0.95f) continue;
                             int underFoot = GroundAt(isl, x, z);
                             if (underFoot == 2) continue;
                             // Thinned to a quarter on paths, so the track reads as bare ground.
@@ -376,7 +376,7 @@ namespace Selnovia
                                 float f = Utils.Fbm(pos * 0.01f * cl.m_fractalScale + off, 3, 1.6f, 0.7f);
                                 if (f < cl.m_fractalTresholdMin || f > cl.m_fractalTresholdMax) continue;
                             }
-                            pos.y = isl.Center.y + TopAt(isl, x, z, r / er);
+                            pos.y = isl.Center.y + TopAt(isl, x, z, r / edge);
                             if (cl.m_randomOffset != 0f) pos.y += ((float)rnd.NextDouble() * 2f - 1f) * cl.m_randomOffset;
 
                             if (target == null)
