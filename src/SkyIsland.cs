@@ -233,9 +233,8 @@ namespace Selnovia
                 Texture2D tex;
                 try
                 {
-                    var t = new Texture2D(layers.width, layers.height, layers.format, layers.mipmapCount > 1) { name = $"cb_terrain_{i}" };
-                    t.wrapMode = TextureWrapMode.Repeat;
-                    tex = t;
+                    tex = new Texture2D(layers.width, layers.height, layers.format, layers.mipmapCount > 1) { name = $"cb_terrain_{i}" };
+                    tex.wrapMode = TextureWrapMode.Repeat;
                     for (int m = 0; m < layers.mipmapCount; m++)
                         Graphics.CopyTexture(layers, i, m, tex, 0, m);
                 }
@@ -257,10 +256,9 @@ namespace Selnovia
                 {
                     var t = new Texture2D(layers.width, layers.height, layers.format, layers.mipmapCount > 1) { name = "cb_terrain_3" };
                     t.wrapMode = TextureWrapMode.Repeat;
-                    var g = t;
                     for (int m = 0; m < layers.mipmapCount; m++)
-                        Graphics.CopyTexture(layers, 3, m, g, 0, m);
-                    s_dirtTex = g;
+                        Graphics.CopyTexture(layers, 3, m, t, 0, m);
+                    s_dirtTex = t;
                 }
                 catch { }
             Plugin.Log.LogInfo("sky island: terrain textures " + string.Join(" ", averages)
