@@ -161,7 +161,7 @@ namespace Selnovia
             var rnd = new System.Random(isl.Seed * 7919 + 13);
             float area = Mathf.PI * isl.Size * isl.Size * 0.18f;
             int n = 0;
-            n += Scatter(isl, rnd, set.Item1, true, Mathf.RoundToInt(area / (biome == Heightmap.Biome.BlackForest ? 110f : biome == Heightmap.Biome.Plains ? StreamOut : 260f)), 0.1f, 0.75f);
+            n += Scatter(isl, rnd, set.Item1, true, Mathf.RoundToInt(area / (biome == Heightmap.Biome.BlackForest ? 110f : biome == Heightmap.Biome.Plains ? 900f : 260f)), 0.1f, 0.75f);
             n += Scatter(isl, rnd, set.Item2, false, Mathf.RoundToInt(area / 180f), 0.1f, 0.85f);
             n += Scatter(isl, rnd, set.Item3, false, Mathf.RoundToInt(area / 550f) + 1, 0.2f, 0.9f);
             n += Scatter(isl, rnd, set.Item4, false, Mathf.RoundToInt(area / 90f), 0f, 0.9f);
