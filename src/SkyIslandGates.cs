@@ -15,46 +15,46 @@ namespace Selnovia
     {
         private static void Chests(SkyIsland.Island isl)
         {
-            ZoneSystem instance = ZoneSystem.instance;
-            if (instance == null || ZNetScene.instance == null) return;
+            ZoneSystem zones = ZoneSystem.instance;
+            if (zones == null || ZNetScene.instance == null) return;
             string prefabName = isl.ClusterIndex < 0 ? ChestPrefab : (SkyIsland.Far(isl) < 0.35f ? ChestPrefab : (SkyIsland.Far(isl) < 0.7f ? "CB_SkyChest_Mid" : "CB_SkyChest_Far"));
-            GameObject gameObject = ZNetScene.instance.GetPrefab(prefabName) ?? ZNetScene.instance.GetPrefab(ChestPrefab);
-            if (gameObject == null) return;
-            int num = isl.Size >= 100f ? 2 : 1;
+            GameObject chest = ZNetScene.instance.GetPrefab(prefabName) ?? ZNetScene.instance.GetPrefab(ChestPrefab);
+            if (chest == null) return;
+            int chestCount = isl.Size >= 100f ? 2 : 1;
             System.Random random = new System.Random(isl.Seed * 9001 + s_seedShift);
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < chestCount; i++)
             {
                 string key = ChestKey(isl, i);
-                if (!instance.GetGlobalKey(key))
+                if (!zones.GetGlobalKey(key))
                 {
                     Vector3 pos = Vector3.zero;
-                    bool flag = false;
-                    for (int j = 0; j < 20 && !flag; j++)
+                    bool found = false;
+                    for (int j = 0; j < 20 && !found; j++)
                     {
-                        float num2 = (float)random.NextDouble() * 3.1415927f * 2f;
-                        float num3 = 0.2f + (float)random.NextDouble() * 0.5f;
-                        float num4 = SkyIsland.EdgeAt(isl, num2) * num3;
-                        float x = Mathf.Cos(num2) * num4;
-                        float z = Mathf.Sin(num2) * num4;
-                        bool flag2 = true;
+                        float angle = (float)random.NextDouble() * 3.1415927f * 2f;
+                        float frac = 0.2f + (float)random.NextDouble() * 0.5f;
+                        float dist = SkyIsland.EdgeAt(isl, angle) * frac;
+                        float x = Mathf.Cos(angle) * dist;
+                        float z = Mathf.Sin(angle) * dist;
+                        bool clear = true;
                         foreach (Vector2 a in isl.Trees)
                         {
                             if ((new Vector2(x, z) - a).sqrMagnitude < 12f)
                             {
-                                flag2 = false;
+                                clear = false;
                                 break;
                             }
                         }
-                        if (flag2)
+                        if (clear)
                         {
-                            pos = isl.Center + new Vector3(x, SkyIsland.TopAt(isl, x, z, num3) + 0.05f, z);
-                            flag = true;
+                            pos = isl.Center + new Vector3(x, SkyIsland.TopAt(isl, x, z, frac) + 0.05f, z);
+                            found = true;
                         }
                     }
-                    if (flag)
+                    if (found)
                     {
-                        instance.SetGlobalKey(key);
-                        UnityEngine.Object.Instantiate<GameObject>(gameObject, pos, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f));
+                        zones.SetGlobalKey(key);
+                        UnityEngine.Object.Instantiate<GameObject>(chest, pos, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f));
                         Plugin.Log.LogInfo($"sky chests: a chest on '{isl.Name}' at {pos}");
                     }
                 }
@@ -67,12 +67,12 @@ namespace Selnovia
             {
                 return s_clusters[cluster].Center;
             }
-            Vector3 vector;
-            if (!FindSpawn(out vector))
+            Vector3 spawn;
+            if (!FindSpawn(out spawn))
             {
                 return Vector2.zero;
             }
-            return new Vector2(vector.x, vector.z);
+            return new Vector2(spawn.x, spawn.z);
         }
 
         private static void PlanGates()
@@ -86,40 +86,40 @@ namespace Selnovia
                 {-1, new List<int>()}
             };
             Vector2 home = CenterOf(-1);
-            List<SkyIsland.Cluster> list = new List<SkyIsland.Cluster>(s_clusters);
-            list.Sort(delegate(SkyIsland.Cluster a, SkyIsland.Cluster b)
+            List<SkyIsland.Cluster> byDistance = new List<SkyIsland.Cluster>(s_clusters);
+            byDistance.Sort(delegate(SkyIsland.Cluster a, SkyIsland.Cluster b)
             {
                 Vector2 vector = a.Center - home;
                 float sqrMagnitude = vector.sqrMagnitude;
                 return sqrMagnitude.CompareTo((b.Center - home).sqrMagnitude);
             });
-            List<int> list2 = new List<int>{
+            List<int> placed = new List<int>{
                 -1
             };
-            foreach (SkyIsland.Cluster cluster in list)
+            foreach (SkyIsland.Cluster cluster in byDistance)
             {
                 int parent = -1;
-                float num = float.MaxValue;
-                foreach (int num2 in list2)
+                float best = float.MaxValue;
+                foreach (int other in placed)
                 {
-                    float magnitude = (CenterOf(num2) - cluster.Center).magnitude;
-                    if (magnitude < num)
+                    float magnitude = (CenterOf(other) - cluster.Center).magnitude;
+                    if (magnitude < best)
                     {
-                        num = magnitude;
-                        parent = num2;
+                        best = magnitude;
+                        parent = other;
                     }
                 }
                 s_parent[cluster.Index] = parent;
                 s_links[cluster.Index] = new List<int>{parent};
                 s_links[parent].Add(cluster.Index);
-                list2.Add(cluster.Index);
+                placed.Add(cluster.Index);
             }
-            int num3 = 0;
-            foreach (KeyValuePair<int, List<int>> keyValuePair in s_links)
+            int busiest = 0;
+            foreach (KeyValuePair<int, List<int>> hub in s_links)
             {
-                num3 = Mathf.Max(num3, keyValuePair.Value.Count);
+                busiest = Mathf.Max(busiest, hub.Value.Count);
             }
-            Plugin.Log.LogInfo($"sky gates: network of {s_clusters.Count + 1} archipelagos, {s_links[-1].Count} gate(s) leave the spawn islands, busiest hub has {num3} gates");
+            Plugin.Log.LogInfo($"sky gates: network of {s_clusters.Count + 1} archipelagos, {s_links[-1].Count} gate(s) leave the spawn islands, busiest hub has {busiest} gates");
         }
 
         private static List<int> LinksOf(int cluster)
@@ -174,28 +174,28 @@ namespace Selnovia
 
         private static Vector3 GateSpot(SkyIsland.Island isl, int from, int to, out Vector3 facing)
         {
-            Vector2 vector = CenterOf(to) - CenterOf(from);
-            vector = ((vector.sqrMagnitude > 1f) ? vector.normalized : Vector2.right);
-            int num = LinksOf(from).IndexOf(to);
-            float num2 = ((num % 2 == 0) ? 1f : -1f) * (float)(num / 2) * 0.35f;
-            vector = new Vector2(vector.x * Mathf.Cos(num2) - vector.y * Mathf.Sin(num2), vector.x * Mathf.Sin(num2) + vector.y * Mathf.Cos(num2));
-            float num3 = Mathf.Atan2(vector.y, vector.x);
-            float num4 = SkyIsland.EdgeAt(isl, (num3 < 0f) ? (num3 + 6.2831855f) : num3);
-            float num5 = Mathf.Min(new float[]{isl.Size * 0.3f, 30f, num4 * 0.55f});
-            Vector3 vector2 = Vector3.zero;
+            Vector2 dir = CenterOf(to) - CenterOf(from);
+            dir = ((dir.sqrMagnitude > 1f) ? dir.normalized : Vector2.right);
+            int slot = LinksOf(from).IndexOf(to);
+            float turn = ((slot % 2 == 0) ? 1f : -1f) * (float)(slot / 2) * 0.35f;
+            dir = new Vector2(dir.x * Mathf.Cos(turn) - dir.y * Mathf.Sin(turn), dir.x * Mathf.Sin(turn) + dir.y * Mathf.Cos(turn));
+            float angle = Mathf.Atan2(dir.y, dir.x);
+            float edge = SkyIsland.EdgeAt(isl, (angle < 0f) ? (angle + 6.2831855f) : angle);
+            float reach = Mathf.Min(new float[]{isl.Size * 0.3f, 30f, edge * 0.55f});
+            Vector3 spot = Vector3.zero;
             for (int i = 0; i < 8; i++)
             {
-                float num6 = vector.x * num5;
-                float num7 = vector.y * num5;
-                vector2 = isl.Center + new Vector3(num6, SkyIsland.TopAt(isl, num6, num7, num5 / Mathf.Max(1f, num4)), num7);
-                if (SkyIsland.SnapToTop(isl, ref vector2))
+                float x = dir.x * reach;
+                float z = dir.y * reach;
+                spot = isl.Center + new Vector3(x, SkyIsland.TopAt(isl, x, z, reach / Mathf.Max(1f, edge)), z);
+                if (SkyIsland.SnapToTop(isl, ref spot))
                 {
                     break;
                 }
-                num5 *= 0.75f;
+                reach *= 0.75f;
             }
-            facing = new Vector3(-vector.x, 0.0f, -vector.y);
-            return vector2;
+            facing = new Vector3(-dir.x, 0.0f, -dir.y);
+            return spot;
         }
 
         private static void IslandGate(SkyIsland.Island isl, int cluster)
@@ -204,34 +204,34 @@ namespace Selnovia
             {
                 return;
             }
-            foreach (int num in LinksOf(cluster))
+            foreach (int target in LinksOf(cluster))
             {
-                Vector3 vector;
-                vector = GateSpot(isl, cluster, num, out Vector3 up);
-                vector.y -= 0.25f;
-                SkyIsland.ClearAround(isl, vector, 6f);
-                GameObject gameObject = SkyIsland.ShapeCopy(GateModel(), true);
-                gameObject.name = "CB_SkyGate";
-                gameObject.transform.SetParent(isl.Root.transform, true);
-                gameObject.transform.position = vector;
-                gameObject.transform.rotation = Quaternion.LookRotation(up, Vector3.up);
-                gameObject.SetActive(true);
-                GameObject gameObject2 = new GameObject("Touch");
-                gameObject2.transform.SetParent(gameObject.transform, false);
-                gameObject2.layer = LayerMask.NameToLayer("piece");
-                BoxCollider boxCollider = gameObject2.AddComponent<BoxCollider>();
+                Vector3 spot;
+                spot = GateSpot(isl, cluster, target, out Vector3 facing);
+                spot.y -= 0.25f;
+                SkyIsland.ClearAround(isl, spot, 6f);
+                GameObject gate = SkyIsland.ShapeCopy(GateModel(), true);
+                gate.name = "CB_SkyGate";
+                gate.transform.SetParent(isl.Root.transform, true);
+                gate.transform.position = spot;
+                gate.transform.rotation = Quaternion.LookRotation(facing, Vector3.up);
+                gate.SetActive(true);
+                GameObject touch = new GameObject("Touch");
+                touch.transform.SetParent(gate.transform, false);
+                touch.layer = LayerMask.NameToLayer("piece");
+                BoxCollider boxCollider = touch.AddComponent<BoxCollider>();
                 boxCollider.size = new Vector3(2.4f, 3.2f, 0.6f);
                 boxCollider.center = new Vector3(0f, 1.7f, 0f);
-                SkyGate skyGate = gameObject2.AddComponent<SkyGate>();
+                SkyGate skyGate = touch.AddComponent<SkyGate>();
                 skyGate.Cluster = cluster;
-                skyGate.Target = num;
-                GameObject gameObject3 = new GameObject("Glow");
-                gameObject3.transform.SetParent(gameObject.transform, false);
-                gameObject3.transform.localPosition = Vector3.up * 1.8f;
-                Light light = gameObject3.AddComponent<Light>();
+                skyGate.Target = target;
+                GameObject glow = new GameObject("Glow");
+                glow.transform.SetParent(gate.transform, false);
+                glow.transform.localPosition = Vector3.up * 1.8f;
+                Light light = glow.AddComponent<Light>();
                 light.type = LightType.Point;
-                int num2;
-                light.color = (num == ((s_parent != null && s_parent.TryGetValue(cluster, out num2)) ? num2 : int.MinValue)) ? new Color(1f, 0.8f, 0.45f) : new Color(0.6f, 0.5f, 1f);
+                int parent;
+                light.color = (target == ((s_parent != null && s_parent.TryGetValue(cluster, out parent)) ? parent : int.MinValue)) ? new Color(1f, 0.8f, 0.45f) : new Color(0.6f, 0.5f, 1f);
                 light.range = 10f;
                 light.intensity = 1.4f;
                 light.shadows = LightShadows.None;
@@ -259,7 +259,7 @@ namespace Selnovia
             }
             else
             {
-                SkyIsland.Cluster cluster2 = s_clusters[cluster];
+                SkyIsland.Cluster archipelago = s_clusters[cluster];
                 if (island.Root != null)
                 {
                     UnityEngine.Object.Destroy(island.Root);
@@ -268,7 +268,7 @@ namespace Selnovia
                 }
                 EnsureTheme(cluster);
                 island.Biome = island.Theme.Ground;
-                Vector3 position = new Vector3(cluster2.Center.x + island.Offset.x, 0f, cluster2.Center.y + island.Offset.y);
+                Vector3 position = new Vector3(archipelago.Center.x + island.Offset.x, 0f, archipelago.Center.y + island.Offset.y);
                 position.y = SkyIsland.FootprintGround(position.x, position.z, island.Size) + island.Height;
                 if (!s_islands.Contains(island))
                 {
@@ -298,7 +298,7 @@ namespace Selnovia
                     until = Time.time + 20f;
                     continue;
                 }
-                SkyIsland.Island dest2;
+                SkyIsland.Island dest;
                 if (new Vector2(p.transform.position.x - arrive.x, p.transform.position.z - arrive.z).magnitude > 30f)
                 {
                     yield break; // taken elsewhere (a shrine, a key): nothing fell through here
@@ -307,23 +307,23 @@ namespace Selnovia
                 {
                     continue;
                 }
-                dest2 = MainOf(cluster);
-                int childCount = ((dest2 != null && dest2.Root != null) ? dest2.Root.GetComponentsInChildren<Collider>().Length : -1);
-                Plugin.Log.LogWarning(string.Format("sky gates: fell through on arrival at cluster {0} (island {1}, {2} colliders) - putting the player back", cluster, (dest2 == null) ? "missing" : ((dest2.Root == null) ? "not built" : (dest2.Lite ? "a silhouette" : "built")), childCount));
-                if (dest2 != null && (dest2.Root == null || dest2.Lite || childCount == 0))
+                dest = MainOf(cluster);
+                int colliders = ((dest != null && dest.Root != null) ? dest.Root.GetComponentsInChildren<Collider>().Length : -1);
+                Plugin.Log.LogWarning(string.Format("sky gates: fell through on arrival at cluster {0} (island {1}, {2} colliders) - putting the player back", cluster, (dest == null) ? "missing" : ((dest.Root == null) ? "not built" : (dest.Lite ? "a silhouette" : "built")), colliders));
+                if (dest != null && (dest.Root == null || dest.Lite || colliders == 0))
                 {
-                    if (dest2.Root != null)
+                    if (dest.Root != null)
                     {
-                        UnityEngine.Object.Destroy(dest2.Root);
-                        dest2.Root = null;
-                        dest2.GrassPatches.Clear();
+                        UnityEngine.Object.Destroy(dest.Root);
+                        dest.Root = null;
+                        dest.GrassPatches.Clear();
                     }
                     Ready(cluster);
                     yield return null;
                 }
-                if (dest2 != null)
+                if (dest != null)
                 {
-                    dest2.HoldUntil = Time.time + 25f;
+                    dest.HoldUntil = Time.time + 25f;
                 }
                 p.transform.position = arrive + Vector3.up * 0.5f;
                 if (p.m_body != null)
@@ -347,20 +347,20 @@ namespace Selnovia
             {
                 return "Sky Gate";
             }
-            bool flag;
-            int a2;
-            flag = (s_parent != null && s_parent.TryGetValue(g.Cluster, out a2) && a2 == g.Target);
-            string text;
+            bool homeward;
+            int parent;
+            homeward = (s_parent != null && s_parent.TryGetValue(g.Cluster, out parent) && parent == g.Target);
+            string destination;
             if (g.Target >= 0)
             {
-                text = (EnsureTheme(g.Target)?.Name ?? "somewhere in the sky");
+                destination = (EnsureTheme(g.Target)?.Name ?? "somewhere in the sky");
             }
             else
             {
-                text = "the islands above the spawn";
+                destination = "the islands above the spawn";
             }
-            string str = text;
-            return Localization.instance.Localize("Sky Gate <color=#bbbbbb>(" + (flag ? "back toward the spawn" : "outward") + ")</color>\n[<color=yellow><b>$KEY_Use</b></color>] Step through to " + str);
+            string str = destination;
+            return Localization.instance.Localize("Sky Gate <color=#bbbbbb>(" + (homeward ? "back toward the spawn" : "outward") + ")</color>\n[<color=yellow><b>$KEY_Use</b></color>] Step through to " + str);
         }
 
         internal static void GateUse(SkyGate g, Player p)
@@ -380,12 +380,12 @@ namespace Selnovia
             {
                 p.AttachStop();
             }
-            Vector3 vector;
-            Vector3 position = GateSpot(island, g.Target, g.Cluster, out vector) + vector.normalized * 3.5f;
+            Vector3 facing;
+            Vector3 position = GateSpot(island, g.Target, g.Cluster, out facing) + facing.normalized * 3.5f;
             SkyIsland.SnapToTop(island, ref position);
             position.y += 1.2f;
-            p.TeleportTo(position, Quaternion.LookRotation(vector, Vector3.up), true);
-            Plugin.Instance.StartCoroutine(WatchArrival(p, g.Target, position, vector));
+            p.TeleportTo(position, Quaternion.LookRotation(facing, Vector3.up), true);
+            Plugin.Instance.StartCoroutine(WatchArrival(p, g.Target, position, facing));
             p.Message(MessageHud.MessageType.Center, "You step out at " + island.Name, 0, null, false);
             Plugin.Log.LogInfo(string.Concat(new string[]{"sky gates: ", p.GetPlayerName(), " travelled ", (g.Cluster < 0) ? "home" : ("#" + g.Cluster), " -> ", (g.Target < 0) ? "home" : ("#" + g.Target), " (", island.Name, ")"}));
         }
@@ -397,12 +397,12 @@ namespace Selnovia
                 return null;
             }
             ZDO zdo = c.m_nview.GetZDO();
-            int num = (zdo != null) ? zdo.GetInt(ZIsland, 0) : 0;
-            if (num <= 0)
+            int id = (zdo != null) ? zdo.GetInt(ZIsland, 0) : 0;
+            if (id <= 0)
             {
                 return null;
             }
-            return s_islands.Find((SkyIsland.Island i) => i.Root != null && !i.Lite && IdOf(i) == num);
+            return s_islands.Find((SkyIsland.Island i) => i.Root != null && !i.Lite && IdOf(i) == id);
         }
 
         internal static bool CircleIsland(MonsterAI ai, float dt)
@@ -424,13 +424,13 @@ namespace Selnovia
                 {
                     character.TakeOff();
                 }
-                float num = (float)(character.GetZDOID().GetHashCode() & 1023) / 1023f;
-                float num2 = island.Size * (0.35f + 0.25f * num);
-                float num3 = 7f;
-                float num4 = num * 3.1415927f * 2f + Time.time * num3 / num2 * ((num < 0.5f) ? 1f : -1f);
-                float num5 = SkyIsland.TopAt(island, 0f, 0f, 0f) + 12f + 8f * Mathf.Sin(Time.time * 0.3f + num * 6f);
-                Vector3 vector = island.Center + new Vector3(Mathf.Cos(num4) * num2, num5, Mathf.Sin(num4) * num2);
-                ai.MoveTo(dt, vector, 2f, false);
+                float phase = (float)(character.GetZDOID().GetHashCode() & 1023) / 1023f;
+                float radius = island.Size * (0.35f + 0.25f * phase);
+                float speed = 7f;
+                float angle = phase * 3.1415927f * 2f + Time.time * speed / radius * ((phase < 0.5f) ? 1f : -1f);
+                float height = SkyIsland.TopAt(island, 0f, 0f, 0f) + 12f + 8f * Mathf.Sin(Time.time * 0.3f + phase * 6f);
+                Vector3 target = island.Center + new Vector3(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius);
+                ai.MoveTo(dt, target, 2f, false);
                 return true;
             }
             return false;
@@ -438,16 +438,16 @@ namespace Selnovia
 
         internal static float FootprintGround(float x, float z, float size)
         {
-            float num = Mathf.Max(WorldGenerator.instance.GetHeight(x, z), ((ZoneSystem.instance != null) ? ZoneSystem.instance.m_waterLevel : 30f));
+            float ground = Mathf.Max(WorldGenerator.instance.GetHeight(x, z), ((ZoneSystem.instance != null) ? ZoneSystem.instance.m_waterLevel : 30f));
             for (int i = 0; i < 12; i++)
             {
-                float num2 = (float)i * 3.1415927f / 6f;
-                foreach (float num3 in new float[]{size * 0.3f, size * 0.6f})
+                float angle = (float)i * 3.1415927f / 6f;
+                foreach (float reach in new float[]{size * 0.3f, size * 0.6f})
                 {
-                    num = Mathf.Max(num, WorldGenerator.instance.GetHeight(x + Mathf.Cos(num2) * num3, z + Mathf.Sin(num2) * num3));
+                    ground = Mathf.Max(ground, WorldGenerator.instance.GetHeight(x + Mathf.Cos(angle) * reach, z + Mathf.Sin(angle) * reach));
                 }
             }
-            return num;
+            return ground;
         }
 
         private static bool SnapToTop(SkyIsland.Island isl, ref Vector3 world)
@@ -479,7 +479,7 @@ namespace Selnovia
                 Transform transform = (Transform)obj;
                 if (transform.name.EndsWith("_sky"))
                 {
-                    bool flag = false;
+                    bool near = false;
                     foreach (Renderer renderer in transform.GetComponentsInChildren<Renderer>(true))
                     {
                         if (!(renderer is ParticleSystemRenderer))
@@ -488,12 +488,12 @@ namespace Selnovia
                             bounds.Expand(new Vector3(0f, 6f, 0f));
                             if (bounds.SqrDistance(world) < radius * radius)
                             {
-                                flag = true;
+                                near = true;
                                 break;
                             }
                         }
                     }
-                    if (flag)
+                    if (near)
                     {
                         UnityEngine.Object.Destroy(transform.gameObject);
                     }
@@ -507,11 +507,11 @@ namespace Selnovia
             {
                 if (!(island.Root == null) && (!island.Admin || !SkyIsland.IsAdminHere()))
                 {
-                    Vector3 vector = point - island.Center;
-                    if (!(vector.y < -island.Size * 1.2f) && !(vector.y > 60f))
+                    Vector3 offset = point - island.Center;
+                    if (!(offset.y < -island.Size * 1.2f) && !(offset.y > 60f))
                     {
-                        float num = Mathf.Atan2(vector.z, vector.x);
-                        if (new Vector2(vector.x, vector.z).magnitude < SkyIsland.EdgeAt(island, (num < 0f) ? (num + 6.2831855f) : num) + 4f)
+                        float angle = Mathf.Atan2(offset.z, offset.x);
+                        if (new Vector2(offset.x, offset.z).magnitude < SkyIsland.EdgeAt(island, (angle < 0f) ? (angle + 6.2831855f) : angle) + 4f)
                         {
                             return true;
                         }
@@ -565,9 +565,9 @@ namespace Selnovia
             {
                 return;
             }
-            bool flag = ReferenceEquals(s_sceneFor, null); // a destroyed scene compares equal to null
+            bool first = ReferenceEquals(s_sceneFor, null); // a destroyed scene compares equal to null
             s_sceneFor = ZNetScene.instance;
-            if (flag)
+            if (first)
             {
                 return;
             }
@@ -592,13 +592,13 @@ namespace Selnovia
         internal static void Tick()
         {
             SkyIsland.NewWorldCheck();
-            bool flag = s_built || s_islands.Exists((SkyIsland.Island i) => i.Admin && i.Root != null);
-            if (flag && Time.time > s_nextGrass)
+            bool active = s_built || s_islands.Exists((SkyIsland.Island i) => i.Admin && i.Root != null);
+            if (active && Time.time > s_nextGrass)
             {
                 s_nextGrass = Time.time + 0.5f;
                 SkyIsland.StreamGrass();
             }
-            if (flag)
+            if (active)
             {
                 try
                 {
@@ -609,7 +609,7 @@ namespace Selnovia
                     Plugin.Log.LogWarning("admin island key: " + ex.Message);
                 }
             }
-            if (flag && Time.time > s_nextLeash)
+            if (active && Time.time > s_nextLeash)
             {
                 s_nextLeash = Time.time + 1f;
                 try
@@ -617,9 +617,9 @@ namespace Selnovia
                     SkyIsland.WhereAmI();
                     SkyIsland.Leash();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning("sky island leash: " + ex2.Message);
+                    Plugin.Log.LogWarning("sky island leash: " + ex.Message);
                 }
             }
             if (SkyIsland.On && ZNet.instance != null && !ZNet.instance.IsDedicated())
@@ -628,21 +628,21 @@ namespace Selnovia
                 {
                     SkyIsland.Stream();
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning("sky islands world: " + ex3.Message);
+                    Plugin.Log.LogWarning("sky islands world: " + ex.Message);
                 }
             }
-            if (flag && Time.time > s_nextMonsters)
+            if (active && Time.time > s_nextMonsters)
             {
                 s_nextMonsters = Time.time + 5f;
                 try
                 {
                     SkyIsland.Monsters();
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning("sky island monsters: " + ex4.Message);
+                    Plugin.Log.LogWarning("sky island monsters: " + ex.Message);
                 }
             }
             if (Time.time < s_next)
@@ -655,7 +655,7 @@ namespace Selnovia
                 SkyIsland.Clear();
                 return;
             }
-            if (flag && Time.time > s_nextSync)
+            if (active && Time.time > s_nextSync)
             {
                 s_nextSync = Time.time + 5f;
                 SkyIsland.Sync();
@@ -666,18 +666,18 @@ namespace Selnovia
                 {
                     SkyIsland.AdminIsland();
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning("admin island: " + ex5.Message);
+                    Plugin.Log.LogWarning("admin island: " + ex.Message);
                 }
             }
             Player localPlayer = Player.m_localPlayer;
             if (!(s_built || ZoneSystem.instance == null || ZNetScene.instance == null) && !(WorldGenerator.instance == null) && !(ZNet.instance == null) && !ZNet.instance.IsDedicated())
             {
-                Vector3 vector;
-                if (SkyIsland.FindSpawn(out vector))
+                Vector3 spawn;
+                if (SkyIsland.FindSpawn(out spawn))
                 {
-                    if (!(localPlayer != null) || Vector3.Distance(new Vector3(localPlayer.transform.position.x, 0f, localPlayer.transform.position.z), new Vector3(vector.x, 0f, vector.z)) <= StreamOut)
+                    if (!(localPlayer != null) || Vector3.Distance(new Vector3(localPlayer.transform.position.x, 0f, localPlayer.transform.position.z), new Vector3(spawn.x, 0f, spawn.z)) <= StreamOut)
                     {
                         s_built = true;
                         s_copies.Clear();
@@ -689,13 +689,13 @@ namespace Selnovia
                             {
                                 try
                                 {
-                                    Vector3 global = vector + new Vector3(island.Offset.x, 0f, island.Offset.y);
+                                    Vector3 global = spawn + new Vector3(island.Offset.x, 0f, island.Offset.y);
                                     global.y = FootprintGround(global.x, global.z, island.Size) + island.Height + 90f;
                                     SkyIsland.Build(island, global, false);
                                 }
-                                catch (Exception ex6)
+                                catch (Exception ex)
                                 {
-                                    Plugin.Log.LogWarning(string.Format("sky island {0}: {1}", island.Name, ex6));
+                                    Plugin.Log.LogWarning(string.Format("sky island {0}: {1}", island.Name, ex));
                                 }
                             }
                         }
@@ -704,16 +704,16 @@ namespace Selnovia
                         try
                         {
                             SkyIsland.PlanWorld();
-                            SkyIsland.Island island2 = s_islands.Find((SkyIsland.Island i) => !i.Admin && i.ClusterIndex < 0);
-                            if (island2 != null)
+                            SkyIsland.Island home = s_islands.Find((SkyIsland.Island i) => !i.Admin && i.ClusterIndex < 0);
+                            if (home != null)
                             {
-                                SkyIsland.IslandGate(island2, -1);
+                                SkyIsland.IslandGate(home, -1);
                             }
                             SkyIsland.HomeShrines();
                         }
-                        catch (Exception ex7)
+                        catch (Exception ex)
                         {
-                            Plugin.Log.LogWarning("sky gates: " + ex7.Message);
+                            Plugin.Log.LogWarning("sky gates: " + ex.Message);
                         }
                     }
                 }
@@ -777,8 +777,8 @@ namespace Selnovia
 
         private static float Smooth(float a, float b, float v)
         {
-            float num = Mathf.Clamp01((v - a) / (b - a));
-            return num * num * (3f - 2f * num);
+            float t = Mathf.Clamp01((v - a) / (b - a));
+            return t * t * (3f - 2f * t);
         }
     }
 }
