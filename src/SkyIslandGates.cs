@@ -31,7 +31,7 @@ namespace Selnovia
                     bool found = false;
                     for (int j = 0; j < 20 && !found; j++)
                     {
-                        float angle = (float)random.NextDouble() * 3.1415927f * 2f;
+                        float angle = (float)random.NextDouble() * Mathf.PI * 2f;
                         float frac = 0.2f + (float)random.NextDouble() * 0.5f;
                         float dist = SkyIsland.EdgeAt(isl, angle) * frac;
                         float x = Mathf.Cos(angle) * dist;
@@ -89,9 +89,7 @@ namespace Selnovia
             List<SkyIsland.Cluster> byDistance = new List<SkyIsland.Cluster>(s_clusters);
             byDistance.Sort(delegate(SkyIsland.Cluster a, SkyIsland.Cluster b)
             {
-                Vector2 vector = a.Center - home;
-                float sqrMagnitude = vector.sqrMagnitude;
-                return sqrMagnitude.CompareTo((b.Center - home).sqrMagnitude);
+                return (a.Center - home).sqrMagnitude.CompareTo((b.Center - home).sqrMagnitude);
             });
             List<int> placed = new List<int>{
                 -1
@@ -331,9 +329,8 @@ namespace Selnovia
                     p.m_body.linearVelocity = Vector3.zero;
                 }
                 Traverse.Create(p).Field("m_maxAirAltitude").SetValue(p.transform.position.y);
-                int num = saves + 1;
-                saves = num;
-                if (num >= 3)
+                saves++;
+                if (saves >= 3)
                 {
                     break;
                 }
@@ -359,8 +356,7 @@ namespace Selnovia
             {
                 destination = "the islands above the spawn";
             }
-            string str = destination;
-            return Localization.instance.Localize("Sky Gate <color=#bbbbbb>(" + (homeward ? "back toward the spawn" : "outward") + ")</color>\n[<color=yellow><b>$KEY_Use</b></color>] Step through to " + str);
+            return Localization.instance.Localize("Sky Gate <color=#bbbbbb>(" + (homeward ? "back toward the spawn" : "outward") + ")</color>\n[<color=yellow><b>$KEY_Use</b></color>] Step through to " + destination);
         }
 
         internal static void GateUse(SkyGate g, Player p)
@@ -427,7 +423,7 @@ namespace Selnovia
                 float phase = (float)(character.GetZDOID().GetHashCode() & 1023) / 1023f;
                 float radius = island.Size * (0.35f + 0.25f * phase);
                 float speed = 7f;
-                float angle = phase * 3.1415927f * 2f + Time.time * speed / radius * ((phase < 0.5f) ? 1f : -1f);
+                float angle = phase * Mathf.PI * 2f + Time.time * speed / radius * ((phase < 0.5f) ? 1f : -1f);
                 float height = SkyIsland.TopAt(island, 0f, 0f, 0f) + 12f + 8f * Mathf.Sin(Time.time * 0.3f + phase * 6f);
                 Vector3 target = island.Center + new Vector3(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius);
                 ai.MoveTo(dt, target, 2f, false);
@@ -441,7 +437,7 @@ namespace Selnovia
             float ground = Mathf.Max(WorldGenerator.instance.GetHeight(x, z), ((ZoneSystem.instance != null) ? ZoneSystem.instance.m_waterLevel : 30f));
             for (int i = 0; i < 12; i++)
             {
-                float angle = (float)i * 3.1415927f / 6f;
+                float angle = (float)i * Mathf.PI / 6f;
                 foreach (float reach in new float[]{size * 0.3f, size * 0.6f})
                 {
                     ground = Mathf.Max(ground, WorldGenerator.instance.GetHeight(x + Mathf.Cos(angle) * reach, z + Mathf.Sin(angle) * reach));
