@@ -107,7 +107,7 @@ namespace Selnovia
         // homes: gentler spawns than the archipelagos
         private static void SpawnHome(Island isl, GameObject prefab, Vector3 at)
         {
-            // training ground levels (#79): always level 1 or 2
+            // training ground levels: always level 1 or 2
             var att = (Aspect)UnityEngine.Random.Range(1, 11);
             var aff = Aspect.None;
             if (UnityEngine.Random.value < 0.2f)
@@ -150,7 +150,7 @@ namespace Selnovia
             Aspect aff;
             do { aff = (Aspect)UnityEngine.Random.Range(1, 11); } while (aff == a);
             // out toward the edge of the world, the good stuff turns up: dangerous gets likely,
-            // levels climb, and more traits show up (#51, #58)
+            // levels climb, and more traits show up
             float far = isl.ClusterIndex >= 0 ? Far(isl) : 0.5f;
             bool alpha = UnityEngine.Random.value < (isl.ClusterIndex >= 0 ? 0.15f + 0.4f * far : 0.35f);
             var traits = new List<Trait>();
@@ -195,7 +195,7 @@ namespace Selnovia
                     || rel.y < TopAt(isl, 0f, 0f, 0f) - 15f
                     || rel.y > (ch.IsFlying() ? 45f : 30f);
 
-                // give them a few seconds to get back before catching them (#66)
+                // give them a few seconds to get back before catching them
                 var id = ch.GetZDOID();
                 if (!straying) { s_strayingSince.Remove(id); continue; }
                 if (!s_strayingSince.TryGetValue(id, out var since)) { s_strayingSince[id] = Time.time; continue; }
@@ -277,7 +277,7 @@ namespace Selnovia
                 return "Sky islands will rebuild (seed shift " + s_seedShift + ").";
             }
 
-            // Admin Island placement (#77): 'admin' puts it ahead of where you're facing, its own
+            // Admin Island placement: 'admin' puts it ahead of where you're facing, its own
             // radius plus a bit out; 'admin remove' takes it away (buildings on it stay where they are).
             if (sub == "admin")
             {
@@ -296,7 +296,7 @@ namespace Selnovia
                 return "Admin Island placed at " + spot.ToString("F0") + ". Run it again to move it (anything already built won't move with it), or 'selnovia skyisland admin remove'.";
             }
 
-            // timed travel keys for admins (#61)
+            // timed travel keys for admins
             if (sub == "key")
             {
                 float minutes = args.Length > 2 && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : 60f;
@@ -304,7 +304,7 @@ namespace Selnovia
             }
 
             // 'near' tells the nearest planned archipelago with its direction and distance; 'goto'
-            // teleports straight to it (#67). Both work before anything's built.
+            // teleports straight to it. Both work before anything's built.
             if (sub == "near" || sub == "goto")
             {
                 PlanWorld();
@@ -325,7 +325,7 @@ namespace Selnovia
                 return s_clusters.Count + " archipelagos in this world. Nearest: #" + nearest.Index + ", " + dist.ToString("0") + " m " + way + ", " + nearest.Islands.Count + " islands.";
             }
 
-            // what's in the game with a name like X (#62): the log's ground truth, faster than guessing names
+            // what's in the game with a name like X: the log's ground truth, faster than guessing names
             if (sub == "find")
             {
                 var q = args.Length > 2 ? args[2].ToLowerInvariant() : "root";
@@ -356,7 +356,7 @@ namespace Selnovia
             return sb.ToString();
         }
 
-        // Admin keys (#61), #72. The item is cloned from the vanilla CryptKey under Selnovia's
+        // Admin keys. The item is cloned from the vanilla CryptKey under Selnovia's
         // own name, so registering doesn't edit the vanilla prefab. Runs once the vanilla
         // prefabs are available, then unhooks itself.
         public static void RegisterKey()
@@ -366,7 +366,7 @@ namespace Selnovia
                 var key = new CustomItem(KeyPrefab, "CryptKey", new ItemConfig
                 {
                     Name = "Admin Island Key",
-                    Description = "A key to the Admin Island in the sky. Use it to travel there, and again to come back. It won't last forever." // (#69)
+                    Description = "A key to the Admin Island in the sky. Use it to travel there, and again to come back. It won't last forever."
                 });
                 // usable, one per slot, light, and no food value
                 var shared = key.ItemDrop.m_itemData.m_shared;
@@ -411,7 +411,7 @@ namespace Selnovia
             return left.Minutes + " min " + left.Seconds + " s left";
         }
 
-        // Console side (#72): selnovia skyisland key [minutes], default an hour (0 = for good).
+        // Console side: selnovia skyisland key [minutes], default an hour (0 = for good).
         public static string GiveKey(float minutes)
         {
             var player = Player.m_localPlayer;
@@ -443,7 +443,7 @@ namespace Selnovia
                 ? new Vector3(x, y, z) : (Vector3?)null;
         }
 
-        // Use the key (#61, #72): from on or over the island, back down near the spawn;
+        // Use the key: from on or over the island, back down near the spawn;
         // from anywhere else, off to the island. An expired key crumbles.
         internal static void UseKey(Player p, ItemDrop.ItemData key)
         {
