@@ -73,13 +73,13 @@ namespace Selnovia
             {
                 float an = UnityEngine.Random.Range(0f, 6.2831855f);
                 float r = Mathf.Sqrt(UnityEngine.Random.value) * 0.6f;
-                float h = EdgeAt(isl, an) * r;
-                float x = Mathf.Cos(an) * h, z = Mathf.Sin(an) * h;
+                float dist = EdgeAt(isl, an) * r;
+                float x = Mathf.Cos(an) * dist, z = Mathf.Sin(an) * dist;
 
-                bool tight = true;
+                bool clear = true;
                 foreach (var tr in isl.Trees)
-                    if ((new Vector2(x, z) - tr).sqrMagnitude < 9f) { tight = false; break; }
-                if (!tight) continue;
+                    if ((new Vector2(x, z) - tr).sqrMagnitude < 9f) { clear = false; break; }
+                if (!clear) continue;
 
                 at = isl.Center + new Vector3(x, TopAt(isl, x, z, r) + 0.6f, z);
                 ok = true;

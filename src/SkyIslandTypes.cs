@@ -12,49 +12,48 @@ namespace Selnovia
         struct Scattering { public System.Random rnd; public List<GameObject> prefabs; public Island isl; public int placed; }
         struct EdgeRay { public float edge; public float ang; }
 
-        static float Range(float a, float b, ref Scattering c) { return a + (float)c.rnd.NextDouble() * (b - a); }
-        static GameObject PlaceDebris(Vector3 at, float size, ref Scattering a)
+        static float Range(float a, float b, ref Scattering scatter) { return a + (float)scatter.rnd.NextDouble() * (b - a); }
+        static GameObject PlaceDebris(Vector3 at, float size, ref Scattering scatter)
         {
-            GameObject gameObject = SkyIsland.ShapeCopy(a.prefabs[a.rnd.Next(a.prefabs.Count)], false);
-            if (gameObject == null) { return null; }
-            gameObject.transform.SetParent(a.isl.Root.transform, false);
-            gameObject.transform.localPosition = at;
-            gameObject.transform.localRotation = Quaternion.Euler(Range(0f, 360f, ref a), Range(0f, 360f, ref a), Range(0f, 360f, ref a));
-            gameObject.SetActive(true);
-            float computedLocalYBunds = 0f;
-            Renderer[] componentsInChildren = gameObject.GetComponentsInChildren<Renderer>(true);
-            for (int i = 0; i < componentsInChildren.Length; i++)
-            { computedLocalYBunds = Mathf.Max(computedLocalYBunds, componentsInChildren[i].bounds.size.magnitude / Mathf.Max(0.001f, gameObject.transform.lossyScale.x)); }
-            if (computedLocalYBunds > 0.1f) { gameObject.transform.localScale = Vector3.one * Mathf.Clamp(size / computedLocalYBunds, 0.1f, 6f); }
-            Collider[] componentsInChildren2 = gameObject.GetComponentsInChildren<Collider>(true);
-            for (int j = 0; j < componentsInChildren2.Length; j++) { componentsInChildren2[j].enabled = false; }
-            gameObject.SetActive(true);
-            int placed = a.placed;
-            a.placed = placed + 1;
-            return gameObject;
+            GameObject debris = SkyIsland.ShapeCopy(scatter.prefabs[scatter.rnd.Next(scatter.prefabs.Count)], false);
+            if (debris == null) { return null; }
+            debris.transform.SetParent(scatter.isl.Root.transform, false);
+            debris.transform.localPosition = at;
+            debris.transform.localRotation = Quaternion.Euler(Range(0f, 360f, ref scatter), Range(0f, 360f, ref scatter), Range(0f, 360f, ref scatter));
+            debris.SetActive(true);
+            float span = 0f;
+            Renderer[] renderers = debris.GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < renderers.Length; i++)
+            { span = Mathf.Max(span, renderers[i].bounds.size.magnitude / Mathf.Max(0.001f, debris.transform.lossyScale.x)); }
+            if (span > 0.1f) { debris.transform.localScale = Vector3.one * Mathf.Clamp(size / span, 0.1f, 6f); }
+            Collider[] colliders = debris.GetComponentsInChildren<Collider>(true);
+            for (int j = 0; j < colliders.Length; j++) { colliders[j].enabled = false; }
+            debris.SetActive(true);
+            scatter.placed++;
+            return debris;
         }
 
         // A point on the island's underside along a ray from its centre, the surface normal there (zero when it
         // can't be snapped to the underside) and the ray's outward direction.
-        static (Vector3 pos, Vector3 normal, Vector3 outward) UndersideAt(float ang, float t, ref Scattering a)
+        static (Vector3 pos, Vector3 normal, Vector3 outward) UndersideAt(float ang, float t, ref Scattering scatter)
         {
             EdgeRay ray = default;
             ray.ang = ang;
-            ray.edge = EdgeAt(a.isl, ray.ang);
-            Vector3 pos = RayPoint(t, ref a, ref ray);
-            Vector3 next = RayPoint(Mathf.Min(1f, t + 0.02f), ref a, ref ray);
+            ray.edge = EdgeAt(scatter.isl, ray.ang);
+            Vector3 pos = RayPoint(t, ref scatter, ref ray);
+            Vector3 next = RayPoint(Mathf.Min(1f, t + 0.02f), ref scatter, ref ray);
             Vector3 outward = new Vector3(Mathf.Cos(ray.ang), 0f, Mathf.Sin(ray.ang));
             Vector3 normal = Vector3.Cross(next - pos, Vector3.Cross(Vector3.up, outward)).normalized;
             if (Vector3.Dot(normal, outward) + Vector3.Dot(normal, Vector3.down) < 0f) { normal = -normal; }
-            if (!SnapToUnderside(a.isl, ref pos, ref normal)) { return (pos, Vector3.zero, outward); }
+            if (!SnapToUnderside(scatter.isl, ref pos, ref normal)) { return (pos, Vector3.zero, outward); }
             return (pos, normal, outward);
         }
-        static Vector3 RayPoint(float tt, ref Scattering a, ref EdgeRay ray)
+        static Vector3 RayPoint(float tt, ref Scattering scatter, ref EdgeRay ray)
         {
             float dist = ray.edge * tt;
             float x = Mathf.Cos(ray.ang) * dist;
             float z = Mathf.Sin(ray.ang) * dist;
-            return new Vector3(x, TopAt(a.isl, x, z, tt) - DepthAt(a.isl, x, z, tt), z);
+            return new Vector3(x, TopAt(scatter.isl, x, z, tt) - DepthAt(scatter.isl, x, z, tt), z);
         }
 
         // A point on the island's top along a ray from its centre, in world space, snapped onto the "Top" collider,

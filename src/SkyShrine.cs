@@ -79,15 +79,15 @@ namespace Selnovia
                 int pieces = 1 + r.Next(2, 6);
                 for (int i = 0; i < pieces; i++)
                 {
-                    bool key = i == 0;
+                    bool main = i == 0;
                     float a = (float)r.NextDouble() * Mathf.PI * 2f;
-                    float d = key ? 0f : 110f + (float)r.NextDouble() * 140f;
-                    Shape[] roll = key ? new[] { Shape.Blob, Shape.Long, Shape.Twin, Shape.Mesa }
+                    float d = main ? 0f : 110f + (float)r.NextDouble() * 140f;
+                    Shape[] roll = main ? new[] { Shape.Blob, Shape.Long, Shape.Twin, Shape.Mesa }
                                        : new[] { Shape.Blob, Shape.Shard, Shape.Shard, Shape.Blob };
                     cl.Islands.Add(new Island {
                         Id = 100000 + cl.Index * 10 + i,
                         Shape = roll[r.Next(roll.Length)],
-                        Size = key ? 85f + (float)r.NextDouble() * 45f : 45f + (float)r.NextDouble() * 40f,
+                        Size = main ? 85f + (float)r.NextDouble() * 45f : 45f + (float)r.NextDouble() * 40f,
                         Offset = new Vector2(Mathf.Cos(a) * d, Mathf.Sin(a) * d),
                         Height = 230f + (float)r.NextDouble() * 100f,
                         Seed = Hash(cx, cy, 10 + i) & 0xFFFF,
@@ -221,15 +221,15 @@ namespace Selnovia
             CapsuleCollider cap = touch.AddComponent<CapsuleCollider>();
             cap.height = 3f; cap.radius = 0.8f; cap.center = Vector3.up * 1.5f;
             touch.transform.localScale = Vector3.one / Mathf.Max(0.01f, go.transform.localScale.x);
-            GameObject lg = new GameObject("Glow");
-            lg.transform.SetParent(go.transform, false);
-            lg.transform.position = worldPos + Vector3.up * 2.5f;
-            Light l = lg.AddComponent<Light>();
-            l.type = LightType.Point;
-            l.color = new Color(0.55f, 0.75f, 1f);
-            l.range = 9f;
-            l.intensity = 1.6f;
-            l.shadows = LightShadows.None;
+            GameObject glow = new GameObject("Glow");
+            glow.transform.SetParent(go.transform, false);
+            glow.transform.position = worldPos + Vector3.up * 2.5f;
+            Light light = glow.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = new Color(0.55f, 0.75f, 1f);
+            light.range = 9f;
+            light.intensity = 1.6f;
+            light.shadows = LightShadows.None;
             touch.AddComponent<SkyShrine>().Label = label;
             return go;
         }
@@ -339,10 +339,10 @@ namespace Selnovia
                 }
                 return;
             }
-            Vector3 at2 = cl.Shrine != null
+            Vector3 landing = cl.Shrine != null
                 ? cl.Shrine.transform.position + new Vector3(3f, 0.5f, 0f)
                 : new Vector3(cl.Center.x, WorldGenerator.instance.GetHeight(cl.Center.x, cl.Center.y) + 1f, cl.Center.y);
-            p.TeleportTo(at2, p.transform.rotation, true);
+            p.TeleportTo(landing, p.transform.rotation, true);
             p.Message(MessageHud.MessageType.Center, "The wisps set you down");
         }
 
@@ -367,8 +367,8 @@ namespace Selnovia
                 p.Message(MessageHud.MessageType.Center, "On to " + next.Name);
                 return;
             }
-            Vector3 at2 = s_homeShrine != null ? s_homeShrine.transform.position + new Vector3(3f, 0.5f, 0f) : p.transform.position;
-            p.TeleportTo(at2, p.transform.rotation, true);
+            Vector3 landing = s_homeShrine != null ? s_homeShrine.transform.position + new Vector3(3f, 0.5f, 0f) : p.transform.position;
+            p.TeleportTo(landing, p.transform.rotation, true);
             p.Message(MessageHud.MessageType.Center, "The wisps set you down");
         }
 
