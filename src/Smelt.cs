@@ -10,7 +10,7 @@ namespace Selnovia
         // Keeps every smelter, furnace and kiln fed: wood for the kiln, fuel and ore for the rest.
         public static int Tend(Vector3 at, float radius)
         {
-            int fed = 0, seen = 0, coalLeft = 0;
+            int fed = 0, seen = 0, oreLeft = 0;
             List<Container> chests = null;
             var detail = new StringBuilder();
             foreach (var s in SceneCache.All<Smelter>(1f))
@@ -24,7 +24,7 @@ namespace Selnovia
                 if (!s.m_nview.IsOwner()) s.m_nview.ClaimOwnership();
                 seen++;
                 if (chests == null) chests = Steward.Chests(at, radius);
-                var z = s.m_nview.GetZDO();
+                var zdo = s.m_nview.GetZDO();
                 if (coal)
                 {
                     // the kiln burns wood into coal, no fuel of its own
@@ -46,7 +46,7 @@ namespace Selnovia
                 }
                 if (s.m_spawnStack && s.GetProcessedQueueSize() > 0 && s.GetQueueSize() == 0)
                     s.m_nview.InvokeRPC("RPC_EmptyProcessed");
-                for (var n = 0; n < 3 && z.GetFloat(ZDOVars.s_fuel, 0f) < s.m_maxFuel - 1f
+                for (var n = 0; n < 3 && zdo.GetFloat(ZDOVars.s_fuel, 0f) < s.m_maxFuel - 1f
                     && Take(chests, it => it.m_dropPrefab != null
                         && it.m_dropPrefab.name == s.m_fuelItem.gameObject.name, out _); n++)
                 {
@@ -60,15 +60,15 @@ namespace Selnovia
                     fed++;
                 }
                 Collect(s, at, radius, ref fed);
-                detail.Append($" {Utils.GetPrefabName(s.gameObject)} {Vector3.Distance(s.transform.position, at):0}m ore {s.GetQueueSize()}/{s.m_maxOre} fuel {z.GetFloat(ZDOVars.s_fuel, 0f):0}/{s.m_maxFuel};");
+                detail.Append($" {Utils.GetPrefabName(s.gameObject)} {Vector3.Distance(s.transform.position, at):0}m ore {s.GetQueueSize()}/{s.m_maxOre} fuel {zdo.GetFloat(ZDOVars.s_fuel, 0f):0}/{s.m_maxFuel};");
             }
             if (chests != null)
                 foreach (var cr in chests)
                     foreach (var it in cr.GetInventory().GetAllItems())
-                        if (it.m_dropPrefab != null && Steward.Category(it) == 2) coalLeft += it.m_stack;
+                        if (it.m_dropPrefab != null && Steward.Category(it) == 2) oreLeft += it.m_stack;
             Detail = seen == 0
                 ? $" no smelter, furnace or kiln within {radius:0} m"
-                : detail.Append($" {coalLeft} ore/scrap left in the chests").ToString();
+                : detail.Append($" {oreLeft} ore/scrap left in the chests").ToString();
             return fed;
         }
 

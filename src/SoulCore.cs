@@ -32,26 +32,26 @@ namespace Selnovia
                 var projectile = BuildProjectile(bShared.m_attack.m_attackProjectile, surtling);
                 try { CoreSkins.Build(surtling); }
                 catch (System.Exception e) { Plugin.Log.LogError("core skins: " + e); }
-                foreach (var t in CoreTiers.All)
+                foreach (var tier in CoreTiers.All)
                 {
-                    var recipe = new Jotunn.Configs.RequirementConfig[t.Recipe.Length];
-                    for (var i = 0; i < recipe.Length; i++) recipe[i] = new Jotunn.Configs.RequirementConfig(t.Recipe[i].Item1, t.Recipe[i].Item2, 0, true);
-                    var reach = t.Level < CoreTiers.All.Count
-                        ? $"up to {CoreTiers.BiomeName(t.Level + 1)} creatures (best on {t.Biome} and below)"
+                    var recipe = new Jotunn.Configs.RequirementConfig[tier.Recipe.Length];
+                    for (var i = 0; i < recipe.Length; i++) recipe[i] = new Jotunn.Configs.RequirementConfig(tier.Recipe[i].Item1, tier.Recipe[i].Item2, 0, true);
+                    var reach = tier.Level < CoreTiers.All.Count
+                        ? $"up to {CoreTiers.BiomeName(tier.Level + 1)} creatures (best on {tier.Biome} and below)"
                         : "any creature";
                     var cfg = new Jotunn.Configs.ItemConfig
                     {
-                        Name = t.Name,
-                        Description = $"A {t.Biome} Soul Core. Throw it at a weakened creature to bind its spirit. Holds {reach}.",
-                        CraftingStation = t.Station,
+                        Name = tier.Name,
+                        Description = $"A {tier.Biome} Soul Core. Throw it at a weakened creature to bind its spirit. Holds {reach}.",
+                        CraftingStation = tier.Station,
                         Amount = 1,
                         Requirements = recipe,
                     };
-                    var item = new Jotunn.Entities.CustomItem(t.Prefab, "SurtlingCore", cfg);
+                    var item = new Jotunn.Entities.CustomItem(tier.Prefab, "SurtlingCore", cfg);
                     MakeThrowable(item.ItemDrop.m_itemData.m_shared, bShared, projectile, 20);
                     AddHandModel(item.ItemPrefab, bomb, surtling);
                     AddGlow(item.ItemPrefab, 1.2f);
-                    ApplySkins(item, new[] { CoreSkins.Icons[t.Skin] }, t.Skin);
+                    ApplySkins(item, new[] { CoreSkins.Icons[tier.Skin] }, tier.Skin);
                     ItemManager.Instance.AddItem(item);
                 }
                 var filled = new Jotunn.Entities.CustomItem(FilledName, "SurtlingCore",
@@ -104,8 +104,8 @@ namespace Selnovia
 
         static GameObject BuildProjectile(GameObject bombProjectile, GameObject core)
         {
-            var p = PrefabManager.Instance.CreateClonedPrefab(ProjectileName, bombProjectile);
-            var proj = p.GetComponent<Projectile>();
+            var prefab = PrefabManager.Instance.CreateClonedPrefab(ProjectileName, bombProjectile);
+            var proj = prefab.GetComponent<Projectile>();
             proj.m_aoe = 0f;
             proj.m_spawnOnHit = null;   // no ooze, no fire
             proj.m_randomSpawnOnHit?.Clear();
@@ -117,15 +117,15 @@ namespace Selnovia
             proj.m_hitWaterEffects = new EffectList();
             proj.m_statusEffect = ""; // the core's own status effect would burn the creature
             proj.m_ttl = 6f;
-            SwapMesh(p.transform, core, "projectile");
-            AddGlow(p, 3f);
+            SwapMesh(prefab.transform, core, "projectile");
+            AddGlow(prefab, 3f);
             proj.m_rotateVisual = 540f;
-            AddTrail(p);
-            var mf = Largest(p.transform);
+            AddTrail(prefab);
+            var mf = Largest(prefab.transform);
             if (mf != null) { CoreMesh = mf.sharedMesh; CoreMaterials = mf.GetComponent<MeshRenderer>().sharedMaterials; }
-            p.AddComponent<SoulCoreProjectileMarker>();
-            PrefabManager.Instance.AddPrefab(p);
-            return p;
+            prefab.AddComponent<SoulCoreProjectileMarker>();
+            PrefabManager.Instance.AddPrefab(prefab);
+            return prefab;
         }
 
         public const string ProjectileName = "CB_SoulCore_projectile";

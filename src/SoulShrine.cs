@@ -115,34 +115,34 @@ namespace Selnovia
                 m_swirl2 = ShrineFx.Swirl(m_egg.transform, c2, 0.42f, 0.5f);
             }
             m_t += Time.deltaTime;
-            float p = Progress(zdo);
+            float progress = Progress(zdo);
             Vector3 egg = transform.position + Vector3.up * 2.1f;
             m_egg.transform.position = egg + Vector3.up * Mathf.Sin(m_t * 1.8f) * 0.06f;
-            float breath = 1f + Mathf.Sin(m_t * (3f + 5f * p)) * (0.04f + 0.06f * p);
-            m_eggCore.transform.localRotation = Quaternion.Euler(0f, m_t * (40f + 120f * p), 0f);
-            m_eggCore.transform.localScale = Vector3.one * (0.5f + 0.7f * p) * breath;
+            float breath = 1f + Mathf.Sin(m_t * (3f + 5f * progress)) * (0.04f + 0.06f * progress);
+            m_eggCore.transform.localRotation = Quaternion.Euler(0f, m_t * (40f + 120f * progress), 0f);
+            m_eggCore.transform.localScale = Vector3.one * (0.5f + 0.7f * progress) * breath;
             if (m_eggLight != null)
             {
-                m_eggLight.intensity = (0.6f + 2.2f * p) * breath;
-                m_eggLight.range = 2.5f + 2.5f * p;
+                m_eggLight.intensity = (0.6f + 2.2f * progress) * breath;
+                m_eggLight.range = 2.5f + 2.5f * progress;
             }
             if (m_motes != null)
             {
                 var e = m_motes.emission;
-                e.rateOverTimeMultiplier = 10f + 50f * p;
+                e.rateOverTimeMultiplier = 10f + 50f * progress;
             }
             if (m_beam != null)
             {
                 m_beam.From = transform.position + Vector3.up * 1.25f;
                 m_beam.To = m_egg.transform.position;
-                m_beam.Power = p;
+                m_beam.Power = progress;
             }
             if (m_rise != null)
             {
                 var emission = m_rise.emission;
-                emission.rateOverTimeMultiplier = 8f + 30f * p;
-                var spirit = m_rise.velocityOverLifetime;
-                spirit.orbitalYMultiplier = 2f + 3.5f * p;
+                emission.rateOverTimeMultiplier = 8f + 30f * progress;
+                var velocity = m_rise.velocityOverLifetime;
+                velocity.orbitalYMultiplier = 2f + 3.5f * progress;
             }
             foreach (ParticleSystem s in new[] { m_swirl, m_swirl2 })
             {
@@ -151,9 +151,9 @@ namespace Selnovia
                     continue;
                 }
                 var emission = s.emission;
-                emission.rateOverTimeMultiplier = 7f + 22f * p;
-                var spirit = s.velocityOverLifetime;
-                spirit.orbitalYMultiplier = 2.5f + 5f * p;
+                emission.rateOverTimeMultiplier = 7f + 22f * progress;
+                var velocity = s.velocityOverLifetime;
+                velocity.orbitalYMultiplier = 2.5f + 5f * progress;
             }
         }
 

@@ -28,7 +28,7 @@ namespace Selnovia
 
             float radius = 0.06f + 0.07f * Power;
             float rot = m_t * (4f + 6f * Power);
-            float w = 0.018f + 0.022f * Power;
+            float width = 0.018f + 0.022f * Power;
 
             for (int s = 0; s < Strands.Count; s++)
             {
@@ -43,7 +43,7 @@ namespace Selnovia
                     var off = (side * Mathf.Cos(a) + perp * Mathf.Sin(a)) * radius * env;
                     lr.SetPosition(i, From + dir * u + off);
                 }
-                lr.widthMultiplier = w * (1f + Mathf.Sin(m_t * 20f + s) * 0.15f);
+                lr.widthMultiplier = width * (1f + Mathf.Sin(m_t * 20f + s) * 0.15f);
             }
 
             if (Core != null)

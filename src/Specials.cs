@@ -38,14 +38,14 @@ namespace Selnovia
         /// <summary>The special of aspect a from self at target (self when a rider has none).</summary>
         public static void Use(AspectHolder holder, Character self, Aspect a, bool shiny, Character target)
         {
-            if (!s_specials.TryGetValue(a, out var s)) return;
+            if (!s_specials.TryGetValue(a, out var special)) return;
             bool aimed = target != null && target != self;
             Vector3 at = aimed ? target.GetCenterPoint() : RiderAim ?? self.GetCenterPoint();
 
             if (a == Aspect.Nature)
             {
                 self.Heal(self.GetMaxHealth() * 0.3f * (shiny ? 1.1f : 1f), true);
-                Fx.Spawn(s.fx, self.GetCenterPoint());
+                Fx.Spawn(special.fx, self.GetCenterPoint());
                 return;
             }
             if (a == Aspect.Beast)
@@ -54,34 +54,34 @@ namespace Selnovia
             }
 
             float dmg = NormalAttack(self) * 1.3f * Plugin.SpecialDamage.Value;
-            HitData.DamageTypes d = new HitData.DamageTypes();
+            HitData.DamageTypes damage = new HitData.DamageTypes();
             switch (a)
             {
-                case Aspect.Fire: d.m_fire = dmg; break;
-                case Aspect.Frost: d.m_frost = dmg; break;
-                case Aspect.Water: d.m_blunt = dmg * 0.5f; d.m_frost = dmg * 0.5f; break;
-                case Aspect.Electric: d.m_lightning = dmg; break;
-                case Aspect.Poison: d.m_poison = dmg; break;
-                case Aspect.Dark: d.m_spirit = dmg; break;
-                case Aspect.Stone: d.m_blunt = dmg; break;
-                case Aspect.Beast: d.m_slash = dmg; break;
-                case Aspect.Arcane: d.m_lightning = dmg * 0.5f; d.m_spirit = dmg * 0.5f; break;
+                case Aspect.Fire: damage.m_fire = dmg; break;
+                case Aspect.Frost: damage.m_frost = dmg; break;
+                case Aspect.Water: damage.m_blunt = dmg * 0.5f; damage.m_frost = dmg * 0.5f; break;
+                case Aspect.Electric: damage.m_lightning = dmg; break;
+                case Aspect.Poison: damage.m_poison = dmg; break;
+                case Aspect.Dark: damage.m_spirit = dmg; break;
+                case Aspect.Stone: damage.m_blunt = dmg; break;
+                case Aspect.Beast: damage.m_slash = dmg; break;
+                case Aspect.Arcane: damage.m_lightning = dmg * 0.5f; damage.m_spirit = dmg * 0.5f; break;
             }
 
-            Fx.Spawn(s.fx, at);
+            Fx.Spawn(special.fx, at);
             var hit = new List<Character>();
             if (aimed && !target.IsDead()) hit.Add(target);
             foreach (Character ch in Character.GetAllCharacters())
             {
                 if (ch == self || ch == target || ch.IsDead() || !BaseAI.IsEnemy(self, ch)) continue;
-                if (Vector3.Distance(ch.GetCenterPoint(), at) <= s.radius + ch.GetRadius()) hit.Add(ch);
+                if (Vector3.Distance(ch.GetCenterPoint(), at) <= special.radius + ch.GetRadius()) hit.Add(ch);
             }
             foreach (Character ch in hit)
             {
                 Vector3 dir = ch.transform.position - self.transform.position;
                 dir.y = 0f;
                 var h = new HitData();
-                h.m_damage = d;
+                h.m_damage = damage;
                 h.m_point = ch.GetCenterPoint();
                 h.m_dir = dir.sqrMagnitude > 0.01f ? dir.normalized : self.transform.forward;
                 h.m_pushForce = a == Aspect.Water || a == Aspect.Stone ? 60f : 10f;
@@ -103,8 +103,8 @@ namespace Selnovia
                 {
                     foreach (GameObject g in h.m_defaultItems)
                     {
-                        ItemDrop id = g != null ? g.GetComponent<ItemDrop>() : null;
-                        if (id != null) best = Mathf.Max(best, id.m_itemData.m_shared.m_damages.GetTotalDamage());
+                        ItemDrop drop = g != null ? g.GetComponent<ItemDrop>() : null;
+                        if (drop != null) best = Mathf.Max(best, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
                     }
                 }
             }
