@@ -41,10 +41,10 @@ namespace Selnovia {
 		void Update() {
 			if (m_c == null || Time.time < m_next) return;
 			m_next = Time.time + 0.5f; // the aspect set changes rarely - no need to check every frame
-			int st = Evolution.StageOf(m_c);
-			if (st == m_stage) return;
-			m_stage = st;
-			bool full = st >= 3;
+			int stage = Evolution.StageOf(m_c);
+			if (stage == m_stage) return;
+			m_stage = stage;
+			bool full = stage >= 3;
 			foreach (var go in m_bossFx) if (go != null) go.SetActive(full);
 			if (m_c.m_visual != null) {
 				foreach (Renderer r in m_c.m_visual.GetComponentsInChildren<Renderer>(true)) {
@@ -52,7 +52,7 @@ namespace Selnovia {
 					Material[] mats = r.sharedMaterials;
 					bool changed = false;
 					for (int i = 0; i < mats.Length; i++) {
-						Material m = ThunderStag.BaseMaterial(mats[i], st);
+						Material m = ThunderStag.BaseMaterial(mats[i], stage);
 						if (m != mats[i]) { mats[i] = m; changed = true; }
 					}
 					if (changed) r.sharedMaterials = mats;
@@ -66,8 +66,8 @@ namespace Selnovia {
 		void LateUpdate() {
 			if (m_stage < 0 || m_stage >= 3) return;
 			// the animation drives the bone transforms; setting the scale after it keeps the antlers small
-			float f = m_stage == 2 ? 0.75f : 0.55f;
-			for (int i = 0; i < m_antlers.Count; i++) if (m_antlers[i] != null) m_antlers[i].localScale = m_antlerScale[i] * f;
+			float scale = m_stage == 2 ? 0.75f : 0.55f;
+			for (int i = 0; i < m_antlers.Count; i++) if (m_antlers[i] != null) m_antlers[i].localScale = m_antlerScale[i] * scale;
 		}
 	}
 }

@@ -51,9 +51,9 @@ namespace Selnovia
         public static Material BaseMaterial(Material m, int stage)
         {
             if (m == null) return m;
-            if (stage >= 3) { Material deer; return s_deerToBoss.TryGetValue(m, out deer) ? deer : m; }
-            Material boss;
-            return s_bossToDeer.TryGetValue(m, out boss) ? boss : m;
+            if (stage >= 3) { Material boss; return s_deerToBoss.TryGetValue(m, out boss) ? boss : m; }
+            Material deer;
+            return s_bossToDeer.TryGetValue(m, out deer) ? deer : m;
         }
 
         static void BuildDeerLook(GameObject stag, GameObject deer)
@@ -146,9 +146,9 @@ namespace Selnovia
             if (hide == null) return m;
             // Mean brightness of the hide, sampled every fifth texel.
             Color[] px = hide.GetPixels();
-            float lo = 0f; int n = 0;
-            for (int i = 0; i < px.Length; i += 5) { lo += px[i].grayscale; n++; }
-            lo = Mathf.Max(0.02f, lo / Mathf.Max(1, n));
+            float mean = 0f; int n = 0;
+            for (int i = 0; i < px.Length; i += 5) { mean += px[i].grayscale; n++; }
+            mean = Mathf.Max(0.02f, mean / Mathf.Max(1, n));
             // A touch brighter than the deer's measured hide.
             Color target = deerMean * 1.15f;
             for (int i = 0; i < px.Length; i++)
@@ -159,8 +159,8 @@ namespace Selnovia
                 if (hs > 0.45f && hv > 0.45f) continue;
                 // The target color scaled by the texel's brightness relative to
                 // the mean, softened by a 0.8 power and clamped.
-                float sh = Mathf.Clamp(Mathf.Pow(px[i].grayscale / lo, 0.8f), 0.35f, 1.7f);
-                Color c = target * sh;
+                float shade = Mathf.Clamp(Mathf.Pow(px[i].grayscale / mean, 0.8f), 0.35f, 1.7f);
+                Color c = target * shade;
                 c.a = px[i].a;
                 px[i] = c;
             }
