@@ -100,8 +100,8 @@ public class TownShrine : MonoBehaviour
                     Destinations.Push(core, wz);
                     break;
                 }
-            var minTier = ShrineTiers.OfShrine(z);
-            if (wz.GetInt("cb_town_tier", 1) != minTier) wz.Set("cb_town_tier", minTier);
+            var tier = ShrineTiers.OfShrine(z);
+            if (wz.GetInt("cb_town_tier", 1) != tier) wz.Set("cb_town_tier", tier);
             return;
         }
     }
@@ -241,21 +241,21 @@ public class TownShrine : MonoBehaviour
         Aspects.PendingShiny = data.GetValueSafe("cb.shiny") == "1";
         Genes.SetPending(data); // as at birth: the core's genes carry over
 
-        var rnd = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(3f, 6f);
-        var pos = transform.position + new Vector3(rnd.x, 0.5f, rnd.y);
+        var offset = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(3f, 6f);
+        var pos = transform.position + new Vector3(offset.x, 0.5f, offset.y);
         if (ZoneSystem.instance.GetSolidHeight(pos, out var h, 1000)) pos.y = h + 0.3f;
         var go = Instantiate(prefab, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
         var ch = go.GetComponent<Character>();
         if (ch == null) { Destroy(go); return false; }
         var z = ch.m_nview.GetZDO();
-        var inv = CultureInfo.InvariantCulture;
+        var culture = CultureInfo.InvariantCulture;
 
         var tamedName = data.GetValueSafe("cb.tamedname");
         if (!string.IsNullOrEmpty(tamedName)) z.Set(ZDOVars.s_tamedName, tamedName);
         int.TryParse(data.GetValueSafe("cb.clvl"), out var lvl);
-        float.TryParse(data.GetValueSafe("cb.xp"), NumberStyles.Float, inv, out var xp);
-        float.TryParse(data.GetValueSafe("cb.friend"), NumberStyles.Float, inv, out var fr);
-        z.Set(Progression.ZLevel, Mathf.Max(1, lvl)); z.Set(Progression.ZXp, xp); z.Set(Progression.ZFriend, fr);
+        float.TryParse(data.GetValueSafe("cb.xp"), NumberStyles.Float, culture, out var xp);
+        float.TryParse(data.GetValueSafe("cb.friend"), NumberStyles.Float, culture, out var friendship);
+        z.Set(Progression.ZLevel, Mathf.Max(1, lvl)); z.Set(Progression.ZXp, xp); z.Set(Progression.ZFriend, friendship);
         var piece = GetComponent<Piece>();
         var creator = piece != null ? piece.GetCreator() : 0L;
         if (creator == 0L && Player.m_localPlayer != null) creator = Player.m_localPlayer.GetPlayerID();
