@@ -190,9 +190,9 @@ public static class TownShrineGuide
         ZNetView nv = open.GetComponent<ZNetView>();
         int tier = ShrineTiers.OfShrine(nv != null ? nv.GetZDO() : null);
         var sb = new StringBuilder();
-        sb.Append($"<size=18><color=#ffcc66>{ShrineTiers.Names[tier]} shrine</color></size>  <color=#bbbbbb>tier {tier} of {4}</color>\n");
+        sb.Append($"<size=18><color=#ffcc66>{ShrineTiers.Names[tier]} shrine</color></size>  <color=#bbbbbb>tier {tier} of {ShrineTiers.Max}</color>\n");
         sb.Append($"Now: {ShrineTiers.Bonuses(tier)}\n\n");
-        if (tier < 4)
+        if (tier < ShrineTiers.Max)
         {
             sb.Append($"<color=#ffcc66>Next: {ShrineTiers.Names[tier + 1]}</color>  {ShrineTiers.Bonuses(tier + 1)}\n");
             sb.Append("Costs: " + ShrineTiers.CostText(tier + 1, Player.m_localPlayer));
@@ -200,7 +200,7 @@ public static class TownShrineGuide
         else
             sb.Append("<color=#9be37a>The shrine is at its highest tier.</color>");
         Label(s_body.transform, sb.ToString(), 15, 20, 52, W - 40, 220, false);
-        if (tier < 4)
+        if (tier < ShrineTiers.Max)
             Button(s_body.transform, $"<color=#ffcc66>Raise the shrine to {ShrineTiers.Names[tier + 1]}</color>",
                 20, 290, W - 40, 36, () =>
                 {
