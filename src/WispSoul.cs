@@ -45,7 +45,7 @@ namespace Selnovia {
       if (!p) return null;
       var inv = p.GetInventory();
       if (inv == null) return null;
-      var slot = new Vector2i(7, inv.GetHeight()); // the collectibles column
+      var slot = new Vector2i((int)Equipment.Slot.Wisp, inv.GetHeight()); // the collectibles column
       foreach (var it in inv.GetAllItems())
         if (it.m_gridPos == slot && Is(it)) return it;
       return null;
@@ -69,8 +69,8 @@ namespace Selnovia {
       item.m_customData[ColorKey] = ColorUtility.ToHtmlStringRGB(col);
       item.m_crafterName = p.GetPlayerName();
       WispPowers.Roll(item);
-      if (inv.GetItemAt(7, inv.GetHeight()) == null) {
-        item.m_gridPos = new Vector2i(7, inv.GetHeight());
+      if (inv.GetItemAt((int)Equipment.Slot.Wisp, inv.GetHeight()) == null) {
+        item.m_gridPos = new Vector2i((int)Equipment.Slot.Wisp, inv.GetHeight());
         inv.m_inventory.Add(item);
         inv.Changed();
       } else if (!inv.AddItem(item)) {
