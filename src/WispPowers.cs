@@ -128,22 +128,22 @@ namespace Selnovia {
         if (key != null) {
           var proto = ObjectDB.instance.GetStatusEffect(hash) as SE_Stats;
           if (proto != null) {
-            var core = sem.AddStatusEffect(proto, true) as SE_Stats;
-            if (core) Apply(core, soul);
+            var stats = sem.AddStatusEffect(proto, true) as SE_Stats;
+            if (stats) Apply(stats, soul);
           }
         }
       }
       float left = ReviveLeft(p);
-      int rhash = RestSE.GetStableHashCode();
-      var rest = sem.GetStatusEffect(rhash);
+      int restHash = RestSE.GetStableHashCode();
+      var rest = sem.GetStatusEffect(restHash);
       if (left > 1f && soul != null && !rest) {
-        var prot = ObjectDB.instance.GetStatusEffect(rhash);
-        if (prot != null) {
-          var se = sem.AddStatusEffect(prot, true);
+        var restProto = ObjectDB.instance.GetStatusEffect(restHash);
+        if (restProto != null) {
+          var se = sem.AddStatusEffect(restProto, true);
           if (se) { se.m_ttl = left; se.m_time = 0f; }
         }
       } else if ((left <= 1f || soul == null) && rest) {
-        sem.RemoveStatusEffect(rhash, true);
+        sem.RemoveStatusEffect(restHash, true);
       }
     }
     static void Apply(SE_Stats s, ItemDrop.ItemData soul) {
@@ -173,11 +173,11 @@ namespace Selnovia {
     }
     public static float ReviveLeft(Player p) {
       string s;
-      double t;
+      double readyAt;
       if (!p || !p.m_customData.TryGetValue(ReadyKey, out s)
           || !double.TryParse(s, NumberStyles.Float,
-                CultureInfo.InvariantCulture, out t)) return 0f;
-      float left = (float)Math.Max(0d, t - Now());
+                CultureInfo.InvariantCulture, out readyAt)) return 0f;
+      float left = (float)Math.Max(0d, readyAt - Now());
       float full = FullCooldown(WispSoul.Worn(p));
       if (left > full + 1f) { // too long is corrupt or left over from before; never punish
         p.m_customData[ReadyKey] = (Now() + full).ToString(CultureInfo.InvariantCulture);
