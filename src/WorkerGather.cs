@@ -64,13 +64,13 @@ namespace Selnovia
             BuildPlants();
             Component best = null;
             float bd = float.MaxValue;
-            Kind bk = Kind.Gather;
+            Kind bestKind = Kind.Gather;
             bool Want(Duties.Duty o) => Duties.On(m_c, o) && (only == Duties.Duty.None || only == o);
             void Consider(Component t, Kind k)
             {
                 if (t == null) return;
                 float d = (t.transform.position - transform.position).sqrMagnitude;
-                if (d < bd) { bd = d; best = t; bk = k; }
+                if (d < bd) { bd = d; best = t; bestKind = k; }
             }
             float baseR = BaseR;
 
@@ -121,10 +121,10 @@ namespace Selnovia
                 var saved = m_jobs;
                 m_jobs = Job.Mine;
                 best = Pick();
-                bk = Kind.Gather;
+                bestKind = Kind.Gather;
                 m_jobs = saved;
             }
-            m_kind = best != null ? bk : Kind.Gather;
+            m_kind = best != null ? bestKind : Kind.Gather;
             return best;
         }
 
@@ -255,17 +255,17 @@ namespace Selnovia
         {
             float max = m_c.GetMaxHealth();
             if (max <= 0f) return false;
-            float f = m_c.GetHealth() / max;
+            float fraction = m_c.GetHealth() / max;
             if (!m_resting)
             {
-                if (f >= 0.35f) return false;
+                if (fraction >= 0.35f) return false;
                 m_resting = true;
                 m_target = null;
                 m_foe = null;
                 m_expedition = false;
                 if (m_c.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound))
                     m_c.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, false);
-                State($"badly hurt ({f * 100f:0}%): heading home to heal");
+                State($"badly hurt ({fraction * 100f:0}%): heading home to heal");
             }
             // Once it is close to the base it stops and fights back at anything that comes near, like a
             // soldier off duty. Before it is there it drops any foe and keeps walking home.
@@ -300,7 +300,7 @@ namespace Selnovia
             m_bestHome = float.MaxValue;
             m_restHome = true;
             Stop();
-            if (f >= 0.99f)
+            if (fraction >= 0.99f)
             {
                 m_resting = false;
                 m_restHome = false;

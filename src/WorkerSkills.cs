@@ -148,8 +148,8 @@ namespace Selnovia
         public static string Title(Dictionary<int, float> skills, Aspect aspect = Aspect.None)
         {
             var work = skills.Where(kv => kv.Key != (int)Duties.Duty.Expedition && kv.Value > 0).ToList();
-            var aspects = Duties.For(aspect);
-            var main = aspects.Count > 0 ? aspects[0] : Duties.Duty.None;
+            var duties = Duties.For(aspect);
+            var main = duties.Count > 0 ? duties[0] : Duties.Duty.None;
             Duties.Duty d; float xp;
             if (work.Count > 0)
             {

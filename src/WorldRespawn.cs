@@ -44,7 +44,7 @@ namespace Selnovia
         private static ZDOMan s_world;
         private static float s_nextScan;
 
-        private static string File_ => Path.Combine(Paths.ConfigPath,
+        private static string SavePath => Path.Combine(Paths.ConfigPath,
             "selnovia_respawn_" + (ZNet.World != null ? ZNet.World.m_uid.ToString() : "world") + ".txt");
 
         private static float DayLength => EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1200f;
@@ -281,19 +281,19 @@ namespace Selnovia
             s_built = null;
             try
             {
-                if (File.Exists(File_))
-                    foreach (string line in File.ReadAllLines(File_))
+                if (File.Exists(SavePath))
+                    foreach (string line in File.ReadAllLines(SavePath))
                     {
-                        string[] f = line.Split(';');
-                        if (f.Length < 12) continue;
+                        string[] fields = line.Split(';');
+                        if (fields.Length < 12) continue;
                         s_waiting.Add(new Spot
                         {
-                            Prefab = f[0],
-                            Pos = new Vector3(F(f[1]), F(f[2]), F(f[3])),
-                            Rot = new Quaternion(F(f[4]), F(f[5]), F(f[6]), F(f[7])),
-                            Due = double.Parse(f[8], CultureInfo.InvariantCulture),
-                            Old = new ZDOID(long.Parse(f[9], CultureInfo.InvariantCulture), uint.Parse(f[10], CultureInfo.InvariantCulture)),
-                            Worked = f[11] == "1"
+                            Prefab = fields[0],
+                            Pos = new Vector3(F(fields[1]), F(fields[2]), F(fields[3])),
+                            Rot = new Quaternion(F(fields[4]), F(fields[5]), F(fields[6]), F(fields[7])),
+                            Due = double.Parse(fields[8], CultureInfo.InvariantCulture),
+                            Old = new ZDOID(long.Parse(fields[9], CultureInfo.InvariantCulture), uint.Parse(fields[10], CultureInfo.InvariantCulture)),
+                            Worked = fields[11] == "1"
                         });
                     }
             }
@@ -314,7 +314,7 @@ namespace Selnovia
                 sb.Append(string.Join(";", s.Prefab, N(s.Pos.x), N(s.Pos.y), N(s.Pos.z), N(s.Rot.x), N(s.Rot.y), N(s.Rot.z), N(s.Rot.w),
                     s.Due.ToString("R", CultureInfo.InvariantCulture), s.Old.UserID.ToString(CultureInfo.InvariantCulture),
                     s.Old.ID.ToString(CultureInfo.InvariantCulture), s.Worked ? "1" : "0")).Append('\n');
-            try { File.WriteAllText(File_, sb.ToString()); }
+            try { File.WriteAllText(SavePath, sb.ToString()); }
             catch (Exception e) { Plugin.Log.LogWarning("world respawn save: " + e.Message); }
         }
     }
