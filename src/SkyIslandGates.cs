@@ -448,8 +448,8 @@ namespace Selnovia
 
         private static bool SnapToTop(SkyIsland.Island isl, ref Vector3 world)
         {
-            Transform transform = (isl.Root != null) ? isl.Root.transform.Find("Top") : null;
-            MeshCollider meshCollider = (transform != null) ? transform.GetComponent<MeshCollider>() : null;
+            Transform top = (isl.Root != null) ? isl.Root.transform.Find("Top") : null;
+            MeshCollider meshCollider = (top != null) ? top.GetComponent<MeshCollider>() : null;
             if (meshCollider == null)
             {
                 return false;
@@ -472,11 +472,11 @@ namespace Selnovia
             }
             foreach (object obj in isl.Root.transform)
             {
-                Transform transform = (Transform)obj;
-                if (transform.name.EndsWith("_sky"))
+                Transform child = (Transform)obj;
+                if (child.name.EndsWith("_sky"))
                 {
                     bool near = false;
-                    foreach (Renderer renderer in transform.GetComponentsInChildren<Renderer>(true))
+                    foreach (Renderer renderer in child.GetComponentsInChildren<Renderer>(true))
                     {
                         if (!(renderer is ParticleSystemRenderer))
                         {
@@ -491,7 +491,7 @@ namespace Selnovia
                     }
                     if (near)
                     {
-                        UnityEngine.Object.Destroy(transform.gameObject);
+                        UnityEngine.Object.Destroy(child.gameObject);
                     }
                 }
             }
