@@ -276,7 +276,7 @@ namespace Selnovia
     /// <summary>The grave keeper's brain and body.</summary>
     public class GraveGhost : MonoBehaviour
     {
-        private Character m_c;
+        private Character m_character;
         private MonsterAI m_ai;
         private bool m_ready;
         private float m_born, m_nextCheck, m_nextGhostly, m_giveUp;
@@ -301,7 +301,7 @@ namespace Selnovia
 
         private void Awake()
         {
-            m_c = GetComponent<Character>();
+            m_character = GetComponent<Character>();
             m_ai = GetComponent<MonsterAI>();
             m_giveUp = Time.time + 3f; // no keeper mark by then: it wasn't one
         }
@@ -313,10 +313,10 @@ namespace Selnovia
 
         private void Update()
         {
-            if (m_c == null || m_c.m_nview == null || !m_c.m_nview.IsValid()) return;
+            if (m_character == null || m_character.m_nview == null || !m_character.m_nview.IsValid()) return;
             if (!m_ready)
             {
-                if (!m_c.m_nview.GetZDO().GetBool(GraveGuard.ZGhost))
+                if (!m_character.m_nview.GetZDO().GetBool(GraveGuard.ZGhost))
                 {
                     if (Time.time > m_giveUp) Destroy(this);
                     return;
@@ -336,7 +336,7 @@ namespace Selnovia
                 m_side = Mathf.Lerp(m_side, Vector3.Dot(delta, transform.right), 8f * Time.deltaTime);
                 m_anim.SetBool(s_onGround, true);
                 // the dead one's own weapon stance
-                int stance = m_c.m_nview.GetZDO().GetInt(GraveGuard.ZStance, 0);
+                int stance = m_character.m_nview.GetZDO().GetInt(GraveGuard.ZStance, 0);
                 m_anim.SetFloat(s_statef, stance);
                 m_anim.SetInteger(s_statei, stance);
                 m_anim.SetBool(s_inWater, false);
@@ -344,10 +344,10 @@ namespace Selnovia
                 m_anim.SetFloat(s_sideway, m_side);
                 if (m_body != null) m_body.transform.localPosition = new Vector3(0f, -0.2f, 0f);
                 // its own blows, off its weapon's blueprint
-                bool attacking = m_c.InAttack();
+                bool attacking = m_character.InAttack();
                 if (attacking && !m_wasAttacking)
                 {
-                    ZDO sz = m_c.m_nview.GetZDO();
+                    ZDO sz = m_character.m_nview.GetZDO();
                     string name = sz.GetString(GraveGuard.ZSwing, "");
                     int chain = sz.GetInt(GraveGuard.ZChain, 0), rand = sz.GetInt(GraveGuard.ZRandom, 0);
                     if (chain > 1)
@@ -368,11 +368,11 @@ namespace Selnovia
                 m_nextGhostly = Time.time + 1f;
                 Ghostly(m_body); // attacks carry mesh-only vfx (swings, splats) that respawn between seconds
             }
-            if (!m_c.m_nview.IsOwner() || Time.time < m_nextCheck) return;
+            if (!m_character.m_nview.IsOwner() || Time.time < m_nextCheck) return;
             m_nextCheck = Time.time + 0.4f;
 
             // find the intruder: gone, fallen, fled past the leash or out of time - sink back
-            ZDO z = m_c.m_nview.GetZDO();
+            ZDO z = m_character.m_nview.GetZDO();
             Character who = null;
             ZDOID targetId = z.GetZDOID(GraveGuard.ZTarget);
             foreach (Player p in Player.GetAllPlayers())
@@ -396,7 +396,7 @@ namespace Selnovia
         {
             foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
                 if (r is SkinnedMeshRenderer || r is MeshRenderer) r.enabled = false;
-            GameObject body = BuildBody(transform, m_c.m_nview.GetZDO().GetString(GraveGuard.ZGear, ""));
+            GameObject body = BuildBody(transform, m_character.m_nview.GetZDO().GetString(GraveGuard.ZGear, ""));
             if (body == null) return;
             m_body = body;
             m_anim = body.GetComponentInChildren<Animator>(true);
@@ -406,8 +406,8 @@ namespace Selnovia
                 m_anim.applyRootMotion = false;
                 m_anim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             }
-            string dead = m_c.m_nview.GetZDO().GetString(GraveGuard.ZName, "");
-            if (!string.IsNullOrEmpty(dead)) m_c.m_name = "Ghost of " + dead;
+            string dead = m_character.m_nview.GetZDO().GetString(GraveGuard.ZName, "");
+            if (!string.IsNullOrEmpty(dead)) m_character.m_name = "Ghost of " + dead;
             m_lastPos = transform.position;
         }
 

@@ -87,10 +87,10 @@ public static class Petting
 /// </summary>
 public class PetSpot : MonoBehaviour, Interactable
 {
-    private Character m_c;
-    private void Awake() => m_c = GetComponent<Character>();
+    private Character m_character;
+    private void Awake() => m_character = GetComponent<Character>();
 
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && !alt && Petting.Pet(m_c, user);
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && !alt && Petting.Pet(m_character, user);
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 

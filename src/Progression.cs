@@ -403,19 +403,19 @@ namespace Selnovia
 
         private class Namer : TextReceiver
         {
-            private readonly Character m_c;
-            public Namer(Character c) { m_c = c; }
+            private readonly Character m_character;
+            public Namer(Character c) { m_character = c; }
 
             public string GetText()
             {
-                return m_c ? m_c.m_nview.GetZDO().GetString(ZDOVars.s_tamedName, "") : "";
+                return m_character ? m_character.m_nview.GetZDO().GetString(ZDOVars.s_tamedName, "") : "";
             }
 
             public void SetText(string text)
             {
-                if (m_c == null || !m_c.m_nview.IsValid()) return;
-                m_c.m_nview.ClaimOwnership();
-                m_c.m_nview.GetZDO().Set(ZDOVars.s_tamedName, text.Trim());
+                if (m_character == null || !m_character.m_nview.IsValid()) return;
+                m_character.m_nview.ClaimOwnership();
+                m_character.m_nview.GetZDO().Set(ZDOVars.s_tamedName, text.Trim());
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Your companion is now called " + text.Trim());
             }
         }

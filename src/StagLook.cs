@@ -11,12 +11,12 @@ namespace Selnovia {
 		readonly List<GameObject> m_bossFx = new List<GameObject>();
 		readonly List<Transform> m_antlers = new List<Transform>();
 		readonly List<Vector3> m_antlerScale = new List<Vector3>();
-		Character m_c;
+		Character m_character;
 		int m_stage = -1;
 		float m_next;
 
 		void Awake() {
-			m_c = GetComponent<Character>();
+			m_character = GetComponent<Character>();
 			// the boss effects: particles, the chains and shedding meshes, and the lights
 			foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true))
 				m_bossFx.Add(ps.gameObject);
@@ -39,15 +39,15 @@ namespace Selnovia {
 		}
 
 		void Update() {
-			if (m_c == null || Time.time < m_next) return;
+			if (m_character == null || Time.time < m_next) return;
 			m_next = Time.time + 0.5f; // the aspect set changes rarely - no need to check every frame
-			int stage = Evolution.StageOf(m_c);
+			int stage = Evolution.StageOf(m_character);
 			if (stage == m_stage) return;
 			m_stage = stage;
 			bool full = stage >= 3;
 			foreach (var go in m_bossFx) if (go != null) go.SetActive(full);
-			if (m_c.m_visual != null) {
-				foreach (Renderer r in m_c.m_visual.GetComponentsInChildren<Renderer>(true)) {
+			if (m_character.m_visual != null) {
+				foreach (Renderer r in m_character.m_visual.GetComponentsInChildren<Renderer>(true)) {
 					if (r is ParticleSystemRenderer) continue;
 					Material[] mats = r.sharedMaterials;
 					bool changed = false;

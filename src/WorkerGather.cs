@@ -55,7 +55,7 @@ namespace Selnovia
         }
 
         // The worker is an ordinary player-companion: the owner is whoever recruited it.
-        private long OwnerId => m_c.m_nview.GetZDO().GetLong(Companions.ZOwner, 0);
+        private long OwnerId => m_character.m_nview.GetZDO().GetLong(Companions.ZOwner, 0);
 
         // The nearest backup job in reach. With urgentOnly only what cannot wait: badly damaged pieces and
         // fires. With a duty given, only that one.
@@ -65,7 +65,7 @@ namespace Selnovia
             Component best = null;
             float bd = float.MaxValue;
             Kind bestKind = Kind.Gather;
-            bool Want(Duties.Duty o) => Duties.On(m_c, o) && (only == Duties.Duty.None || only == o);
+            bool Want(Duties.Duty o) => Duties.On(m_character, o) && (only == Duties.Duty.None || only == o);
             void Consider(Component t, Kind k)
             {
                 if (t == null) return;
@@ -145,14 +145,14 @@ namespace Selnovia
                     if (m_target is WearNTear wear)
                     {
                         if (Time.time < m_nextHit) return true;
-                        m_nextHit = Time.time + 1.2f / WorkerSkills.Mult(m_c, Duties.Duty.Repair);
+                        m_nextHit = Time.time + 1.2f / WorkerSkills.Mult(m_character, Duties.Duty.Repair);
                         if (!wear.m_nview.IsOwner()) wear.m_nview.ClaimOwnership();
                         if (wear.Repair())
                         {
                             var piece = wear.GetComponent<Piece>();
                             if (piece != null) piece.m_placeEffect.Create(wear.transform.position, wear.transform.rotation);
                             State("mason: repaired " + Utils.GetPrefabName(wear.gameObject));
-                            WorkerSkills.Add(m_c, Duties.Duty.Repair, 1, "pieces repaired");
+                            WorkerSkills.Add(m_character, Duties.Duty.Repair, 1, "pieces repaired");
                         }
                         m_target = null;
                         return true;
@@ -168,7 +168,7 @@ namespace Selnovia
                     else Destroy(m_target.gameObject);
                     Fx.Spawn("vfx_Frost", m_target.transform.position, 4f);
                     State("firewatch: put out a fire");
-                    WorkerSkills.Add(m_c, Duties.Duty.Firewatch, 2, "fires put out");
+                    WorkerSkills.Add(m_character, Duties.Duty.Firewatch, 2, "fires put out");
                     m_target = null;
                     return true;
             }
@@ -183,7 +183,7 @@ namespace Selnovia
             if (!crop.m_nview.IsOwner()) crop.m_nview.ClaimOwnership();
             crop.m_nview.InvokeRPC("RPC_Pick", 0);
             CollectAround(pos, 3f);
-            WorkerSkills.Add(m_c, Duties.Duty.Farm, 1, "crops harvested");
+            WorkerSkills.Add(m_character, Duties.Duty.Farm, 1, "crops harvested");
             if (s_crops.TryGetValue(name, out var sown) && TakeSeed(sown.seed))
             {
                 Plant(sown.plant, pos, rot);
@@ -253,9 +253,9 @@ namespace Selnovia
         private float m_nextRest;
         private bool Recover()
         {
-            float max = m_c.GetMaxHealth();
+            float max = m_character.GetMaxHealth();
             if (max <= 0f) return false;
-            float fraction = m_c.GetHealth() / max;
+            float fraction = m_character.GetHealth() / max;
             if (!m_resting)
             {
                 if (fraction >= 0.35f) return false;
@@ -263,8 +263,8 @@ namespace Selnovia
                 m_target = null;
                 m_foe = null;
                 m_expedition = false;
-                if (m_c.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound))
-                    m_c.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, false);
+                if (m_character.m_nview.GetZDO().GetBool(OffscreenTrips.ZOutbound))
+                    m_character.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, false);
                 State($"badly hurt ({fraction * 100f:0}%): heading home to heal");
             }
             // Once it is close to the base it stops and fights back at anything that comes near, like a
@@ -311,7 +311,7 @@ namespace Selnovia
             {
                 m_nextRest = Time.time + 1f;
                 // 1.5%/s of max health, scaled by the shrine.
-                m_c.Heal(max * 0.015f * ShrineTiers.HealMult(m_c), true);
+                m_character.Heal(max * 0.015f * ShrineTiers.HealMult(m_character), true);
             }
             State("resting at home to heal");
             return true;
@@ -374,7 +374,7 @@ namespace Selnovia
                 if ((plant.m_biome & biome) == 0 || !TakeSeed(seed)) continue;
                 Plant(prefab, m_plantSpot, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
                 State("forester: planted a " + Utils.GetPrefabName(prefab));
-                WorkerSkills.Add(m_c, Duties.Duty.Forest, 2, "trees planted");
+                WorkerSkills.Add(m_character, Duties.Duty.Forest, 2, "trees planted");
                 return true;
             }
             State("forester: no seeds or cones in the chests for trees that grow here");
@@ -400,12 +400,12 @@ namespace Selnovia
                 }
                 m_ai.SetFollowTarget(null);
                 if (Time.time < m_nextEnchant) return true;
-                float mult = WorkerSkills.Mult(m_c, Duties.Duty.Enchant);
+                float mult = WorkerSkills.Mult(m_character, Duties.Duty.Enchant);
                 m_nextEnchant = Time.time + 5f / mult;
                 if (chest.m_nview != null && !chest.m_nview.IsOwner()) chest.m_nview.ClaimOwnership();
                 float max = worn.GetMaxDurability();
                 worn.m_durability = Mathf.Min(max, worn.m_durability + max * 0.1f * mult);
-                WorkerSkills.Add(m_c, Duties.Duty.Enchant, 1, "gear mended");
+                WorkerSkills.Add(m_character, Duties.Duty.Enchant, 1, "gear mended");
                 chest.GetInventory().Changed(false, false);
                 Fx.Spawn("vfx_HealthUpgrade", chest.transform.position + Vector3.up, 4f);
                 State($"enchanter: mending {Localization.instance.Localize(worn.m_shared.m_name)} ({worn.m_durability / max * 100f:0}%)");
@@ -423,16 +423,16 @@ namespace Selnovia
         {
             if (s == m_lastState) return;
             m_lastState = s;
-            Plugin.Log.LogInfo($"worker {Progression.DisplayName(m_c)} ({Utils.GetPrefabName(gameObject)}): {s}");
+            Plugin.Log.LogInfo($"worker {Progression.DisplayName(m_character)} ({Utils.GetPrefabName(gameObject)}): {s}");
         }
 
         private float m_bestHome = float.MaxValue;
 
         // The radius the work is done over: the worker's own reach, unless the forage radius with the
         // shrines' bonus is wider. Resting and hauling keeps to base, which is what BaseR is for.
-        private float Range => Mathf.Max(m_reach, Plugin.ForageRadius.Value + ShrineTiers.ReachBonus(m_c));
+        private float Range => Mathf.Max(m_reach, Plugin.ForageRadius.Value + ShrineTiers.ReachBonus(m_character));
         private float FishRange => Mathf.Max(Range, Plugin.FishRadius.Value);
-        private float BaseR => Mathf.Max(m_reach, Plugin.TownRadius.Value + ShrineTiers.ReachBonus(m_c));
+        private float BaseR => Mathf.Max(m_reach, Plugin.TownRadius.Value + ShrineTiers.ReachBonus(m_character));
 
         // Whether the jobs send the worker out to range over the land; guarding alone does not.
         public static bool Ranges(Job j) => (j & ~Job.Guard) != 0;
@@ -473,7 +473,7 @@ namespace Selnovia
             h = WorldGenerator.instance.GetHeight(p.x, p.z);
             return true;
         }
-        private Character m_c;
+        private Character m_character;
         private MonsterAI m_ai;
         private Vector3 m_at;
         private float m_reach;
@@ -513,7 +513,7 @@ namespace Selnovia
 
         private void Awake()
         {
-            m_c = GetComponent<Character>();
+            m_character = GetComponent<Character>();
             m_ai = GetComponent<MonsterAI>();
             m_next = Time.time + Random.Range(0f, 0.5f);
             m_nextPick = Time.time + Random.Range(0f, 2f);
@@ -547,8 +547,8 @@ namespace Selnovia
 
         private void Update()
         {
-            if (m_c == null || m_ai == null || m_c.m_nview == null || !m_c.m_nview.IsValid() || !m_c.m_nview.IsOwner()) return;
-            if (!CompanionCommands.IsWorker(m_c))
+            if (m_character == null || m_ai == null || m_character.m_nview == null || !m_character.m_nview.IsValid() || !m_character.m_nview.IsOwner()) return;
+            if (!CompanionCommands.IsWorker(m_character))
             {
                 Stop();
                 Destroy(this);
@@ -558,15 +558,15 @@ namespace Selnovia
             m_next = Time.time + 0.5f;
             if (m_zid == ZDOID.None)
             {
-                m_zid = m_c.m_nview.GetZDO().m_uid;
+                m_zid = m_character.m_nview.GetZDO().m_uid;
                 OffscreenTrips.Known(m_zid);
             }
-            Protection.ActingFor = m_c.m_nview.GetZDO().GetLong(Companions.ZOwner, 0);
+            Protection.ActingFor = m_character.m_nview.GetZDO().GetLong(Companions.ZOwner, 0);
             m_wasOwner = true;
             m_loadedTrip = true;
 
             // Whatever a trip brought back is taken up once the worker is back at work or no longer away.
-            var zdo = m_c.m_nview.GetZDO();
+            var zdo = m_character.m_nview.GetZDO();
             string tripLoad = zdo.GetString(OffscreenTrips.ZTripLoad, "");
             Vector3 workPos = zdo.GetVec3(CompanionCommands.ZWorkPos, transform.position);
             bool atWork = new Vector2(workPos.x - transform.position.x, workPos.z - transform.position.z).magnitude < 25f;
@@ -601,9 +601,9 @@ namespace Selnovia
                     m_foe = null;
                     m_killPos = m_foePos;
                     m_killUntil = Time.time + 10f;
-                    if ((m_jobs & Job.Guard) != 0) WorkerSkills.Add(m_c, Duties.Duty.Guard, 3, "foes slain");
-                    else if ((m_jobs & Job.Hunt) != 0) WorkerSkills.Add(m_c, Duties.Duty.Hunt, 3, "kills");
-                    else WorkerSkills.Add(m_c, Duties.Duty.None, 1, "kills");
+                    if ((m_jobs & Job.Guard) != 0) WorkerSkills.Add(m_character, Duties.Duty.Guard, 3, "foes slain");
+                    else if ((m_jobs & Job.Hunt) != 0) WorkerSkills.Add(m_character, Duties.Duty.Hunt, 3, "kills");
+                    else WorkerSkills.Add(m_character, Duties.Duty.None, 1, "kills");
                     State("collecting the loot of its kill");
                 }
             }
@@ -621,7 +621,7 @@ namespace Selnovia
             PickUp();
             int items = 0;
             foreach (var it in m_load) items += it.m_stack;
-            float mult = WorkerSkills.Mult(m_c, MainDuty());
+            float mult = WorkerSkills.Mult(m_character, MainDuty());
             if (m_load.Count >= Mathf.RoundToInt(Capacity * mult) || items >= Mathf.RoundToInt(60f * mult))
             {
                 m_returning = true;
@@ -630,7 +630,7 @@ namespace Selnovia
                 return;
             }
 
-            if ((m_jobs & Job.Guard) != 0 && Duties.On(m_c, Duties.Duty.Guard) && Guard()) return;
+            if ((m_jobs & Job.Guard) != 0 && Duties.On(m_character, Duties.Duty.Guard) && Guard()) return;
             if (!Ranges(m_jobs))
             {
                 if (m_load.Count > 0 && Time.time > m_nextPick)
@@ -641,13 +641,13 @@ namespace Selnovia
                 }
                 return;
             }
-            if ((m_jobs & Job.Fish) != 0 && Duties.On(m_c, Duties.Duty.Fish) && HasShore())
+            if ((m_jobs & Job.Fish) != 0 && Duties.On(m_character, Duties.Duty.Fish) && HasShore())
             {
                 Fish();
                 return;
             }
 
-            var focus = Duties.Focus(m_c);
+            var focus = Duties.Focus(m_character);
             if (!Valid(m_target) && m_load.Count == 0)
             {
                 if (focus == Duties.Duty.Steward && (m_jobs & Job.Graves) != 0)
@@ -703,22 +703,22 @@ namespace Selnovia
                 if (m_expedition)
                 {
                     m_expedition = false;
-                    m_c.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, false);
+                    m_character.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, false);
                 }
             }
             if (!Valid(m_target))
             {
-                if (m_load.Count == 0 && (m_jobs & Job.Graves) != 0 && Duties.On(m_c, Duties.Duty.Steward))
+                if (m_load.Count == 0 && (m_jobs & Job.Graves) != 0 && Duties.On(m_character, Duties.Duty.Steward))
                 {
                     Stewarding();
                     return;
                 }
-                if (m_load.Count == 0 && (m_jobs & Job.Fell) != 0 && Duties.On(m_c, Duties.Duty.Forest) && Forest())
+                if (m_load.Count == 0 && (m_jobs & Job.Fell) != 0 && Duties.On(m_character, Duties.Duty.Forest) && Forest())
                 {
                     m_idleSince = 0f;
                     return;
                 }
-                if (m_load.Count == 0 && (m_jobs & Job.Herbs) != 0 && Duties.On(m_c, Duties.Duty.Enchant) && Enchant())
+                if (m_load.Count == 0 && (m_jobs & Job.Herbs) != 0 && Duties.On(m_character, Duties.Duty.Enchant) && Enchant())
                 {
                     m_idleSince = 0f;
                     return;
@@ -728,7 +728,7 @@ namespace Selnovia
                     if (m_idleSince <= 0f) m_idleSince = Time.time;
                     var roamers = MainMask() & (Job.Hunt | Job.Herbs);
                     float patience = roamers != Job.None ? 60f : 15f;
-                    if (Time.time - m_idleSince > patience && Duties.On(m_c, Duties.Duty.Expedition) && Morale.CanTravel(m_c))
+                    if (Time.time - m_idleSince > patience && Duties.On(m_character, Duties.Duty.Expedition) && Morale.CanTravel(m_character))
                     {
                         Expedition();
                         return;
@@ -751,7 +751,7 @@ namespace Selnovia
                 State("hunting " + Utils.GetPrefabName(prey.gameObject));
                 m_foe = prey;
                 m_foePos = prey.transform.position;
-                if (Vector3.Distance(prey.transform.position, transform.position) - prey.GetRadius() > m_c.GetRadius() + 1.5f)
+                if (Vector3.Distance(prey.transform.position, transform.position) - prey.GetRadius() > m_character.GetRadius() + 1.5f)
                 {
                     WalkTo(prey.transform.position);
                     return;
@@ -761,16 +761,16 @@ namespace Selnovia
                 var toPrey = prey.transform.position - transform.position;
                 toPrey.y = 0f;
                 if (toPrey.sqrMagnitude > 0.01f) m_ai.LookTowards(toPrey.normalized);
-                if (m_c is Humanoid hunter)
+                if (m_character is Humanoid hunter)
                 {
                     hunter.EquipBestWeapon(prey, null, null, null);
-                    if (hunter.GetCurrentWeapon() != null) m_c.StartAttack(prey, false);
+                    if (hunter.GetCurrentWeapon() != null) m_character.StartAttack(prey, false);
                 }
                 var strike = new HitData();
-                strike.m_damage.m_slash = 25f * Progression.DamageMult(m_c) * WorkerSkills.Mult(m_c, Duties.Duty.Hunt);
+                strike.m_damage.m_slash = 25f * Progression.DamageMult(m_character) * WorkerSkills.Mult(m_character, Duties.Duty.Hunt);
                 strike.m_point = prey.GetCenterPoint();
                 strike.m_dir = toPrey.sqrMagnitude > 0.01f ? toPrey.normalized : transform.forward;
-                strike.SetAttacker(m_c);
+                strike.SetAttacker(m_character);
                 prey.Damage(strike);
                 return;
             }
@@ -797,7 +797,7 @@ namespace Selnovia
                 if (herb.CanBePicked() && herb.m_nview != null && herb.m_nview.IsValid())
                 {
                     herb.m_nview.InvokeRPC("RPC_Pick", 0);
-                    WorkerSkills.Add(m_c, Duties.Duty.Herbs, 1, null);
+                    WorkerSkills.Add(m_character, Duties.Duty.Herbs, 1, null);
                 }
                 m_target = null;
                 return;
@@ -805,13 +805,13 @@ namespace Selnovia
 
             if (Time.time < m_nextHit) return;
             var duty = m_kind == Kind.Exterminate ? Duties.Duty.Nests : MainDuty();
-            float skill = WorkerSkills.Mult(m_c, duty);
+            float skill = WorkerSkills.Mult(m_character, duty);
             m_nextHit = Time.time + 2.6f / (skill * Mathf.Max(0.1f, Plugin.WorkerOutput.Value));
-            WorkerSkills.Add(m_c, duty, 1, null);
-            if (m_c is Humanoid worker)
+            WorkerSkills.Add(m_character, duty, 1, null);
+            if (m_character is Humanoid worker)
             {
                 worker.EquipBestWeapon(null, null, null, null);
-                if (worker.GetCurrentWeapon() != null) m_c.StartAttack(null, false);
+                if (worker.GetCurrentWeapon() != null) m_character.StartAttack(null, false);
             }
             var hit = new HitData();
             hit.m_damage.m_chop = 35f;
@@ -821,7 +821,7 @@ namespace Selnovia
             hit.m_point = aim;
             hit.m_dir = face.sqrMagnitude > 0.01f ? face.normalized : transform.forward;
             hit.m_hitCollider = col;
-            hit.SetAttacker(m_c);
+            hit.SetAttacker(m_character);
             var nv = m_target.GetComponentInParent<ZNetView>();
             if (nv != null && nv.IsValid())
             {
@@ -837,7 +837,7 @@ namespace Selnovia
         private Job MainMask()
         {
             var j = m_jobs;
-            void Off(Job job, Duties.Duty d) { if (!Duties.On(m_c, d)) j &= ~job; }
+            void Off(Job job, Duties.Duty d) { if (!Duties.On(m_character, d)) j &= ~job; }
             Off(Job.Mine, Duties.Duty.Mine); Off(Job.Fell, Duties.Duty.Fell); Off(Job.Fish, Duties.Duty.Fish);
             Off(Job.Hunt, Duties.Duty.Hunt); Off(Job.Bog, Duties.Duty.Bog); Off(Job.Graves, Duties.Duty.Graves);
             Off(Job.Ice, Duties.Duty.Ice); Off(Job.Herbs, Duties.Duty.Herbs);
@@ -896,8 +896,8 @@ namespace Selnovia
             float bd = float.MaxValue;
             foreach (var c in Companions.Snapshot())
             {
-                if (c == null || c.IsDead() || c == m_c || c.IsPlayer() || Progression.IsCompanion(c) || c.IsTamed()) continue;
-                if (!BaseAI.IsEnemy(m_c, c) || c.GetBaseAI() is AnimalAI || c.GetFaction() == Character.Faction.AnimalsVeg) continue;
+                if (c == null || c.IsDead() || c == m_character || c.IsPlayer() || Progression.IsCompanion(c) || c.IsTamed()) continue;
+                if (!BaseAI.IsEnemy(m_character, c) || c.GetBaseAI() is AnimalAI || c.GetFaction() == Character.Faction.AnimalsVeg) continue;
                 if ((c.transform.position - m_at).sqrMagnitude > radius * radius) continue;
                 float d = (c.transform.position - transform.position).sqrMagnitude;
                 if (d < bd) { bd = d; best = c; }
@@ -949,7 +949,7 @@ namespace Selnovia
             m_nextTend = Time.time + 4f;
             chest.m_openEffects.Create(chest.transform.position, chest.transform.rotation);
             string done = Steward.Tend(chest, chests);
-            if (done != null) WorkerSkills.Add(m_c, Duties.Duty.Steward, 1, "chest tidy-ups");
+            if (done != null) WorkerSkills.Add(m_character, Duties.Duty.Steward, 1, "chest tidy-ups");
             chest.m_closeEffects.Create(chest.transform.position, chest.transform.rotation);
             State(done != null ? "stewarding: " + Utils.GetPrefabName(chest.gameObject) + " " + done : "stewarding: the chests are in order");
             m_chestIdx++;
@@ -964,8 +964,8 @@ namespace Selnovia
             foreach (var c in t.GetComponentsInChildren<Collider>())
             {
                 if (c == null || !c.enabled || c.isTrigger) continue;
-                Vector3 p = c.bounds.ClosestPoint(m_c.GetCenterPoint());
-                float d = (p - m_c.GetCenterPoint()).sqrMagnitude;
+                Vector3 p = c.bounds.ClosestPoint(m_character.GetCenterPoint());
+                float d = (p - m_character.GetCenterPoint()).sqrMagnitude;
                 if (d < bd)
                 {
                     bd = d;
@@ -1035,7 +1035,7 @@ namespace Selnovia
             fish.m_dropPrefab = prefab;
             fish.m_stack = 1;
             m_load.Add(fish);
-            WorkerSkills.Add(m_c, Duties.Duty.Fish, 1, null);
+            WorkerSkills.Add(m_character, Duties.Duty.Fish, 1, null);
             if (m_load.Count >= 6)
             {
                 m_returning = true;
@@ -1089,7 +1089,7 @@ namespace Selnovia
                 }
             }
             string where = found ? $"at {Vector3.Distance(shore, m_at):0} m from base" : "not found";
-            Plugin.Log.LogInfo($"fisher {Progression.DisplayName(m_c)}: {cells} water cells within {r:0} m, shore {where}");
+            Plugin.Log.LogInfo($"fisher {Progression.DisplayName(m_character)}: {cells} water cells within {r:0} m, shore {where}");
             return found;
         }
 
@@ -1125,7 +1125,7 @@ namespace Selnovia
                 var chest = BaseWork.NearestChest(m_at, m_reach, it);
                 if (chest != null)
                 {
-                    WorkerSkills.Tally(m_c.m_nview.GetZDO(), WorkerSkills.ItemLabel(it), it.m_stack);
+                    WorkerSkills.Tally(m_character.m_nview.GetZDO(), WorkerSkills.ItemLabel(it), it.m_stack);
                     chest.GetInventory().AddItem(it);
                     stored++;
                 }
@@ -1154,21 +1154,21 @@ namespace Selnovia
                 var dir = Random.insideUnitCircle.normalized;
                 m_expeditionDir = new Vector3(dir.x, 0f, dir.y);
                 State($"setting off on an expedition ({Plugin.ExpeditionDistance.Value:0} m out)");
-                m_c.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, true);
+                m_character.m_nview.GetZDO().Set(OffscreenTrips.ZOutbound, true);
             }
             WalkTo(transform.position + m_expeditionDir * 10f);
             if (Time.time - m_expeditionAt < 45f) return;
-            var to = m_at + m_expeditionDir * Mathf.Max(Range + 60f, Plugin.ExpeditionDistance.Value + ShrineTiers.ExpeditionBonus(m_c));
+            var to = m_at + m_expeditionDir * Mathf.Max(Range + 60f, Plugin.ExpeditionDistance.Value + ShrineTiers.ExpeditionBonus(m_character));
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(to, out float ground))
                 to.y = ground + 0.5f;
             else if (WorldGenerator.instance != null)
                 to.y = WorldGenerator.instance.GetHeight(to.x, to.z) + 0.5f;
-            Fx.Spawn("vfx_spawn_small", m_c.GetCenterPoint(), 4f);
+            Fx.Spawn("vfx_spawn_small", m_character.GetCenterPoint(), 4f);
             Stop();
             m_expedition = false;
             m_idleSince = 0f;
             transform.position = to;
-            if (m_c.m_body != null) m_c.m_body.linearVelocity = Vector3.zero;
+            if (m_character.m_body != null) m_character.m_body.linearVelocity = Vector3.zero;
         }
 
         private Vector3 m_roamTo;
@@ -1196,9 +1196,9 @@ namespace Selnovia
             var rc = Random.insideUnitCircle.normalized * Random.Range(3f, 6f);
             var to = m_at + new Vector3(rc.x, 0.5f, rc.y);
             if (ZoneSystem.instance.GetSolidHeight(to, out float h, 1000)) to.y = h + 0.3f;
-            Fx.Spawn("vfx_spawn_small", m_c.GetCenterPoint(), 4f);
+            Fx.Spawn("vfx_spawn_small", m_character.GetCenterPoint(), 4f);
             transform.position = to;
-            if (m_c.m_body != null) m_c.m_body.linearVelocity = Vector3.zero;
+            if (m_character.m_body != null) m_character.m_body.linearVelocity = Vector3.zero;
             Fx.Spawn("vfx_spawn_small", to, 4f);
         }
 
@@ -1213,7 +1213,7 @@ namespace Selnovia
                 if (d == null || d.m_nview == null || !d.m_nview.IsValid()) continue;
                 if (d.m_itemData.m_customData.ContainsKey("cb.prefab")) continue;
                 Vector3 pos = d.transform.position;
-                float reach = 8f + m_c.GetRadius();
+                float reach = 8f + m_character.GetRadius();
                 bool close = !atBase && (pos - transform.position).sqrMagnitude <= reach * reach;
                 bool atJob = m_hasJob && (pos - m_jobPos).sqrMagnitude <= 144f && (pos - m_at).sqrMagnitude > 64f;
                 bool loot = Time.time < m_killUntil && (pos - m_killPos).sqrMagnitude <= 16f
