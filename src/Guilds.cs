@@ -187,12 +187,12 @@ namespace Selnovia
 
         // ---------------- server ----------------
 
-        private static string File_ => Path.Combine(Paths.ConfigPath,
+        private static string SavePath => Path.Combine(Paths.ConfigPath,
             "selnovia_guilds_" + (ZNet.World != null ? ZNet.World.m_uid.ToString() : "world") + ".txt");
 
         private static void LoadFile()
         {
-            try { Load(File.Exists(File_) ? File.ReadAllText(File_) : ""); }
+            try { Load(File.Exists(SavePath) ? File.ReadAllText(SavePath) : ""); }
             catch (Exception e) { Plugin.Log.LogWarning("guilds: " + e.Message); }
             Plugin.Log.LogInfo($"guilds: {All.Count} loaded");
         }
@@ -221,7 +221,7 @@ namespace Selnovia
             }
             if (!s_dirty) return;
             s_dirty = false;
-            try { File.WriteAllText(File_, Save()); }
+            try { File.WriteAllText(SavePath, Save()); }
             catch (Exception e) { Plugin.Log.LogWarning("guilds save: " + e.Message); }
         }
 

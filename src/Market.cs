@@ -465,14 +465,14 @@ public static class Market
     }
 
     static string World => ZNet.World != null ? ZNet.World.m_uid.ToString() : "world";
-    static string File_ => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "selnovia_market_" + World + ".txt");
+    static string SavePath => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "selnovia_market_" + World + ".txt");
     static string LogFile => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "selnovia_marketlog_" + World + ".txt");
 
     static void LoadFile()
     {
         try
         {
-            if (System.IO.File.Exists(File_)) { LoadState(System.IO.File.ReadAllText(File_), true); }
+            if (System.IO.File.Exists(SavePath)) { LoadState(System.IO.File.ReadAllText(SavePath), true); }
             else { Listings.Clear(); Orders.Clear(); s_boxes.Clear(); }
         }
         catch (Exception e) { Plugin.Log.LogWarning("market: load: " + e.Message); }
@@ -480,7 +480,7 @@ public static class Market
     }
     static void Save()
     {
-        try { System.IO.File.WriteAllText(File_, State(true)); }
+        try { System.IO.File.WriteAllText(SavePath, State(true)); }
         catch (Exception e) { Plugin.Log.LogWarning("market: save: " + e.Message); }
     }
 
