@@ -109,7 +109,7 @@ public static class ChatWindowCreate
     [HarmonyPostfix]
     private static void Postfix()
     {
-        if (Plugin.EveChat.Value && Chat.instance != null && GUIManager.CustomGUIFront != null && ChatWindow.Instance == null)
+        if (Plugin.ChatWindow.Value && Chat.instance != null && GUIManager.CustomGUIFront != null && ChatWindow.Instance == null)
             Chat.instance.gameObject.AddComponent<ChatWindow>();
     }
 }

@@ -37,7 +37,7 @@ namespace Selnovia
         public static ConfigEntry<float> WardBuffer;
         public static ConfigEntry<int> MaxWards;
         public static ConfigEntry<bool> PersonalBosses, AnnounceSummons;
-        public static ConfigEntry<bool> RavenHud, EveChat, RoundMinimap, EquipSlots;
+        public static ConfigEntry<bool> RavenHud, ChatWindow, RoundMinimap, EquipSlots;
         public static ConfigEntry<bool> ModdedLootDrops, LogLootDrops, MythicLook, MythicLights, MythicWispBehaviour, LogWisps, SkyIslandTest, SkyIslandMonsters;
         public static ConfigEntry<bool> MythicNightGlow, MythicFalling, MythicSky, MythicMist, MythicSpirits, MythicSounds;
         public static ConfigEntry<float> WispReviveDays;
@@ -171,7 +171,7 @@ namespace Selnovia
                 "Floating magic lights around you outdoors (motes, wisps, pollen, embers), per biome, livelier at night.");
             MythicWispBehaviour = Config.Bind("Visuals", "MythicWispBehaviour", true,
                 "Wisps with a mind of their own: curious about you, fires, companions, animals and old stones, shy of fighting, playful, sleepy at dawn. Some guide you to places; stay still near a curious one and it may bond with you (saved with the character; 'selnovia wisp release' lets it go).");
-            EveChat = Config.Bind("Visuals", "ChatWindow", true,
+            ChatWindow = Config.Bind("Visuals", "ChatWindow", true,
                 "The tabbed chat window (Local, Server, Guild, Whisper, System) with a member list. Takes effect on the next start.");
             HudScale = Config.Bind("Visuals", "HudScale", 0.85f,
                 new ConfigDescription("Size of the stone HUD.", new AcceptableValueRange<float>(0.5f, 1.5f)));
