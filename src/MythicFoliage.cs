@@ -379,8 +379,8 @@ namespace Selnovia
             {
                 s_regList = System.Type.GetType("Seasonality.TextureReplacer, Seasonality")?.GetField("m_registeredMaterials", BindingFlags.Static | BindingFlags.Public);
                 s_mdTextures = System.Type.GetType("Seasonality.TextureReplacer+MaterialData, Seasonality")?.GetField("m_mainTextures", BindingFlags.Instance | BindingFlags.Public);
-                if (s_regList == null || s_mdTextures == null || s_mdMaterial == null) yield break;
             }
+            if (s_regList == null || s_mdTextures == null || s_mdMaterial == null) yield break;
             var data = s_regList.GetValue(null) as System.Collections.IList;
             if (data == null) yield break;
             // the list can change while this runs, so its size is re-read every step
